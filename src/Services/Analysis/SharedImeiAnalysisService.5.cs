@@ -1,0 +1,6 @@
+namespace GartaTro.UI.Services.Analysis
+{
+    public partial class SharedImeiAnalysisService : ISharedImeiAnalysisService
+    {
+    }
+}
