@@ -5,9 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using Newtonsoft.Json;
 using GartaTro.UI.Services;
-using GartaTro.UI.Views;
 using GartaTro.UI.Models;
-using GartaTro.UI.ViewModels;
 using Serilog;
 
 namespace GartaTro.UI.Models;

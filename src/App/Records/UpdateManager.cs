@@ -64,4 +64,13 @@ namespace ComInterop
         void LoadFromPath([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.LPWStr)] string pszCurFile);
         void GetCurrentFile([global::System.Runtime.InteropServices.Out] [global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.LPWStr)] global::System.Text.StringBuilder ppszFileName);
     }
+
+    /// <summary>
+    /// The shell-link coclass; ShortcutHelper creates it and reaches it through the two interfaces above.
+    /// </summary>
+    [global::System.Runtime.InteropServices.ComImport]
+    [global::System.Runtime.InteropServices.Guid("00021401-0000-0000-C000-000000000046")]
+    internal class ShellLink
+    {
+    }
 }

@@ -73,7 +73,7 @@ public class GeoBaseStationItem : ObservableObject
             var coords = BaseStationParser.ExtractCoordinates(trimmed);
             // Keeps only the location-name part and trims the stray spaces, commas and dashes left
             // around it.
-            trimmed = coords.LocationName.Trim(' ', ',', '-');
+            trimmed = coords.CleanedText.Trim(' ', ',', '-');
             
             // Duplicates are skipped ignoring case, so "A ↔ a" collapses to a single "A".
             if (!string.IsNullOrWhiteSpace(trimmed) && !cleanedList.Contains(trimmed, StringComparer.OrdinalIgnoreCase))

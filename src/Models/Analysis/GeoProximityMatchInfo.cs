@@ -18,13 +18,13 @@ namespace GartaTro.UI.Models.Analysis
         /// </summary>
         public int TimeDiffMinutes { get; set; } = 0;
         public string MySubscriberName { get; set; } = string.Empty;
-        public string MySubscriberColor { get; set; } = App.Strings.StringTable.DefaultSubscriberColor();
+        public string MySubscriberColor { get; set; } = global::App.Strings.StringTable.DefaultSubscriberColor();
         /// <summary>
         /// Stored as preformatted text, not a DateTime, so sorting on it follows string order.
         /// </summary>
         public string MyActivityDateStr { get; set; } = string.Empty;
         public string PartnerSubscriberName { get; set; } = string.Empty;
-        public string PartnerSubscriberColor { get; set; } = App.Strings.StringTable.DefaultPartnerColor();
+        public string PartnerSubscriberColor { get; set; } = global::App.Strings.StringTable.DefaultPartnerColor();
         public string PartnerActivityDateStr { get; set; } = string.Empty;
         public string MatchSummary { get; set; } = string.Empty;
     }

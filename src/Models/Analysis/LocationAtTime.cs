@@ -3,7 +3,6 @@ using GartaTro.UI.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GartaTro.Properties;
 
 namespace GartaTro.UI.Models.Analysis;
 

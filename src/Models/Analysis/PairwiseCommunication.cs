@@ -1,5 +1,4 @@
 using App.Strings;
-using GartaTro.Properties;
 using GartaTro.UI.Models.ContactAnalysis;
 using System.Collections.Generic;
 

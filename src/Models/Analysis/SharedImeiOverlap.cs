@@ -1,4 +1,3 @@
-using GartaTro.Properties;
 using System.Collections.Generic;
 
 namespace GartaTro.UI.Models.Analysis;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Collections.ObjectModel;
 using App.Strings;
 using CommunityToolkit.Mvvm.ComponentModel;
-using GartaTro.UI.Resources.Strings;
 
 namespace GartaTro.UI.Models.Reporting;
 

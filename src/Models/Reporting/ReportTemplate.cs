@@ -73,7 +73,7 @@ public partial class ReportTemplate : ObservableObject
             {
                 // overwriteWhenEmpty is false so columns the user already configured are not
                 // replaced with defaults.
-                section.EnsureDefaultColumns(overwriteWhenEmpty: false);
+                section.EnsureDefaultColumns(forceReset: false);
             }
 
             // Presence is checked by SectionType, not by id. Only the 2, 3, 4, shared-IMEI and
@@ -130,7 +130,7 @@ public partial class ReportTemplate : ObservableObject
             {
                 // Covers the sections that were just appended. The ones already present were
                 // handled in the loop above, so for them this is a repeat call.
-                item.EnsureDefaultColumns(overwriteWhenEmpty: false);
+                item.EnsureDefaultColumns(forceReset: false);
                 Sections.Add(item);
             }
             // Renumbers to 1..Count after sorting, so gaps or duplicate indices in saved data

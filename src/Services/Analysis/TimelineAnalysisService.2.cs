@@ -33,7 +33,7 @@ public partial class TimelineAnalysisService : ITimelineAnalysisService
         }
         catch (Exception ex)
         {
-            Log.Error(ex, App.Strings.StringTable.GetStringSlot3126());
+            Log.Error(ex, global::App.Strings.StringTable.GetStringSlot3126());
             return new List<string>();
         }
     }

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace GartaTro.UI.Services.Excel;
 
 /// <summary>

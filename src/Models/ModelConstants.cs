@@ -1,0 +1,10 @@
+namespace GartaTro.UI.Models;
+
+/// <summary>
+/// Words of the co-location match-type labels (CoLocationAnalysisService.3.cs).
+/// </summary>
+public static class ModelConstants
+{
+    public const string CLOCK = "Saat";
+    public const string GEO_TARGET = "Bölge";
+}
