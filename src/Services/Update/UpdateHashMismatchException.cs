@@ -12,6 +12,14 @@ namespace GartaTro.UI.Services.Update
         private readonly string _actualHash;
         private readonly string _filePath;
 
+        public UpdateHashMismatchException(string expectedHash, string actualHash, string filePath)
+            : base($"SHA-256 hash doğrulaması başarısız: beklenen {expectedHash}, hesaplanan {actualHash}")
+        {
+            _expectedHash = expectedHash;
+            _actualHash = actualHash;
+            _filePath = filePath;
+        }
+
         public string ExpectedHash => _expectedHash;
         public string ActualHash => _actualHash;
         public string FilePath => _filePath;
