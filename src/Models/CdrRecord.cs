@@ -2,6 +2,9 @@ using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
 
+// Only the [Required] columns are NOT NULL; the importer leaves missing cells null.
+#nullable disable
+
 namespace GartaTro.UI.Models;
 
 /// <summary>

@@ -7,35 +7,6 @@ using GartaTro.UI.Models;
 namespace GartaTro.UI.Services.Graph
 {
     /// <summary>
-    /// Temas analizi servisi
-    /// </summary>
-    public partial class ContactAnalysisService
-    {
-        /// <summary>
-        /// Telefon numarasının belirtilen kişiyle ilişkili kişilerini getirir
-        /// </summary>
-        public async Task<List<ContactRelation>> GetContactsForNumberAsync(
-            string phoneNumber,
-            string? filterText,
-            string? sortKey = null,
-            DateTime? fromDate = null,
-            DateTime? toDate = null,
-            TimeSpan? minDuration = null,
-            TimeSpan? maxDuration = null,
-            int maxCount = 50)
-        {
-            // The grouped lookup takes no count limit; the cap is applied only after all relation
-            // types are flattened.
-            var contacts = await GetContactsGroupedByRelationTypeAsync(
-                phoneNumber, filterText, sortKey, fromDate, toDate, minDuration, maxDuration);
-
-            // Order follows the dictionary's group order and then each list's order, so maxCount
-            // may cut off whole later groups.
-            return contacts.Values.SelectMany(list => list).Take(maxCount).ToList();
-        }
-    }
-
-    /// <summary>
     /// Telefon numarasının istatistikleri
     /// </summary>
     public class ContactStatistics
@@ -53,6 +24,9 @@ namespace GartaTro.UI.Services.Graph
         public int TotalDurationSeconds { get; set; }
         public string? MostContactedNumber { get; set; }
         public string? MostContactedName { get; set; }
+        public double AverageCallDuration { get; set; }
+        public List<ContactRelation> TopContacts { get; set; } = new();
+        public double MaxIntensityScore { get; set; }
 
         // Formatlanmış süre
         public string TotalDurationFormatted =>

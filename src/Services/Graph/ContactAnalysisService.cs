@@ -90,7 +90,7 @@ public partial class ContactAnalysisService
 
         var allVariations = uniqueSourceVariations.Values.SelectMany(v => v).Distinct().ToList();
 
-        var baseQuery = dbContext.BaseData
+        var baseQuery = dbContext.Projects
             .Where(bd => allVariations.Contains(bd.QueriedNumber));
 
         if (!string.IsNullOrEmpty(projectName))
@@ -101,8 +101,8 @@ public partial class ContactAnalysisService
             // File filter is a substring match on the stored path, so a short name can match
             // several files.
             baseQuery = baseQuery.Where(bd =>
-                bd.SourceFilePath != null &&
-                bd.SourceFilePath.Contains(fileName));
+                bd.FilePath != null &&
+                bd.FilePath.Contains(fileName));
         }
 
         var baseIds = await baseQuery.Select(bd => new
@@ -115,18 +115,16 @@ public partial class ContactAnalysisService
         if (!baseIds.Any())
             return results;
 
-        // Cast to int? so Contains compares against the nullable BaseDataId foreign key inside the
+        // Cast to int? so Contains compares against the nullable ProjectId foreign key inside the
         // query.
         var baseDataIds = baseIds.Select(bd => (int?)bd.Id).Distinct().ToList();
 
-        var callRecords = await dbContext.CallRecords
-               .Include(cr => cr.BaseData)
-               .Where(cr => baseDataIds.Contains(cr.BaseDataId))
+        var callRecords = await dbContext.GsmCalls
+               .Where(cr => baseDataIds.Contains(cr.ProjectId))
                .ToListAsync();
 
-        var smsRecords = await dbContext.SmsRecords
-                .Include(sr => sr.BaseData)
-                .Where(sr => baseDataIds.Contains(sr.BaseDataId))
+        var smsRecords = await dbContext.Messages
+                .Where(sr => baseDataIds.Contains(sr.ProjectId))
                 .ToListAsync();
 
         foreach (var kvp in uniqueSourceVariations)
@@ -141,40 +139,41 @@ public partial class ContactAnalysisService
 
             foreach (var cr in callRecords)
             {
-                string callerNormalized = NormalizeNumber(cr.CallerPhoneNumber);
-                string receiverNormalized = NormalizeNumber(cr.ReceiverPhoneNumber);
+                string callerNormalized = NormalizeNumber(cr.PhoneNumber);
+                string receiverNormalized = NormalizeNumber(cr.OtherNumber);
                 bool sourceIsCaller = sourcePhoneSet.Contains(callerNormalized);
 
                 if (!sourceIsCaller && !sourcePhoneSet.Contains(receiverNormalized))
                     continue;
 
                 // The owner name is taken from the first call record that carries one; later
-                // records never overwrite it.
+                // records never overwrite it. A row names only its other side, so the owner's
+                // name comes from rows where the source is that other side.
                 if (sourceOwnerName == null)
                 {
-                    var ownName = sourceIsCaller ? cr.CallerFullName : cr.ReceiverFullName;
+                    var ownName = sourceIsCaller ? null : cr.OtherFullName;
                     if (!string.IsNullOrWhiteSpace(ownName))
                         sourceOwnerName = ownName.Trim();
                 }
 
                 records.Add(new CallLogRecord
                 {
-                    PhoneNumber = (sourceIsCaller ? cr.CallerPhoneNumber : cr.ReceiverPhoneNumber) ?? string.Empty,
-                    OtherNumber = (sourceIsCaller ? cr.ReceiverPhoneNumber : cr.CallerPhoneNumber) ?? string.Empty,
-                    OtherFullName = sourceIsCaller ? cr.ReceiverFullName : cr.CallerFullName,
-                    OtherIdentityNo = sourceIsCaller ? cr.ReceiverIdentityNo : cr.CallerIdentityNo,
+                    PhoneNumber = (sourceIsCaller ? cr.PhoneNumber : cr.OtherNumber) ?? string.Empty,
+                    OtherNumber = (sourceIsCaller ? cr.OtherNumber : cr.PhoneNumber) ?? string.Empty,
+                    OtherFullName = sourceIsCaller ? cr.OtherFullName : null,
+                    OtherIdentityNo = sourceIsCaller ? cr.OtherIdentityNo : null,
                     CallDate = cr.CallDate,
-                    Duration = Convert.ToString(cr.CallDuration),
-                    Type = cr.BaseData?.BaseFileType,
+                    Duration = cr.Duration,
+                    Type = cr.Type,
                     IsSms = false,
-                    FileName = cr.BaseData?.SourceFilePath
+                    FileName = cr.FileName
                 });
             }
 
             foreach (var sr in smsRecords)
             {
                 string phoneNorm = NormalizeNumber(sr.PhoneNumber);
-                string othersNorm = NormalizeNumber(sr.OthersPhoneNumber);
+                string othersNorm = NormalizeNumber(sr.OtherNumber);
                 bool sourceIsPhone = sourcePhoneSet.Contains(phoneNorm);
 
                 if (!sourceIsPhone && !sourcePhoneSet.Contains(othersNorm))
@@ -182,13 +181,13 @@ public partial class ContactAnalysisService
 
                 records.Add(new CallLogRecord
                 {
-                    PhoneNumber = (sourceIsPhone ? sr.PhoneNumber : sr.OthersPhoneNumber) ?? string.Empty,
-                    OtherNumber = (sourceIsPhone ? sr.OthersPhoneNumber : sr.PhoneNumber) ?? string.Empty,
-                    OtherFullName = sourceIsPhone ? $"{sr.OthersName ?? ""} {sr.OthersSurname ?? ""}".Trim() : null,
-                    CallDate = sr.SmsDate,
-                    Type = sr.BaseData?.BaseFileType,
+                    PhoneNumber = (sourceIsPhone ? sr.PhoneNumber : sr.OtherNumber) ?? string.Empty,
+                    OtherNumber = (sourceIsPhone ? sr.OtherNumber : sr.PhoneNumber) ?? string.Empty,
+                    OtherFullName = sourceIsPhone ? sr.OtherFullName : null,
+                    CallDate = sr.MessageDate,
+                    Type = sr.Type,
                     IsSms = true,
-                    FileName = sr.BaseData?.SourceFilePath
+                    FileName = sr.FileName
                 });
             }
 
@@ -236,7 +235,7 @@ public partial class ContactAnalysisService
         string fileName = null,
         string projectName = null)
     {
-        var baseQuery = dbContext.BaseData.AsQueryable();
+        var baseQuery = dbContext.Projects.AsQueryable();
 
         if (!string.IsNullOrEmpty(projectName))
             baseQuery = baseQuery.Where(bd => bd.ProjectName == projectName);
@@ -244,8 +243,8 @@ public partial class ContactAnalysisService
         if (!string.IsNullOrEmpty(fileName))
         {
             baseQuery = baseQuery.Where(bd =>
-                bd.SourceFilePath != null &&
-                bd.SourceFilePath.Contains(fileName));
+                bd.FilePath != null &&
+                bd.FilePath.Contains(fileName));
         }
 
         var numbers = await baseQuery
@@ -640,7 +639,7 @@ public partial class ContactAnalysisService
 
         return new ContactStatistics
         {
-            TotalContacts = contacts.Count,
+            TotalUniqueContacts = contacts.Count,
             TotalCalls = contacts.Sum(c => c.TotalCallCount),
             TotalSms = contacts.Sum(c => c.SmsCount),
             TotalDurationSeconds = contacts.Sum(c => c.TotalDurationSeconds),

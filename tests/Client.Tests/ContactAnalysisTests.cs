@@ -1,0 +1,240 @@
+using App.Strings;
+using GartaTro.UI.Helpers;
+using GartaTro.UI.Models;
+using GartaTro.UI.Services;
+using GartaTro.UI.Services.ContactAnalysis;
+using GartaTro.UI.Services.Excel;
+using GartaTro.UI.Services.Graph;
+using Xunit;
+
+namespace GartaTro.UI.Tests;
+
+/// <summary>
+/// Subscriber query (Q1–Q5) and mutual contact (C1) on rows stored the way the importer stores them
+/// (ExcelEntityMapper rows, a dosya_bilgileri row per file with its normalised queried number).
+/// Service calls follow SubscriberQueryViewModel and ContactAnalysisViewModel.
+/// </summary>
+public class ContactAnalysisTests
+{
+    private const string Proje = "Soruşturma 1";
+    private const string Ali = "5321110000", Ayse = "5322220000", Veli = "5323330000", Deniz = "5324440000";
+    private static readonly DateTime T0 = new(2024, 3, 1, 10, 0, 0);
+
+    private static Dictionary<string, object> Row(params (string Key, object Value)[] cells)
+        => cells.ToDictionary(c => c.Key, c => c.Value);
+
+    private static int AddFile(HtsDbContext db, string project, string file, string queried)
+    {
+        var p = new Project { ProjectName = project, FileName = file, FilePath = "/veri/" + file, QueriedNumber = queried, BaseFileType = "Baz" };
+        db.Projects.Add(p);
+        db.SaveChanges();
+        return p.Id;
+    }
+
+    private static void Call(HtsDbContext db, int file, string own, string other, DateTime at, string type,
+        int seconds = 60, string? otherName = null, string baz = "12345 - İSTANBUL KADIKÖY CAFERAĞA MAH.")
+        => db.GsmCalls.Add(ExcelEntityMapper.MapToCdrRecord(Row(("NUMARA", "0" + own), ("TİP", type), ("DİĞER NUMARA", "+90" + other),
+            ("TARİH", at), ("SÜRE", (double)seconds), ("DİĞER İSİM SOYİSİM", otherName ?? ""), ("IMEI", "356789012345678"), ("BAZ", baz)),
+            db.Projects.Find(file)!.FileName!, file)!);
+
+    /// <summary>Ali and Ayşe each have a file; Ali calls Veli 3× (+1 SMS), Deniz once and Ayşe twice; Ayşe calls Veli once.</summary>
+    private static (int A, int B) Seed(HtsDbContext db)
+    {
+        int a = AddFile(db, Proje, "ali.xlsx", Ali), b = AddFile(db, Proje, "ayse.xlsx", Ayse), other = AddFile(db, "Başka", "x.xlsx", Deniz);
+        foreach (var (file, no, ad, soyad, tc) in new[] { (a, Ali, "Ali", "Yılmaz", "11111111111"), (a, "5321110009", "Ali", "Yılmaz", "11111111111"),
+                     (b, Ayse, "Ayşe", "Demir", "22222222222"), (other, Deniz, "Deniz", "Ak", "33333333333") })
+            db.Subscribers.Add(ExcelEntityMapper.MapToSubscriber(Row(("NUMARA", "0" + no), ("AD", ad), ("SOYAD", soyad), ("TC KİMLİK NO", tc), ("İL", "İSTANBUL")), "abone.xlsx", file)!);
+        for (int i = 0; i < 3; i++) Call(db, a, Ali, Veli, T0.AddDays(i), StringTable.loh(), otherName: "Veli Kaya");
+        Call(db, a, Ali, Deniz, T0.AddDays(3), StringTable.loh(), 30, baz: "77777 - ANKARA ÇANKAYA KIZILAY MAH.");
+        Call(db, a, Ali, Ayse, T0.AddHours(1), StringTable.loh());
+        Call(db, a, Ali, Ayse, T0.AddHours(2), StringTable.lob());
+        Call(db, b, Ayse, Ali, T0.AddHours(1).AddSeconds(2), StringTable.lob());
+        Call(db, b, Ayse, Ali, T0.AddHours(2), StringTable.loh());
+        Call(db, b, Ayse, Veli, T0.AddDays(5), StringTable.loh(), baz: "12345 - İSTANBUL KADIKÖY CAFERAĞA MAH.");
+        db.Messages.Add(ExcelEntityMapper.MapToMessageRecord(Row(("NUMARA", "0" + Ali), ("TİP", StringTable.loh()), ("DİĞER NUMARA", Veli), ("TARİH", T0.AddDays(4))), "ali.xlsx", a)!);
+        db.SaveChanges();
+        return (a, b);
+    }
+
+    [Fact]
+    public void Q1_SubscriberList_IsTheProjectsSubscribers_FlaggedWhenTheyHaveContacts()
+    {
+        using var t = new TestDb();
+        using var db = t.Create();
+        Seed(db);
+
+        // SubscriberQueryViewModel.6 LoadSubscribersAsync
+        var ids = db.Projects.Where(p => p.ProjectName == Proje).Select(p => p.Id).ToList();
+        var subs = db.Subscribers.Where(s => s.ProjectId != null && ids.Contains(s.ProjectId.Value)).ToList()
+            .GroupBy(s => SubscriberLookupService.NormalizePhoneNumber(s.PhoneNumber))
+            .Select(g => g.OrderByDescending(s => !SubscriberLookupService.IsPlaceholderName($"{s.Name} {s.Surname}".Trim())).First()).ToList();
+        var numbers = subs.SelectMany(s => SubscriberLookupService.GetPhoneNumberVariations(s.PhoneNumber)).Distinct().ToList();
+        var withContacts = db.GsmCalls.Where(c => numbers.Contains(c.PhoneNumber) && c.OtherNumber != "").Select(c => c.PhoneNumber).ToHashSet();
+
+        Assert.Equal(new[] { Ali, "5321110009", Ayse }, subs.Select(s => s.PhoneNumber).OrderBy(n => n));
+        Assert.Equal(new[] { Ali, Ayse }, subs.Where(s => withContacts.Contains(SubscriberLookupService.NormalizePhoneNumber(s.PhoneNumber))).Select(s => s.PhoneNumber).OrderBy(n => n));
+    }
+
+    [Fact]
+    public async Task Q2_PhoneSearch_GivesTheProfile_ContactsRankedByCount_BasesAndImeis()
+    {
+        using var t = new TestDb();
+        using var db = t.Create();
+        Seed(db);
+        const string typed = "0532 111 00 00";
+        var variations = SubscriberLookupService.GetPhoneNumberVariations(typed);
+
+        // .7 GetSubscriberInfoAsync: the subscriber is found from the number as typed.
+        var subscriber = db.Subscribers.Where(s => variations.Contains(s.PhoneNumber)).ToList()
+            .OrderByDescending(s => !SubscriberLookupService.IsPlaceholderName($"{s.Name} {s.Surname}".Trim())).First();
+        Assert.Equal(("Ali", "Yılmaz", "11111111111"), (subscriber.Name, subscriber.Surname, subscriber.IdentityNo));
+
+        // .cs LoadTabContactsAsync (no date filter)
+        var contacts = await new ContactAnalysisService(db).GetContactsForNumberAsync(typed, null, Proje, null, null, null, null);
+        Assert.Equal(new[] { Veli, Ayse, Deniz }, contacts.Select(c => c.TargetPhoneNumber));
+        Assert.Equal(new[] { 4, 2, 1 }, contacts.Select(c => c.TotalInteractions));
+        Assert.Equal("Veli Kaya", contacts[0].TargetFullName);
+
+        // .8 / .9: bases and IMEIs on the calling side, as stored.
+        var rows = db.GsmCalls.Where(c => variations.Contains(c.PhoneNumber)).ToList();
+        var bases = rows.Where(c => !BaseStationFilterHelper.IsInvalidBaseStation(c.BaseNumber))
+            .GroupBy(c => c.BaseNumber.Trim()).OrderByDescending(g => g.Count()).Select(g => (g.Key, g.Count())).ToList();
+        Assert.Equal(new[] { ("12345 - İSTANBUL KADIKÖY CAFERAĞA MAH.", 5), ("77777 - ANKARA ÇANKAYA KIZILAY MAH.", 1) }, bases);
+        Assert.Equal(new[] { "356789012345678" }, rows.Where(c => ImeiValidationHelper.IsValidPhysicalImei(c.IMEI)).Select(c => c.IMEI).Distinct());
+
+        // .2 LoadTabSameNameSubscribersAsync: other lines under the same identity number.
+        var sameId = db.Subscribers.Where(s => s.IdentityNo == subscriber.IdentityNo).ToList().Where(s => !variations.Contains(s.PhoneNumber));
+        Assert.Equal("5321110009", Assert.Single(sameId).PhoneNumber);
+    }
+
+    [Fact]
+    public void Q3_NameSearch_FindsTheSubscriber_AndNamesInCallRecords()
+    {
+        using var t = new TestDb();
+        using var db = t.Create();
+        Seed(db);
+
+        // SubscriberQueryViewModel.Search ExecuteNameSearchAsync: subscriber list first, then gsm_gorusme names.
+        var ids = db.Projects.Where(p => p.ProjectName == Proje).Select(p => p.Id).ToList();
+        var bySubscriber = db.Subscribers.Where(s => ids.Contains(s.ProjectId!.Value)).ToList()
+            .Where(s => $"{s.Name} {s.Surname}".Trim().ToLower().Contains("ayşe")).Select(s => s.PhoneNumber);
+        var byCalls = db.GsmCalls.Where(c => c.OtherFullName != null && ids.Contains(c.ProjectId!.Value) && c.OtherFullName.ToLower().Contains("veli"))
+            .Select(c => c.OtherNumber).Distinct().ToList().Select(SubscriberLookupService.NormalizePhoneNumber);
+
+        Assert.Equal(Ayse, Assert.Single(bySubscriber));
+        Assert.Equal(Veli, Assert.Single(byCalls));
+    }
+
+    [Fact]
+    public async Task Q4_CommonContacts_AreNumbersEverySelectedSubscriberCalled()
+    {
+        using var t = new TestDb();
+        using var db = t.Create();
+        Seed(db);
+        var service = new ContactAnalysisService(db);
+
+        // SubscriberQueryViewModel.2 AnalyzeCommonContactsAsync: contacts per subscriber, intersected on the normalised number.
+        var maps = new List<HashSet<string>>();
+        foreach (var phone in new[] { Ali, Ayse })
+        {
+            var contacts = await service.GetContactsForNumberAsync(phone, null, Proje, null, null, null, null);
+            maps.Add(contacts.Select(c => SubscriberLookupService.NormalizePhoneNumber(c.TargetPhoneNumber)).ToHashSet());
+        }
+        var common = maps[0].Intersect(maps[1]).ToList();
+
+        Assert.Equal(Veli, Assert.Single(common));
+        Assert.Contains(Deniz, maps[0]);
+    }
+
+    [Fact]
+    public void Q5_CommonBaseStations_AreBasesSeenForTwoSubscribers()
+    {
+        using var t = new TestDb();
+        using var db = t.Create();
+        Seed(db);
+
+        // SubscriberQueryViewModel.5 DoAnalyzeCommonBaseStations (GSM side; "Karşı Baz" files left out).
+        var selected = new[] { Ali, Ayse };
+        var all = selected.SelectMany(PhoneNumberHelper.GetPhoneNumberVariations).Distinct().ToList();
+        var karsi = db.Projects.Where(p => p.BaseFileType == "Karşı Baz").Select(p => p.Id).ToList();
+        var usage = db.GsmCalls.Where(c => all.Contains(c.PhoneNumber) && c.BaseNumber != null && !karsi.Contains(c.ProjectId!.Value)).ToList()
+            .Select(c => (Phone: PhoneNumberHelper.NormalizePhoneNumber(c.PhoneNumber),
+                Base: !string.IsNullOrWhiteSpace(c.BaseNo) ? c.BaseNo.Trim() : BaseStationFilterHelper.ExtractValidBaseNumber(c.BaseNumber)))
+            .Where(x => !BaseStationFilterHelper.IsInvalidBaseStation(x.Base))
+            .GroupBy(x => x.Base).ToDictionary(g => g.Key, g => g.Select(x => x.Phone).Distinct().Count());
+
+        Assert.Equal(new[] { "12345" }, usage.Where(kv => kv.Value >= 2).Select(kv => kv.Key));
+        Assert.Equal(1, usage["77777"]);
+    }
+
+    [Fact]
+    public async Task C1_MutualContact_MatchesTheCallsOnBothSides_Paged()
+    {
+        using var t = new TestDb();
+        using var db = t.Create();
+        var (a, b) = Seed(db);
+        for (int i = 0; i < 51; i++)
+        {
+            Call(db, a, Ali, Ayse, T0.AddDays(10 + i), StringTable.loh(), 90);
+            Call(db, b, Ayse, Ali, T0.AddDays(10 + i).AddSeconds(1), StringTable.lob(), 92);
+        }
+        db.SaveChanges();
+        var matcher = new ContactRecordMatcherService();
+        var service = new MutualContactAnalysisService(db, new ContactRecordQueryService(db, matcher), matcher, new SubscriberLookupService(db));
+
+        // Picking subscriber 1 fills the second list, then AnalyzeContactsAsync runs (date filter off).
+        var contactList = await service.GetContactNumbersForSubscriberAsync(Ali, Proje, false);
+        Assert.Contains(contactList, c => SubscriberLookupService.NormalizePhoneNumber(c.PhoneNumber) == Ayse);
+        var result = await service.GetMutualContactsAsync(Ali, Ayse, Proje, null, null, null, null,
+            new Progress<(int Percentage, string Message, string Detail)>(_ => { }));
+
+        Assert.Equal(("Ali", "Ayşe"), (result.Subscriber1!.Name, result.Subscriber2!.Name));
+        Assert.Equal(53, result.MatchedRecords.Count);
+        Assert.All(result.MatchedRecords, m => Assert.True(m.HasBothDirections));
+        Assert.Equal(52, result.MatchedRecords.Count(m => !ContactRecordMatcherService.IsIncomingCallType(m.Record1!.Type)));
+        Assert.Equal(TimeSpan.FromSeconds(2 * 60 + 51 * 90), result.TotalDuration);
+        // LoadPage: 50 rows a page.
+        Assert.Equal(3, result.MatchedRecords.Skip(50).Take(50).Count());
+    }
+
+    [Fact]
+    public async Task Contacts_CountACallSeenInTwoFilesOnce_AndKeepToTheDateWindow()
+    {
+        using var t = new TestDb();
+        using var db = t.Create();
+        var (a, _) = Seed(db);
+        // The same period imported again as a second file, and one call 2 s off: the same events.
+        int again = AddFile(db, Proje, "ali-2.xlsx", Ali);
+        for (int i = 0; i < 3; i++) Call(db, again, Ali, Veli, T0.AddDays(i).AddSeconds(i == 0 ? 2 : 0), StringTable.loh(), otherName: "Veli Kaya");
+        db.SaveChanges();
+        var service = new ContactAnalysisService(db);
+
+        var all = await service.GetContactsForNumberAsync(Ali, null, Proje, null, null, null, null);
+        Assert.Equal(3, all.Single(c => c.TargetPhoneNumber == Veli).TotalCallCount);
+
+        // The stored "dd.MM.yyyy" text is read with the culture the app runs under.
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+        var day2 = await service.GetContactsForNumberAsync(Ali, null, Proje, T0.Date.AddDays(1), T0.Date.AddDays(2), null, null);
+        Assert.Equal(new[] { (Veli, 2) }, day2.Select(c => (c.TargetPhoneNumber, c.TotalInteractions)));
+    }
+
+    [Fact]
+    public async Task MutualContact_LeavesCallsApartInTimeOrDurationUnpaired()
+    {
+        using var t = new TestDb();
+        using var db = t.Create();
+        int a = AddFile(db, Proje, "ali.xlsx", Ali), b = AddFile(db, Proje, "ayse.xlsx", Ayse);
+        Call(db, a, Ali, Ayse, T0, StringTable.loh());
+        Call(db, b, Ayse, Ali, T0.AddSeconds(10), StringTable.lob());
+        Call(db, a, Ali, Ayse, T0.AddDays(1), StringTable.loh(), 60);
+        Call(db, b, Ayse, Ali, T0.AddDays(1), StringTable.lob(), 70);
+        db.SaveChanges();
+        var matcher = new ContactRecordMatcherService();
+        var service = new MutualContactAnalysisService(db, new ContactRecordQueryService(db, matcher), matcher, new SubscriberLookupService(db));
+
+        var result = await service.GetMutualContactsAsync(Ali, Ayse, Proje);
+
+        Assert.Equal(4, result.MatchedRecords.Count);
+        Assert.All(result.MatchedRecords, m => Assert.True(m.IsOneWay));
+    }
+}
