@@ -19,6 +19,22 @@ namespace GartaTro.UI.Models.Analysis
         string? District = null,
         string? Mahalle = null)
     {
+        /// <summary>Ad ve numara sonradan nesne başlatıcıyla verilir.</summary>
+        public CoLocationParticipant() : this(string.Empty, string.Empty) { }
+
+        /// <summary>Katılımcının sinyal zamanı; RawDates'in ilk (tek) tarihi olarak tutulur.</summary>
+        public DateTime Time
+        {
+            get => RawDates is { Count: > 0 } ? RawDates[0] : default;
+            init => RawDates = new List<DateTime> { value };
+        }
+
+        /// <summary>Kayıttaki baz kodu.</summary>
+        public string? BaseNo { get; init; }
+        /// <summary>Baz istasyonunun il / ilçe adı (katılımcının il / ilçesinden ayrı verildiğinde).</summary>
+        public string? BaseStationCityName { get; init; }
+        public string? BaseStationDistrictName { get; init; }
+
         /// <summary>Formatted signal/call time(s) for this participant (clean Turkish format).</summary>
         public string FormattedSignalTimes => CoLocationResult.FormatSignalTimes(RawDates, FullDate);
 

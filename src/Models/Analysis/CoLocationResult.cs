@@ -150,6 +150,9 @@ public class CoLocationResult
         };
     }
 
+    /// <summary>Birden çok bulgunun birleştirilmesiyle oluşan sonuç mu?</summary>
+    public bool IsConsolidated { get; set; }
+
     /// <summary>Toplam katılımcı sayısı gösterimi.</summary>
     public string ParticipantCountDisplay => $"{ParticipantCount}{StringTable.CL_PhoneLineHi()}";
 

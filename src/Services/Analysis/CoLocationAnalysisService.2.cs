@@ -8,6 +8,8 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
 {
     private sealed partial record CallRecord
     {
+        private string? baseMahalleText = BaseMahalleText;
+
         public string BaseMahalle
         {
             get => baseMahalleText;

@@ -14,6 +14,28 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
 {
     private sealed partial class AnalysisDelegateCache
     {
+        internal static readonly AnalysisDelegateCache Instance = new();
+
+        internal static Func<CallRecord, bool>? RecordFilterA, RecordFilterB;
+        internal static Func<CallRecord, DateTime>? RecordDateKeyA, RecordDateKeyC, RecordDateKeyF, RecordDateKeyG, RecordDateKeyM, RecordParsedDate;
+        internal static Func<CallRecord, string>? RecordNameKeyD, RecordNameKeyG, RecordNameKeyH, RecordNameKeyL, RecordBaseNumber;
+        internal static Func<DateTime, DateTime>? DateKeyIdentity, DateKeyIdentityB, DateKeyIdentityC, DateKeyIdentityD;
+        internal static Func<string, bool>? TextFilterB, TextFilterC, TextFilterD, TextHasContent;
+
+        internal DateTime RecordDateKeyO(CallRecord record) => record.ParsedDate;
+
+        internal DateTime SelectDate(DateTime date) => date;
+
+        internal string RecordBaseNumberKey(CallRecord record) => record.BaseNumber;
+
+        internal DateTime RecordParsedDateValue(CallRecord record) => record.ParsedDate;
+
+        internal DateTime ReturnDate(DateTime date) => date;
+
+        internal string RecordBaseNumberValue(CallRecord record) => record.BaseNumber;
+
+        internal bool SelectText(string text) => !string.IsNullOrWhiteSpace(text);
+
         internal bool IsNonBlankA(string text) => !string.IsNullOrWhiteSpace(text);
 
         internal bool HasCityB(CoLocationParticipant participant) => !string.IsNullOrEmpty(participant.City);

@@ -1,3 +1,4 @@
+using App.Records;
 using Microsoft.EntityFrameworkCore;
 using GartaTro.UI.Models;
 using GartaTro.UI.Models.Analysis;
@@ -11,22 +12,52 @@ namespace GartaTro.UI.Services.Analysis;
 
 public partial class CoLocationAnalysisService : ICoLocationAnalysisService
 {
+    private TimeSpan? _startTime;
+    private TimeSpan? _endTime;
+    private DateTime _minDate;
+    private DateTime _maxDate;
+    private Dictionary<string, string> _numberVariationMap = new();
+    private Dictionary<string, (double Lat, double Lon)> _baseNoToLocationCache = new();
+    private Dictionary<string, (string bNo, string city, string dist, double? lat, double? lon)> _recordBaseCoords = new();
+
+    /// <summary>
+    /// Parses a raw base text once per analysis; later calls for the same text read the cache.
+    /// </summary>
+    private (string bNo, string city, string dist, double? lat, double? lon) ResolveBaseCoordinates(string baseNumber)
+        => new AnalysisScope { BaseInfoCache = _recordBaseCoords }.ResolveBaseInfo(baseNumber);
+
+    /// <summary>
+    /// Builds the record for one raw row with this analysis' number map, date and hour window and
+    /// base caches; null when the row is dropped.
+    /// </summary>
+    private CallRecord? CreateCallRecord(string phoneNumber, string callDate, string baseNo, string baseCity, string baseDistrict, string baseNumber, double? latitude, double? longitude)
+        => new AnalysisScope
+        {
+            PhoneAliases = _numberVariationMap,
+            StartDate = _minDate,
+            EndDate = _maxDate,
+            TimeRangeStart = _startTime,
+            TimeRangeEnd = _endTime,
+            BaseInfoCache = _recordBaseCoords,
+            BaseCoordinates = _baseNoToLocationCache
+        }.ParseRecord(new LocatedCall<string, string, string, string, string, string, double?, double?>(phoneNumber, callDate, baseNo, baseCity, baseDistrict, baseNumber, latitude, longitude));
+
     public async Task<List<CoLocationResult>> AnalyzeCoLocationsAsync(
         IEnumerable<string> phoneNumbers,
         DateTime startDate,
         DateTime endDate,
-        string? projectName = null,
-        int timeThresholdMinutes = 60,
-        double locationThresholdMeters = 200,
-        int? minDuration = null,
-        int? maxDuration = null,
-        Dictionary<string, string>? nameMap = null,
-        IProgress<(int Percentage, string Title, string Details)>? progress = null)
+        int timeThresholdMinutes,
+        int locationThresholdMeters,
+        string? projectName,
+        Dictionary<string, string>? nameMap,
+        IProgress<(int percentage, string detail, string log)>? progress,
+        TimeSpan? startTime,
+        TimeSpan? endTime)
     {
         // These settings are stored on the instance for helpers in this class, so one instance
         // should not run two analyses at once.
-        _minDuration = minDuration;
-        _maxDuration = maxDuration;
+        _startTime = startTime;
+        _endTime = endTime;
 
         progress?.Report((10, "Veriler Hazırlanıyor", "Sorgular ve hedef numaralar hazırlanıyor..."));
         // Blank and duplicate numbers are dropped; fewer than two distinct numbers cannot
@@ -202,6 +233,7 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
                                 Number   = part.PhoneNumber,
                                 Time     = part.ParsedDate,
                                 BaseNo   = part.BaseNo,
+                                Latitude = part.Latitude, Longitude = part.Longitude,
                                 City     = part.BaseCity,
                                 District = part.BaseDistrict,
                                 Mahalle  = part.BaseMahalle
@@ -227,7 +259,7 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
                     // already found are never overwritten.
                     if (string.IsNullOrEmpty(city) || string.IsNullOrEmpty(district) || string.IsNullOrEmpty(mahalle))
                     {
-                        var h = BaseStationParser.ExtractLocationHierarchy(city, district, null, first.BaseNumber);
+                        (string? Il, string? Ilce, string? Mahalle) h = BaseStationParser.ExtractLocationHierarchy(city, district, null, first.BaseNumber);
                         city ??= h.Il;
                         district ??= h.Ilce;
                         mahalle ??= h.Mahalle;
@@ -357,6 +389,7 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
                                     Number   = part.PhoneNumber,
                                     Time     = part.ParsedDate,
                                     BaseNo   = part.BaseNo,
+                                    Latitude = part.Latitude, Longitude = part.Longitude,
                                     City     = part.BaseCity,
                                     District = part.BaseDistrict,
                                     Mahalle  = part.BaseMahalle
@@ -378,7 +411,7 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
 
                         if (string.IsNullOrEmpty(city) || string.IsNullOrEmpty(district) || string.IsNullOrEmpty(mahalle))
                         {
-                            var h = BaseStationParser.ExtractLocationHierarchy(city, district, null, combinedBaseNo);
+                            (string? Il, string? Ilce, string? Mahalle) h = BaseStationParser.ExtractLocationHierarchy(city, district, null, combinedBaseNo);
                             city ??= h.Il;
                             district ??= h.Ilce;
                             mahalle ??= h.Mahalle;
@@ -480,6 +513,7 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
                             Number   = part.PhoneNumber,
                             Time     = part.ParsedDate,
                             BaseNo   = part.BaseNo,
+                            Latitude = part.Latitude, Longitude = part.Longitude,
                             City     = part.BaseCity,
                             District = part.BaseDistrict,
                             Mahalle  = part.BaseMahalle
@@ -530,7 +564,7 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
 
                 if (string.IsNullOrEmpty(city) || string.IsNullOrEmpty(district) || string.IsNullOrEmpty(mahalle))
                 {
-                    var h = BaseStationParser.ExtractLocationHierarchy(city, district, null, first.BaseNumber ?? first.BaseNo);
+                    (string? Il, string? Ilce, string? Mahalle) h = BaseStationParser.ExtractLocationHierarchy(city, district, null, first.BaseNumber ?? first.BaseNo);
                     city ??= h.Il;
                     district ??= h.Ilce;
                     mahalle ??= h.Mahalle;
@@ -696,6 +730,7 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
                                     Number   = part.PhoneNumber,
                                     Time     = part.ParsedDate,
                                     BaseNo   = part.BaseNo,
+                                    Latitude = part.Latitude, Longitude = part.Longitude,
                                     City     = part.BaseCity,
                                     District = part.BaseDistrict,
                                     Mahalle  = part.BaseMahalle
@@ -729,7 +764,7 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
 
                         if (string.IsNullOrEmpty(city) || string.IsNullOrEmpty(district) || string.IsNullOrEmpty(mahalle))
                         {
-                            var h = BaseStationParser.ExtractLocationHierarchy(city, district, null, combinedBaseNo);
+                            (string? Il, string? Ilce, string? Mahalle) h = BaseStationParser.ExtractLocationHierarchy(city, district, null, combinedBaseNo);
                             city ??= h.Il;
                             district ??= h.Ilce;
                             mahalle ??= h.Mahalle;

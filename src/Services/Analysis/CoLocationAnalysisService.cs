@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using App.Strings;
-using GartaTro.UI.Data.Models;
 using GartaTro.UI.Helpers;
 using GartaTro.UI.Models.Analysis;
 using GartaTro.UI.Services.Excel;
@@ -41,7 +40,7 @@ namespace GartaTro.UI.Services.Analysis {
             int timeWindowMinutes,
             string? projectName,
             Dictionary<string, string>? numberToNameMap,
-            IProgress<(int percent, string message, string detail)>? progress) {
+            IProgress<(int percentage, string detail, string log)>? progress) {
             return AnalyzeCoLocationsAsync(targetNumbers, startDate, endDate, timeWindowMinutes, 0, projectName, numberToNameMap, progress);
         }
 
@@ -53,7 +52,7 @@ namespace GartaTro.UI.Services.Analysis {
             int distanceToleranceMeters,
             string? projectName = null,
             Dictionary<string, string>? numberToNameMap = null,
-            IProgress<(int percent, string message, string detail)>? progress = null) {
+            IProgress<(int percentage, string detail, string log)>? progress = null) {
             return AnalyzeCoLocationsAsync(targetNumbers, startDate, endDate, timeWindowMinutes, distanceToleranceMeters, projectName, numberToNameMap, progress, null, null);
         }
 

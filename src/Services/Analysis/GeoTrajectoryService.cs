@@ -253,8 +253,8 @@ public class GeoTrajectoryService : IGeoTrajectoryService
         // The upper bound is the last whole second of the end day. For example, an end date of the
         // 31st includes records up to 23:59:59 on the 31st.
         DateTime datePartEnd = endDate.Date.AddDays(1.0).AddSeconds(-1.0);
-        bool includeVoice = communicationFilter == "Ăśmă…Â" || communicationFilter == "SesliAramalar" || communicationFilter == "Sesli Ki Internet";
-        bool includeData = communicationFilter == "Ăśmă…Â" || communicationFilter == "InternetGprs";
+        bool includeVoice = communicationFilter == "Tümü" || communicationFilter == "SesliAramalar" || communicationFilter == "Sesli Ki Internet";
+        bool includeData = communicationFilter == "Tümü" || communicationFilter == "InternetGprs";
         List<CallRecord> logs = new List<CallRecord>();
         if (includeVoice)
         {

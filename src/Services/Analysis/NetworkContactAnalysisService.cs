@@ -24,12 +24,12 @@ namespace GartaTro.UI.Services.Analysis
         public Task<List<NetworkContactResult>> AnalyzeNetworkContactsAsync(IEnumerable<string> targetNumbers)
             => AnalyzeNetworkContactsAsync(targetNumbers, null);
 
-        public Task<List<NetworkContactResult>> AnalyzeNetworkContactsAsync(IEnumerable<string> targetNumbers, IProgress<(int percent, string step, string detail)>? progress)
+        public Task<List<NetworkContactResult>> AnalyzeNetworkContactsAsync(IEnumerable<string> targetNumbers, IProgress<(int Progress, string Message, string DetailedDescription)>? progress)
             => AnalyzeNetworkContactsAsync(targetNumbers, progress, null);
 
         public async Task<List<NetworkContactResult>> AnalyzeNetworkContactsAsync(
             IEnumerable<string> targetNumbers,
-            IProgress<(int percent, string step, string detail)>? progress,
+            IProgress<(int Progress, string Message, string DetailedDescription)>? progress,
             string? projectName,
             DateTime? startDate = null,
             DateTime? endDate = null,
