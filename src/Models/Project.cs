@@ -84,6 +84,39 @@ public class Project
     public string? FilePath { get; set; }
 
     /// <summary>
+    /// Kayıt zamanı - aynı adlı projelerden en yenisini bulmak için
+    /// </summary>
+    [Column("olusturma_tarihi")]
+    public DateTime CreatedAt { get; set; } = DateTime.Now;
+
+    /// <summary>
+    /// Aboneler için kayıt tablolarında bulunan ilk ve son kayıt zamanı
+    /// </summary>
+    [Column("ilk_kayit_tarihi")]
+    public DateTime? FirstRecordDate { get; set; }
+
+    [Column("son_kayit_tarihi")]
+    public DateTime? LastRecordDate { get; set; }
+
+    /// <summary>
+    /// Sorgulanan numaranın sahibi türü (SubscriberLookupService.ProjectOwnerKindValue)
+    /// </summary>
+    [Column("sahip_turu")]
+    [MaxLength(50)]
+    public string? OwnerKind { get; set; }
+
+    [Column("proje_grup_anahtari")]
+    [MaxLength(300)]
+    public string? ProjectGroupKey { get; set; }
+
+    /// <summary>
+    /// Sorgulanan numaranın abone adı
+    /// </summary>
+    [Column("sorgulanan_no_adi")]
+    [MaxLength(200)]
+    public string? QueriedNumberName { get; set; }
+
+    /// <summary>
     /// Dosya Tipi - Listede göstermek için (HTS Verisi, WhatsApp, CellID, vb.)
     /// BaseFileType yoksa "HTS Verisi"
     /// </summary>

@@ -21,6 +21,7 @@ public class HtsDbContext : DbContext
     public DbSet<SthCallRecord> SthCalls { get; set; }
     public DbSet<InternetGprsRecord> InternetGprs { get; set; }
     public DbSet<InternetWapRecord> InternetWap { get; set; }
+    public DbSet<GlobalRegistry> GlobalRegistries { get; set; }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {

@@ -21,6 +21,14 @@ namespace GartaTro.UI.Services.ContactAnalysis
         }
 
         /// <summary>
+        /// Project.OwnerKind değerleri
+        /// </summary>
+        public static class ProjectOwnerKindValue
+        {
+            public const string Victim = "Victim";
+        }
+
+        /// <summary>
         /// Telefon numarasını DB'deki standart formata çevirir.
         /// </summary>
         public static string NormalizePhoneNumber(string raw)

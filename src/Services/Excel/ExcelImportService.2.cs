@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using ExcelDataReader;
 using GartaTro.UI.Models;
 using Microsoft.EntityFrameworkCore;
@@ -58,18 +57,19 @@ public partial class ExcelImportService
 
         const int batchSize = 1000;
         int inserted = 0;
-        // Each batch of up to 1000 rows gets its own transaction. For 2500 rows that means three
+        // Each batch of up to 1000 rows gets its own transaction when none is open. For 2500 rows that means three
         // commits (1000, 1000, 500) and three notifications. If a later batch fails, the earlier
         // batches stay committed and the exception propagates, so the caller never sees a partial
         // count.
         for (int i = 0; i < entities.Count; i += batchSize)
         {
             var chunk = entities.Skip(i).Take(batchSize).ToList();
-            using var transaction = await dbContext.Database.BeginTransactionAsync(ct);
+            // Inside the file import a transaction is already open; the chunk then joins it.
+            using var transaction = dbContext.Database.CurrentTransaction == null ? await dbContext.Database.BeginTransactionAsync(ct) : null;
             try
             {
                 await dbContext.BulkInsertAsync(chunk, cancellationToken: ct);
-                await transaction.CommitAsync(ct);
+                await (transaction?.CommitAsync(ct) ?? Task.CompletedTask);
                 // The count only grows after a successful commit, so it always equals the rows
                 // actually stored.
                 inserted += chunk.Count;
@@ -77,7 +77,7 @@ public partial class ExcelImportService
             }
             catch
             {
-                await transaction.RollbackAsync(ct);
+                await (transaction?.RollbackAsync(ct) ?? Task.CompletedTask);
                 throw;
             }
         }
@@ -121,17 +121,18 @@ public partial class ExcelImportService
         for (int i = 0; i < entities.Count; i += batchSize)
         {
             var chunk = entities.Skip(i).Take(batchSize).ToList();
-            using var transaction = await dbContext.Database.BeginTransactionAsync(ct);
+            // Inside the file import a transaction is already open; the chunk then joins it.
+            using var transaction = dbContext.Database.CurrentTransaction == null ? await dbContext.Database.BeginTransactionAsync(ct) : null;
             try
             {
                 await dbContext.BulkInsertAsync(chunk, cancellationToken: ct);
-                await transaction.CommitAsync(ct);
+                await (transaction?.CommitAsync(ct) ?? Task.CompletedTask);
                 inserted += chunk.Count;
                 DatabaseChangeNotifier.NotifyProjectTableData(projectId);
             }
             catch
             {
-                await transaction.RollbackAsync(ct);
+                await (transaction?.RollbackAsync(ct) ?? Task.CompletedTask);
                 throw;
             }
         }
@@ -175,17 +176,18 @@ public partial class ExcelImportService
         for (int i = 0; i < entities.Count; i += batchSize)
         {
             var chunk = entities.Skip(i).Take(batchSize).ToList();
-            using var transaction = await dbContext.Database.BeginTransactionAsync(ct);
+            // Inside the file import a transaction is already open; the chunk then joins it.
+            using var transaction = dbContext.Database.CurrentTransaction == null ? await dbContext.Database.BeginTransactionAsync(ct) : null;
             try
             {
                 await dbContext.BulkInsertAsync(chunk, cancellationToken: ct);
-                await transaction.CommitAsync(ct);
+                await (transaction?.CommitAsync(ct) ?? Task.CompletedTask);
                 inserted += chunk.Count;
                 DatabaseChangeNotifier.NotifyProjectTableData(projectId);
             }
             catch
             {
-                await transaction.RollbackAsync(ct);
+                await (transaction?.RollbackAsync(ct) ?? Task.CompletedTask);
                 throw;
             }
         }
@@ -228,17 +230,18 @@ public partial class ExcelImportService
         for (int i = 0; i < entities.Count; i += batchSize)
         {
             var chunk = entities.Skip(i).Take(batchSize).ToList();
-            using var transaction = await dbContext.Database.BeginTransactionAsync(ct);
+            // Inside the file import a transaction is already open; the chunk then joins it.
+            using var transaction = dbContext.Database.CurrentTransaction == null ? await dbContext.Database.BeginTransactionAsync(ct) : null;
             try
             {
                 await dbContext.BulkInsertAsync(chunk, cancellationToken: ct);
-                await transaction.CommitAsync(ct);
+                await (transaction?.CommitAsync(ct) ?? Task.CompletedTask);
                 inserted += chunk.Count;
                 DatabaseChangeNotifier.NotifyProjectTableData(projectId);
             }
             catch
             {
-                await transaction.RollbackAsync(ct);
+                await (transaction?.RollbackAsync(ct) ?? Task.CompletedTask);
                 throw;
             }
         }
@@ -281,17 +284,18 @@ public partial class ExcelImportService
         for (int i = 0; i < entities.Count; i += batchSize)
         {
             var chunk = entities.Skip(i).Take(batchSize).ToList();
-            using var transaction = await dbContext.Database.BeginTransactionAsync(ct);
+            // Inside the file import a transaction is already open; the chunk then joins it.
+            using var transaction = dbContext.Database.CurrentTransaction == null ? await dbContext.Database.BeginTransactionAsync(ct) : null;
             try
             {
                 await dbContext.BulkInsertAsync(chunk, cancellationToken: ct);
-                await transaction.CommitAsync(ct);
+                await (transaction?.CommitAsync(ct) ?? Task.CompletedTask);
                 inserted += chunk.Count;
                 DatabaseChangeNotifier.NotifyProjectTableData(projectId);
             }
             catch
             {
-                await transaction.RollbackAsync(ct);
+                await (transaction?.RollbackAsync(ct) ?? Task.CompletedTask);
                 throw;
             }
         }
@@ -321,6 +325,72 @@ public partial class ExcelImportService
     private static bool IsPlaceholderSubscriberName(string? name)
     {
         return GartaTro.UI.Services.ContactAnalysis.SubscriberLookupService.IsPlaceholderName(name);
+    }
+
+    /// <summary>
+    /// The project the rows are saved under: the one with this id, or, when it no longer exists, a new
+    /// project with the given name and target number.
+    /// </summary>
+    private static async Task<Project> ResolveSaveFolderProjectAsync(HtsDbContext dbContext, int projectId, string projectName, string targetPhone, CancellationToken ct)
+    {
+        var project = await dbContext.Projects.FindAsync(new object[] { projectId }, ct);
+        if (project != null)
+            return project;
+
+        project = new Project { ProjectName = projectName, QueriedNumber = NormalizePhoneNumber(targetPhone) };
+        dbContext.Projects.Add(project);
+        await dbContext.SaveChangesAsync(ct);
+        return project;
+    }
+
+    /// <summary>
+    /// Ids of the other projects with the same name whose file type is one of the given detailed types.
+    /// </summary>
+    private static Task<List<int>> GetSiblingProjectIdsByDetailedFileTypesAsync(HtsDbContext dbContext, Project currentProject, string[] fileTypes)
+    {
+        return dbContext.Projects
+            .Where(p => p.ProjectName == currentProject.ProjectName && p.Id != currentProject.Id && fileTypes.Contains(p.BaseFileType))
+            .Select(p => p.Id)
+            .ToListAsync();
+    }
+
+    /// <summary>
+    /// Signatures of the rows already stored for these projects in the table of the given record type;
+    /// the callers' selectors read the same members on each record type, so they take the row as dynamic.
+    /// </summary>
+    private static async Task<HashSet<string>> GetExistingSignaturesAsync(HtsDbContext dbContext, string recordType, List<int> projectIds, Func<dynamic, string> signature, CancellationToken ct)
+    {
+        if (projectIds.Count == 0)
+            return new HashSet<string>();
+
+        IEnumerable<object> rows = recordType switch
+        {
+            "INTERNET_GPRS" => await dbContext.InternetGprs.AsNoTracking().Where(r => r.ProjectId != null && projectIds.Contains(r.ProjectId.Value)).ToListAsync(ct),
+            "INTERNET_WAP" => await dbContext.InternetWap.AsNoTracking().Where(r => r.ProjectId != null && projectIds.Contains(r.ProjectId.Value)).ToListAsync(ct),
+            "LANDLINE_CALL" => await dbContext.LandlineCalls.AsNoTracking().Where(r => r.ProjectId != null && projectIds.Contains(r.ProjectId.Value)).ToListAsync(ct),
+            "INTERNATIONAL_CALL" => await dbContext.InternationalCalls.AsNoTracking().Where(r => r.ProjectId != null && projectIds.Contains(r.ProjectId.Value)).ToListAsync(ct),
+            "STH_CALL" => await dbContext.SthCalls.AsNoTracking().Where(r => r.ProjectId != null && projectIds.Contains(r.ProjectId.Value)).ToListAsync(ct),
+            _ => new List<object>()
+        };
+        return rows.Select(r => signature(r)).ToHashSet();
+    }
+
+    /// <summary>
+    /// Normalized queried numbers of the project's GSM/HRS/BTS/APP/HGS files (a field may hold several,
+    /// comma separated).
+    /// </summary>
+    private static async Task<HashSet<string>> GetGsmBaseNumbersAsync(HtsDbContext dbContext, string projectName, CancellationToken ct)
+    {
+        var baseTypes = new[] { "GSM", "HRS", "BTS", "APP", "HGS" };
+        var numbers = await dbContext.Projects
+            .Where(p => p.ProjectName == projectName && p.QueriedNumber != null && baseTypes.Contains(p.BaseFileType))
+            .Select(p => p.QueriedNumber!)
+            .ToListAsync(ct);
+        return numbers
+            .SelectMany(n => n.Split(','))
+            .Select(n => NormalizePhoneNumber(n))
+            .OfType<string>()
+            .ToHashSet();
     }
 
     // ========================================================================
@@ -367,7 +437,7 @@ public partial class ExcelImportService
 
         // The query above skips empty strings, so they are nulled here directly in SQL. This runs
         // outside the change tracker.
-        await dbContext.Database.ExecuteSqlRawAsync("UPDATE Subscribers SET PhoneNumber = NULL WHERE PhoneNumber = ''", cancellationToken);
+        await dbContext.Database.ExecuteSqlRawAsync("UPDATE abone_bilgileri SET numara = NULL WHERE numara = ''", cancellationToken);
 
         // 2. Zaten kişisi ve adı belli olan gerçek numaraları (UNREGISTERED olsa bile) bul ve GlobalRegistry'ye işle
         var dbPersons = await dbContext.Subscribers

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using GartaTro.UI.Data;
 using GartaTro.UI.Models;
 using Newtonsoft.Json;
 using Microsoft.EntityFrameworkCore;
@@ -22,7 +21,7 @@ namespace GartaTro.UI.Services.Excel
         /// </summary>
         public async Task<int> ImportCdrRecordsAsync(string fileName, int projectId, List<Dictionary<string, object>> rows, HtsDbContext dbContext, CancellationToken ct = default)
         {
-            var cdrRecords = rows.Select(row => ParseCdrRecord(row, fileName, projectId))
+            var cdrRecords = rows.Select(row => ExcelEntityMapper.MapToCdrRecord(row, fileName, projectId))
                 .OfType<CdrRecord>()
                 .ToList();
 

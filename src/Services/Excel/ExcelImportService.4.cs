@@ -9,7 +9,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 
-using GartaTro.UI.Extensions;
 using GartaTro.UI.Services;
 
 namespace GartaTro.UI.Services.Excel
@@ -19,7 +18,7 @@ namespace GartaTro.UI.Services.Excel
         /// <summary>
         /// Geriye uyumluluk sağlamak amacıyla statik metodu instance metoduna yönlendirir.
         /// </summary>
-        public static async Task RepairAndEnrichProjectSubscribersAsync(CallAnalizDbContext dbContext, string projectName = "", System.Threading.CancellationToken cancellationToken = default)
+        public static async Task RepairAndEnrichProjectSubscribersAsync(HtsDbContext dbContext, string projectName = "", System.Threading.CancellationToken cancellationToken = default)
         {
             var instance = new ExcelImportService();
             await instance.RepairAndEnrichProjectSubscribersAsyncInternal(dbContext, projectName, cancellationToken).ConfigureAwait(false);
@@ -28,7 +27,7 @@ namespace GartaTro.UI.Services.Excel
         /// <summary>
         /// Projeyi hedef alarak abone kayıtlarını onarır ve zenginleştirir.
         /// </summary>
-        public async Task RepairAndEnrichProjectSubscribersAsyncInternal(CallAnalizDbContext dbContext, string projectName = "", System.Threading.CancellationToken cancellationToken = default)
+        public async Task RepairAndEnrichProjectSubscribersAsyncInternal(HtsDbContext dbContext, string projectName = "", System.Threading.CancellationToken cancellationToken = default)
         {
             try
             {

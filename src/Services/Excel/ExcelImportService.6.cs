@@ -4,7 +4,6 @@ using Serilog;
 using Serilog.Events;
 using GartaTro.UI.Helpers;
 using GartaTro.UI.Models;
-using GartaTro.UI.Services.Database;
 
 namespace GartaTro.UI.Services.Excel;
 

@@ -28,7 +28,7 @@ namespace GartaTro.UI.Services.Excel
             CancellationToken ct)
         {
             var records = rows
-                .Select(r => MapSthCallRecord(r, fileName, projectId))
+                .Select(r => ExcelEntityMapper.MapToSthCallRecord(r, fileName, projectId))
                 .OfType<SthCallRecord>()
                 .ToList();
 

@@ -36,26 +36,10 @@ namespace GartaTro.UI.Services.Excel
         {
         }
 
-        /// <summary>
-        /// Klasörden Excel dosyalarını okur ve veritabanına aktarır
-        /// </summary>
-        /// <param name="folderPath">Excel dosyaları bulunan klasör</param>
-        /// <param name="projectName">Proje adı</param>
-        /// <param name="progress">İlerleme raporu callback'i</param>
-        /// <param name="cancellationToken">İptal token'ı</param>
-        public async Task<ImportResult> ImportFolderAsync(
-            string folderPath,
-            string projectName,
-            IProgress<ImportProgressReport>? progress = null,
-            CancellationToken cancellationToken = default)
+        // The static repair entry point (.4) builds an instance only to reach its instance method,
+        // which uses neither the factory nor the reader.
+        private ExcelImportService() : this(null!)
         {
-            // Both extension patterns search subfolders too, and the combined list is handed on in
-            // this order to be imported one file at a time.
-            var excelFiles = Directory.GetFiles(folderPath, "*.xlsx", SearchOption.AllDirectories)
-                .Concat(Directory.GetFiles(folderPath, "*.xls", SearchOption.AllDirectories))
-                .ToList();
-
-            return await ImportFilesAsync(excelFiles, projectName, progress, cancellationToken);
         }
 
         /// <summary>
@@ -144,10 +128,11 @@ namespace GartaTro.UI.Services.Excel
             string projectName,
             IProgress<ImportProgressReport>? progress = null,
             CancellationToken cancellationToken = default,
-            bool enrichAfterImport = true)
+            bool enrichAfterImport = true,
+            bool isProjectPreCleaned = false)
         {
             // 🚀 Tüm dosyayı background thread'de oku (UI thread'i bloklamasın)
-            return Task.Run(() => ImportFileCoreAsync(filePath, projectName, progress, cancellationToken, enrichAfterImport), cancellationToken);
+            return Task.Run(() => ImportFileCoreAsync(filePath, projectName, progress, cancellationToken, enrichAfterImport, isProjectPreCleaned), cancellationToken);
         }
 
         /// <summary>
@@ -160,7 +145,8 @@ namespace GartaTro.UI.Services.Excel
             string projectName,
             IProgress<ImportProgressReport>? progress,
             CancellationToken cancellationToken,
-            bool enrichAfterImport)
+            bool enrichAfterImport,
+            bool isProjectPreCleaned)
         {
             // TotalFiles is fixed at 1 because this result describes only this file.
             var result = new ImportResult { TotalFiles = 1 };
@@ -173,7 +159,9 @@ namespace GartaTro.UI.Services.Excel
                 try
                 {
                     // Eğer bu Proje ve Dosya Adı zaten sistemde yüklüyse mükerrer aktarımı engelle!
-                    if (await dbContext.Projects.AnyAsync(p => p.ProjectName == projectName && 
+                    // A caller that has already cleared this file's records from the project
+                    // (DeleteProjectFileRecordsAsync) passes isProjectPreCleaned and skips the check.
+                    if (!isProjectPreCleaned && await dbContext.Projects.AnyAsync(p => p.ProjectName == projectName && 
                         (p.FileName == fileName || (!string.IsNullOrEmpty(p.FilePath) && p.FilePath == filePath)), cancellationToken))
                     {
                         Log.Warning("⚠️ Dosya '{FileName}' zaten '{ProjectName}' projesine aktarılmış. Mükerrer aktarım engellendi.", fileName, projectName);
@@ -244,7 +232,9 @@ namespace GartaTro.UI.Services.Excel
                         ProjectName = projectName,
                         FileName = fileName,
                         FilePath = filePath,
-                        Title = metadata.GetValueOrDefault("baslik"),
+                        // The header block has no title row the reader fills, so the file name stands in;
+                        // the file-type detection below matches its keywords as it does on FileName.
+                        Title = metadata.GetValueOrDefault("baslik") ?? Path.GetFileNameWithoutExtension(fileName),
                         RequestingAuthority = metadata.GetValueOrDefault("talep_eden_makam"),
                         QueriedNumber = cleanQueriedNo,
                         OtherNumbers = finalOtherNumbers,
@@ -677,13 +667,13 @@ namespace GartaTro.UI.Services.Excel
             int projectId,
             CancellationToken ct)
         {
-            // Call rows are treated as duplicates when the subscriber number, number type, date,
-            // time, contact name and first base-station name all match, and only the first of each
-            // group is kept.
+            // Call rows are treated as duplicates when the subscriber number, type, date and time,
+            // contact name and raw base-station text all match, and only the first of each group
+            // is kept.
             var entities = rows
-                .Select(r => ExcelEntityMapper.MapToGsmGorusme(r, fileName, projectId))
-                .OfType<GsmGorusme>()
-                .GroupBy(e => (e.AboneNumarasi ?? "") + "|" + e.NumaraTip + "|" + e.AramaTarihi + "|" + e.AramaSaati + "|" + e.RehberAdi + "|" + (e.Baz1IsimSoyisim ?? ""))
+                .Select(r => ExcelEntityMapper.MapToCdrRecord(r, fileName, projectId))
+                .OfType<CdrRecord>()
+                .GroupBy(e => (e.PhoneNumber ?? "") + "|" + e.Type + "|" + e.CallDate + "|" + e.OtherFullName + "|" + (e.BaseNumber ?? ""))
                 .Select(g => g.First())
                 .ToList();
 
@@ -711,13 +701,11 @@ namespace GartaTro.UI.Services.Excel
             int projectId,
             CancellationToken ct)
         {
-            // For message duplicates, the number falls back from MsIsdn to the subscriber number,
-            // and the other party falls back from DigerMsIsdn to the secondary number. This lets
-            // rows filled under either column layout still match each other.
+            // Message rows are duplicates when type, number, other party and date and time match.
             var entities = rows
-                .Select(r => ExcelEntityMapper.MapToMessage(r, fileName, projectId))
-                .OfType<MesajBilgileri>()
-                .GroupBy(e => (e.Tipi ?? "") + "|" + (e.MsIsdn ?? e.AboneNumarasi ?? "") + "|" + (e.DigerMsIsdn ?? e.TaliNumara ?? "") + "|" + e.GondermeGunu + "|" + e.GondermeSaati + "|" + e.Imei)
+                .Select(r => ExcelEntityMapper.MapToMessageRecord(r, fileName, projectId))
+                .OfType<MessageRecord>()
+                .GroupBy(e => (e.Type ?? "") + "|" + (e.PhoneNumber ?? "") + "|" + (e.OtherNumber ?? "") + "|" + e.MessageDate)
                 .Select(g => g.First())
                 .ToList();
 

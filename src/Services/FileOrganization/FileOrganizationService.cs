@@ -242,7 +242,7 @@ namespace GartaTro.UI.Services.FileOrganization
                         var rowText = string.Join(" ", row.Where(c => c != null).Select(c => c.ToString()));
                         var normalized = ExcelStructureAnalyzer.NormalizeHeader(rowText);
                         
-                        if (normalized.Contains("e_posta") || normalized.Contains("eposta") || normalized.Contains("email"))
+                        if (normalized.Contains("E_POSTA") || normalized.Contains("EPOSTA") || normalized.Contains("EMAIL"))
                         {
                             hasEmailFile = true;
                             break;
@@ -277,18 +277,18 @@ namespace GartaTro.UI.Services.FileOrganization
                     return FileCategory.ImeiVeDigerSorgular;
                 }
 
-                // QueryType fallback: Header signature yoksa ama QueryType varsa
-                if (metadata.TryGetValue("QueryType", out var queryType) && !string.IsNullOrWhiteSpace(queryType))
+                // QueryType fallback: Header signature yoksa ama QueryType (okuyucunun "tespit" alanı) varsa
+                if (metadata.TryGetValue("tespit", out var queryType) && !string.IsNullOrWhiteSpace(queryType))
                 {
                     var normalizedQueryType = ExcelStructureAnalyzer.NormalizeHeader(queryType);
                     
                     // QueryType'dan kategori türet
-                    if (normalizedQueryType.Contains("kisa_mesaj_ozeti"))
+                    if (normalizedQueryType.Contains("ILETISIMIN TESPITI"))
                     {
                         return hasEmailFile ? FileCategory.CokluAboneImei : FileCategory.IletisiminTespiti;
                     }
                     
-                    if (normalizedQueryType.Contains("gsm_no"))
+                    if (normalizedQueryType.Contains("GSM_NO"))
                     {
                         return FileCategory.AboneSorgusu; // GSM No → Abone Sorgusu
                     }
