@@ -27,6 +27,13 @@ public class ImeiTimelineEntry
     /// <summary>Diğer taraf ad-soyad (rehberden).</summary>
     public string? OtherFullName { get; set; }
 
+    /// <summary>UsageDate'in tarih-saat hâli (sıralama için; ayrıştırılamazsa null).</summary>
+    public DateTime? UsageDateDateTime =>
+        GartaTro.UI.Helpers.ProjectDateHelper.TryParseDateTime(UsageDate, out var d) ? d : null;
+
+    /// <summary>Kullanım saati (aynı tarihli girdiler için ikincil sıralama).</summary>
+    public TimeSpan? Time => UsageDateDateTime?.TimeOfDay;
+
     /// <summary>Olay tarihi (aynı UsageDate, property adı uyumluluğu için).</summary>
     public string EventDate => UsageDate;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using App.Records;
 using App.Strings;
 using GartaTro.UI.Models;
 using GartaTro.UI.Models.Analysis;
@@ -293,6 +294,100 @@ namespace GartaTro.UI.Services.Analysis
             {
                 Log.Warning(ex, "[PHASE2] Ana ilişkilendirme analizinde hata");
             }
+        }
+
+        /// <summary>
+        /// Project and date-prefix filter for the report rows. A signal row matches when its
+        /// access date starts with one of the event days ("dd.MM.yyyy").
+        /// </summary>
+        private sealed class AnalysisFilter
+        {
+            public string[] DatePrefixes = Array.Empty<string>();
+            public List<int> ProjectIds = new();
+
+            public bool IsSignalAccessPrefixMatch(TargetSignalRow row) =>
+                !string.IsNullOrWhiteSpace(row.AccessDate) && DatePrefixes.Any(p => row.AccessDate.StartsWith(p, StringComparison.Ordinal));
+
+            public bool IsSignalAccessPrefixMatchAlt(TargetSignalRow row) => IsSignalAccessPrefixMatch(row);
+        }
+
+        /// <summary>
+        /// Picks the target's own call rows on the event days from the projects whose base file type
+        /// qualifies, so they can serve as locations.
+        /// </summary>
+        private sealed class CommPrefixFilter
+        {
+            public AnalysisFilter DateFilter = null!;
+            public List<int> ProjectIds = new();
+            public HashSet<string> SubscriberPhones = new(StringComparer.OrdinalIgnoreCase);
+
+            public bool IsCommInPrefixSet(TargetCommRow row) =>
+                row.PhoneNumber != null && SubscriberPhones.Contains(row.PhoneNumber)
+                && !string.IsNullOrWhiteSpace(row.CallDate) && DateFilter.DatePrefixes.Any(p => row.CallDate.StartsWith(p, StringComparison.Ordinal));
+
+            public bool IsProjectIncludedCheck(TargetCommRow row) =>
+                row.ProjectId.HasValue && ProjectIds.Contains(row.ProjectId.Value);
+        }
+
+        /// <summary>
+        /// The selectors and predicates the report rows are filtered and projected with.
+        /// </summary>
+        private sealed class DelegateCache2
+        {
+            public static readonly DelegateCache2 Instance = new();
+
+            // A call row takes part only when both of its numbers are present.
+            public bool IsCommPairValid(TargetCommRow r) => !string.IsNullOrWhiteSpace(r.PhoneNumber) && !string.IsNullOrWhiteSpace(r.OtherNumber);
+            public bool IsCommPairComplete(TargetCommRow r) => IsCommPairValid(r);
+            public bool IsCommPairPresent(TargetCommRow r) => IsCommPairValid(r);
+            public bool IsCommPairFilled(TargetCommRow r) => IsCommPairValid(r);
+
+            public CallRecord<string, string, string, string, string, string> ToCommRecord(TargetCommRow r) =>
+                new(r.PhoneNumber, r.OtherNumber, r.CallDate, r.Type, r.OtherFullName, r.Duration);
+            public CallRecord<string, string, string, string, string, string> ToCommRecordForExport(TargetCommRow r) => ToCommRecord(r);
+            public CallRecord<string, string, string, string, string, string> ToCommRecordForBatch(TargetCommRow r) => ToCommRecord(r);
+            public CallRecord<string, string, string, string, string, string> ToCommRecordForSummary(TargetCommRow r) => ToCommRecord(r);
+
+            public bool IsSmsPairValid(TargetSmsRow r) => !string.IsNullOrWhiteSpace(r.PhoneNumber) && !string.IsNullOrWhiteSpace(r.OtherNumber);
+
+            public PhoneMessage<string, string, string, string, string> ToSmsRecord(TargetSmsRow r) =>
+                new(r.PhoneNumber, r.OtherNumber, r.Type, r.OtherFullName, r.MessageDate);
+
+            // Stations are keyed by the number taken from the raw base-station text.
+            public BaseNumberRecord ToSignalLocationRow(TargetSignalRow r) => new()
+            {
+                PhoneNumber = r.PhoneNumber,
+                BaseNumber = ExtractBaseNumber(r.BaseNumber),
+                BaseCity = r.BaseCity,
+                BaseDistrict = r.BaseDistrict,
+                BaseAddress = r.BaseAddress,
+                Latitude = r.Latitude,
+                Longitude = r.Longitude
+            };
+            public BaseNumberRecord ToSignalLocation(TargetSignalRow r) => ToSignalLocationRow(r);
+
+            public BaseNumberRecord ToCommLocationRow(TargetCommRow r) => new()
+            {
+                PhoneNumber = r.PhoneNumber,
+                BaseNumber = ExtractBaseNumber(r.BaseNumber),
+                BaseCity = r.BaseCity,
+                BaseDistrict = r.BaseDistrict,
+                BaseAddress = r.BaseAddress
+            };
+
+            public string GetCallDate(CallRecord<string, string, string, string, string, string> r) => r.CallDate;
+            public string GetCounterpartNorm(CallRecord2<string, string, string, string, bool, string> r) => r.CounterpartNorm;
+            public string GetSlimCounterpartNorm(IncomingMessage<string, string, string, bool, string> r) => r.CounterpartNorm;
+            public string GetCounterpartFullName(CallRecord2<string, string, string, string, bool, string> r) => r.CounterpartFullName;
+            public string GetSlimCounterpartFullName(IncomingMessage<string, string, string, bool, string> r) => r.CounterpartFullName;
+            public bool IsNonBlankName(string name) => !string.IsNullOrWhiteSpace(name);
+            public bool IsNonBlankText2(string text) => !string.IsNullOrWhiteSpace(text);
+
+            // An address token counts as a place name when it has at least three characters and
+            // is made of letters only.
+            public bool IsPlausibleCode(string word) => word.Length >= 3 && word.All(char.IsLetter);
+
+            public string GetTrimmedBaseNumber(BaseNumberRecord r) => r.BaseNumber?.Trim() ?? string.Empty;
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using App.Strings;
+using GartaTro.UI.Helpers;
 using GartaTro.UI.Models;
 using GartaTro.UI.Models.Analysis;
 using Microsoft.EntityFrameworkCore;
@@ -41,7 +42,7 @@ namespace GartaTro.UI.Services.Analysis
                         select c;
             // Filtering and projection run in the database. Parsing and ordering run in memory
             // after ToListAsync, because ParseCallDate cannot be translated to SQL. Results are
-            // sorted by the parsed Timestamp, not by the CallDate string.
+            // sorted by the parsed DateTime, not by the CallDate string.
             return (from k in (await queryable.Select((CdrRecord c) => new
             {
                 c.CallDate,
@@ -51,14 +52,24 @@ namespace GartaTro.UI.Services.Analysis
                 c.BaseAddress
             }).ToListAsync()).Select(c => new LocationAtTime
             {
-                Timestamp = ParseCallDate(c.CallDate),
-                BaseNumber = c.BaseNumber,
-                BaseCity = c.BaseCity,
-                BaseDistrict = c.BaseDistrict,
-                BaseAddress = c.BaseAddress
+                PhoneNumber = searchNumber,
+                FullName = searchName,
+                DateTime = ParseCallDate(c.CallDate),
+                BaseStation = c.BaseNumber,
+                City = c.BaseCity,
+                District = c.BaseDistrict,
+                Address = c.BaseAddress
             })
-                    orderby k.Timestamp
+                    orderby k.DateTime
                     select k).ToList();
+        }
+
+        /// <summary>
+        /// Reads a stored call date; an unreadable date gives DateTime.MinValue so it sorts first.
+        /// </summary>
+        private static DateTime ParseCallDate(string? callDate)
+        {
+            return ProjectDateHelper.TryParseDateTime(callDate, out var date) ? date : DateTime.MinValue;
         }
         private async Task<List<CrossReferenceContactMatch>> FindCrossReferenceMatchesAsync(List<int> projectIds, SubscriberDetailReport subscriber, string discovererNumber)
         {

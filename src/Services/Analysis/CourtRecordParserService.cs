@@ -278,9 +278,9 @@ public class CourtRecordParserService
                     // A province found by the catalog wins. Otherwise the whole prefix is used,
                     // upper-cased.
                     var locations = TurkishLocationCatalog.ExtractFromFreeText(prefix);
-                    if (!string.IsNullOrWhiteSpace(locations.Il))
+                    if (!string.IsNullOrWhiteSpace(locations.City))
                     {
-                        cityCandidate = locations.Il;
+                        cityCandidate = locations.City;
                     }
                     else
                     {
@@ -308,9 +308,9 @@ public class CourtRecordParserService
                 if (cleanLine.Length > 2 && cleanLine.Length < 30)
                 {
                     var locations = TurkishLocationCatalog.ExtractFromFreeText(cleanLine);
-                    if (!string.IsNullOrWhiteSpace(locations.Il))
+                    if (!string.IsNullOrWhiteSpace(locations.City))
                     {
-                        cityCandidate = locations.Il;
+                        cityCandidate = locations.City;
                         break;
                     }
                 }

@@ -15,12 +15,12 @@ namespace GartaTro.UI.Services.Analysis
         /// <summary>
         /// Adli zaman çizelgesi kayıtlarını getirir (IMEI/IMSI filtreleme dahil)
         /// </summary>
-        System.Threading.Tasks.Task<ForensicAnalysisResult> GetForensicRecordsAsync(string projectName, System.DateTime startDate, System.DateTime endDate, int maxRecords = 0, System.IProgress<(int Progress, string Message)>? progress = null, System.Collections.Generic.List<string>? specificPhoneNumbers = null, string? filterImei = null, string? filterImsi = null, bool includeCalls = true, bool includeSms = true, bool includeData = true, int minDuration = 0, int maxDuration = int.MaxValue);
+        System.Threading.Tasks.Task<ForensicAnalysisResult> AnalyzeAsync(System.IProgress<(int Percent, string Message)>? progress, string projectName, string? filterImei, System.DateTime rangeStart, System.DateTime rangeEnd, System.Collections.Generic.List<string>? groupNumbers = null, bool activateChannel1 = false, bool activateChannel2 = false, bool activateChannel3 = false, int minSeconds = 0, int maxSeconds = 7200, int maxRecords = 0);
 
         /// <summary>
         /// Projenin en eski ve en yeni tarihini döndürür
         /// </summary>
-        System.Threading.Tasks.Task<(System.DateTime MinDate, System.DateTime MaxDate)?> GetProjectDateRangeAsync(string projectName);
+        System.Threading.Tasks.Task<(System.DateTime Start, System.DateTime End)?> GetDateRangeAsync(string searchText);
 
         /// <summary>
         /// Mevcut projeleri listeler

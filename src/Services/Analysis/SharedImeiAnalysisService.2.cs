@@ -1,5 +1,4 @@
 using App.Strings;
-using GartaTro.UI.Data;
 using GartaTro.UI.Helpers;
 using GartaTro.UI.Models;
 using GartaTro.UI.Models.Analysis;
@@ -380,8 +379,8 @@ public partial class SharedImeiAnalysisService : ISharedImeiAnalysisService
         var results = imeiPhoneCountsByImei
             .Select(g => BuildResult(g, subscriberNamesByPhone, subscriberPhoneSet))
             .OrderByDescending(r => r.IsInterSubscriber)
-            .ThenByDescending(r => r.DistinctPhoneCount)
-            .ThenByDescending(r => r.TotalUsage)
+            .ThenByDescending(r => r.DistinctNumberCount)
+            .ThenByDescending(r => r.TotalUsageCount)
             .ToList();
 
         progress?.Report((75, StringTable.GetStringSlot3103(),

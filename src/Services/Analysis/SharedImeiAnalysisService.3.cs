@@ -226,11 +226,10 @@ namespace GartaTro.UI.Services.Analysis
                     });
                 }
 
-                // UsageDate is a string, so this ordering is by text. It follows time only when
-                // the stored date format sorts that way, and "Bilinmiyor" sorts among the real
-                // dates.
+                // Ordered by the parsed date, since the stored "dd.MM.yyyy" text does not sort by
+                // time; entries without a readable date ("Bilinmiyor") come last.
                 var orderedItems = items
-                    .OrderBy(x => x.UsageDate)
+                    .OrderBy(x => x.UsageDateDateTime ?? DateTime.MaxValue)
                     .ThenBy(x => x.PhoneNumber)
                     .ToList();
 
@@ -251,7 +250,7 @@ namespace GartaTro.UI.Services.Analysis
             // Appending group by group leaves the list ordered per number only, so the merged list
             // is sorted again to interleave the numbers by date.
             return allItems
-                .OrderBy(x => x.UsageDate)
+                .OrderBy(x => x.UsageDateDateTime ?? DateTime.MaxValue)
                 .ThenBy(x => x.PhoneNumber)
                 .ToList();
         }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore;
-using GartaTro.UI.Common;
 using GartaTro.UI.Models;
 using GartaTro.UI.Models.Analysis;
 

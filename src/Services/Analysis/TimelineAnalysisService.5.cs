@@ -15,7 +15,7 @@ namespace GartaTro.UI.Services.Analysis
     /// </summary>
     public partial class TimelineAnalysisService : ITimelineAnalysisService
     {
-        public async Task<TimelineAnalysisResult> GetTimelineRecordsAsync(string searchTerm, List<string>? customTargetNumbers = null, DateTime startDateFilter = default, DateTime endDateFilter = default, IProgress<(int percentage, string message)>? progress = null, int maxRecords = 5000)
+        public async Task<TimelineAnalysisResult> GetTimelineRecordsAsync(string searchTerm, DateTime startDateFilter, DateTime endDateFilter, int maxRecords = 0, IProgress<(int Progress, string Message)>? progress = null, List<string>? customTargetNumbers = null)
         {
             progress?.Report((10, StringTable.GetStringSlot3159()));
 

@@ -1,6 +1,4 @@
-using GartaTro.UI.Data;
 using GartaTro.UI.Models.Analysis;
-using GartaTro.UI.Services.Storage.Timeline;
 using Serilog;
 
 namespace GartaTro.UI.Services.Analysis
