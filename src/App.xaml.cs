@@ -2,6 +2,15 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Windows;
+using GartaTro.UI.Services;
+using GartaTro.UI.Services.Activation;
+using GartaTro.UI.Services.Analysis;
+using GartaTro.UI.Services.ContactAnalysis;
+using GartaTro.UI.Services.Excel;
+using GartaTro.UI.Services.FileOrganization;
+using GartaTro.UI.Services.Security;
+using GartaTro.UI.Services.Update;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 
@@ -65,8 +74,55 @@ public partial class App : Application
             return;
         }
 
+        var dbPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GartaTro", "kardinal.db");
+        Directory.CreateDirectory(Path.GetDirectoryName(dbPath)!);
+        DatabaseSecurityService.Initialize();
+        DatabaseSecurityService.EnsureDatabaseEncrypted(dbPath);
+        var connectionString = DatabaseSecurityService.BuildConnectionString(dbPath);
+
         var services = new ServiceCollection();
+        ConfigureServices(services, connectionString);
         _services = services.BuildServiceProvider();
+
+        using (var db = _services.GetRequiredService<IDbContextFactory<HtsDbContext>>().CreateDbContext())
+        {
+            db.Database.EnsureCreated();
+            DatabaseSchemaUpdater.EnsureSchemaUpToDate(db);
+        }
+    }
+
+    private static void ConfigureServices(IServiceCollection services, string connectionString)
+    {
+        services.AddDbContextFactory<HtsDbContext>(o => o.UseSqlite(connectionString).AddInterceptors(new SqlitePragmaConnectionInterceptor()));
+        services.AddTransient(sp => sp.GetRequiredService<IDbContextFactory<HtsDbContext>>().CreateDbContext());
+
+        services.AddSingleton<SettingsService>();
+        services.AddSingleton<ApiClient>();
+        services.AddSingleton<ActivationManager>();
+        services.AddSingleton<IUpdateProcessHandoff, UpdateProcessHandoff>();
+        services.AddSingleton<IAppLifecycle, AppLifecycle>();
+        services.AddSingleton<IUpdateManager>(sp => new UpdateManager(sp.GetRequiredService<IUpdateProcessHandoff>(), sp.GetRequiredService<IAppLifecycle>()));
+
+        services.AddSingleton<ExcelReaderService>();
+        services.AddTransient<ExcelImportService>(sp => new ExcelImportService(sp.GetRequiredService<IDbContextFactory<HtsDbContext>>(), sp.GetRequiredService<ExcelReaderService>()));
+        services.AddTransient<IFileOrganizationService, FileOrganizationService>();
+
+        services.AddTransient<ContactRecordMatcherService>();
+        services.AddTransient<ContactRecordQueryService>();
+        services.AddTransient<SubscriberLookupService>();
+        services.AddTransient<MutualContactAnalysisService>();
+        services.AddTransient<Services.Graph.ContactAnalysisService>();
+
+        services.AddSingleton<IImeiTacLookupService, ImeiTacLookupService>();
+        services.AddTransient<ICoLocationAnalysisService, CoLocationAnalysisService>();
+        services.AddTransient<INetworkContactAnalysisService, NetworkContactAnalysisService>();
+        services.AddTransient<ISharedImeiAnalysisService, SharedImeiAnalysisService>();
+        services.AddTransient<TimelineAnalysisService>();
+        services.AddTransient<ITimelineAnalysisService>(sp => sp.GetRequiredService<TimelineAnalysisService>());
+        services.AddTransient<IGeoTrajectoryService, GeoTrajectoryService>();
+        services.AddTransient<ISubscriberRouteAnalysisService, SubscriberRouteAnalysisService>();
+        services.AddTransient<CollectiveAnalysisService>();
+        services.AddTransient<CourtRecordParserService>();
     }
 
     protected override void OnExit(ExitEventArgs e)
