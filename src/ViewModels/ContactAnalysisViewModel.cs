@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.EntityFrameworkCore;
 using GartaTro.UI.Helpers;
@@ -43,8 +44,8 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
     private string _phoneNumber1 = string.Empty;
     private string _phoneNumber2 = string.Empty;
     
-    private SubscriberInfo? _subscriber1Info;
-    private SubscriberInfo? _subscriber2Info;
+    private Subscriber? _subscriber1Info;
+    private Subscriber? _subscriber2Info;
     private string _searchText = string.Empty;
     private bool _isLoading;
     private int _totalRecords;
@@ -185,7 +186,7 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
     public RangeObservableCollection<PhoneNumberItem> ContactList { get; set; }
     
     // Abone 1 bilgileri (detaylı)
-    public SubscriberInfo? Subscriber1Info
+    public Subscriber? Subscriber1Info
     {
         get => _subscriber1Info;
         set
@@ -196,7 +197,7 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
     }
     
     // Abone 2 bilgileri
-    public SubscriberInfo? Subscriber2Info
+    public Subscriber? Subscriber2Info
     {
         get => _subscriber2Info;
         set
@@ -360,8 +361,8 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
             _currentPage = value; 
             OnPropertyChanged(nameof(CurrentPage));
             OnPropertyChanged(nameof(PageInfo));
-            ((RelayCommand)PreviousPageCommand).RaiseCanExecuteChanged();
-            ((RelayCommand)NextPageCommand).RaiseCanExecuteChanged();
+            ((RelayCommand)PreviousPageCommand).NotifyCanExecuteChanged();
+            ((RelayCommand)NextPageCommand).NotifyCanExecuteChanged();
         }
     }
     
@@ -698,12 +699,12 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
         SearchCommand = new RelayCommand(ApplySearch);
         PreviousPageCommand = new RelayCommand(PreviousPage, () => CurrentPage > 1);
         NextPageCommand = new RelayCommand(NextPage, () => CurrentPage < TotalPages);
-        ExportToExcelCommand = new AsyncRelayCommand(ExportToExcelAsync, () => AllMatchedRecords.Count > 0);
+        ExportToExcelCommand = new AsyncRelayCommand<object?>(ExportToExcelAsync, _ => AllMatchedRecords.Count > 0);
         AnalyzeNetworkCommand = new AsyncRelayCommand(AnalyzeNetworkAsync);
         SelectAllNetworkSubscribersCommand = new RelayCommand(SelectAllNetworkSubscribers);
         DeselectAllNetworkSubscribersCommand = new RelayCommand(DeselectAllNetworkSubscribers);
         AddManualNumberCommand = new RelayCommand(AddManualNumber);
-        NavigateToMutualContactCommand = new AsyncRelayCommand(async (p) => await NavigateToMutualContactAsync(p as NetworkContactResult));
+        NavigateToMutualContactCommand = new AsyncRelayCommand<object?>(async (p) => await NavigateToMutualContactAsync(p as NetworkContactResult));
         LoadTimelineCommand = new AsyncRelayCommand(LoadTimelineAsync);
         ApplyTimelineFiltersCommand = new AsyncRelayCommand(ApplyTimelineColumnFiltersAsync);
         ClearTimelineFiltersCommand = new RelayCommand(ClearTimelineFilters);
@@ -857,7 +858,7 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
                     FilterSubscribers(value);
                 }
                 
-                ((AsyncRelayCommand)AnalyzeCommand).RaiseCanExecuteChanged();
+                ((AsyncRelayCommand)AnalyzeCommand).NotifyCanExecuteChanged();
             }
         }
     }
@@ -887,7 +888,7 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
                     FilterContacts(value);
                 }
                 
-                ((AsyncRelayCommand)AnalyzeCommand).RaiseCanExecuteChanged();
+                ((AsyncRelayCommand)AnalyzeCommand).NotifyCanExecuteChanged();
             }
         }
     }
@@ -917,7 +918,7 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
                 }
             }
             OnPropertyChanged(nameof(SelectedSubscriber));
-            ((AsyncRelayCommand)AnalyzeCommand).RaiseCanExecuteChanged();
+            ((AsyncRelayCommand)AnalyzeCommand).NotifyCanExecuteChanged();
         }
     }
 
@@ -935,7 +936,7 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
                 _isInternalUpdating = wasUpdating;
             }
             OnPropertyChanged(nameof(SelectedContact));
-            ((AsyncRelayCommand)AnalyzeCommand).RaiseCanExecuteChanged();
+            ((AsyncRelayCommand)AnalyzeCommand).NotifyCanExecuteChanged();
         }
     }
 
@@ -1182,7 +1183,7 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
             UpdateProgress(100, "Tamamlandı", "", isIndeterminate: false);
             
             if (ExportTimelineExcelCommand is AsyncRelayCommand cmd)
-                cmd.RaiseCanExecuteChanged();
+                cmd.NotifyCanExecuteChanged();
         }
     }
 
@@ -1194,7 +1195,7 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
             TimelineFilteredCountText = "0 / 0 Kayıt";
             TimelineNoResultsFound = true;
             if (ExportTimelineExcelCommand is AsyncRelayCommand cmd)
-                cmd.RaiseCanExecuteChanged();
+                cmd.NotifyCanExecuteChanged();
             return;
         }
 
@@ -1231,7 +1232,7 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
         TimelineNoResultsFound = FilteredTimelineRecords.Count == 0;
 
         if (ExportTimelineExcelCommand is AsyncRelayCommand exportCmd)
-            exportCmd.RaiseCanExecuteChanged();
+            exportCmd.NotifyCanExecuteChanged();
     }
 
     public async Task ApplyTimelineColumnFiltersAsync()
@@ -1242,7 +1243,7 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
             TimelineFilteredCountText = "0 / 0 Kayıt";
             TimelineNoResultsFound = true;
             if (ExportTimelineExcelCommand is AsyncRelayCommand cmd)
-                cmd.RaiseCanExecuteChanged();
+                cmd.NotifyCanExecuteChanged();
             return;
         }
 
@@ -1293,7 +1294,7 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
             TimelineNoResultsFound = FilteredTimelineRecords.Count == 0;
 
             if (ExportTimelineExcelCommand is AsyncRelayCommand exportCmd)
-                exportCmd.RaiseCanExecuteChanged();
+                exportCmd.NotifyCanExecuteChanged();
         }
         finally
         {
@@ -1520,7 +1521,7 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
         }
 
         // Analyze Command'ı tetikle
-        ((AsyncRelayCommand)AnalyzeCommand).RaiseCanExecuteChanged();
+        ((AsyncRelayCommand)AnalyzeCommand).NotifyCanExecuteChanged();
         
         // 4. Analizi başlat
         await AnalyzeContactsAsync();
@@ -2088,7 +2089,7 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
             // Abone 1 bilgileri
             if (result.Subscriber1 != null)
             {
-                Subscriber1Info = new SubscriberInfo
+                Subscriber1Info = new Subscriber
                 {
                     PhoneNumber = result.Subscriber1.PhoneNumber ?? "",
                     Name = result.Subscriber1.Name ?? "",
@@ -2108,13 +2109,13 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
             else
             {
                 // When no subscriber row is found, only the number as typed is shown.
-                Subscriber1Info = new SubscriberInfo { PhoneNumber = PhoneNumber1 ?? "" };
+                Subscriber1Info = new Subscriber { PhoneNumber = PhoneNumber1 ?? "" };
             }
             
             // Abone 2 bilgileri
             if (result.Subscriber2 != null)
             {
-                Subscriber2Info = new SubscriberInfo
+                Subscriber2Info = new Subscriber
                 {
                     PhoneNumber = result.Subscriber2.PhoneNumber ?? "",
                     Name = result.Subscriber2.Name ?? "",
@@ -2133,7 +2134,7 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
             }
             else
             {
-                Subscriber2Info = new SubscriberInfo { PhoneNumber = PhoneNumber2 ?? "" };
+                Subscriber2Info = new Subscriber { PhoneNumber = PhoneNumber2 ?? "" };
             }
             
             // Fallback isim: Subscriber tablosunda bulunamazsa UI'dan gelen isimleri kullan
@@ -2374,11 +2375,11 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
         
         // UI'ı güncelle
         OnPropertyChanged(nameof(PageInfo));
-        ((RelayCommand)PreviousPageCommand).RaiseCanExecuteChanged();
-        ((RelayCommand)NextPageCommand).RaiseCanExecuteChanged();
+        ((RelayCommand)PreviousPageCommand).NotifyCanExecuteChanged();
+        ((RelayCommand)NextPageCommand).NotifyCanExecuteChanged();
         
-        if (ExportToExcelCommand is AsyncRelayCommand exportCmd)
-             exportCmd.RaiseCanExecuteChanged();
+        if (ExportToExcelCommand is AsyncRelayCommand<object?> exportCmd)
+             exportCmd.NotifyCanExecuteChanged();
     }
 
     /// <summary>

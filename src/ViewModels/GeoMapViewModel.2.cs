@@ -183,7 +183,7 @@ namespace GartaTro.UI.ViewModels
                 // ApplyLocationFilter fills Results and the counters, such as TotalBasesCount and
                 // ProximityCoLocationCount, that the messages below read.
                 RebuildLocationFilterOptions();
-                ApplyLocationFilter(skipMapSync: false);
+                ApplyLocationFilter(notifyMap: true);
 
                 if (bases.Count == 0)
                 {
@@ -427,7 +427,7 @@ namespace GartaTro.UI.ViewModels
                 // ASENKRON HESAPLAMA
                 var progress = new Progress<(int pct, string status, string detail)>(report =>
                 {
-                    UpdateProgress(report.pct, report.status, report.detail, isOverlay: false);
+                    UpdateProgress(report.pct, report.status, report.detail);
                 });
 
                 // Zaman filtresi parse
@@ -460,7 +460,7 @@ namespace GartaTro.UI.ViewModels
                 }
 
                 RebuildLocationFilterOptions();
-                ApplyLocationFilter(skipMapSync: false);
+                ApplyLocationFilter(notifyMap: true);
 
                 if (bases.Count == 0)
                 {

@@ -87,6 +87,23 @@ namespace GartaTro.UI.ViewModels
             AvailableMahalles = new ObservableCollection<LocationFilterOption>(items);
         }
 
+        private static void CollectMahalleOption(string? city, string? district, string? mahalle, string? selectedCity, string? selectedDistrict, HashSet<string> baseMahalles)
+        {
+            if (string.IsNullOrWhiteSpace(mahalle))
+                return;
+
+            // An empty city or district selection means no restriction at that level.
+            if (!string.IsNullOrWhiteSpace(selectedCity) &&
+                !string.Equals(city?.Trim(), selectedCity.Trim(), StringComparison.OrdinalIgnoreCase))
+                return;
+
+            if (!string.IsNullOrWhiteSpace(selectedDistrict) &&
+                !string.Equals(district?.Trim(), selectedDistrict.Trim(), StringComparison.OrdinalIgnoreCase))
+                return;
+
+            baseMahalles.Add(mahalle.Trim());
+        }
+
         /// <summary>
         /// notifyMap is false when the change came from the map itself. Sending it back would echo
         /// the same filter to the map again.

@@ -1,9 +1,6 @@
 using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using FontAwesome.Sharp;
-using GartaTro.Core.Entities;
-using GartaTro.Core.Interfaces;
 using GartaTro.UI.Helpers;
 using GartaTro.UI.Models.Analysis;
 using Microsoft.Extensions.DependencyInjection;

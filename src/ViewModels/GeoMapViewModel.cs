@@ -48,7 +48,7 @@ namespace GartaTro.UI.ViewModels
 
 
         [ObservableProperty] private string _searchText = string.Empty;
-        private readonly List<SubscriberSelectableItem> _allSubscribers = new();
+        private List<SubscriberSelectableItem> _allSubscribers = new();
         private readonly SemaphoreSlim _loadSubscribersLock = new(1, 1);
 
         [ObservableProperty] private RangeObservableCollection<SubscriberSelectableItem> _subscribers = new RangeObservableCollection<SubscriberSelectableItem>();
@@ -400,7 +400,7 @@ namespace GartaTro.UI.ViewModels
             // IsLocationFilterActive is computed, so its change has to be raised by hand once the
             // selections are final.
             OnPropertyChanged(nameof(IsLocationFilterActive));
-            ApplyLocationFilter(pushToMap: true);
+            ApplyLocationFilter(notifyMap: true);
         }
 
         public string LeftPanelToggleText => IsLeftPanelOpen ? "◀ Paneli Gizle" : "▶ Paneli Göster";

@@ -17,7 +17,6 @@ using Microsoft.Win32;
 using System.Windows;
 using CommunityToolkit.Mvvm.Messaging;
 using GartaTro.UI.Messages;
-using GartaTro.UI.Services.Reporting;
 using Serilog;
 
 namespace GartaTro.UI.ViewModels;

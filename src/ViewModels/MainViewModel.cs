@@ -4,6 +4,7 @@ using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using GartaTro.UI.Views;
 using GartaTro.UI.Services;
 using Microsoft.Extensions.DependencyInjection;
@@ -634,6 +635,7 @@ namespace GartaTro.UI.ViewModels
             // forward. No application, no such window, or an exception all give false, and the
             // caller then creates a new window. Marshalling through the Dispatcher allows calls
             // from any thread.
+            TWindow? existingWindow = null;
             try
             {
                 var app = System.Windows.Application.Current;
@@ -642,7 +644,6 @@ namespace GartaTro.UI.ViewModels
                     return false;
                 }
 
-                TWindow? existingWindow = null;
                 if (app.Dispatcher.CheckAccess())
                 {
                     existingWindow = app.Windows.OfType<TWindow>().FirstOrDefault();

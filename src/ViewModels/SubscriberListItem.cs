@@ -8,10 +8,8 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
 using Serilog;
 using GartaTro.UI.Helpers;
-using GartaTro.UI.Messages;
 using GartaTro.UI.Models;
 using GartaTro.UI.Services;
-using GartaTro.UI.Services.Reporting;
 
 namespace GartaTro.UI.ViewModels;
 

@@ -10,7 +10,6 @@ using GartaTro.UI.Messages;
 using GartaTro.UI.Models;
 using GartaTro.UI.Services;
 using GartaTro.UI.Services.Export;
-using GartaTro.UI.Services.Parsing;
 using Microsoft.Win32;
 using Serilog;
 using ProjectModel = GartaTro.UI.Models.Project;
@@ -307,7 +306,7 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
     /// Durum mesajı.
     /// </summary>
     [ObservableProperty]
-    private string _statusMessage = string.Empty;
+    private string _statusMessage = "Abone seçerek veya numara girerek arama yapın";
 
     /// <summary>
     /// Mevcut işlem adımı (örn. Veritabanı Yazımı, Analiz Motoru).
@@ -411,123 +410,12 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
             if (SelectedTab.IsCommonContactsTab)
             {
                 Log.Information("Ortak Rehber tab'ı filtreleniyor...");
-                // Runs on a thread-pool thread and captures SelectedTab by property, not by value,
-                // so a tab switch while this runs makes later reads see a different tab.
-                _ = Task.Run(async () =>
+                // The shared-contacts tab applies the filter when it is built, so the analysis is
+                // run again to rebuild it; the tab is replaced by the new one.
+                if (CanAnalyzeCommonContacts)
                 {
-                    try
-                    {
-                        // Snapshot of the collection as it was before reloading. The junk-name and
-                        // junk-tower checks below look at these earlier rows, while the rows added
-                        // come from _allTimelineContacts.
-                        var currentCommon = SelectedTab.CommonContacts.ToList();
-                        await LoadTimelineContactsAsync();
-                        
-                        // Both collections are rebuilt from scratch. CommonContacts keeps every
-                        // row that passes the incomplete-record check, and CommonContactsFiltered
-                        // keeps only those rows that match none of the analyzed subscribers.
-                        SelectedTab.CommonContacts.Clear();
-                        SelectedTab.CommonContactsFiltered.Clear();
-
-                        // Reads the setting again from the settings service instead of using the
-                        // handler's value. This works because SaveSettings has already been called
-                        // above.
-                        bool hideIncomplete = _settingsService.GetSettings().HideIncompleteRecords;
-
-                        foreach (var common in _allTimelineContacts)
-                        {
-                            // İlgili thread-safe timeline listesi üzerinden isim/numara temizliği yap
-                            string cleanCommonName = StatisticsService.CleanName(common.Name ?? common.OtherPartyName);
-                            string cleanCommonPhone = StatisticsService.CleanPhone(common.PhoneNumber ?? common.OtherPartyNumber);
-
-                            // A contact whose cleaned name equals one of the analyzed subscriber
-                            // names, or that IsSavedContactName accepts, is exempt from the
-                            // incomplete-record check.
-                            bool isSavedContactCommon = SelectedTab.AnalyzedSubscriberNames.Any(subName => 
-                            {
-                                var cleanSubName = StatisticsService.CleanName(subName);
-                                return cleanCommonName.Equals(cleanSubName, StringComparison.OrdinalIgnoreCase);
-                            }) || IsSavedContactName(common.Name);
-
-                            if (hideIncomplete && !isSavedContactCommon)
-                            {
-                                // Matches on Id, or else on other-party number plus timestamp.
-                                // When nothing matches, origCommon is null: isJunkName is then
-                                // decided by CleanName/IsAllZeros of null, and isJunkTower is
-                                // false.
-                                var origCommon = currentCommon.FirstOrDefault(x => x.Id == common.Id || (x.OtherPartyNumber == common.OtherPartyNumber && x.DateTime == common.DateTime));
-                                bool isJunkName = string.IsNullOrEmpty(StatisticsService.CleanName(origCommon?.Name ?? origCommon?.OtherPartyName)) ||
-                                                 StatisticsService.IsAllZeros(origCommon?.Name ?? origCommon?.OtherPartyName);
-                                bool isJunkTower = origCommon != null && (string.IsNullOrWhiteSpace(origCommon.BaseStationAddress) ||
-                                                  StatisticsService.IsAllZeros(origCommon.BaseStationAddress));
-
-                                // A row is dropped when both name and tower are junk, or when one
-                                // is junk and the matching field on the new row is also blank.
-                                bool hasIncompleteData = (isJunkName && isJunkTower) ||
-                                                         (isJunkName && string.IsNullOrWhiteSpace(common.Name)) ||
-                                                         (isJunkTower && string.IsNullOrWhiteSpace(common.BaseStationAddress));
-
-                                if (hasIncompleteData) continue;
-                            }
-
-                            SelectedTab.CommonContacts.Add(common);
-                            // Same name test as isSavedContactCommon, but without
-                            // IsSavedContactName. Rows matched here go only into CommonContacts
-                            // and never into CommonContactsFiltered.
-                            bool isFiltered = SelectedTab.AnalyzedSubscriberNames.Any(subName => 
-                            {
-                                var cleanSubName = StatisticsService.CleanName(subName);
-                                return cleanCommonName.Equals(cleanSubName, StringComparison.OrdinalIgnoreCase);
-                            });
-
-                            // Second self-match test: the row's cleaned phone equals the tab's
-                            // cleaned phone number. An empty cleaned phone never counts as a
-                            // match.
-                            if (!isFiltered && !string.IsNullOrWhiteSpace(SelectedTab.PhoneNumber))
-                            {
-                                string cleanSelected = StatisticsService.CleanPhone(SelectedTab.PhoneNumber);
-                                if (!string.IsNullOrWhiteSpace(cleanCommonPhone) && cleanSelected == cleanCommonPhone)
-                                    isFiltered = true;
-                            }
-
-                            // Last self-match test: any MSISDN on the row that equals the tab's
-                            // phone or any MSISDN in CombinedSubscriberInfo after cleaning. Empty
-                            // values on either side are ignored.
-                            if (!isFiltered)
-                            {
-                                var commonMsisdns = new List<string>();
-                                if (!string.IsNullOrWhiteSpace(common.Msisdn)) commonMsisdns.Add(common.Msisdn);
-                                if (!string.IsNullOrWhiteSpace(common.OtherPartyMsisdn)) commonMsisdns.Add(common.OtherPartyMsisdn);
-
-                                var subscriberMsisdns = new List<string>();
-                                if (!string.IsNullOrWhiteSpace(SelectedTab.PhoneNumber)) subscriberMsisdns.Add(SelectedTab.PhoneNumber);
-                                subscriberMsisdns.AddRange(SelectedTab.CombinedSubscriberInfo.Select(x => x.MSISDN).Where(x => !string.IsNullOrWhiteSpace(x)));
-
-                                isFiltered = commonMsisdns.Any(cm => 
-                                {
-                                    var cleanCm = StatisticsService.CleanPhone(cm);
-                                    return !string.IsNullOrWhiteSpace(cleanCm) && subscriberMsisdns.Any(sm => 
-                                    {
-                                        var cleanSm = StatisticsService.CleanPhone(sm);
-                                        return !string.IsNullOrWhiteSpace(cleanSm) && cleanSm == cleanCm;
-                                    });
-                                });
-                            }
-
-                            if (!isFiltered)
-                            {
-                                SelectedTab.CommonContactsFiltered.Add(common);
-                            }
-                        }
-                        // Total here is the full timeline count, not just the rows kept.
-                        Log.Information("Ortak Rehber tab'ı filtrelendi - Toplam: {Total}, Filtrelenmiş: {Filtered}",
-                            _allTimelineContacts.Count, SelectedTab.CommonContacts.Count);
-                    }
-                    catch (Exception ex)
-                    {
-                        Log.Error(ex, "Ortak Rehber tab'ı filtreleme hatası");
-                    }
-                });
+                    _ = AnalyzeCommonContactsAsync();
+                }
             }
             else
             {
@@ -539,8 +427,8 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
                     try
                     {
                         await LoadTabContactsAsync(SelectedTab);
-                        Log.Information("Rehber yeniden yüklendi - Tab: {Phone}, Toplam: {Total}, Filtrelenmiş: {Filtered}",
-                            SelectedTab.PhoneNumber, SelectedTab.Contacts.Count, SelectedTab.ContactsFiltered.Count);
+                        Log.Information("Rehber yeniden yüklendi - Tab: {Phone}, Toplam: {Total}",
+                            SelectedTab.PhoneNumber, SelectedTab.Contacts.Count);
                     }
                     catch (Exception ex)
                     {
@@ -625,119 +513,6 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
     #endregion
 
     #region Commands
-
-    /// <summary>
-    /// Timeline tab'ını açar.
-    /// </summary>
-    [RelayCommand]
-    private async Task OpenTimelineTabAsync()
-    {
-        // The timeline tab is kept in OpenTabs under this fixed key in the PhoneNumber field, so
-        // only one timeline tab can exist.
-        const string timelineTabKey = "TIMELINE_MASTER";
-
-        // Zaten Timeline tab'ı açık mı?
-        var existingTab = OpenTabs.FirstOrDefault(t => t.PhoneNumber == timelineTabKey);
-        if (existingTab != null)
-        {
-            // Reuses the tab that is already open. Its contents are not reloaded, so a changed
-            // HideIncompleteRecords setting is not applied to it here.
-            SelectedTab = existingTab;
-            return;
-        }
-
-        IsLoading = true;
-        StatusMessage = "İletişim zaman çizelgesi yükleniyor...";
-
-        try
-        {
-            var startTime = DateTime.UtcNow;
-
-            var timelineTab = new SubscriberTabItem
-            {
-                PhoneNumber = timelineTabKey,
-                DisplayNumber = "📅 İletişim Zaman Çizelgesi",
-                Subscriber = new Models.Subscriber { FullName = "Tüm Rehber Numaralarının Analizi" }
-            };
-
-            await LoadTimelineContactsAsync();
-
-            bool hideIncomplete = _settingsService.GetSettings().HideIncompleteRecords;
-            var filteredTimeline = _allTimelineContacts.ToList();
-
-            if (hideIncomplete)
-            {
-                // Here a record is dropped if either its name or its tower is junk. This is
-                // stricter than the common-contacts filter, which needs both to be junk or a blank
-                // field on the new row.
-                filteredTimeline = filteredTimeline.Where(c =>
-                    !(string.IsNullOrEmpty(StatisticsService.CleanName(c.Name ?? c.OtherPartyName)) ||
-                      StatisticsService.IsAllZeros(c.Name ?? c.OtherPartyName) ||
-                      string.IsNullOrWhiteSpace(c.BaseStationAddress) ||
-                      StatisticsService.IsAllZeros(c.BaseStationAddress))).ToList();
-            }
-
-            foreach (var item in filteredTimeline)
-            {
-                timelineTab.Contacts.Add(item);
-            }
-            // The timeline starts unfiltered: ContactsFiltered is filled with a copy of every
-            // contact kept.
-            timelineTab.ContactsFiltered.Clear();
-            foreach (var item in timelineTab.Contacts)
-            {
-                timelineTab.ContactsFiltered.Add(item);
-            }
-
-            // An empty statistics object, because per-subscriber statistics do not apply to the
-            // combined timeline.
-            timelineTab.ContactStatistics = new ContactStatistics();
-            timelineTab.IsContactsLoaded = true;
-            timelineTab.InvalidateFilteredViews();
-            OpenTabs.Add(timelineTab);
-            SelectedTab = timelineTab;
-
-            // The elapsed time is shown as mm:ss. Runs longer than an hour wrap, since hours are
-            // not shown.
-            StatusMessage = $"İletişim zaman çizelgesi yüklendi. ({DateTime.UtcNow - startTime:mm\\:ss})";
-            Log.Information("Timeline sekmesi açıldı - Toplam {Total} işlem", filteredTimeline.Count);
-        }
-        catch (Exception ex)
-        {
-            StatusMessage = $"Zaman çizelgesi yüklenirken hata oluştu: {ex.Message}";
-            Log.Error(ex, "Zaman çizelgesi yükleme hatası");
-        }
-        finally
-        {
-            IsLoading = false;
-        }
-    }
-
-    /// <summary>
-    /// Filtrelenmiş tüm aboneleri seçer.
-    /// </summary>
-    [RelayCommand]
-    private void SelectAllSubscribers()
-    {
-        foreach (var subscriber in FilteredSubscribers)
-        {
-            // Skips subscribers already in the selection so none is added twice. Contains on an
-            // ObservableCollection is a linear scan, so this is O(n·m).
-            if (!SelectedSubscribers.Contains(subscriber))
-            {
-                SelectedSubscribers.Add(subscriber);
-            }
-        }
-    }
-
-    /// <summary>
-    /// Abone seçimini temizler.
-    /// </summary>
-    [RelayCommand]
-    private void ClearSubscriberSelection()
-    {
-        SelectedSubscribers.Clear();
-    }
 
     #endregion
 }

@@ -25,7 +25,8 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
     /// records, and opens the result in a new tab. Needs two or more subscribers; otherwise it
     /// warns and queries nothing.
     /// </summary>
-    private async Task DoAnalyzeCommonBaseStations()
+    [RelayCommand(CanExecute = nameof(CanAnalyzeCommonContacts))]
+    private async Task AnalyzeCommonBaseStationsAsync()
     {
         var selectedSubs = SelectedSubscribers.ToList();
         
@@ -159,9 +160,7 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
                     // record in the chosen projects is read first.
                     allCalls = allCalls.Where(c =>
                     {
-                        if (!c.Date.HasValue) return false;
-
-                        var callDateTime = c.Date.Value;
+                        if (!ProjectDateHelper.TryParseDateTime(c.Date, out var callDateTime)) return false;
 
                         // Tarih ve saat aralıklarını kontrol et
                         if (StartDate.HasValue)

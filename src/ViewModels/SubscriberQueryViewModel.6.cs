@@ -12,7 +12,6 @@ using Microsoft.Win32;
 using Serilog;
 using ClosedXML.Excel;
 using GartaTro.UI.Models;
-using GartaTro.UI.Data;
 using GartaTro.UI.Messages;
 using GartaTro.UI.Services.ContactAnalysis;
 
@@ -28,7 +27,7 @@ namespace GartaTro.UI.ViewModels
         /// one record, and flags each one that has at least one complete CDR or SMS contact in the
         /// project.
         /// </summary>
-        public async Task LoadSubscribersAsync()
+        public async Task LoadAllSubscribersAsync()
         {
             try
             {

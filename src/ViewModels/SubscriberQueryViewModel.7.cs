@@ -4,7 +4,6 @@ using GartaTro.UI.Messages;
 using GartaTro.UI.Services;
 using GartaTro.UI.Services.ContactAnalysis;
 using GartaTro.UI.Models;
-using GartaTro.UI.Data;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
@@ -26,7 +25,7 @@ namespace GartaTro.UI.ViewModels
         /// duplicates; otherwise builds one from call records; null when neither source has the
         /// number.
         /// </summary>
-        private async Task<Subscriber?> GetSubscriberInfoAsync(string phoneNumber)
+        private async Task<Subscriber?> LoadSubscriberDetailsAsync(string phoneNumber)
         {
             var phoneVars = SubscriberLookupService.GetPhoneNumberVariations(phoneNumber);
 

@@ -12,7 +12,6 @@ using GartaTro.UI.Models;
 using GartaTro.UI.Messages;
 using GartaTro.UI.Services;
 using GartaTro.UI.Services.ContactAnalysis;
-using GartaTro.UI.ViewModels.Base;
 using GartaTro.UI.Views;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
@@ -28,7 +27,7 @@ namespace GartaTro.UI.ViewModels
         /// Loads the stations where the tab's number was the calling side. Errors are only logged,
         /// and in that case the tab's current list is left unchanged.
         /// </summary>
-        private async Task LoadBaseStationsForTab(Models.SubscriberTabItem tabItem)
+        private async Task LoadTabBaseStationsAsync(SubscriberTabItem tabItem)
         {
             try
             {
@@ -103,7 +102,7 @@ namespace GartaTro.UI.ViewModels
                 {
                     var startTime = ParseTimeText(StartTimeText);
                     var endTime = ParseTimeText(EndTimeText);
-                    allCalls = allCalls.Where(c => IsDateInRange(c.Date, StartDate, EndDate, startTime, endTime));
+                    allCalls = allCalls.Where(c => ProjectDateHelper.IsWithinDateRange(c.Date, StartDate, EndDate, startTime, endTime));
                 }
 
                 // Records are grouped on the trimmed station value, so " 123" and "123" count as

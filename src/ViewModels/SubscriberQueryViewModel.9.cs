@@ -7,13 +7,9 @@ using System.Windows;
 using Microsoft.EntityFrameworkCore;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GartaTro.UI.Data;
 using GartaTro.UI.Models;
 using GartaTro.UI.Services;
 using GartaTro.UI.Services.ContactAnalysis;
-using GartaTro.UI.Services.Navigation;
-using GartaTro.UI.ViewModels.Base;
-using GartaTro.UI.ViewModels.History;
 using GartaTro.UI.Helpers;
 using GartaTro.UI.Messages;
 using CommunityToolkit.Mvvm.Messaging;
@@ -34,7 +30,7 @@ namespace GartaTro.UI.ViewModels
         /// Verilen tab'daki telefon numarasına ait tüm IMEI numaralarını yükler (GSM + GPRS + WAP)
         /// </summary>
 
-        private async Task LoadImeiNumbersForCurrentTabAsync(SubscriberQueryTabItem tabItem)
+        private async Task LoadTabImeiNumbersAsync(SubscriberTabItem tabItem)
         {
             try
             {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using GartaTro.UI.Messages;
 using GartaTro.UI.Models;
@@ -21,7 +22,8 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
     /// İsme göre toplu sorgu çalıştırır
     /// Abone listesi ve GSM kayıtlarında isim araması yapar
     /// </summary>
-    private async Task ExecuteNameSearchAsync()
+    [RelayCommand]
+    private async Task SearchByNameAsync()
     {
         // An empty or whitespace-only name is rejected before any state changes, so the loading
         // flags and the existing tabs stay as they are.

@@ -99,16 +99,26 @@ public partial class SubscriberTabItem : ObservableObject
     }
 }
 
+/// <summary>
+/// BaseNo and ImeiNumber below read the same value as BaseNumber and IMEI; the subscriber detail
+/// export reads them under those names. The tab fills no subscriber name or date per row.
+/// </summary>
 public class BaseStationDisplayItem
 {
     public string BaseNumber { get; set; } = string.Empty;
     public int UsageCount { get; set; }
+    public string? BaseNo => BaseNumber;
+    public string? AnalyzedSubscriberName { get; set; }
+    public string? RecordDate { get; set; }
 }
 
 public class ImeiDisplayItem
 {
     public string IMEI { get; set; } = string.Empty;
     public int UsageCount { get; set; }
+    public string? ImeiNumber => IMEI;
+    public string? AnalyzedSubscriberName { get; set; }
+    public string? RecordDate { get; set; }
 }
 
 public class SameNameSubscriber
