@@ -131,7 +131,7 @@ namespace GartaTro.UI.Services.Export
 
                         // Apply borders to all cells in row
                         var rowRange = worksheet.Range(row, 1, row, 9);
-                        ApplyBorders(rowRange);
+                        ApplyBorderStyle(rowRange);
 
                         // Alternate row colors
                         if (row % 2 == 1)
@@ -175,7 +175,7 @@ namespace GartaTro.UI.Services.Export
         /// The suspect may be null. Every field then falls back to the placeholder, except the name
         /// row, which becomes an empty string.
         /// </summary>
-        public async Task<string> ExportReportAsync(
+        public static async Task<string> ExportReportAsync(
             Models.Subscriber? suspect,
             IEnumerable<ContactDisplayItem> contacts,
             IEnumerable<BaseStationDisplayItem> baseStations,
@@ -267,7 +267,7 @@ namespace GartaTro.UI.Services.Export
                         }
                         // Borders are drawn only on written data rows. An empty input leaves just
                         // the header row on the sheet.
-                        ApplyBorders(ws2.Range(ws2Row, 1, ws2Row, 3));
+                        ApplyBorderStyle(ws2.Range(ws2Row, 1, ws2Row, 3));
                         ws2Row++;
                     }
                     // The list sheets have no fixed widths, so the auto-fit widths are the final
@@ -296,7 +296,7 @@ namespace GartaTro.UI.Services.Export
                         {
                             ws3.Range(ws3Row, 1, ws3Row, 2).Style.Fill.BackgroundColor = XLColor.FromHtml(IletisimDogrula.Analysis.DosyaDisaAktarma.RenkZebraSatir);
                         }
-                        ApplyBorders(ws3.Range(ws3Row, 1, ws3Row, 2));
+                        ApplyBorderStyle(ws3.Range(ws3Row, 1, ws3Row, 2));
                         ws3Row++;
                     }
                     ws3.Columns().AdjustToContents();
@@ -324,7 +324,7 @@ namespace GartaTro.UI.Services.Export
                         {
                             ws4.Range(ws4Row, 1, ws4Row, 2).Style.Fill.BackgroundColor = XLColor.FromHtml(IletisimDogrula.Analysis.DosyaDisaAktarma.RenkZebraSatir);
                         }
-                        ApplyBorders(ws4.Range(ws4Row, 1, ws4Row, 2));
+                        ApplyBorderStyle(ws4.Range(ws4Row, 1, ws4Row, 2));
                         ws4Row++;
                     }
                     ws4.Columns().AdjustToContents();
@@ -351,7 +351,7 @@ namespace GartaTro.UI.Services.Export
                         {
                             ws5.Range(ws5Row, 1, ws5Row, 2).Style.Fill.BackgroundColor = XLColor.FromHtml(IletisimDogrula.Analysis.DosyaDisaAktarma.RenkZebraSatir);
                         }
-                        ApplyBorders(ws5.Range(ws5Row, 1, ws5Row, 2));
+                        ApplyBorderStyle(ws5.Range(ws5Row, 1, ws5Row, 2));
                         ws5Row++;
                     }
                     ws5.Columns().AdjustToContents();
@@ -375,6 +375,15 @@ namespace GartaTro.UI.Services.Export
             // The route export runs on a thread-pool thread like the other exports. Any logging or
             // error handling is left to ExportRouteAnalysisInternal.
             return await Task.Run(() => ExportRouteAnalysisInternal(analysis, filePath));
+        }
+
+        /// <summary>
+        /// Writes the step-by-step route workbook into the filePath folder and returns the saved
+        /// file's path.
+        /// </summary>
+        private static string ExportRouteAnalysisInternal(SubscriberRouteAnalysis analysis, string filePath)
+        {
+            return new RouteAnalysisInput { Analysis = analysis, FilePath = filePath }.SaveRouteWorkbook();
         }
     }
 }

@@ -6,7 +6,6 @@ using ClosedXML.Excel;
 using GartaTro.UI.Helpers;
 using GartaTro.UI.Models;
 using GartaTro.UI.Models.Analysis;
-using GartaTro.UI.Views;
 using Serilog;
 
 namespace GartaTro.UI.Services.Export
@@ -15,6 +14,9 @@ namespace GartaTro.UI.Services.Export
     {
         private sealed partial class RouteAnalysisInput
         {
+            public SubscriberRouteAnalysis Analysis;
+            public string FilePath;
+
             internal string SaveRouteWorkbook()
             {
                 try

@@ -32,7 +32,7 @@ namespace GartaTro.UI.Services.Export
             if (!string.IsNullOrEmpty(projectName))
             {
                 // Bu isme sahip tüm projeleri bul
-                projectsWithSameName = await dbContext.Projects
+                projectsWithSameName = await _dbContext.Projects
                     .AsNoTracking()
                     .Where(p => p.ProjectName == projectName)
                     .Select(p => p.Id)
@@ -46,11 +46,11 @@ namespace GartaTro.UI.Services.Export
             var excludedBaseFileTypeAlt = StringTable.ExcludedBaseFileTypeAlt();
 
             // CDR baz bilgileri (GSM)
-            var cdrQuery = dbContext.GsmCalls
+            var cdrQuery = _dbContext.GsmCalls
                 .AsNoTracking()
                 .Where(c => c.PhoneNumber != null && phoneVariations.Contains(c.PhoneNumber) &&
                            (!string.IsNullOrEmpty(c.BaseNo) || !string.IsNullOrEmpty(c.BaseNumber)))
-                .Where(c => !dbContext.Projects.Any(p => p.Id == c.ProjectId && p.BaseFileType != null &&
+                .Where(c => !_dbContext.Projects.Any(p => p.Id == c.ProjectId && p.BaseFileType != null &&
                            (p.BaseFileType == excludedBaseFileType || p.BaseFileType == excludedBaseFileTypeAlt)));
 
             // Dosya filtresi uygula
@@ -85,11 +85,11 @@ namespace GartaTro.UI.Services.Export
                 .ToListAsync();
 
             // GPRS baz bilgileri
-            var gprsQuery = dbContext.InternetGprs
+            var gprsQuery = _dbContext.InternetGprs
                 .AsNoTracking()
                 .Where(g => g.PhoneNumber != null && phoneVariations.Contains(g.PhoneNumber) &&
                            (!string.IsNullOrEmpty(g.BaseNo) || !string.IsNullOrEmpty(g.BaseNumber)))
-                .Where(g => !dbContext.Projects.Any(p => p.Id == g.ProjectId && p.BaseFileType != null &&
+                .Where(g => !_dbContext.Projects.Any(p => p.Id == g.ProjectId && p.BaseFileType != null &&
                            (p.BaseFileType == excludedBaseFileType || p.BaseFileType == excludedBaseFileTypeAlt)));
 
             // Dosya filtresi uygula
@@ -118,11 +118,11 @@ namespace GartaTro.UI.Services.Export
                 .ToListAsync();
 
             // WAP baz bilgileri
-            var wapQuery = dbContext.InternetWap
+            var wapQuery = _dbContext.InternetWap
                 .AsNoTracking()
                 .Where(w => w.PhoneNumber != null && phoneVariations.Contains(w.PhoneNumber) &&
                            (!string.IsNullOrEmpty(w.BaseNo) || !string.IsNullOrEmpty(w.BaseNumber)))
-                .Where(w => !dbContext.Projects.Any(p => p.Id == w.ProjectId && p.BaseFileType != null &&
+                .Where(w => !_dbContext.Projects.Any(p => p.Id == w.ProjectId && p.BaseFileType != null &&
                            (p.BaseFileType == excludedBaseFileType || p.BaseFileType == excludedBaseFileTypeAlt)));
 
             // Dosya filtresi uygula
@@ -154,7 +154,7 @@ namespace GartaTro.UI.Services.Export
             var allBases = cdrRecords.Concat(gprsRecords).Concat(wapRecords).ToList();
 
             // Groups only by the station number, so a station seen in calls and in internet
-            // sessions counts once with the summed usage. City, address, date and coordinates come
+            // sessions counts once with the summed usage. City, address and coordinates come
             // from the first record in the group, which is a CDR row when one exists because the
             // lists are concatenated CDR, GPRS, WAP. Example: 3 calls and 2 GPRS sessions on one
             // station give UsageCount 5.
@@ -163,10 +163,9 @@ namespace GartaTro.UI.Services.Export
                 .Select(g => new BaseStationUsageInfo
                 {
                     BaseNumber = g.Key,
-                    BaseCity = g.First().BaseCity,
-                    BaseDistrict = g.First().BaseDistrict,
-                    BaseAddress = g.First().BaseAddress,
-                    Date = g.First().Date,
+                    City = g.First().BaseCity,
+                    District = g.First().BaseDistrict,
+                    Address = g.First().BaseAddress,
                     Latitude = g.First().Latitude,
                     Longitude = g.First().Longitude,
                     UsageCount = g.Count()

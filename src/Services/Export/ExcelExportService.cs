@@ -2,21 +2,14 @@ using App.Strings;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
-using EFCore.BulkExtensions;
 using ExcelDataReader;
+using GartaTro.UI.Constants;
 using GartaTro.UI.Helpers;
 using GartaTro.UI.Models;
 using GartaTro.UI.Models.Analysis;
 using GartaTro.UI.Models.ContactAnalysis;
-using GartaTro.UI.Models.Data;
-using GartaTro.UI.Models.Dto;
-using GartaTro.UI.Services.Database;
 using GartaTro.UI.Services.Excel;
 using GartaTro.UI.Services.Graph;
-using GartaTro.UI.Services.Helpers;
-using GartaTro.UI.Services.Parsers;
-using GartaTro.UI.Strings;
-using GartaTro.UI.Windows;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -57,31 +50,31 @@ namespace GartaTro.UI.Services.Export
         }
 
         /// <summary>
-        /// Writes all subscribers to one sheet on a pool thread and returns outputPath once the
-        /// file is saved.
+        /// Writes all subscribers to one sheet on a pool thread, in a new file inside the
+        /// outputPath folder, and returns that file's path once it is saved.
         /// </summary>
         public async Task<string> ExportSubscribersAsync(string fileName, string outputPath)
         {
             return await Task.Run(() =>
             {
-                // Every subscriber is loaded without a filter. The ordering by No runs in SQL.
+                // Every subscriber is loaded without a filter. The ordering by Id runs in SQL.
                 var subscribers = _dbContext.Subscribers
-                    .OrderBy(s => s.No)
+                    .OrderBy(s => s.Id)
                     .ToList();
 
                 // No is renumbered 1-based in the order loaded, so it runs 1 to n even if stored
-                // No values have gaps. FatherName and IMEI turn null into "", while Address and
-                // KimlikNo pass null through to the JSON.
+                // Id values have gaps. FatherName turns null into "", while Address and
+                // KimlikNo pass null through to the JSON. BirthDate is already stored as
+                // "dd.MM.yyyy" text.
                 var data = subscribers.Select((s, i) => new
                 {
                     No = i + 1,
-                    s.FullName,
-                    s.GsmNo,
-                    BirthDate = s.BirthDate?.ToString("dd.MM.yyyy"),
+                    FullName = $"{s.Name} {s.Surname}".Trim(),
+                    GsmNo = s.PhoneNumber,
+                    s.BirthDate,
                     FatherName = s.FatherName ?? "",
                     s.Address,
-                    s.KimlikNo,
-                    IMEI = s.IMEI ?? ""
+                    KimlikNo = s.IdentityNo
                 }).ToList();
 
                 using (var workbook = new XLWorkbook())
@@ -98,6 +91,8 @@ namespace GartaTro.UI.Services.Export
                     // Freeze header row so headers stay visible when scrolling
                     worksheet.SheetView.FreezeRows(1);
 
+                    // outputPath is the chosen folder; the workbook gets its own name in it.
+                    outputPath = ReportFileNameHelper.GetUniqueFilePath(outputPath, $"Abone_Bilgileri_{DateTime.Now:yyyyMMdd_HHmmss}.xlsx");
                     workbook.SaveAs(outputPath);
                 }
 
@@ -114,8 +109,8 @@ namespace GartaTro.UI.Services.Export
         {
             return await Task.Run(() =>
             {
-                var query = _dbContext.CdrRecords
-                    .Where(r => r.AParty == phoneNumber || r.BParty == phoneNumber);
+                var query = _dbContext.GsmCalls
+                    .Where(r => r.PhoneNumber == phoneNumber || r.OtherNumber == phoneNumber);
 
                 // Rows are filtered in SQL but ordered only after ToList, because
                 // GetChronologicalKey is a .NET helper that the database query cannot run. With
@@ -139,6 +134,7 @@ namespace GartaTro.UI.Services.Export
                     worksheet.Columns().AdjustToContents();
                     worksheet.SheetView.FreezeRows(1);
 
+                    outputPath = ReportFileNameHelper.GetUniqueFilePath(outputPath, $"CDR_{phoneNumber}_{DateTime.Now:yyyyMMdd_HHmmss}.xlsx");
                     workbook.SaveAs(outputPath);
                 }
 
@@ -164,24 +160,24 @@ namespace GartaTro.UI.Services.Export
                 var records = contacts.Select((c, i) => new
                 {
                     No = i + 1,
-                    SubscriberName = c.SubscriberName ?? "",
-                    SubscriberNumber = c.SubscriberNumber ?? "",
-                    LinkedNumber = c.LinkedNumber ?? "",
-                    c.InteractionCount,
-                    DurationSeconds = c.TotalDuration,
-                    FirstContact = c.FirstContact?.ToString("dd.MM.yyyy HH:mm") ?? "",
-                    LastContact = c.LastContact?.ToString("dd.MM.yyyy HH:mm") ?? "",
-                    Direction = c.UserStatus ?? ""
+                    SubscriberName = c.TargetFullName ?? "",
+                    SubscriberNumber = c.SourcePhoneNumber ?? "",
+                    LinkedNumber = c.TargetPhoneNumber ?? "",
+                    InteractionCount = c.TotalInteractions,
+                    DurationSeconds = c.TotalDurationSeconds,
+                    FirstContact = c.FirstContactDate?.ToString("dd.MM.yyyy HH:mm") ?? "",
+                    LastContact = c.LastContactDate?.ToString("dd.MM.yyyy HH:mm") ?? ""
                 }).ToList();
 
-                // CSV-12.2: Istatistikler
+                // CSV-12.2: Istatistikler. Value is typed object so the numbers and the formatted
+                // average share one anonymous type.
                 var stats = new[]
                 {
-                    new { Metric = "Iletisim | Restrictions", Value = statistics.TotalUniqueContacts },
-                    new { Metric = "Toplam Iletisim", Value = statistics.TotalInteractions },
-                    new { Metric = "Aktif Gun Sayisi", Value = statistics.ActiveDaysCount },
-                    new { Metric = "Orta Iletisim Sayisi", Value = $"{statistics.AverageInteractionsPerContact:F1}" },
-                    new { Metric = "Toplam Sure (sn)", Value = statistics.TotalCommunicationDuration }
+                    new { Metric = "Iletisim | Restrictions", Value = (object)statistics.TotalUniqueContacts },
+                    new { Metric = "Toplam Iletisim", Value = (object)statistics.TotalInteractions },
+                    new { Metric = "Aktif Gun Sayisi", Value = (object)statistics.ActiveDaysCount },
+                    new { Metric = "Orta Iletisim Sayisi", Value = (object)$"{statistics.AverageInteractionsPerContact:F1}" },
+                    new { Metric = "Toplam Sure (sn)", Value = (object)statistics.TotalCommunicationDuration }
                 };
 
                 using (var workbook = new XLWorkbook())
@@ -200,6 +196,7 @@ namespace GartaTro.UI.Services.Export
                     statsSheet.Columns().AdjustToContents();
                     statsSheet.SheetView.FreezeRows(1);
 
+                    outputPath = ReportFileNameHelper.GetUniqueFilePath(outputPath, $"Iletisim_Analizi_{DateTime.Now:yyyyMMdd_HHmmss}.xlsx");
                     workbook.SaveAs(outputPath);
                 }
 
@@ -215,67 +212,8 @@ namespace GartaTro.UI.Services.Export
         /// </summary>
         public async Task<List<BaseStationUsageInfo>> GetBaseStationsForNumberAsync(string phoneNumber, string? fileName = null, string? projectName = null)
         {
-            return await Task.Run(() =>
-            {
-                // Stays empty unless the whole pipeline completes, so a failure never returns a
-                // partial list.
-                var stations = new List<BaseStationUsageInfo>();
-
-                try
-                {
-                    var baseRecords = _dbContext.BaseStations
-                        .Where(s => s.BaseNumber != null)
-                        .Select(s => new
-                        {
-                            s.BaseNumber,
-                            BaseCity = s.City,
-                            BaseDistrict = s.District,
-                            BaseAddress = s.Address,
-                            s.Date,
-                            s.Latitude,
-                            s.Longitude
-                        })
-                        .ToList();
-
-                    // Grouping runs in memory on the loaded rows. Rows with an empty Date are left
-                    // out of the first and last picks but still count toward UsageCount. The
-                    // fallbacks are mirrored: MaxValue when sorting ascending and MinValue when
-                    // sorting descending. So a row keyed by its fallback sorts to the far end in
-                    // both cases, and is picked only when its group has nothing earlier or later.
-                    // City, district, address and each coordinate come from the first row in load
-                    // order that has a value, so one station's fields can come from different
-                    // rows. The stable OrderByDescending keeps equal-count stations in group
-                    // order.
-                    stations = baseRecords
-                        .GroupBy(x => x.BaseNumber)
-                        .Select(g => new BaseStationUsageInfo
-                        {
-                            BaseNumber = g.Key,
-                            City = g.FirstOrDefault(x => !string.IsNullOrEmpty(x.BaseCity))?.BaseCity,
-                            District = g.FirstOrDefault(x => !string.IsNullOrEmpty(x.BaseDistrict))?.BaseDistrict,
-                            Address = g.FirstOrDefault(x => !string.IsNullOrEmpty(x.BaseAddress))?.BaseAddress,
-                            UsageCount = g.Count(),
-                            FirstUsageDate = g.Where(x => !string.IsNullOrEmpty(x.Date))
-                                .OrderBy(x => ProjectDateHelper.GetChronologicalKey(x.Date, DateTime.MaxValue))
-                                .FirstOrDefault()?.Date,
-                            LastUsageDate = g.Where(x => !string.IsNullOrEmpty(x.Date))
-                                .OrderByDescending(x => ProjectDateHelper.GetChronologicalKey(x.Date, DateTime.MinValue))
-                                .FirstOrDefault()?.Date,
-                            Latitude = g.FirstOrDefault(x => x.Latitude.HasValue)?.Latitude,
-                            Longitude = g.FirstOrDefault(x => x.Longitude.HasValue)?.Longitude
-                        })
-                        .OrderByDescending(s => s.UsageCount)
-                        .ToList();
-                }
-                catch (Exception ex)
-                {
-                    // A failure is logged and yields an empty list rather than an exception, so
-                    // callers see it as "no stations".
-                    Log.Error(ex, AppResources.Log_GetBaseStationsError);
-                }
-
-                return stations;
-            });
+            // The number's GSM, GPRS and WAP records, grouped by base number (ExcelExportService.8.cs).
+            return await GetAllBaseStationsWithUsageCountAsync(projectName, fileName, phoneNumber);
         }
 
         /// <summary>
@@ -307,6 +245,7 @@ namespace GartaTro.UI.Services.Export
                     worksheet.Columns().AdjustToContents();
                     worksheet.SheetView.FreezeRows(1);
 
+                    outputPath = ReportFileNameHelper.GetUniqueFilePath(outputPath, $"Baz_Istasyonlari_{DateTime.Now:yyyyMMdd_HHmmss}.xlsx");
                     workbook.SaveAs(outputPath);
                 }
 
@@ -327,51 +266,17 @@ namespace GartaTro.UI.Services.Export
             string outputPath,
             List<string>? columnHeaders = null)
         {
-            return await Task.Run(() =>
+            // outputPath is a folder: the writer (ExcelExportService.4.cs) names the file after both
+            // numbers and keeps the grid's visible columns in their order.
+            var writer = new ContactAnalysisExportWriter
             {
-                // CSV-7.2: Her record'a sira numarasi ekle
-                var recordsWithIndex = records.Select((r, i) => new
-                {
-                    No = i + 1,
-                    r.Number,
-                    r.Direction,
-                    r.Date,
-                    r.Duration,
-                    r.BaseLocation,
-                    r.MatchingSubscriber
-                }).ToList();
-
-                using (var workbook = new XLWorkbook())
-                {
-                    // CSV-7.3: Ana sheet -- eslesen kayitlar
-                    var worksheet = workbook.Worksheets.Add(AppResources.Sheet_MutualContact);
-
-                    var jsonToken = JToken.Parse(JsonConvert.SerializeObject(recordsWithIndex));
-                    ConvertJsonToExcel(jsonToken, worksheet);
-
-                    worksheet.Columns().AdjustToContents();
-                    worksheet.SheetView.FreezeRows(1);
-
-                    // CSV-7.4: Summary sheet
-                    var summary = new[]
-                    {
-                        new { Metric = AppResources.Ui_FieldNumber1, Value = phoneNumber1 },
-                        new { Metric = AppResources.Ui_FieldNumber2, Value = phoneNumber2 },
-                        new { Metric = AppResources.Status_ExportTotalRecords, Value = records.Count }
-                    };
-
-                    var summarySheet = workbook.Worksheets.Add(AppResources.Status_SummarySheetName);
-                    var summaryJsonToken = JToken.Parse(JsonConvert.SerializeObject(summary));
-                    ConvertJsonToExcel(summaryJsonToken, summarySheet);
-
-                    workbook.SaveAs(outputPath);
-                }
-
-                Log.Information(AppResources.Status_MutualContactExcelExport,
-                    phoneNumber1, phoneNumber2, records.Count, outputPath);
-
-                return outputPath;
-            });
+                SelectedColumns = columnHeaders,
+                FirstSuffix = phoneNumber1,
+                SecondSuffix = phoneNumber2,
+                ContactRecords = records,
+                ContactOutputDirectory = outputPath
+            };
+            return await Task.Run(writer.WriteContactAnalysisReport);
         }
 
         /// <summary>
@@ -397,16 +302,14 @@ namespace GartaTro.UI.Services.Export
                     var worksheet = workbook.Worksheets.Add(AppResources.Sheet_CoLocation);
 
                     // Participant numbers are trimmed and joined with " | ", so each Number must
-                    // be non-null. A blank cell address becomes the no-address text. Only this
+                    // be non-null. A blank location becomes the no-address text. Only this
                     // sheet carries the IsExactMatch column.
                     var recordsWithRelationship = normalResults.Select((r, i) => new
                     {
                         No = i + 1,
-                        TimeSlot = GetTimestampDisplay(r.Timestamp),
-                        Latitude = r.Latitude,
-                        Longitude = r.Longitude,
+                        TimeSlot = r.TimeWindow,
                         Participants = string.Join(" | ", r.Participants.Select(p => p.Number.Trim())),
-                        CellAddress = string.IsNullOrWhiteSpace(r.CellAddress) ? AppResources.Status_ToponymicParserNoAddress : r.CellAddress,
+                        CellAddress = string.IsNullOrWhiteSpace(r.LocationSummary) ? AppResources.Status_ToponymicParserNoAddress : r.LocationSummary,
                         ParticipantCount = r.ParticipantCount,
                         IsExactMatch = r.IsExactMatch,
                         MatchType = r.IsExactMatch ? AppResources.App_ExactMatch : AppResources.UI_Label_GroupLocation
@@ -426,11 +329,9 @@ namespace GartaTro.UI.Services.Export
                         var multiRecords = multiSubResults.Select((r, i) => new
                         {
                             No = i + 1,
-                            TimeSlot = GetTimestampDisplay(r.Timestamp),
-                            Latitude = r.Latitude,
-                            Longitude = r.Longitude,
+                            TimeSlot = r.TimeWindow,
                             Participants = string.Join(" | ", r.Participants.Select(p => p.Number.Trim())),
-                            CellAddress = string.IsNullOrWhiteSpace(r.CellAddress) ? AppResources.Status_ToponymicParserNoAddress : r.CellAddress,
+                            CellAddress = string.IsNullOrWhiteSpace(r.LocationSummary) ? AppResources.Status_ToponymicParserNoAddress : r.LocationSummary,
                             ParticipantCount = r.ParticipantCount,
                             MatchType = AppResources.UI_Label_MultiSubscriberLocalName
                         }).ToList();
@@ -442,6 +343,9 @@ namespace GartaTro.UI.Services.Export
                         multiWorksheet.SheetView.FreezeRows(1);
                     }
 
+                    // The caller hands the report folder; the file is named like the other
+                    // co-location export (ExportConstants.FileNameFormat).
+                    outputPath = ReportFileNameHelper.GetUniqueFilePath(outputPath, ExportConstants.FileNameFormat.Replace("{0}", DateTime.Now.ToString(ExportConstants.FileTimestampFormat)));
                     workbook.SaveAs(outputPath);
                 }
 
@@ -469,7 +373,7 @@ namespace GartaTro.UI.Services.Export
                     {
                         No = i + 1,
                         PhoneNumber = c.PhoneNumber,
-                        c.TotalUsageCount,
+                        TotalUsageCount = c.TotalCalls,
                         c.TotalDurationHours
                     }).ToList();
 
@@ -656,26 +560,22 @@ namespace GartaTro.UI.Services.Export
                     // Records are grouped by subscriber name, then time. Null names and null
                     // timestamps sort first, since null compares lowest. No numbers rows in this
                     // order.
-                    var recordList = records.OrderBy(r => r.AnalyzedSubscriberName).ThenBy(r => r.Timestamp).ToList();
+                    var recordList = records.OrderBy(r => r.SubscriberName).ThenBy(r => r.DateObj).ToList();
 
                     var excelData = recordList.Select((r, i) => {
                         return new
                         {
                             No = i + 1,
-                            BaseSubscriber = r.AnalyzedSubscriberName ?? "",
-                            r.UsageType,
+                            BaseSubscriber = r.SubscriberName ?? "",
+                            UsageType = r.RecordType,
                             PhoneNumber = r.PhoneNumber ?? "",
-                            SecondParty = r.SecondParty ?? "",
-                            BaseNo = r.BaseNumber ?? "",
-                            BaseCity = r.BaseCity ?? "",
-                            BaseDistrict = r.BaseDistrict ?? "",
-                            BaseAddress = r.BaseAddress ?? "",
-                            Date = r.Timestamp?.ToString("dd.MM.yyyy HH:mm:ss") ?? "",
-                            IMEI = r.IMEI ?? "",
-                            CellID = r.CellID ?? "",
-                            Operator = r.Operator ?? "",
-                            r.Direction,
-                            r.Duration
+                            SecondParty = r.Description ?? "",
+                            BaseNo = r.BaseStation ?? "",
+                            BaseCity = r.City ?? "",
+                            BaseDistrict = r.District ?? "",
+                            BaseAddress = r.Location ?? "",
+                            Date = r.DateObj?.ToString("dd.MM.yyyy HH:mm:ss") ?? "",
+                            Duration = r.DurationOrSize
                         };
                     }).ToList();
 
@@ -689,13 +589,12 @@ namespace GartaTro.UI.Services.Export
 
                     // Sheet 2: Ozet
                     var totalRecords = recordList.Count;
-                    var totalWithBaseInfo = recordList.Count(r => r.HasBaseStationInfo);
-                    // A null BaseNumber among these rows counts as one distinct value.
-                    var uniqueBases = recordList.Where(r => r.HasBaseStationInfo).Select(r => r.BaseNumber).Distinct().Count();
+                    var totalWithBaseInfo = recordList.Count(r => !string.IsNullOrWhiteSpace(r.BaseStation));
+                    var uniqueBases = recordList.Where(r => !string.IsNullOrWhiteSpace(r.BaseStation)).Select(r => r.BaseStation).Distinct().Count();
                     // First and last times span all subscribers together. With no timestamps at
                     // all, both are null and their summary cells stay empty.
-                    var firstTime = recordList.Where(r => r.Timestamp.HasValue).OrderBy(r => r.Timestamp).FirstOrDefault()?.Timestamp;
-                    var lastTime = recordList.Where(r => r.Timestamp.HasValue).OrderByDescending(r => r.Timestamp).FirstOrDefault()?.Timestamp;
+                    var firstTime = recordList.Where(r => r.DateObj.HasValue).OrderBy(r => r.DateObj).FirstOrDefault()?.DateObj;
+                    var lastTime = recordList.Where(r => r.DateObj.HasValue).OrderByDescending(r => r.DateObj).FirstOrDefault()?.DateObj;
 
                     // Every Value is a string because an implicitly typed array needs one
                     // anonymous type for all its elements.
@@ -736,212 +635,9 @@ namespace GartaTro.UI.Services.Export
             IEnumerable<SameNameSubscriber> sameNameSubscribers,
             string filePath)
         {
-            return await Task.Run(() =>
-            {
-                try
-                {
-                    // Sheets after the first are added only when their list is non-empty, so the
-                    // workbook holds one to five sheets. Sheet names come from resources. Excel
-                    // allows at most 31 characters and no [ ] : * ? / \, and ClosedXML rejects a
-                    // name already used in the workbook. The five names must therefore stay
-                    // distinct and within those limits.
-                    using var workbook = new XLWorkbook();
-
-                    // Sheet 1: Abone Bilgileri
-                    var infoSheet = workbook.Worksheets.Add(AppResources.Ui_SubscriberFullDetail);
-
-                    // Title
-                    infoSheet.Cell("A1").Value = AppResources.Ui_SubscriberFullDetail.ToUpper(new System.Globalization.CultureInfo("tr-TR"));
-                    infoSheet.Cell("A1").Style.Font.Bold = true;
-                    infoSheet.Cell("A1").Style.Font.FontSize = 16;
-                    infoSheet.Cell("A1").Style.Font.FontColor = XLColor.White;
-                    infoSheet.Cell("A1").Style.Fill.BackgroundColor = XLColor.FromHtml("#1565C0");
-                    infoSheet.Cell("A1").Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
-                    infoSheet.Cell("A1").Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
-                    // A1 is styled before the merge. Centering is applied again to the merged
-                    // A1:C1 so the title centers across all three columns.
-                    infoSheet.Range("A1:C1").Merge();
-                    infoSheet.Range("A1:C1").Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
-                    infoSheet.Row(1).Height = 40;
-
-                    infoSheet.Cell("A2").Value = AppResources.Ui_CreatedDateTime;
-                    infoSheet.Cell("B2").Value = DateTime.Now.ToString("dd.MM.yyyy HH:mm");
-                    infoSheet.Cell("B2").Style.Font.Bold = true;
-                    infoSheet.Cell("B2").Style.Font.FontColor = XLColor.FromHtml("#5C6BC0");
-                    infoSheet.Cell("A3").Value = AppResources.Att_GSM;
-                    infoSheet.Cell("B3").Value = subscriber.GsmNo ?? AppResources.UI_Info_NotAvailable;
-                    infoSheet.Cell("B3").Style.Font.Bold = true;
-                    infoSheet.Cell("B3").Style.Font.FontColor = XLColor.FromHtml("#5C6BC0");
-
-                    // Info rows
-                    var infoRows = new[]
-                    {
-                        (AppResources.Ui_NameSurname, subscriber.FullName),
-                        (AppResources.Ui_IdentityNumber, subscriber.KimlikNo ?? AppResources.UI_Info_NotAvailable),
-                        (AppResources.Att_BirthDate, subscriber.BirthDate?.ToString("dd.MM.yyyy") ?? AppResources.UI_Info_NotAvailable),
-                        (AppResources.Ui_FatherName, subscriber.FatherName ?? AppResources.UI_Info_NotAvailable),
-                        (AppResources.Ui_Address, subscriber.Address ?? AppResources.UI_Info_NotAvailable),
-                        (AppResources.Ui_RegistrationDate, subscriber.RegDate?.ToString(AppResources.Ui_Format_DateTime) ?? AppResources.UI_Info_NotAvailable),
-                        (AppResources.Ui_BillingAddress, subscriber.BillAddress ?? AppResources.UI_Info_NotAvailable),
-                        (AppResources.UI_ColHeader_SubscriptionStatus, subscriber.SubscriptionStatus ?? AppResources.UI_Info_NotAvailable),
-                        (AppResources.UI_ColHeader_Mernis, subscriber.Mernis ?? AppResources.UI_Info_NotAvailable),
-                        (AppResources.Ui_SubscribeDate, subscriber.SubscribeDate?.ToString(AppResources.Ui_Format_DateTime) ?? AppResources.UI_Info_NotAvailable),
-                        (AppResources.UI_ColHeader_UnsubscribeDate, subscriber.UnsubscribeDate?.ToString(AppResources.Ui_Format_DateTime) ?? AppResources.UI_Info_NotAvailable),
-                        (AppResources.Ui_PrepaidPostpaid, subscriber.PrepaidPostpaid ?? AppResources.UI_Info_NotAvailable),
-                        (AppResources.Ui_Text_2412, subscriber.Operator ?? AppResources.UI_Info_NotAvailable),
-                        (AppResources.Ui_ResellerInfo, subscriber.ResellerInfo ?? AppResources.UI_Info_NotAvailable)
-                    };
-
-                    // Section header: Bilgiler
-                    var secRow1 = 4;
-                    infoSheet.Cell(secRow1, 1).Value = AppResources.Ui_FullDetail_SectionInfo;
-                    infoSheet.Cell(secRow1, 1).Style.Font.Bold = true;
-                    infoSheet.Cell(secRow1, 1).Style.Font.FontColor = XLColor.White;
-                    infoSheet.Cell(secRow1, 1).Style.Fill.BackgroundColor = XLColor.FromHtml("#1976D2");
-                    var secRange1 = infoSheet.Range(secRow1, 1, secRow1, 3);
-                    secRange1.Merge();
-                    secRange1.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
-
-                    // Info rows start at i + 5, directly under the section header on row 4. i % 2
-                    // == 0 shades rows 5, 7, 9 and so on.
-                    for (int i = 0; i < infoRows.Length; i++)
-                    {
-                        infoSheet.Cell(i + 5, 1).Value = infoRows[i].Item1;
-                        infoSheet.Cell(i + 5, 2).Value = infoRows[i].Item2;
-                        var rowRange = infoSheet.Range(i + 5, 1, i + 5, 2);
-                        ApplyBorderStyle(rowRange);
-                        if (i % 2 == 0)
-                        {
-                            rowRange.Style.Fill.BackgroundColor = XLColor.FromHtml("#F8FAFD");
-                        }
-                    }
-
-                    // Notes section
-                    if (subscriber.HasBookmark || !string.IsNullOrEmpty(subscriber.NotesJson))
-                    {
-                        // The 14 info rows fill rows 5 to 18. The +6 leaves row 19 blank, so the
-                        // notes start at row 20. Adding or removing an info row moves the notes
-                        // block with it.
-                        var notesStart = infoRows.Length + 6;
-                        infoSheet.Cell(notesStart, 1).Value = AppResources.UI_SubscriberExport_NotesSection;
-                        infoSheet.Cell(notesStart, 1).Style.Font.Bold = true;
-                        infoSheet.Cell(notesStart, 1).Style.Font.FontColor = XLColor.White;
-                        infoSheet.Cell(notesStart, 1).Style.Fill.BackgroundColor = XLColor.FromHtml("#1976D2");
-                        var notesRange = infoSheet.Range(notesStart, 1, notesStart, 4);
-                        notesRange.Merge();
-                        notesRange.Style.Font.Bold = true;
-                        notesRange.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
-                        notesRange.Style.Alignment.WrapText = true;
-                        notesRange.Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
-                        notesRange.Style.Border.OutsideBorderColor = XLColor.FromHtml("#303030");
-
-                        infoSheet.Cell(notesStart + 1, 1).Value = AppResources.UI_SubscriberExport_BookmarkStatus;
-                        infoSheet.Cell(notesStart + 1, 2).Value = subscriber.HasBookmark ? AppResources.UI_SubscriberExport_BookmarkTagged : AppResources.UI_SubscriberExport_BookmarkUntagged;
-
-                        // NotesJson is written as its raw text in a single wrapped cell.
-                        if (!string.IsNullOrEmpty(subscriber.NotesJson))
-                        {
-                            infoSheet.Cell(notesStart + 2, 1).Value = AppResources.UI_SubscriberExport_NotesList;
-                            infoSheet.Cell(notesStart + 2, 2).Value = subscriber.NotesJson;
-                            infoSheet.Cell(notesStart + 2, 2).Style.Alignment.WrapText = true;
-                        }
-                    }
-
-                    // Sheet 2: Iletisim Kisileri
-                    if (contacts.Any())
-                    {
-                        // Any() and this ToList() each enumerate contacts, so a lazily built
-                        // sequence runs twice. The other sections materialize once and test Count
-                        // instead.
-                        var contactList = contacts.ToList();
-                        var contactData = contactList.Select((c, i) => new
-                        {
-                            No = i + 1,
-                            NameSurname = c.ContactNameSurname ?? "",
-                            SubscriberNumber = c.SubscriberNumber ?? "",
-                            LinkedNumber = c.LinkedNumber ?? "",
-                            c.InteractionCount,
-                            c.TotalDuration,
-                            FirstInteraction = c.FirstInteraction?.ToString("dd.MM.yyyy HH:mm:ss") ?? "",
-                            LastInteraction = c.LastInteraction?.ToString("dd.MM.yyyy HH:mm:ss") ?? ""
-                        }).ToList();
-
-                        var contactsSheet = workbook.Worksheets.Add(AppResources.Ui_SubscriberFullContacts);
-                        var contactJson = JToken.Parse(JsonConvert.SerializeObject(contactData));
-                        ConvertJsonToExcel(contactJson, contactsSheet);
-                        contactsSheet.Columns().AdjustToContents();
-                        contactsSheet.SheetView.FreezeRows(1);
-                    }
-
-                    // Sheet 3: IMEI
-                    var imeiList = imeis.ToList();
-                    if (imeiList.Count > 0)
-                    {
-                        var imeiData = imeiList.Select((imei, i) => new
-                        {
-                            No = i + 1,
-                            NameSurname = imei.AnalyzedSubscriberName ?? "",
-                            IMEI = imei.ImeiNumber ?? "",
-                            Date = imei.RecordDate
-                        }).ToList();
-
-                        var imeiSheet = workbook.Worksheets.Add(AppResources.Ui_SubscriberFullImei);
-                        var imeiJson = JToken.Parse(JsonConvert.SerializeObject(imeiData));
-                        ConvertJsonToExcel(imeiJson, imeiSheet);
-                        imeiSheet.Columns().AdjustToContents();
-                        imeiSheet.SheetView.FreezeRows(1);
-                    }
-
-                    // Sheet 4: Baz Istasyonlari
-                    var baseList = baseStations.ToList();
-                    if (baseList.Count > 0)
-                    {
-                        var baseData = baseList.Select((bs, i) => new
-                        {
-                            No = i + 1,
-                            NameSurname = bs.AnalyzedSubscriberName ?? "",
-                            BaseStation = bs.BaseNo ?? "",
-                            Date = bs.RecordDate
-                        }).ToList();
-
-                        var baseSheet = workbook.Worksheets.Add(AppResources.Ui_SubscriberFullBases);
-                        var baseJson = JToken.Parse(JsonConvert.SerializeObject(baseData));
-                        ConvertJsonToExcel(baseJson, baseSheet);
-                        baseSheet.Columns().AdjustToContents();
-                        baseSheet.SheetView.FreezeRows(1);
-                    }
-
-                    // Sheet 5: Ayni Isimli Abonelere ait sonuclar
-                    var sameList = sameNameSubscribers.ToList();
-                    if (sameList.Count > 0)
-                    {
-                        var sameData = sameList.Select((s, i) => new
-                        {
-                            No = i + 1,
-                            s.FullName,
-                            s.GsmNo,
-                            BirthDate = s.BirthDate?.ToString("dd.MM.yyyy"),
-                            FatherName = s.FatherName ?? "",
-                            s.KimlikNo,
-                            s.Address
-                        }).ToList();
-
-                        var sameSheet = workbook.Worksheets.Add(AppResources.Ui_SubscriberFullSameName);
-                        var sameJson = JToken.Parse(JsonConvert.SerializeObject(sameData));
-                        ConvertJsonToExcel(sameJson, sameSheet);
-                        sameSheet.Columns().AdjustToContents();
-                        sameSheet.SheetView.FreezeRows(1);
-                    }
-
-                    workbook.SaveAs(filePath);
-                    return filePath;
-                }
-                catch (Exception ex)
-                {
-                    Log.Error(ex, AppResources.Status_SubscriberFullExportError);
-                    throw;
-                }
-            });
+            // The subscriber may be null (a batch row without details); ExcelExportService.2.cs
+            // writes its five sheets from the members the subscriber tabs fill.
+            return await ExportReportAsync(subscriber, contacts, baseStations, imeis, sameNameSubscribers, filePath);
         }
 
         /// <summary>
@@ -960,150 +656,60 @@ namespace GartaTro.UI.Services.Export
         }
 
         /// <summary>
-        /// Abone rota analizi — mesafe, hız (Excel export) + CDR konum + rakip mesafeleri.
+        /// Writes a JSON array of flat objects as a table: the first object's keys become the bold
+        /// header row 1, each object one row below it. Numbers, booleans and dates keep their type;
+        /// everything else is written as text, and null leaves the cell empty.
+        /// </summary>
+        private static void ConvertJsonToExcel(JToken token, IXLWorksheet worksheet)
+        {
+            var rows = token.Children<JObject>().ToList();
+            if (rows.Count == 0)
+                return;
+
+            var keys = rows[0].Properties().Select(p => p.Name).ToList();
+            for (int c = 0; c < keys.Count; c++)
+            {
+                worksheet.Cell(1, c + 1).Value = keys[c];
+            }
+            worksheet.Row(1).Style.Font.Bold = true;
+
+            for (int r = 0; r < rows.Count; r++)
+            {
+                for (int c = 0; c < keys.Count; c++)
+                {
+                    var cell = worksheet.Cell(r + 2, c + 1);
+                    var value = rows[r][keys[c]];
+                    switch (value?.Type)
+                    {
+                        case null:
+                        case JTokenType.Null:
+                            break;
+                        case JTokenType.Integer:
+                        case JTokenType.Float:
+                            cell.Value = value.Value<double>();
+                            break;
+                        case JTokenType.Boolean:
+                            cell.Value = value.Value<bool>();
+                            break;
+                        case JTokenType.Date:
+                            cell.Value = value.Value<DateTime>();
+                            break;
+                        default:
+                            cell.Value = value.ToString();
+                            break;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Abone rota analizi — adım adım güzergah, mesafe, hız (Excel export).
         /// </summary>
         public static async Task<string> ExportSubscriberRouteAnalysisAsync(SubscriberRouteAnalysis analysis, string outputPath)
         {
-            return await Task.Run(() =>
-            {
-                // All sections are stacked on one sheet, with r as the running row cursor. Each
-                // optional section writes one blank row before its title, and an empty section
-                // writes nothing at all.
-                var wb = new XLWorkbook();
-
-                // --- Özet ---
-                var ws1 = wb.Worksheets.Add(AppResources.Sheet_TargetSubscriber);
-                int r = 1;
-                // The title includes the target phone so the sheet identifies itself when printed.
-                ws1.Cell(r, 1).Value = $"{AppResources.Sheet_TargetSubscriber} ({analysis.TargetPhone})"; ws1.Cell(r, 1).Style.Font.Bold = true; ws1.Cell(r, 1).Style.Font.FontSize = 14; r++;
-                ws1.Cell(r, 1).Value = $"{AppResources.Status_ExportTotalTrip}:"; ws1.Cell(r, 2).Value = $"{analysis.TotalDistanceKm} {AppResources.UI_Route_Km}"; r++;
-
-                r++;
-                // --- Adım özeti ---
-                ws1.Cell(r, 1).Value = AppResources.Status_RouteStepSummary; ws1.Cell(r, 1).Style.Font.Bold = true; r++;
-                ws1.Cell(r, 1).Value = "#"; ws1.Cell(r, 2).Value = AppResources.Att_Direction; ws1.Cell(r, 3).Value = "Km"; ws1.Cell(r, 4).Value = "km/s"; ws1.Cell(r, 5).Value = AppResources.Col_StartTime; ws1.Cell(r, 6).Value = AppResources.UI_Info_FromBase; ws1.Cell(r, 7).Value = AppResources.UI_Info_ToBase; ws1.Cell(r, 8).Value = AppResources.Status_RouteMatchingRecords;
-                for (int c = 1; c <= 8; c++) { ws1.Cell(r, c).Style.Font.Bold = true; ws1.Cell(r, c).Style.Fill.BackgroundColor = XLColor.FromHtml("#1976D2"); }
-                ws1.Cell(r, 1).Style.Font.FontColor = XLColor.White;
-                ws1.Cell(r, 2).Style.Font.FontColor = XLColor.White;
-                ws1.Cell(r, 3).Style.Font.FontColor = XLColor.White;
-                ws1.Cell(r, 4).Style.Font.FontColor = XLColor.White;
-                ws1.Cell(r, 5).Style.Font.FontColor = XLColor.White;
-                ws1.Cell(r, 6).Style.Font.FontColor = XLColor.White;
-                ws1.Cell(r, 7).Style.Font.FontColor = XLColor.White;
-                ws1.Cell(r, 8).Style.Font.FontColor = XLColor.White;
-                r++;
-
-                foreach (var s in analysis.Steps)
-                {
-                    ws1.Cell(r, 1).Value = s.StepNumber;
-                    ws1.Cell(r, 2).Value = s.DirectionDisplay;
-                    ws1.Cell(r, 3).Value = s.DistanceKm;
-                    // A missing speed is written as 0, so the cell reads the same as a measured
-                    // zero. Math.Round uses banker's rounding by default: 57.46 becomes 57.5 and
-                    // 2.25 becomes 2.2.
-                    ws1.Cell(r, 4).Value = s.SpeedKmH.HasValue ? Math.Round((double)s.SpeedKmH.Value, 1) : 0;
-                    ws1.Cell(r, 5).Value = s.StartTime?.ToString("dd.MM.yyyy HH:mm:ss") ?? "";
-                    ws1.Cell(r, 6).Value = s.FromBase ?? "";
-                    ws1.Cell(r, 7).Value = s.ToBase ?? "";
-                    ws1.Cell(r, 8).Value = s.MatchingRecords;
-                    ApplyBorderStyle(ws1.Range(r, 1, r, 8));
-
-                    // Shading is keyed to the sheet row r, not the step index. Which step gets the
-                    // first shaded row therefore depends on where the section starts. The same
-                    // holds for the two sections below.
-                    if (r % 2 == 0)
-                        ws1.Range(r, 1, r, 8).Style.Fill.BackgroundColor = XLColor.FromHtml("#F0F7FF");
-
-                    r++;
-                }
-
-                // --- Hedef CDR Konumları ---
-                if (analysis.TargetCdrLocations.Count > 0)
-                {
-                    r++;
-                    ws1.Cell(r, 1).Value = $"{AppResources.Status_TargetCdrLocs} ({analysis.TargetCdrLocations.Count} {AppResources.Col_Records})";
-                    ws1.Cell(r, 1).Style.Font.Bold = true;
-                    r++;
-
-                    ws1.Cell(r, 1).Value = "#"; ws1.Cell(r, 2).Value = AppResources.Att_DateTime; ws1.Cell(r, 3).Value = AppResources.Att_BaseNo; ws1.Cell(r, 4).Value = AppResources.Col_Operator; ws1.Cell(r, 5).Value = AppResources.Col_Latitude; ws1.Cell(r, 6).Value = AppResources.Col_Longitude;
-                    for (int c = 1; c <= 6; c++) { ws1.Cell(r, c).Style.Font.Bold = true; ws1.Cell(r, c).Style.Fill.BackgroundColor = XLColor.FromHtml("#FF8C42"); ws1.Cell(r, c).Style.Font.FontColor = XLColor.White; }
-                    ws1.Cell(r, 1).Style.Font.FontColor = XLColor.White;
-                    ws1.Cell(r, 2).Style.Font.FontColor = XLColor.White;
-                    ws1.Cell(r, 3).Style.Font.FontColor = XLColor.White;
-                    ws1.Cell(r, 4).Style.Font.FontColor = XLColor.White;
-                    ws1.Cell(r, 5).Style.Font.FontColor = XLColor.White;
-                    ws1.Cell(r, 6).Style.Font.FontColor = XLColor.White;
-                    r++;
-
-                    foreach (var loc in analysis.TargetCdrLocations)
-                    {
-                        ws1.Cell(r, 1).Value = loc.SeqNo;
-                        ws1.Cell(r, 2).Value = loc.Time?.ToString("dd.MM.yyyy HH:mm:ss") ?? "";
-                        ws1.Cell(r, 3).Value = loc.BaseNumber ?? "";
-                        ws1.Cell(r, 4).Value = loc.Operator ?? "";
-                        // Coordinates are written as six-decimal text, so 41.0082 becomes
-                        // "41.008200" with the culture's separator. A missing value leaves the
-                        // cell empty.
-                        ws1.Cell(r, 5).Value = loc.Latitude.HasValue ? $"{loc.Latitude.Value:F6}" : "";
-                        ws1.Cell(r, 6).Value = loc.Longitude.HasValue ? $"{loc.Longitude.Value:F6}" : "";
-                        ApplyBorderStyle(ws1.Range(r, 1, r, 6));
-                        if (r % 2 == 0)
-                            ws1.Range(r, 1, r, 6).Style.Fill.BackgroundColor = XLColor.FromHtml("#FFF3E9");
-                        r++;
-                    }
-                }
-
-                // --- Rakip Konumları ---
-                if (analysis.DistanceToOpponents.Count > 0)
-                {
-                    r++;
-                    ws1.Cell(r, 1).Value = $"{AppResources.Status_CompetitorAccuracy} ({analysis.DistanceToOpponents.Count} {AppResources.Col_Records})";
-                    ws1.Cell(r, 1).Style.Font.Bold = true;
-                    r++;
-
-                    ws1.Cell(r, 1).Value = "#"; ws1.Cell(r, 2).Value = AppResources.Att_DateTime; ws1.Cell(r, 3).Value = AppResources.UI_TrackMap_Competitor; ws1.Cell(r, 4).Value = AppResources.App_Base; ws1.Cell(r, 5).Value = AppResources.UI_TrackMap_Competitor_Dist; ws1.Cell(r, 6).Value = $"{AppResources.Col_SaniyeFarki} (s)"; ws1.Cell(r, 7).Value = AppResources.UI_Speed_Kmh; ws1.Cell(r, 8).Value = AppResources.Col_Operator;
-                    for (int c = 1; c <= 8; c++) { ws1.Cell(r, c).Style.Font.Bold = true; ws1.Cell(r, c).Style.Fill.BackgroundColor = XLColor.FromHtml("#FF4444"); ws1.Cell(r, c).Style.Font.FontColor = XLColor.White; }
-                    for (int c = 1; c <= 8; c++)
-                        ws1.Cell(r, c).Style.Font.FontColor = XLColor.White;
-                    r++;
-
-                    // seq numbers opponents from 1 on its own, independent of the sheet row.
-                    int seq = 0;
-                    foreach (var opp in analysis.DistanceToOpponents)
-                    {
-                        seq++;
-                        ws1.Cell(r, 1).Value = seq;
-                        ws1.Cell(r, 2).Value = opp.Time?.ToString("dd.MM.yyyy HH:mm:ss") ?? "";
-                        // Only the last four characters of the opponent number are shown, so
-                        // "123456789" becomes "...6789". A number of four characters or fewer is
-                        // shown whole behind the "...". Number must be non-null, since Substring
-                        // is called on it directly.
-                        ws1.Cell(r, 3).Value = $"...{opp.Number.Substring((opp.Number.Length > 4 ? opp.Number.Length - 4 : 0))}";
-                        ws1.Cell(r, 4).Value = opp.BaseNumber ?? "";
-                        // The distance is interpolated with its unit, so the cell is text and
-                        // cannot be summed. Its decimal separator follows the current culture.
-                        ws1.Cell(r, 5).Value = $"{opp.DistanceKm} {AppResources.UI_Route_Km}";
-                        // The value is rounded to whole seconds with banker's rounding, so 12.5
-                        // gives "12s" and 13.5 gives "14s". The "s" suffix makes the cell text
-                        // rather than a number.
-                        ws1.Cell(r, 6).Value = $"{Math.Round((double)opp.TimeDiffSec, 0)}s";
-                        ws1.Cell(r, 7).Value = opp.EstSpeedKmH;
-                        // CDR kayıtlarından operatör bilgisi
-                        var oppCdr = analysis.OpponentRecords.FirstOrDefault(o => o.Number == opp.Number);
-                        ws1.Cell(r, 8).Value = oppCdr?.Operator ?? "—";
-                        ApplyBorderStyle(ws1.Range(r, 1, r, 8));
-                        if (r % 2 == 0)
-                            ws1.Range(r, 1, r, 8).Style.Fill.BackgroundColor = XLColor.FromHtml("#FFF0E6");
-                        r++;
-                    }
-                }
-
-                // The auto-fit runs once after every section is written, so each column fits its
-                // widest value from any section.
-                ws1.Columns().AdjustToContents();
-                wb.SaveAs(outputPath);
-                return outputPath;
-            });
+            // outputPath is the folder; the route workbook (ExcelExportService.3.cs) picks its
+            // own file name there and its full path is returned.
+            return await Task.Run(() => ExportRouteAnalysisInternal(analysis, outputPath));
         }
     }
     #endregion

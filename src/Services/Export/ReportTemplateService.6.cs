@@ -390,8 +390,8 @@ namespace GartaTro.UI.Services.Export
 
                 var locationParts = rs.Participants
                     .Select(p => BaseStationParser.FormatCityDistrictMahalle(
-                        !string.IsNullOrWhiteSpace(p.BaseStationCityName) ? p.BaseStationCityName : p.City,
-                        !string.IsNullOrWhiteSpace(p.BaseStationDistrictName) ? p.BaseStationDistrictName : p.District,
+                        p.City,
+                        p.District,
                         p.Mahalle))
                     .Where(l => !string.IsNullOrWhiteSpace(l) &&
                                 l.IndexOf(UiTextService.EmptyPlaceholder, StringComparison.OrdinalIgnoreCase) < 0 &&
@@ -624,6 +624,47 @@ namespace GartaTro.UI.Services.Export
                 gfx.DrawString(l, font, brush, r, center);
                 startY += lineH;
             }
+        }
+
+        /// <summary>
+        /// Header row of a drawn table: the cursor to draw on, the column titles and widths, and
+        /// the row's font, brushes, border and height.
+        /// </summary>
+        private struct PdfHeaderStyle
+        {
+            public PageCursor layout;
+            public XFont font;
+            public double[] columnWidths;
+            public string[] headers;
+            public double rowHeight;
+            public XSolidBrush fillBrush;
+            public XSolidBrush textBrush;
+            public XPen borderPen;
+        }
+
+        /// <summary>
+        /// The co-location table's header row; same fields as PdfHeaderStyle.
+        /// </summary>
+        private struct CoLocationTableContext
+        {
+            public PageCursor layout;
+            public XFont font;
+            public double[] columnWidths;
+            public string[] headers;
+            public double rowHeight;
+            public XSolidBrush fillBrush;
+            public XSolidBrush textBrush;
+            public XPen borderPen;
+        }
+
+        private static void DrawHeader(ref PdfHeaderStyle h)
+        {
+            DrawPdfTableHeader(ref h.layout, h.headers, h.columnWidths, h.font, h.fillBrush, h.textBrush, h.borderPen, h.rowHeight);
+        }
+
+        private static void DrawHeader(ref CoLocationTableContext h)
+        {
+            DrawPdfTableHeader(ref h.layout, h.headers, h.columnWidths, h.font, h.fillBrush, h.textBrush, h.borderPen, h.rowHeight);
         }
     }
 }

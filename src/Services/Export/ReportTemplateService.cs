@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Text.Json;
 using Serilog;
 using App.Strings;
+using GartaTro.UI.Helpers;
 using GartaTro.UI.Models.Analysis;
 using GartaTro.UI.Models.Reporting;
 
@@ -235,9 +236,13 @@ namespace GartaTro.UI.Services.Export
             // Run the CPU-bound OpenXML document creation on a background thread
             return await Task.Run(() =>
             {
-                var documentPath = outputPath;
-                // Create overwrites any existing file at outputPath. A failure while building is
-                // not caught here and surfaces through the returned task.
+                // outputPath is the chosen folder. The file is named after the court and case
+                // number, with "(1)", "(2)" added when that name is taken. A failure while
+                // building is not caught here and surfaces through the returned task.
+                var documentPath = ReportFileNameHelper.GetUniqueFilePath(outputPath, ReportFileNameHelper.GenerateFileName(
+                    string.IsNullOrWhiteSpace(clonedTemplate.CourtName) ? data.CourtName : clonedTemplate.CourtName,
+                    string.IsNullOrWhiteSpace(clonedTemplate.CaseNo) ? data.CaseNo : clonedTemplate.CaseNo,
+                    ".docx"));
                 using (var document = WordprocessingDocument.Create(documentPath, WordprocessingDocumentType.Document))
                 {
                     // Document Body Initialization
@@ -298,7 +303,7 @@ namespace GartaTro.UI.Services.Export
                     if (clonedTemplate.IncludeExecutiveSummary)
                     {
                         Log.Information(StringTable.CachedString676());
-                        AddExecutiveSummary(body, clonedTemplate, data.ForensicDetails);
+                        AddExecutiveSummary(body, clonedTemplate, data);
                     }
 
                     progress?.Report((StringTable.CachedString678(), 30));
@@ -315,8 +320,8 @@ namespace GartaTro.UI.Services.Export
                     // 4. Meta-Analysis
                     if (clonedTemplate.IncludePairwiseContacts)
                     {
-                        Log.Information(StringTable.CachedString680(), data.PairwiseStats.Count);
-                        AddPairwiseContactsSection(body, data.PairwiseStats, data.PairwiseDetails);
+                        Log.Information(StringTable.CachedString680(), data.PairwiseCommunications.Count);
+                        AddPairwiseContactsSection(body, data.PairwiseCommunications, data.DetailedPairwiseReports);
                     }
 
                     progress?.Report((StringTable.CachedString681(), 65));
@@ -338,8 +343,8 @@ namespace GartaTro.UI.Services.Export
 
                     if (clonedTemplate.IncludeCoLocation)
                     {
-                        Log.Information(StringTable.CachedString685(), data.CoLocations.Count);
-                        AddCoLocationsSection(body, data.CoLocations);
+                        Log.Information(StringTable.CachedString685(), data.CoLocationResults.Count);
+                        AddCoLocationsSection(body, data.CoLocationResults);
                     }
 
                     progress?.Report((StringTable.CachedString686(), 85));
@@ -348,7 +353,7 @@ namespace GartaTro.UI.Services.Export
                     if (clonedTemplate.IncludeConclusion)
                     {
                         Log.Information(StringTable.CachedString687());
-                        AddConclusionSection(body, clonedTemplate, data.ForensicDetails);
+                        AddConclusionSection(body, clonedTemplate, data);
                     }
 
                     // Word expects the body-level section properties as the last child of the
@@ -404,7 +409,11 @@ namespace GartaTro.UI.Services.Export
             // Run the CPU-bound PDF document creation on a background thread
             return await Task.Run(() =>
             {
-                var pdfPath = outputPath;
+                // outputPath is the chosen folder; the file is named as in the Word report.
+                var pdfPath = ReportFileNameHelper.GetUniqueFilePath(outputPath, ReportFileNameHelper.GenerateFileName(
+                    string.IsNullOrWhiteSpace(clonedTemplate.CourtName) ? data.CourtName : clonedTemplate.CourtName,
+                    string.IsNullOrWhiteSpace(clonedTemplate.CaseNo) ? data.CaseNo : clonedTemplate.CaseNo,
+                    ".pdf"));
 
                 using (var document = new PdfSharpCore.Pdf.PdfDocument())
                 {
@@ -451,7 +460,7 @@ namespace GartaTro.UI.Services.Export
                     // 4. Meta-Analysis
                     if (clonedTemplate.IncludePairwiseContacts)
                     {
-                        Log.Information(StringTable.CachedString958(), data.PairwiseStats.Count);
+                        Log.Information(StringTable.CachedString958(), data.PairwiseCommunications.Count);
                         generator.AddPairwiseContactsSection();
                     }
 
@@ -474,7 +483,7 @@ namespace GartaTro.UI.Services.Export
 
                     if (clonedTemplate.IncludeCoLocation)
                     {
-                        Log.Information(StringTable.CachedString963(), data.CoLocations.Count);
+                        Log.Information(StringTable.CachedString963(), data.CoLocationResults.Count);
                         generator.AddCoLocationsSection();
                     }
 

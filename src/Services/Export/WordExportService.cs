@@ -6,6 +6,7 @@ using GartaTro.UI.Models;
 using GartaTro.UI.Services.ContactAnalysis;
 using GartaTro.UI.Services.Graph;
 using Serilog;
+using System.IO;
 
 namespace GartaTro.UI.Services.Export;
 
