@@ -27,6 +27,11 @@ namespace GartaTro.UI.Services.Graph
         public double AverageCallDuration { get; set; }
         public List<ContactRelation> TopContacts { get; set; } = new();
         public double MaxIntensityScore { get; set; }
+        public int TotalInteractions => TotalCalls + TotalSms;
+        /// <summary>Days from the first to the last contact, both counted.</summary>
+        public int ActiveDaysCount { get; set; }
+        public double AverageInteractionsPerContact => TotalUniqueContacts == 0 ? 0 : (double)TotalInteractions / TotalUniqueContacts;
+        public int TotalCommunicationDuration => TotalDurationSeconds;
 
         // Formatlanmış süre
         public string TotalDurationFormatted =>

@@ -647,7 +647,10 @@ public partial class ContactAnalysisService
                 ? contacts.Sum(c => c.TotalDurationSeconds) / (double)contacts.Sum(c => c.TotalCallCount)
                 : 0,
             TopContacts = contacts.OrderByDescending(c => c.IntensityScore).Take(10).ToList(),
-            MaxIntensityScore = contacts.Any() ? contacts.Max(c => c.IntensityScore) : 0
+            MaxIntensityScore = contacts.Any() ? contacts.Max(c => c.IntensityScore) : 0,
+            ActiveDaysCount = contacts.Any(c => c.FirstContactDate.HasValue)
+                ? (int)(contacts.Max(c => c.LastContactDate ?? c.FirstContactDate)!.Value.Date - contacts.Min(c => c.FirstContactDate)!.Value.Date).TotalDays + 1
+                : 0
         };
     }
 
