@@ -49,4 +49,19 @@ public class ContactRelation
 
     /// <summary>Bu ilişkinin hangi dosyada/dosyalarda geçtiği</summary>
     public string FileName { get; set; }
+
+    /// <summary>Kaydın tipi (Gelen/Giden Arama, SMS …)</summary>
+    public string Relationship { get; set; }
+
+    /// <summary>Kaydın geldiği proje ve o projenin sorgulanan numarası</summary>
+    public int? ProjectId { get; set; }
+    public string? ProjectNumber { get; set; }
+
+    /// <summary>Boş ya da yer tutucu olmayan ilk ismi döndürür; hiçbiri yoksa null.</summary>
+    public static string FirstValidName(params string[] names) =>
+        names.FirstOrDefault(n => !GartaTro.UI.Services.ContactAnalysis.SubscriberLookupService.IsPlaceholderName(n))?.Trim();
+
+    /// <summary>İsmi bilinmeyen bir numara için gösterilecek ad.</summary>
+    public static string GetSubscriberNameFallback(string number) =>
+        string.IsNullOrWhiteSpace(number) ? null : "Kayıt Bulunamadı";
 }

@@ -114,8 +114,8 @@ namespace GartaTro.UI.Services.Graph
                     }
                 }
 
-                // Every project is loaded, whatever the project filter says. Records from any
-                // project can then be given their queried number and file type.
+                // Every project is loaded, whatever the project filter says. Nothing below reads
+                // the map yet.
                 batch.ProjectOwners = await dbContext.Projects.AsNoTracking()
                     .Select(p => new { p.Id, p.QueriedNumber, p.BaseFileType })
                     .ToDictionaryAsync(x => x.Id, x => (x.QueriedNumber, x.BaseFileType));
@@ -245,7 +245,7 @@ namespace GartaTro.UI.Services.Graph
                 // so equal intensities keep their grouping order.
                 var result = relationsGrouped
                     .Select(batch.BuildRelation)
-                    .OrderByDescending(r => r.Intensity)
+                    .OrderByDescending(r => r.IntensityScore)
                     .ToList();
                 Log.Information("[MSISDN-ANALIZ] Analiz tamamlandı: {Count} ilişki", result.Count);
                 return result;
@@ -258,5 +258,67 @@ namespace GartaTro.UI.Services.Graph
                 throw;
             }
         }
+
+        /// <summary>Parameters of one AnalyzeMsisdnAsync call, under the field names set at its start.</summary>
+        private sealed class AnalysisRequest
+        {
+            public ContactAnalysisService Service = null!;
+            public string SourceName = string.Empty;
+            public string? OwnerNumber, GroupKey;
+            public DateTime? MinDate, MaxDate;
+            public TimeSpan? MinTime, MaxTime;
+
+            // Same window as GetContactsForNumbersBatchAsync: inclusive whole days and inclusive
+            // times of day; a record whose date cannot be parsed is dropped.
+            public bool MatchesTimeFilter(CallLogRecord r)
+            {
+                var d = Service.ParseCallDate(r.CallDate);
+                return d.HasValue
+                    && (!MinDate.HasValue || d.Value.Date >= MinDate.Value.Date)
+                    && (!MaxDate.HasValue || d.Value.Date <= MaxDate.Value.Date)
+                    && (!MinTime.HasValue || d.Value.TimeOfDay >= MinTime.Value)
+                    && (!MaxTime.HasValue || d.Value.TimeOfDay <= MaxTime.Value);
+            }
+        }
+
+        /// <summary>What the steps of one AnalyzeMsisdnAsync call share.</summary>
+        private sealed class ContactQueryBatch
+        {
+            public AnalysisRequest DateFilter = null!;
+            public List<string> PhoneNumbers = new();
+            public List<int>? ProjectIds;
+            public Dictionary<string, string> AliasMap = new();
+            public string OwnerNumber = string.Empty;
+            public string? FileType;
+            public Dictionary<int, (string? QueriedNumber, string? BaseFileType)> ProjectOwners = new();
+
+            public CallLogRecord BuildCallRecord(ContactRow<int?, string, string, string, string, string, string, string, string> r) => ToRecord(r, false);
+            public CallLogRecord BuildSmsRecord(ContactRow<int?, string, string, string, string, string, string, string, string> r) => ToRecord(r, true);
+
+            // A row names only its other side, so where the line is that other side the name and
+            // identity are the line's own and are dropped.
+            private CallLogRecord ToRecord(ContactRow<int?, string, string, string, string, string, string, string, string> r, bool isSms)
+            {
+                bool own = NormalizeNumber(r.PhoneNumber) == OwnerNumber;
+                return new CallLogRecord
+                {
+                    PhoneNumber = r.PhoneNumber ?? string.Empty, OtherNumber = r.OtherNumber ?? string.Empty,
+                    OtherFullName = own ? r.OtherFullName : null, OtherIdentityNo = own ? r.OtherIdentityNo : null,
+                    CallDate = r.CallDate, Duration = r.Duration, Type = r.Type, IsSms = isSms, FileName = r.FileName
+                };
+            }
+
+            // The counterpart is the normalised side that is not the line.
+            public string ResolveCounterpart(CallLogRecord r) => NormalizeNumber(NormalizeNumber(r.PhoneNumber) == OwnerNumber ? r.OtherNumber : r.PhoneNumber);
+
+            public bool HasCounterpart(CallLogRecord r) => ResolveCounterpart(r) is { Length: > 0 } k && k != OwnerNumber;
+
+            public ContactRelation BuildRelation(IGrouping<string, CallLogRecord> g) =>
+                DateFilter.Service.BuildContactRelation(OwnerNumber, g.Key, g.ToList(), DateFilter.GroupKey, AliasMap, FileType);
+        }
     }
+
+    /// <summary>One record row as the queries above read it; stands in for an anonymous type.</summary>
+    public sealed record ContactRow<T1, T2, T3, T4, T5, T6, T7, T8, T9>(
+        T1 ProjectId, T2 PhoneNumber, T3 OtherNumber, T4 OtherFullName, T5 OtherIdentityNo, T6 CallDate, T7 Duration, T8 Type, T9 FileName);
 }

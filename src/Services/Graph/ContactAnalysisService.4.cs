@@ -213,15 +213,15 @@ namespace GartaTro.UI.Services.Graph
                     var onlyCdrs = pendingRows.Where(c => (c.PhoneNumber != null && ExcludedNumbers.Contains(c.PhoneNumber)) || (c.OtherNumber != null && ExcludedNumbers.Contains(c.OtherNumber)))
                         .Select(c => new ContactRelation
                         {
-                            PhoneNumber = c.PhoneNumber,
-                            OtherNumber = c.OtherNumber,
-                            OtherPerson = ContactRelation.FirstValidName(c.OtherFullName, ContactRelation.GetSubscriberNameFallback(c.OtherNumber)),
-                            CallCount = 1,
-                            TotalDuration = ParseDuration(c.Duration),
-                            FirstContact = c.CallDate,
-                            LastContact = c.CallDate,
+                            SourcePhoneNumber = c.PhoneNumber,
+                            TargetPhoneNumber = c.OtherNumber,
+                            TargetFullName = ContactRelation.FirstValidName(c.OtherFullName, ContactRelation.GetSubscriberNameFallback(c.OtherNumber)),
+                            TotalCallCount = 1,
+                            TotalDurationSeconds = (int)ParseDuration(c.Duration),
+                            FirstContactDate = ParseCallDate(c.CallDate),
+                            LastContactDate = ParseCallDate(c.CallDate),
                             Relationship = c.Type ?? "CDR",
-                            IdentityNo = c.OtherIdentityNo,
+                            TargetIdentityNo = c.OtherIdentityNo,
                             ProjectId = c.ProjectId,
                             ProjectNumber = c.ProjectId != null && ProjectOwnerMap.TryGetValue(c.ProjectId.Value, out var pData1) && !string.Equals(pData1.QueriedNumber, "temp", StringComparison.OrdinalIgnoreCase)
                                                                 ? pData1.QueriedNumber
@@ -232,15 +232,15 @@ namespace GartaTro.UI.Services.Graph
                     var onlySms = rows.Where(c => (c.PhoneNumber != null && ExcludedNumbers.Contains(c.PhoneNumber)) || (c.OtherNumber != null && ExcludedNumbers.Contains(c.OtherNumber)))
                         .Select(c => new ContactRelation
                         {
-                            PhoneNumber = c.PhoneNumber,
-                            OtherNumber = c.OtherNumber,
-                            OtherPerson = ContactRelation.FirstValidName(c.OtherFullName, ContactRelation.GetSubscriberNameFallback(c.OtherNumber)),
-                            CallCount = 1,
-                            TotalDuration = ParseDuration(c.Duration),
-                            FirstContact = c.MessageDate,
-                            LastContact = c.MessageDate,
+                            SourcePhoneNumber = c.PhoneNumber,
+                            TargetPhoneNumber = c.OtherNumber,
+                            TargetFullName = ContactRelation.FirstValidName(c.OtherFullName, ContactRelation.GetSubscriberNameFallback(c.OtherNumber)),
+                            SmsCount = 1,
+                            TotalDurationSeconds = (int)ParseDuration(c.Duration),
+                            FirstContactDate = ParseCallDate(c.MessageDate),
+                            LastContactDate = ParseCallDate(c.MessageDate),
                             Relationship = c.Type ?? "SMS",
-                            IdentityNo = c.OtherIdentityNo,
+                            TargetIdentityNo = c.OtherIdentityNo,
                             ProjectId = c.ProjectId,
                             ProjectNumber = c.ProjectId != null && ProjectOwnerMap.TryGetValue(c.ProjectId.Value, out var pData2) && !string.Equals(pData2.QueriedNumber, "temp", StringComparison.OrdinalIgnoreCase)
                                                                 ? pData2.QueriedNumber
@@ -266,8 +266,8 @@ namespace GartaTro.UI.Services.Graph
                     // the normalized form, so differently formatted spellings of the same
                     // counterpart land in one group.
                     var grouped = combined
-                        .Where(c => !string.IsNullOrEmpty(c.OtherNumber))
-                        .GroupBy(c => NormalizeNumber(c.OtherNumber))
+                        .Where(c => !string.IsNullOrEmpty(c.TargetPhoneNumber))
+                        .GroupBy(c => NormalizeNumber(c.TargetPhoneNumber))
                         .ToList();
 
                     string? TargetFileType;
@@ -276,12 +276,13 @@ namespace GartaTro.UI.Services.Graph
                         AliasLookup.TryGetValue(SourceKey, out TargetFileType);
 
                     // Each counterpart collapses to a single representative row, the one with the
-                    // longest parsed duration. Its CallCount stays 1 and its dates are that row's
+                    // longest parsed duration. Its count stays 1 and its dates are that row's
                     // alone, so nothing here sums counts or durations across the group.
-                    var contactRelations = grouped.Select(group => group.OrderByDescending(c => c.TotalDuration).First()).ToList();
-                    // The final order is by CommunicationScore, highest first.
+                    var contactRelations = grouped.Select(group => group.OrderByDescending(c => c.TotalDurationSeconds).First()).ToList();
+                    // The final order is by IntensityScore, highest first. Nothing above sets it, so
+                    // every score is 0 and the grouping order stays.
                     relationsByNumber[SourceKey] = contactRelations
-                        .OrderByDescending(c => c.CommunicationScore)
+                        .OrderByDescending(c => c.IntensityScore)
                         .ToList();
                 }
                 return relationsByNumber;
@@ -293,16 +294,16 @@ namespace GartaTro.UI.Services.Graph
                 throw;
             }
 
-            // The date filter reads FirstContact only, and each row has FirstContact equal to
-            // LastContact at this point. An unparseable date excludes the row whenever any bound
+            // The date filter reads FirstContactDate only, and each row has it equal to
+            // LastContactDate at this point. An unparseable date excludes the row whenever any bound
             // is set. Date bounds compare calendar days inclusively, and time bounds compare time
             // of day on every day. For example, StartTime 22:00 with EndTime 06:00 rejects every
             // row.
             bool MatchesDateFilter(ContactRelation relation)
             {
-                // DateTime.TryParse uses the current culture, so how stored date strings parse
-                // depends on the machine's regional settings.
-                if (!DateTime.TryParse(relation.FirstContact, out DateTime date))
+                // ParseCallDate falls back to the current culture, so how stored date strings
+                // parse may depend on the machine's regional settings.
+                if (relation.FirstContactDate is not DateTime date)
                     return false;
                 if (StartDate.HasValue && date.Date < StartDate.Value.Date)
                     return false;
