@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Windows;
+using GartaTro.UI.Helpers;
 using GartaTro.UI.Services;
 using GartaTro.UI.Services.Activation;
 using GartaTro.UI.Services.Analysis;
@@ -9,7 +10,10 @@ using GartaTro.UI.Services.ContactAnalysis;
 using GartaTro.UI.Services.Excel;
 using GartaTro.UI.Services.FileOrganization;
 using GartaTro.UI.Services.Security;
+using GartaTro.UI.Services.Export;
 using GartaTro.UI.Services.Update;
+using GartaTro.UI.ViewModels;
+using GartaTro.UI.Views;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
@@ -45,9 +49,11 @@ public partial class App : Application
         _singleInstanceMutex = null;
     }
 
-    protected override void OnStartup(StartupEventArgs e)
+    protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        // Etkinleştirme penceresi kapanınca uygulama kendiliğinden kapanmasın.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
         var logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GartaTro", "Logs");
         Log.Logger = new LoggerConfiguration()
@@ -89,6 +95,65 @@ public partial class App : Application
             db.Database.EnsureCreated();
             DatabaseSchemaUpdater.EnsureSchemaUpToDate(db);
         }
+
+        if (!await PassLicenceGateAsync())
+        {
+            Shutdown();
+            return;
+        }
+
+        var mainWindow = _services.GetRequiredService<MainWindow>();
+        MainWindow = mainWindow;
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
+        mainWindow.Show();
+        ShortcutHelper.EnsureDesktopShortcut();
+
+        _ = CheckForUpdatesAsync();
+    }
+
+    /// <summary>
+    /// Kayıtlı lisans ve çevrimiçi kontrol; geçersizse etkinleştirme penceresi açılır ve yalnız
+    /// etkinleştirme başarılı olursa devam edilir.
+    /// </summary>
+    private static async Task<bool> PassLicenceGateAsync()
+    {
+        try
+        {
+            var (isValid, message) = await _services!.GetRequiredService<ActivationManager>().CheckActivationAsync();
+            if (isValid)
+            {
+                if (!string.IsNullOrWhiteSpace(message)) Log.Information("Lisans: {Message}", message);
+                return true;
+            }
+
+            Log.Warning("Lisans geçersiz: {Message}", message);
+            MessageBox.Show(message, "Lisans", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return _services.GetRequiredService<ActivationWindow>().ShowDialog() == true;
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "Lisans kontrolü yapılamadı");
+            MessageBox.Show("Lisans kontrolü yapılamadı: " + ex.Message, "Lisans", MessageBoxButton.OK, MessageBoxImage.Error);
+            return false;
+        }
+    }
+
+    private async Task CheckForUpdatesAsync()
+    {
+        if (!ApiConfiguration.CheckUpdatesOnStartup) return;
+        try
+        {
+            var updateManager = _services!.GetRequiredService<IUpdateManager>();
+            var response = await updateManager.CheckForUpdatesAsync();
+            if (response.Data?.UpdateAvailable == true && response.Data.LatestVersion != null)
+            {
+                new UpdateDialog(response.Data.LatestVersion, updateManager) { Owner = MainWindow }.ShowDialog();
+            }
+        }
+        catch (Exception ex)
+        {
+            Log.Warning(ex, "Güncelleme kontrolü yapılamadı");
+        }
     }
 
     private static void ConfigureServices(IServiceCollection services, string connectionString)
@@ -123,6 +188,39 @@ public partial class App : Application
         services.AddTransient<ISubscriberRouteAnalysisService, SubscriberRouteAnalysisService>();
         services.AddTransient<CollectiveAnalysisService>();
         services.AddTransient<CourtRecordParserService>();
+        services.AddTransient<ExcelExportService>();
+        services.AddTransient<WordExportService>();
+        services.AddTransient<ReportTemplateService>();
+
+        services.AddTransient<MainViewModel>();
+        services.AddTransient<ActivationViewModel>();
+        services.AddTransient<ImportViewModel>();
+        services.AddTransient<SettingsViewModel>();
+        services.AddTransient<ProjectManagementViewModel>();
+        services.AddTransient<SubscriberQueryViewModel>();
+        services.AddTransient<ExportViewModel>();
+        services.AddTransient<ContactAnalysisViewModel>();
+        services.AddTransient<SharedImeiViewModel>();
+        services.AddTransient<NetworkContactViewModel>();
+        services.AddTransient<CoLocationViewModel>();
+        services.AddTransient<GeoMapViewModel>();
+        services.AddTransient<SubscriberQuickToolViewModel>();
+        services.AddTransient<ImeiTimelineViewModel>();
+
+        services.AddTransient<MainWindow>();
+        services.AddTransient<ActivationWindow>();
+        services.AddTransient<ImportWindow>();
+        services.AddTransient<SettingsWindow>();
+        services.AddTransient<SubscriberQueryWindow>();
+        services.AddTransient<ExportWindow>();
+        services.AddTransient<SubscriberQuickToolWindow>();
+        services.AddTransient<ContactAnalysisWindow>();
+        services.AddTransient<SharedImeiWindow>();
+        services.AddTransient<NetworkContactWindow>();
+        services.AddTransient<CoLocationWindow>();
+        services.AddTransient<GeoMapWindow>();
+        services.AddTransient<ImeiTimelineWindow>();
+        services.AddTransient<ProjectManagementWindow>();
     }
 
     protected override void OnExit(ExitEventArgs e)
