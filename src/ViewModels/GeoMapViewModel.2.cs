@@ -420,8 +420,8 @@ namespace GartaTro.UI.ViewModels
                 // them falls back to "Tümü".
                 string commFilter = "Tümü";
                 if (SelectedCommunicationType.StartsWith("Tümü", StringComparison.OrdinalIgnoreCase)) commFilter = "Tümü";
-                else if (SelectedCommunicationType.Contains("GSM", StringComparison.OrdinalIgnoreCase)) commFilter = "GSM";
-                else if (SelectedCommunicationType.Contains("GPRS", StringComparison.OrdinalIgnoreCase)) commFilter = "GPRS";
+                else if (SelectedCommunicationType.Contains("GSM", StringComparison.OrdinalIgnoreCase)) commFilter = "SesliAramalar";
+                else if (SelectedCommunicationType.Contains("GPRS", StringComparison.OrdinalIgnoreCase)) commFilter = "InternetGprs";
                 else if (SelectedCommunicationType.Contains("SMS", StringComparison.OrdinalIgnoreCase)) commFilter = "SMS";
 
                 // ASENKRON HESAPLAMA

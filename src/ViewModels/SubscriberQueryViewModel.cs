@@ -296,9 +296,28 @@ namespace GartaTro.UI.ViewModels
             OpenTabs.Add(tabItem);
             SelectedTab = tabItem;
 
-            // Nothing is awaited. This line only keeps the async signature for the generated
-            // command.
-            await Task.CompletedTask;
+            // Kayıtlar zaman çizelgesi servisinden kronolojik olarak yüklenir; global tarih
+            // filtresi açıksa onun sınırlarıyla, değilse tüm tarihler (default = sınırsız).
+            if (_timelineService == null) return;
+            try
+            {
+                tabItem.IsLoading = true;
+                var result = await _timelineService.GetTimelineRecordsAsync(CurrentProjectName ?? "",
+                    IsDateFilterEnabled && StartDate.HasValue ? StartDate.Value.Date.Add(ParseTimeText(StartTimeText) ?? TimeSpan.Zero) : default,
+                    IsDateFilterEnabled && EndDate.HasValue ? EndDate.Value.Date.Add(ParseTimeText(EndTimeText)?.Add(TimeSpan.FromSeconds(59)) ?? TimeSpan.Zero) : default,
+                    0, null, phoneNumbers);
+                tabItem.TimelineRecords = new ObservableCollection<Models.Analysis.TimelineRecord>(result.Records);
+                tabItem.NoResultsFound = result.Records.Count == 0;
+            }
+            catch (Exception ex)
+            {
+                StatusMessage = $"Zaman çizelgesi yüklenirken hata oluştu: {ex.Message}";
+                Log.Error(ex, "Zaman çizelgesi yükleme hatası");
+            }
+            finally
+            {
+                tabItem.IsLoading = false;
+            }
         }
 
         #endregion

@@ -55,6 +55,9 @@ public partial class SubscriberTabItem : ObservableObject
     private ObservableCollection<SameNameSubscriber> _sameNameSubscribers = [];
 
     [ObservableProperty]
+    private ObservableCollection<Models.Analysis.TimelineRecord> _timelineRecords = [];
+
+    [ObservableProperty]
     private bool _isCommonContactsTab;
 
     [ObservableProperty]

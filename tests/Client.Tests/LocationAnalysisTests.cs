@@ -117,6 +117,25 @@ public sealed class LocationAnalysisTests : IDisposable
     }
 
     [Fact]
+    public async Task GeoAnalysis_CommunicationFilter_TakesTheKeysGeoMapViewModelSends()
+    {
+        using (var ctx = _db.Create())
+        {
+            ctx.InternetGprs.Add(Stored(ExcelEntityMapper.MapToInternetGprsRecord(new Dictionary<string, object>
+                { ["NUMARA"] = A, ["TİP"] = "GPRS", ["TARİH"] = "08.03.2024 12:00:00", ["BAZ"] = KadikoyNear }, "a.xlsx", 1)!));
+            ctx.SaveChanges();
+        }
+        IGeoTrajectoryService geo = new GeoTrajectoryService(_db.Factory, new CoLocationAnalysisService(_db.Factory));
+        async Task<string[]> Bases(string key) => (await geo.GetGeoAnalysisAsync(new List<string> { A }, Start, End, 60, 500, key, false,
+            Project, null, null, null, null)).UniqueBases.Select(b => b.BaseNumber).OrderBy(b => b, StringComparer.Ordinal).ToArray();
+
+        // "Sadece GSM Çağrıları" → "SesliAramalar", "Sadece Mobil İnternet (GPRS)" → "InternetGprs".
+        Assert.Equal(new[] { Kadikoy, Cankaya }, await Bases("SesliAramalar"));
+        Assert.Equal(new[] { KadikoyNear }, await Bases("InternetGprs"));
+        Assert.Equal(3, (await Bases("Tümü")).Length);
+    }
+
+    [Fact]
     public async Task NetworkContact_CountsCallsAndMessagesBetweenListedNumbers()
     {
         using (var ctx = _db.Create())

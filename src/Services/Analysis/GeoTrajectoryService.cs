@@ -292,9 +292,9 @@ public class GeoTrajectoryService : IGeoTrajectoryService
                 // A duration that is missing or not numeric counts as 0 seconds.
                 int dur = int.TryParse(t.Duration, out var parsedDuration) ? parsedDuration : 0;
                 bool isData = !string.IsNullOrEmpty(t.Type) && t.Type.Contains("Internet", StringComparison.OrdinalIgnoreCase) || !string.IsNullOrEmpty(t.Type) && t.Type.Contains("GPRS", StringComparison.OrdinalIgnoreCase);
-                if (!(communicationFilter == "SesliAramalar") || isData)
+                if (!(communicationFilter == "SesliAramalar") || !isData)
                 {
-                    if (!(communicationFilter == "Sesli Ki Internet") || !isData)
+                    if (!(communicationFilter == "Sesli Ki Internet") || isData)
                     {
                         logs.Add(new CallRecord
                         {
