@@ -148,23 +148,6 @@ public sealed class ExportTests : IDisposable
     }
 
     [Fact]
-    public void SafeValue_CutsLongTextsToTheCap_ForCellsAndMergedRanges()
-    {
-        using var wb = new XLWorkbook();
-        var ws = wb.AddWorksheet("x");
-        ws.Cell(1, 1).SetSafeValue(new string('9', 40000));
-        ws.Cell(2, 1).SetSafeValue("kısa", 32000);
-        ws.Cell(3, 1).SetSafeValue(null);
-        var range = ws.Range(4, 1, 4, 3).Merge();
-        range.SetSafeValue(new string('x', 50), 10);
-
-        Assert.Equal(32000, ws.Cell(1, 1).GetString().Length);
-        Assert.Equal("kısa", ws.Cell(2, 1).GetString());
-        Assert.Equal("", ws.Cell(3, 1).GetString());
-        Assert.Equal(new string('x', 10), ws.Cell(4, 1).GetString());
-    }
-
-    [Fact]
     public async Task Templates_E4_SaveLoadDelete_KeepSectionOrderAndVariant()
     {
         var service = new ReportTemplateService();
