@@ -350,7 +350,7 @@ namespace GartaTro.UI.Services.Export
                 wf[i] = rel[i] / totalRel * a.ContentWidth;
 
             double headerHeight = 22;
-            var header = new CoLocationTableContext
+            var header = new PdfHeaderStyle
             {
                 layout = a,
                 headers = h,
@@ -642,27 +642,7 @@ namespace GartaTro.UI.Services.Export
             public XPen borderPen;
         }
 
-        /// <summary>
-        /// The co-location table's header row; same fields as PdfHeaderStyle.
-        /// </summary>
-        private struct CoLocationTableContext
-        {
-            public PageCursor layout;
-            public XFont font;
-            public double[] columnWidths;
-            public string[] headers;
-            public double rowHeight;
-            public XSolidBrush fillBrush;
-            public XSolidBrush textBrush;
-            public XPen borderPen;
-        }
-
         private static void DrawHeader(ref PdfHeaderStyle h)
-        {
-            DrawPdfTableHeader(ref h.layout, h.headers, h.columnWidths, h.font, h.fillBrush, h.textBrush, h.borderPen, h.rowHeight);
-        }
-
-        private static void DrawHeader(ref CoLocationTableContext h)
         {
             DrawPdfTableHeader(ref h.layout, h.headers, h.columnWidths, h.font, h.fillBrush, h.textBrush, h.borderPen, h.rowHeight);
         }
