@@ -23,23 +23,6 @@ public static class ApiConfiguration
     public static string ApiKey { get; set; } = Security.DatabaseSecurityService.GetProtectedApiKey();
 
     /// <summary>
-    /// Sınıf ilk kullanıldığında (başlangıçta, ApiClient ve UpdateManager oluşturulurken) çalışır.
-    /// HTS_API_URL ortam değişkeni varsa API o adrese (ör. bu makinedeki yedek sunucu,
-    /// http://127.0.0.1:5080/api/v1) yönlenir ve anahtar HTS_API_KEY'den gelir (yoksa anahtar gönderilmez).
-    /// </summary>
-    static ApiConfiguration() => LoadFromEnvironment();
-
-    public static void LoadFromEnvironment()
-    {
-        var baseUrl = Environment.GetEnvironmentVariable("HTS_API_URL");
-        if (string.IsNullOrWhiteSpace(baseUrl))
-            return;
-
-        BaseUrl = baseUrl;
-        ApiKey = Environment.GetEnvironmentVariable("HTS_API_KEY") ?? string.Empty;
-    }
-
-    /// <summary>
     /// Ürün identifier
     /// </summary>
     public static string ProductSlug { get; set; } = "hts-analiz";

@@ -12,13 +12,16 @@ namespace GartaTro.UI.Tests;
 
 /// <summary>
 /// Licence gate, activation and update check against the web API stand-in (stubs/WebApi), started
-/// here on a free port and reached through the HTS_API_URL setting. The licence file goes to a temp
+/// here on 127.0.0.1 on a free port; the test points ApiConfiguration.BaseUrl/ApiKey at it and puts the
+/// old values back afterwards. The licence file goes to a temp
 /// folder (ApplicationData follows XDG_CONFIG_HOME on Linux).
 /// </summary>
 public sealed class LicenceUpdateTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), $"hts-api-{Guid.NewGuid():N}");
     private readonly StandInServer _server;
+    private readonly string _oldBaseUrl = ApiConfiguration.BaseUrl;
+    private readonly string _oldApiKey = ApiConfiguration.ApiKey;
 
     public LicenceUpdateTests()
     {
@@ -29,14 +32,15 @@ public sealed class LicenceUpdateTests : IDisposable
         probe.Stop();
         _server = new StandInServer(port, Path.Combine(_root, "releases"));
 
-        Environment.SetEnvironmentVariable("HTS_API_URL", _server.BaseAddress + "/api/v1");
-        Environment.SetEnvironmentVariable("HTS_API_KEY", "local-test-key");
-        ApiConfiguration.LoadFromEnvironment();
+        ApiConfiguration.BaseUrl = _server.BaseAddress + "/api/v1";
+        ApiConfiguration.ApiKey = "local-test-key";
         Assert.StartsWith(_root, ApiConfiguration.ActivationFilePath);
     }
 
     public void Dispose()
     {
+        ApiConfiguration.BaseUrl = _oldBaseUrl;
+        ApiConfiguration.ApiKey = _oldApiKey;
         _server.Dispose();
         Directory.Delete(_root, true);
     }
