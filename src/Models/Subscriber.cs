@@ -37,10 +37,9 @@ public class Subscriber
     [MaxLength(100)]
     public string? Status { get; set; }
 
-    [Required]
     [Column("numara")]
     [MaxLength(20)]
-    public string PhoneNumber { get; set; } = string.Empty;
+    public string? PhoneNumber { get; set; } = string.Empty;
 
     [Column("ad")]
     [MaxLength(100)]

@@ -1025,6 +1025,7 @@ public partial class ImportViewModel : ObservableObject
                     if (result.TableStatistics.TryGetValue("GSM_GORUSME", out var gsmCnt)) SummaryGsmCount += gsmCnt;
                     if (result.TableStatistics.TryGetValue("ABONE_BILGILERI", out var subCnt)) SummarySubscriberCount += subCnt;
                     if (result.TableStatistics.TryGetValue("MESAJ", out var msgCnt)) SummaryMessageCount += msgCnt;
+                    SummaryOtherCount += result.TableStatistics.Where(t => t.Key is not ("GSM_GORUSME" or "ABONE_BILGILERI" or "MESAJ")).Sum(t => t.Value);
                 }
                 catch (Exception ex)
                 {

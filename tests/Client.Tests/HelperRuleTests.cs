@@ -77,6 +77,12 @@ public class HelperRuleTests
         Assert.Equal("KADIKÖY", info.District);
         Assert.Equal(40.9877, info.Lat!.Value, 4);
 
+        // The "opr:" format names its place before the operator.
+        info = BaseStationParser.ParseBaseStationInfo("27432 - (MASB_MASB_01) SAMSUN/ATAKUM - (35.192606, 41.757356) - opr:HUAWEI");
+        Assert.Equal(("27432", "SAMSUN", "ATAKUM"), (info.NodeNo, info.City, info.District));
+        info = BaseStationParser.ParseBaseStationInfo("27432 - SAMSUN ATAKUM Cumhuriyet Mah. 41.3356, 36.2669");
+        Assert.Equal(("27432", "SAMSUN", "ATAKUM"), (info.NodeNo, info.City, info.District));
+
         var (text, lat, lon) = BaseStationParser.ExtractCoordinates("KASTAMONU MERKEZ 41.2711064, 33.7692487");
         Assert.Equal("KASTAMONU MERKEZ", text);
         Assert.Equal(41.2711064, lat!.Value, 6);

@@ -112,6 +112,28 @@ public sealed class ImportTests : IDisposable
     }
 
     [Fact]
+    public async Task Import_LandlineSubscriber_IsKept_WithItsNumberCleared()
+    {
+        using var db = new TestDb();
+        var path = WriteHts("HTS_3122223344.xlsx", "İletişimin Tespiti",
+            ("ABONE BİLGİLERİ", new[] { "NUMARA", "DURUM", "AD", "SOYAD", "TC KİMLİK NO" },
+                new[] { new[] { "3122223344", "AKTİF", "AYŞE", "KAYA", "10987654321" } }),
+            ("GSM GÖRÜŞME SORGU SONUÇLARI", new[] { "SIRA NO", "NUMARA", "TİP", "DİĞER NUMARA", "TARİH", "SÜRE", "BAZ" },
+                new[] { new[] { "1", "3122223344", "ARAMA", "5334445566", "05.01.2024 10:15:00", "65", Base } }));
+        var service = new ExcelImportService(db.Factory, new ExcelReaderService());
+
+        var result = await service.ImportFileAsync(path, "DOSYA-2", null, CancellationToken.None, isProjectPreCleaned: false);
+        await using (var enrichDb = await db.Factory.CreateDbContextAsync())
+            await ExcelImportService.CleanAndEnrichProjectAsync(enrichDb, "DOSYA-2", CancellationToken.None);
+
+        Assert.Equal(1, result.TableStatistics["GSM_GORUSME"]);
+        await using var read = db.Create();
+        var subscriber = await read.Subscribers.SingleAsync();
+        Assert.Equal(("AYŞE", null), (subscriber.Name, subscriber.PhoneNumber));
+        Assert.Equal(1, await read.GsmCalls.CountAsync());
+    }
+
+    [Fact]
     public async Task Import_RefusedOrCancelledFile_LeavesNoRecords()
     {
         using var db = new TestDb();

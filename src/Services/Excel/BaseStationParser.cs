@@ -102,20 +102,21 @@ namespace GartaTro.UI.Services.Excel
                     // HUAWEI İndeks Formatı: "27432 - (MASB_MASB_01) SAMSUN/ATAKUM - (35.192606, 41.757356) - opr:HUAWEI"
                     int sepIdx = trimmedRaw.IndexOf(" - opr:", StringComparison.OrdinalIgnoreCase);
                     var firstPart = trimmedRaw.Substring(0, sepIdx).Trim();
-                    // 7 is the length of " - opr:", so afterOpr starts right after the colon.
-                    var afterOpr = trimmedRaw.Substring(sepIdx + 7);
+                    // The location stands before " - opr:", after the base number's own " - ".
+                    var beforeOpr = firstPart;
                     
-                    int nextDashIdx = afterOpr.IndexOf(" - ", StringComparison.Ordinal);
+                    int nextDashIdx = beforeOpr.IndexOf(" - ", StringComparison.Ordinal);
                     string locationPart = null;
                     
                     if (nextDashIdx >= 0)
                     {
-                        locationPart = afterOpr.Substring(nextDashIdx + 3).Trim();
+                        locationPart = beforeOpr.Substring(nextDashIdx + 3).Trim();
+                        firstPart = beforeOpr.Substring(0, nextDashIdx).Trim();
                     }
                     else
                     {
-                        var closingParen = afterOpr.IndexOf(')');
-                        locationPart = closingParen >= 0 ? afterOpr.Substring(closingParen + 1).Trim() : afterOpr.Trim();
+                        var closingParen = beforeOpr.IndexOf(')');
+                        locationPart = closingParen >= 0 ? beforeOpr.Substring(closingParen + 1).Trim() : beforeOpr.Trim();
                     }
 
                     var result = ParseLocationPart(firstPart, locationPart);
