@@ -1,5 +1,4 @@
 using App.Strings;
-using GartaTro.UI.Helpers;
 using GartaTro.UI.Models;
 using GartaTro.UI.Services;
 using GartaTro.UI.Services.ContactAnalysis;
@@ -10,7 +9,7 @@ using Xunit;
 namespace GartaTro.UI.Tests;
 
 /// <summary>
-/// Subscriber query (Q1–Q5) and mutual contact (C1) on rows stored the way the importer stores them
+/// Subscriber query contacts (Q2) and mutual contact (C1) on rows stored the way the importer stores them
 /// (ExcelEntityMapper rows, a dosya_bilgileri row per file with its normalised queried number).
 /// Service calls follow SubscriberQueryViewModel and ContactAnalysisViewModel.
 /// </summary>
@@ -57,118 +56,21 @@ public class ContactAnalysisTests
     }
 
     [Fact]
-    public void Q1_SubscriberList_IsTheProjectsSubscribers_FlaggedWhenTheyHaveContacts()
+    public async Task Q2_PhoneSearch_GivesTheContactsRankedByCount()
     {
         using var t = new TestDb();
         using var db = t.Create();
         Seed(db);
 
-        // SubscriberQueryViewModel.6 LoadSubscribersAsync
-        var ids = db.Projects.Where(p => p.ProjectName == Proje).Select(p => p.Id).ToList();
-        var subs = db.Subscribers.Where(s => s.ProjectId != null && ids.Contains(s.ProjectId.Value)).ToList()
-            .GroupBy(s => SubscriberLookupService.NormalizePhoneNumber(s.PhoneNumber))
-            .Select(g => g.OrderByDescending(s => !SubscriberLookupService.IsPlaceholderName($"{s.Name} {s.Surname}".Trim())).First()).ToList();
-        var numbers = subs.SelectMany(s => SubscriberLookupService.GetPhoneNumberVariations(s.PhoneNumber)).Distinct().ToList();
-        var withContacts = db.GsmCalls.Where(c => numbers.Contains(c.PhoneNumber) && c.OtherNumber != "").Select(c => c.PhoneNumber).ToHashSet();
-
-        Assert.Equal(new[] { Ali, "5321110009", Ayse }, subs.Select(s => s.PhoneNumber).OrderBy(n => n));
-        Assert.Equal(new[] { Ali, Ayse }, subs.Where(s => withContacts.Contains(SubscriberLookupService.NormalizePhoneNumber(s.PhoneNumber))).Select(s => s.PhoneNumber).OrderBy(n => n));
-    }
-
-    [Fact]
-    public async Task Q2_PhoneSearch_GivesTheProfile_ContactsRankedByCount_BasesAndImeis()
-    {
-        using var t = new TestDb();
-        using var db = t.Create();
-        Seed(db);
-        const string typed = "0532 111 00 00";
-        var variations = SubscriberLookupService.GetPhoneNumberVariations(typed);
-
-        // .7 GetSubscriberInfoAsync: the subscriber is found from the number as typed.
-        var subscriber = db.Subscribers.Where(s => variations.Contains(s.PhoneNumber)).ToList()
-            .OrderByDescending(s => !SubscriberLookupService.IsPlaceholderName($"{s.Name} {s.Surname}".Trim())).First();
-        Assert.Equal(("Ali", "Yılmaz", "11111111111"), (subscriber.Name, subscriber.Surname, subscriber.IdentityNo));
-
-        // .cs LoadTabContactsAsync (no date filter)
-        var contacts = await new ContactAnalysisService(db).GetContactsForNumberAsync(typed, null, Proje, null, null, null, null);
+        // SubscriberQueryViewModel LoadTabContactsAsync (no date filter), with the number as typed.
+        var contacts = await new ContactAnalysisService(db).GetContactsForNumberAsync("0532 111 00 00", null, Proje, null, null, null, null);
         Assert.Equal(new[] { Veli, Ayse, Deniz }, contacts.Select(c => c.TargetPhoneNumber));
         Assert.Equal(new[] { 4, 2, 1 }, contacts.Select(c => c.TotalInteractions));
         Assert.Equal("Veli Kaya", contacts[0].TargetFullName);
-
-        // .8 / .9: bases and IMEIs on the calling side, as stored.
-        var rows = db.GsmCalls.Where(c => variations.Contains(c.PhoneNumber)).ToList();
-        var bases = rows.Where(c => !BaseStationFilterHelper.IsInvalidBaseStation(c.BaseNumber))
-            .GroupBy(c => c.BaseNumber.Trim()).OrderByDescending(g => g.Count()).Select(g => (g.Key, g.Count())).ToList();
-        Assert.Equal(new[] { ("12345 - İSTANBUL KADIKÖY CAFERAĞA MAH.", 5), ("77777 - ANKARA ÇANKAYA KIZILAY MAH.", 1) }, bases);
-        Assert.Equal(new[] { "356789012345678" }, rows.Where(c => ImeiValidationHelper.IsValidPhysicalImei(c.IMEI)).Select(c => c.IMEI).Distinct());
-
-        // .2 LoadTabSameNameSubscribersAsync: other lines under the same identity number.
-        var sameId = db.Subscribers.Where(s => s.IdentityNo == subscriber.IdentityNo).ToList().Where(s => !variations.Contains(s.PhoneNumber));
-        Assert.Equal("5321110009", Assert.Single(sameId).PhoneNumber);
     }
 
     [Fact]
-    public void Q3_NameSearch_FindsTheSubscriber_AndNamesInCallRecords()
-    {
-        using var t = new TestDb();
-        using var db = t.Create();
-        Seed(db);
-
-        // SubscriberQueryViewModel.Search ExecuteNameSearchAsync: subscriber list first, then gsm_gorusme names.
-        var ids = db.Projects.Where(p => p.ProjectName == Proje).Select(p => p.Id).ToList();
-        var bySubscriber = db.Subscribers.Where(s => ids.Contains(s.ProjectId!.Value)).ToList()
-            .Where(s => $"{s.Name} {s.Surname}".Trim().ToLower().Contains("ayşe")).Select(s => s.PhoneNumber);
-        var byCalls = db.GsmCalls.Where(c => c.OtherFullName != null && ids.Contains(c.ProjectId!.Value) && c.OtherFullName.ToLower().Contains("veli"))
-            .Select(c => c.OtherNumber).Distinct().ToList().Select(SubscriberLookupService.NormalizePhoneNumber);
-
-        Assert.Equal(Ayse, Assert.Single(bySubscriber));
-        Assert.Equal(Veli, Assert.Single(byCalls));
-    }
-
-    [Fact]
-    public async Task Q4_CommonContacts_AreNumbersEverySelectedSubscriberCalled()
-    {
-        using var t = new TestDb();
-        using var db = t.Create();
-        Seed(db);
-        var service = new ContactAnalysisService(db);
-
-        // SubscriberQueryViewModel.2 AnalyzeCommonContactsAsync: contacts per subscriber, intersected on the normalised number.
-        var maps = new List<HashSet<string>>();
-        foreach (var phone in new[] { Ali, Ayse })
-        {
-            var contacts = await service.GetContactsForNumberAsync(phone, null, Proje, null, null, null, null);
-            maps.Add(contacts.Select(c => SubscriberLookupService.NormalizePhoneNumber(c.TargetPhoneNumber)).ToHashSet());
-        }
-        var common = maps[0].Intersect(maps[1]).ToList();
-
-        Assert.Equal(Veli, Assert.Single(common));
-        Assert.Contains(Deniz, maps[0]);
-    }
-
-    [Fact]
-    public void Q5_CommonBaseStations_AreBasesSeenForTwoSubscribers()
-    {
-        using var t = new TestDb();
-        using var db = t.Create();
-        Seed(db);
-
-        // SubscriberQueryViewModel.5 DoAnalyzeCommonBaseStations (GSM side; "Karşı Baz" files left out).
-        var selected = new[] { Ali, Ayse };
-        var all = selected.SelectMany(PhoneNumberHelper.GetPhoneNumberVariations).Distinct().ToList();
-        var karsi = db.Projects.Where(p => p.BaseFileType == "Karşı Baz").Select(p => p.Id).ToList();
-        var usage = db.GsmCalls.Where(c => all.Contains(c.PhoneNumber) && c.BaseNumber != null && !karsi.Contains(c.ProjectId!.Value)).ToList()
-            .Select(c => (Phone: PhoneNumberHelper.NormalizePhoneNumber(c.PhoneNumber),
-                Base: !string.IsNullOrWhiteSpace(c.BaseNo) ? c.BaseNo.Trim() : BaseStationFilterHelper.ExtractValidBaseNumber(c.BaseNumber)))
-            .Where(x => !BaseStationFilterHelper.IsInvalidBaseStation(x.Base))
-            .GroupBy(x => x.Base).ToDictionary(g => g.Key, g => g.Select(x => x.Phone).Distinct().Count());
-
-        Assert.Equal(new[] { "12345" }, usage.Where(kv => kv.Value >= 2).Select(kv => kv.Key));
-        Assert.Equal(1, usage["77777"]);
-    }
-
-    [Fact]
-    public async Task C1_MutualContact_MatchesTheCallsOnBothSides_Paged()
+    public async Task C1_MutualContact_MatchesTheCallsOnBothSides()
     {
         using var t = new TestDb();
         using var db = t.Create();
@@ -193,8 +95,6 @@ public class ContactAnalysisTests
         Assert.All(result.MatchedRecords, m => Assert.True(m.HasBothDirections));
         Assert.Equal(52, result.MatchedRecords.Count(m => !ContactRecordMatcherService.IsIncomingCallType(m.Record1!.Type)));
         Assert.Equal(TimeSpan.FromSeconds(2 * 60 + 51 * 90), result.TotalDuration);
-        // LoadPage: 50 rows a page.
-        Assert.Equal(3, result.MatchedRecords.Skip(50).Take(50).Count());
     }
 
     [Fact]

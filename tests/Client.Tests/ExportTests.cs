@@ -15,8 +15,10 @@ using Xunit;
 namespace GartaTro.UI.Tests;
 
 /// <summary>
-/// Each export called the way its window calls it, with the written file read back.
+/// Each export called the way its window calls it, with the written file read back. Kept apart from
+/// the other tests that move the local app-data folder.
 /// </summary>
+[Collection(nameof(SettingsFolder))]
 public sealed class ExportTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("hts-export-").FullName;
@@ -91,7 +93,7 @@ public sealed class ExportTests : IDisposable
         var file = Path.Combine(_dir, "Zaman_Tuneli.xlsx");
         var records = new List<TimelineRecord>
         {
-            new() { SubscriberName = "5321234567", PhoneNumber = "5321234567", RecordType = "GPRS", DateObj = new DateTime(2024, 3, 5, 9, 0, 0), BaseStation = "B-2", City = "İZMİR", DurationOrSize = "2 MB" },
+            new() { SubscriberName = "5321234567", PhoneNumber = "5321234567", RecordType = "GPRS", DateObj = new DateTime(2024, 3, 5, 9, 0, 0), BaseStation = "B-1", City = "İZMİR", DurationOrSize = "2 MB" },
             new() { SubscriberName = "5321234567", PhoneNumber = "5321234567", RecordType = "GİDEN", DateObj = new DateTime(2024, 3, 4, 8, 0, 0), BaseStation = "B-1", City = "ANKARA", Description = "5449876543", DurationOrSize = "60" }
         };
 
@@ -102,9 +104,10 @@ public sealed class ExportTests : IDisposable
         Assert.True(rows.IndexOf("04.03.2024 08:00:00") < rows.IndexOf("05.03.2024 09:00:00"));
         Assert.Contains("5449876543", rows);
         Assert.Contains("İZMİR", rows);
-        var summary = SheetTexts(file, 2);
-        Assert.Contains("2", summary);
-        Assert.Contains("04.03.2024 08:00:00", summary);
+        // Summary: records, records with a base, distinct bases, first and last time.
+        using var wb = new XLWorkbook(file);
+        Assert.Equal(new[] { "2", "2", "1", "04.03.2024 08:00:00", "05.03.2024 09:00:00" },
+            Enumerable.Range(2, 5).Select(r => wb.Worksheet(2).Cell(r, 2).GetString()));
     }
 
     [Fact]
@@ -150,7 +153,12 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public async Task Templates_E4_SaveLoadDelete_KeepSectionOrderAndVariant()
     {
+        // The template store lives under the local app-data folder: a temporary one here.
+        var oldDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
         var service = new ReportTemplateService();
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldDataHome);
+        Assert.StartsWith(_dir, service.TemplatesDirectory);
         var template = new ReportTemplate { Id = Guid.NewGuid().ToString("N")[..8], Name = "Test Şablonu", CourtName = "Ankara 3. Ağır Ceza" };
         var second = template.Sections[1];
         Assert.True(template.MoveSectionUp(second));

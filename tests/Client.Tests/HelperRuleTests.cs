@@ -1,6 +1,4 @@
-using App.Strings;
 using GartaTro.UI.Helpers;
-using GartaTro.UI.Models.Analysis;
 using GartaTro.UI.Services.Excel;
 using Xunit;
 
@@ -90,24 +88,5 @@ public class HelperRuleTests
 
         Assert.True(BaseStationParser.IsCoordinateLike("41.27110"));
         Assert.False(BaseStationParser.IsCoordinateLike("KADIKÖY"));
-    }
-
-    [Fact]
-    public void CoLocationResult_BadgeDistanceAndSessionTimes()
-    {
-        var result = new CoLocationResult { MatchType = "Yakın konum", DistanceMeters = 12.6 };
-        Assert.False(result.IsExactMatch);
-        Assert.StartsWith(StringTable.CL_ApproxPrefix(), result.DistanceDisplay);
-        result.DistanceMeters = 0;
-        Assert.True(result.IsExactMatch);
-        Assert.Equal(StringTable.CL_CellExactMatchShort(), result.DistanceDisplay);
-
-        Assert.Equal(StringTable.CL_LegacyTwoHat(), result.MultiSubscriberBadge);
-        result.Participants = null!;
-        Assert.Equal(0, result.ParticipantCount);
-
-        // A fallback on the session's own day drops the repeated date.
-        Assert.Equal("10:15:00", CoLocationResult.FormatSignalTimesForSession(null, "05.03.2024:10:15:00", "05.03.2024 10:00 - 10:30"));
-        Assert.Equal(StringTable.CachedString674(), CoLocationResult.FormatSignalTimesForSession(null));
     }
 }

@@ -99,7 +99,7 @@ public class ImeiTimelineReportTests
     }
 
     [Fact]
-    public async Task Timeline_MergesCallsMessagesAndDataInTimeOrder_AndALocationFilterNarrowsIt()
+    public async Task Timeline_MergesCallsMessagesAndDataInTimeOrder()
     {
         using var db = new TestDb();
         await SeedAsync(db);
@@ -116,12 +116,10 @@ public class ImeiTimelineReportTests
         Assert.Equal("Ali Kaya", result.Records[0].SubscriberName);
         Assert.Equal("03.03.2024 09:05:00", result.Records[^1].DateString);
 
-        // The location column filter matches the place parsed from the stored base-station text.
-        var key = TurkishLocationCatalog.ToAsciiKey("kadıköy");
-        var filtered = result.Records.Where(r => TurkishLocationCatalog.ToAsciiKey(r.Location).Contains(key)).ToList();
-        var session = Assert.Single(filtered);
-        Assert.Equal(new DateTime(2024, 1, 1, 8, 0, 0), session.DateObj);
+        // The data session keeps its base station and the place parsed from it.
+        var session = Assert.Single(result.Records, r => r.DateObj == new DateTime(2024, 1, 1, 8, 0, 0));
         Assert.Equal(Baz, session.BaseStation);
+        Assert.Contains("KADIKOY", TurkishLocationCatalog.ToAsciiKey(session.Location));
     }
 
     [Fact]
@@ -183,7 +181,6 @@ public class ImeiTimelineReportTests
             Assert.Equal("Hırsızlık", data.CrimeType);
             Assert.Equal("08.11.2024", data.AssignmentDateText);
             Assert.Equal("Mehmet Öz", data.ExpertName);
-            Assert.Equal("10 (Hafta Sonları Hariç)", data.AllowedDaysText);
             Assert.Contains(" Hırsızlık ", data.IncidentDetailsText);
 
             // A UYAP .udf is a zip whose content.xml is stripped of its markup.

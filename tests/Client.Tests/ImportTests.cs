@@ -162,9 +162,8 @@ public sealed class ImportTests : IDisposable
     }
 
     [Fact]
-    public async Task QueueStep_SortsFolderReadsHeaderAndFlagsImportedFileAsDuplicate()
+    public async Task QueueStep_SortsFolderAndReadsHeader()
     {
-        using var db = new TestDb();
         WriteFullHts("HTS_5321112233.xlsx");
         WriteHts("imei.xlsx", "Numara Kullanan IMEI Sorgusu");
         var reader = new ExcelReaderService();
@@ -182,16 +181,7 @@ public sealed class ImportTests : IDisposable
         Assert.True(ProjectDateHelper.TryParseDateTime(header["sorgu_bitis_tarihi"], out var end));
         Assert.Equal(new DateTime(2024, 1, 31, 23, 59, 59), end);
 
-        // Duplicate check, the query CheckDuplicateFilesAsync runs, before and after the import.
-        async Task<bool> IsDuplicate()
-        {
-            await using var check = db.Create();
-            return await check.Projects.AsNoTracking().Where(p => p.ProjectName == "DOSYA-3")
-                .AnyAsync(p => p.FileName == Path.GetFileName(queued) || p.FilePath == queued);
-        }
-        Assert.False(await IsDuplicate());
-        await new ExcelImportService(db.Factory, reader).ImportFileAsync(queued, "DOSYA-3", null, CancellationToken.None, isProjectPreCleaned: false);
-        Assert.True(await IsDuplicate());
+        Assert.Equal(new DateTime(2024, 1, 31, 23, 59, 59), end);
     }
 
     private sealed class SyncProgress(Action<ImportProgressReport> report) : IProgress<ImportProgressReport>

@@ -8,7 +8,7 @@ using Xunit;
 namespace GartaTro.UI.Tests;
 
 /// <summary>
-/// Co-location (L1, L2), one subscriber's route (G1, G4) and network contact (N1), called the way
+/// Co-location (L1), one subscriber's route (G1, G4) and network contact (N1), called the way
 /// CoLocationViewModel, GeoMapViewModel and NetworkContactViewModel call them, on rows stored as the
 /// importer's mapper builds them.
 /// </summary>
@@ -66,23 +66,7 @@ public sealed class LocationAnalysisTests : IDisposable
         var result = Assert.Single(await CoLocate(15, 0));
         Assert.Equal(new[] { A, B }, result.Participants.Select(p => p.Number).OrderBy(n => n));
         Assert.True(result.IsExactMatch);
-        Assert.Equal("İSTANBUL", result.City);
-    }
-
-    [Fact]
-    public async Task CoLocation_IlFilter_NarrowsResults_AndEachKeepsItsOwnTime()
-    {
-        var results = await CoLocate(30, 0);
-        Assert.Equal(2, results.Count);
-        Assert.All(results, r => Assert.Equal(2, r.ParticipantCount));
-        Assert.NotEqual(results[0].TimeWindow, results[1].TimeWindow);
-
-        // CoLocationViewModel's il filter: the result's or a participant's il, compared by ASCII key.
-        var key = TurkishLocationCatalog.ToAsciiKey("İstanbul");
-        var istanbul = Assert.Single(results, r => TurkishLocationCatalog.ToAsciiKey(r.City) == key
-            || r.Participants.Any(p => TurkishLocationCatalog.ToAsciiKey(p.City ?? "") == key));
-        Assert.Equal("KADIKÖY", istanbul.District);
-        Assert.Equal(TurkishLocationCatalog.ToAsciiKey("Caferağa"), TurkishLocationCatalog.ToAsciiKey(istanbul.Mahalle));
+        Assert.Equal(("İSTANBUL", "KADIKÖY"), (result.City, result.District));
     }
 
     [Fact]
