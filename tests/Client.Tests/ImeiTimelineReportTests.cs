@@ -147,8 +147,8 @@ public class ImeiTimelineReportTests
         Assert.Equal(new[] { "Ali Kaya", "Veli Demir" }, data.Subscribers.Select(s => s.FullName));
         Assert.Equal("Hasan Demir", data.Subscribers[1].ActualUser);
         var pair = Assert.Single(data.PairwiseCommunications);
-        Assert.Equal((A, B, 2, 1), (pair.NumberA, pair.NumberB, pair.TotalCalls, pair.TotalSms));
-        // The call seen in both files counts once in the directions.
+        // The call seen in both files counts once in the totals and the directions.
+        Assert.Equal((A, B, 1, 1), (pair.NumberA, pair.NumberB, pair.TotalCalls, pair.TotalSms));
         Assert.Equal((1, 0, 1), (pair.CallsAtoB, pair.CallsBtoA, pair.SmsAtoB));
         Assert.Equal(A, Assert.Single(data.DetailedPairwiseReports).NumberA);
 
