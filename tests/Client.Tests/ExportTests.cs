@@ -243,6 +243,8 @@ public sealed class ExportTests : IDisposable
         Assert.Equal(2, Assert.Single(bases).UsageCount);
         var basesFile = await ExcelExportService.ExportBaseStationsAsync(bases, _dir);
         Assert.Contains("B-17", SheetTexts(basesFile));
+        // The date column holds the first record's date.
+        Assert.Contains("04.03.2024 10:00:00", SheetTexts(basesFile));
 
         var contacts = new List<ContactRelation> { new() { SourcePhoneNumber = "5321234567", TargetPhoneNumber = "5449876543", TargetFullName = "Ayşe Kaya", TotalCallCount = 3, SmsCount = 1 } };
         var stats = new ContactStatistics { PhoneNumber = "5321234567", TotalUniqueContacts = 1, TotalCalls = 3, TotalSms = 1 };

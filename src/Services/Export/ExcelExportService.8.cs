@@ -154,7 +154,7 @@ namespace GartaTro.UI.Services.Export
             var allBases = cdrRecords.Concat(gprsRecords).Concat(wapRecords).ToList();
 
             // Groups only by the station number, so a station seen in calls and in internet
-            // sessions counts once with the summed usage. City, address and coordinates come
+            // sessions counts once with the summed usage. City, address, date and coordinates come
             // from the first record in the group, which is a CDR row when one exists because the
             // lists are concatenated CDR, GPRS, WAP. Example: 3 calls and 2 GPRS sessions on one
             // station give UsageCount 5.
@@ -166,6 +166,7 @@ namespace GartaTro.UI.Services.Export
                     City = g.First().BaseCity,
                     District = g.First().BaseDistrict,
                     Address = g.First().BaseAddress,
+                    FirstUsageDate = g.First().Date,
                     Latitude = g.First().Latitude,
                     Longitude = g.First().Longitude,
                     UsageCount = g.Count()
