@@ -141,6 +141,7 @@ namespace GartaTro.UI.ViewModels
             {
                 OnPropertyChanged(nameof(CanAnalyzeCommonContacts));
                 AnalyzeCommonContactsCommand.NotifyCanExecuteChanged();
+                AnalyzeCommonBaseStationsCommand.NotifyCanExecuteChanged();
             };
 
             Log.Debug("SubscriberQueryViewModel oluşturuldu - Global tarih filtresi yüklendi");
