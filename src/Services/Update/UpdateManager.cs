@@ -323,8 +323,11 @@ public class UpdateManager : IUpdateManager, IDisposable
             }
 
             Log.Information("Update hash verified successfully: {Hash}", expectedHash);
+            // Once verified, the file gets its .exe name so the handoff can run it as the installer.
+            var installerPath = Path.ChangeExtension(tempPath, null);
+            File.Move(tempPath, installerPath);
             completed = true;
-            return tempPath;
+            return installerPath;
         }
         catch (OperationCanceledException)
         {
