@@ -106,6 +106,15 @@ public partial class App : Application
         MainWindow = mainWindow;
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         mainWindow.Show();
+        // İki telefon numarasıyla başlatıldıysa karşılıklı temas analizi bu numaralarla ana pencerenin ardından açılır.
+        if (e.Args.Length == 2)
+        {
+            var contactAnalysisWindow = _services.GetRequiredService<ContactAnalysisWindow>();
+            contactAnalysisWindow.SetCurrentProject(((MainViewModel)mainWindow.DataContext).CurrentProjectName);
+            contactAnalysisWindow.SetPhoneNumbers(e.Args[0], e.Args[1]);
+            contactAnalysisWindow.WindowState = WindowState.Maximized;
+            contactAnalysisWindow.Show();
+        }
         ShortcutHelper.EnsureDesktopShortcut();
 
         _ = CheckForUpdatesAsync();
