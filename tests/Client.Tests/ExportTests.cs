@@ -203,18 +203,55 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public async Task PdfReport_E8_DrawsTheSectionsTheTemplateEnables()
     {
-        var template = new ReportTemplate { CourtName = "Ankara 3. Ağır Ceza", CaseNo = "2025/12" };
-        // The wizard's section checkbox: the flags follow the sections when the report starts.
-        template.Sections.Single(s => s.SectionType == global::App.Strings.StringTable.SharedImeiSectionType()).IsEnabled = false;
+        // Two imported HTS files: A calls B twice, both on one device and at one base within minutes.
+        const string A = "5321112233", B = "5442223344", Imei = "490154203237518", Project = "DOSYA-PDF";
+        const string Baz = "20252 - İSTANBUL KADIKÖY, CAFERAĞA MAH. MODA CAD. (40.987654, 29.025432)";
+        using var db = new TestDb();
+        var import = new Services.Excel.ExcelImportService(db.Factory, new Services.Excel.ExcelReaderService());
+        foreach (var (number, name, calls) in new[]
+        {
+            (A, "ALİ", new[] { new[] { A, "ARAMA", B, "05.03.2024 14:10:00", "60", Imei, Baz }, new[] { A, "ARAMA", B, "05.03.2024 18:00:00", "30", Imei, Baz } }),
+            (B, "VELİ", new[] { new[] { B, "ARAMA", "5559990000", "05.03.2024 14:12:00", "60", Imei, Baz } })
+        })
+        {
+            var rows = new List<string[]> { new[] { "Sorgulanan No", number }, new[] { "Tespit", "İletişimin Tespiti" }, new[] { "ABONE BİLGİLERİ" },
+                new[] { "NUMARA", "AD", "SOYAD" }, new[] { number, name, "KAYA" }, Array.Empty<string>(), new[] { "GSM GÖRÜŞME SORGU SONUÇLARI" },
+                new[] { "NUMARA", "TİP", "DİĞER NUMARA", "TARİH", "SÜRE", "IMEI", "BAZ" } };
+            rows.AddRange(calls);
+            using var wb = new XLWorkbook();
+            var ws = wb.AddWorksheet("HTS");
+            for (int r = 0; r < rows.Count; r++)
+                for (int c = 0; c < rows[r].Length; c++)
+                    ws.Cell(r + 1, c + 1).Value = rows[r][c];
+            var file = Path.Combine(_dir, $"HTS_{number}.xlsx");
+            wb.SaveAs(file);
+            await import.ImportFileAsync(file, Project, null, CancellationToken.None, isProjectPreCleaned: false);
+        }
+        await using (var enrich = db.Create())
+            await Services.Excel.ExcelImportService.CleanAndEnrichProjectAsync(enrich, Project, CancellationToken.None);
 
-        var path = await new ReportTemplateService().CreatePdfReportAsync(template, ReportData(), _dir);
+        // As ExportViewModel: the collective analysis, then the PDF into the chosen folder.
+        await using var ctx = db.Create();
+        var matcher = new ContactRecordMatcherService();
+        var query = new ContactRecordQueryService(ctx, matcher);
+        var lookup = new SubscriberLookupService(ctx);
+        var data = await new Services.Analysis.CollectiveAnalysisService(ctx, lookup, query, new Services.Analysis.SharedImeiAnalysisService(db.Factory), matcher,
+                new Services.Analysis.CoLocationAnalysisService(db.Factory), new Services.MutualContactAnalysisService(ctx, query, matcher, lookup))
+            .AnalyzeCollectiveAsync(new List<string> { A, B }, Project, null, null, false, 2, 1, false, new Dictionary<string, string>(), null,
+                new DateTime(2024, 3, 1), new DateTime(2024, 3, 31), 15, "15 Dakika", 0, "0 Metre", "00:00", "23:59", "00:00", "23:59");
+        var path = await new ReportTemplateService().CreatePdfReportAsync(new ReportTemplate { CourtName = "Ankara 3. Ağır Ceza", CaseNo = "2025/12" }, data, _dir);
 
         Assert.Equal(Path.Combine(_dir, "Ankara 3. Ağır Ceza_2025-12.pdf"), path);
         using var pdf = PdfDocument.Open(path);
-        var text = string.Concat(pdf.GetPages().Select(p => p.Text));
-        foreach (var expected in new[] { "5321234567", "5449876543", "5551112233", "B-17" })
-            Assert.Contains(expected, text);
-        Assert.DoesNotContain("351111111111111", text);
+        var words = pdf.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text).ToList();
+        // Subscribers, the pair row (A, B, 2 calls, 90 s, no SMS), the shared device used 3 times, the co-location window.
+        Assert.Contains(words, w => w.EndsWith(global::App.Strings.StringTable.CachedString711() + A));
+        Assert.Contains(words, w => w.EndsWith(global::App.Strings.StringTable.CachedString711() + B));
+        int pair = words.IndexOf("00:01:30");
+        Assert.Equal((A, B, "2", "0"), (words[pair - 4], words[pair - 2], words[pair - 1], words[pair + 1]));
+        Assert.Equal("3", words[words.IndexOf(Imei) + 1]);
+        Assert.Contains("05.03.2024", words);
+        Assert.Contains("14:10-14:12", words);
     }
 
     [Fact]

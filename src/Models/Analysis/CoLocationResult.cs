@@ -150,6 +150,9 @@ public class CoLocationResult
         };
     }
 
+    /// <summary>Penceredeki baz geçişi sayısı (PDF raporunun özet satırı okur; analiz doldurmaz).</summary>
+    public int TransitionCount { get; set; }
+
     /// <summary>Birden çok bulgunun birleştirilmesiyle oluşan sonuç mu?</summary>
     public bool IsConsolidated { get; set; }
 

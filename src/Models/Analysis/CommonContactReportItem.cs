@@ -48,5 +48,13 @@ namespace GartaTro.UI.Models.Analysis
         /// Abone bazında kayıtlı isimler.
         /// </summary>
         public Dictionary<string, string> SavedNamesBySubscriber { get; set; } = [];
+
+        /// <summary>
+        /// PDF raporunun ortak numara tablolarındaki ilk/son temas ve saat dağılımı hücreleri; toplu
+        /// analiz bunları hesaplamaz, boş kalırlar.
+        /// </summary>
+        public string FirstTimestampFormatted { get; set; } = string.Empty;
+        public string LastTimestampFormatted { get; set; } = string.Empty;
+        public string CallHourDistributionSummary { get; set; } = string.Empty;
     }
 }

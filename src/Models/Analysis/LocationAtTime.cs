@@ -125,6 +125,9 @@ public class MovementSegmentItem
             ? Strings.MovementSegmentItem_TekOlay
             : $"Aynı kule {SignalCount} olay";
 
+    /// <summary>One row of the PDF report's event-day segment table.</summary>
+    public string[] ToReportRow() => new[] { SegmentIndex.ToString(), FullName + StringTable.CachedString753() + PhoneNumber + StringTable.CachedString683(), TimeWindow, DurationText, LocationText, MovementStatus };
+
     /// <summary>
     /// Merges each number's consecutive records at the same tower into one segment. A null or empty
     /// input returns an empty list.

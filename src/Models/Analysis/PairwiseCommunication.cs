@@ -67,6 +67,14 @@ public class PairwiseCommunication
     public long DurationBtoASeconds { get; set; }
     public string DurationBtoAText { get; set; } = StringTable.CachedString674();
     public int SmsBtoA { get; set; }
+
+    /// <summary>
+    /// Cells of the PDF report's pairwise table; the collective analysis does not split contacts by
+    /// time of day, so the day and night cells stay empty.
+    /// </summary>
+    public string DaytimeSymbol { get; set; } = string.Empty;
+    public string NighttimeSymbol { get; set; } = string.Empty;
+    public string TotalContactSymbol => (TotalCalls + TotalSms).ToString();
 }
 
 /// <summary>

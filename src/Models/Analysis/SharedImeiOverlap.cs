@@ -56,4 +56,6 @@ public class SharedImeiOverlap
     /// </summary>
     public Dictionary<string, int> UsageCountByNumber { get; set; } = new();
     public List<SharedImeiTransitionItem> Transitions { get; set; } = new();
+    /// <summary>The numbers that used this IMEI, as the PDF report's shared-IMEI tables list them.</summary>
+    public string UsingSubscribersSummary => string.Join(", ", ConsumingNumbers);
 }

@@ -210,6 +210,9 @@ namespace GartaTro.UI.Models.Analysis
         public bool IsActualUserDifferent => 
             !string.IsNullOrWhiteSpace(ActualUser) && 
             !string.Equals(ActualUser.Trim(), FullName.Trim(), System.StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>Hedef cihaz olarak işaretli mi? (PDF raporu bu aboneleri isim listelerinden çıkarır; toplu analiz işaretlemez.)</summary>
+        public bool IsTargetDevice { get; set; }
         
         /// <summary>
         /// Kullanıcı bilgisini uygun formatta döndürür (metin paragrafı için).

@@ -173,9 +173,9 @@ namespace GartaTro.UI.Services.Export
             for (int ri = 0; ri < r.Count; ri++)
             {
                 string[] row = r[ri];
-                var cellLines = new List<string>[row.Length];
+                var cellLines = new List<string>[rel.Length];
                 int maxLines = 1;
-                for (int ci = 0; ci < row.Length; ci++)
+                for (int ci = 0; ci < rel.Length; ci++)
                 {
                     string txt = ci < row.Length ? (row[ci] ?? StringTable.CachedString628()) : StringTable.CachedString628();
                     var lines = WrapTextLines(a.CurrentGfx, txt, cellFont, widthFor[ci] - 6);
@@ -198,7 +198,7 @@ namespace GartaTro.UI.Services.Export
                 // Stripes alternate by row index, so the first row is white.
                 var rowBrush = (ri % 2 == 1) ? zebraBrush : whiteBrush;
                 double x = a.MarginLeft;
-                for (int ci = 0; ci < row.Length; ci++)
+                for (int ci = 0; ci < rel.Length; ci++)
                 {
                     double cw = widthFor[ci];
 
