@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using App.Strings;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -19,7 +20,7 @@ public partial class ReportTemplateService
     {
         headerPart.Header = new Header(new Paragraph(
             new ParagraphProperties(new Justification { Val = JustificationValues.Right }),
-            new Run(new RunProperties(new FontSize { Val = "16" }), new Text($"Bilirkişi: {expertName}"))));
+            new Run(new RunProperties(new FontSize { Val = "16" }), new Text($"{StringTable.CachedString681()}: {expertName}"))));
     }
 
     private static void GenerateFooterPart(FooterPart footerPart)
@@ -34,19 +35,19 @@ public partial class ReportTemplateService
     {
         AddFormattedParagraph(body, template.CourtName?.ToUpper() ?? string.Empty, isBold: true, fontSize: 16, alignment: JustificationValues.Center);
         AddFormattedParagraph(body, template.CourtCity?.ToUpper() ?? string.Empty, isBold: true, fontSize: 14, alignment: JustificationValues.Center, spaceAfterPt: 24);
-        AddFormattedParagraph(body, "BİLİRKİŞİ RAPORU", isBold: true, fontSize: 18, alignment: JustificationValues.Center, spaceAfterPt: 24);
+        AddFormattedParagraph(body, StringTable.CachedString676(), isBold: true, fontSize: 18, alignment: JustificationValues.Center, spaceAfterPt: 24);
         body.AppendChild(BuildLabeledTable(string.Join("\n",
-            $"Dosya No: {template.CaseNo}",
-            $"Bilirkişi: {template.ExpertName} ({template.ExpertTitle})",
-            $"Sicil No: {template.ExpertRegistrationNo}",
-            $"Konu: {template.ReportSubject}",
-            $"Rapor Tarihi: {DateTime.Now:dd.MM.yyyy}")));
+            $"{StringTable.CachedString680()}: {template.CaseNo}",
+            $"{StringTable.CachedString681()}: {template.ExpertName}{StringTable.CachedString682()}{template.ExpertTitle}{StringTable.CachedString683()}",
+            $"{StringTable.CachedString684()}: {template.ExpertRegistrationNo}",
+            $"{StringTable.CachedString685()}: {template.ReportSubject}",
+            $"{StringTable.CachedString686()}: {DateTime.Now:dd.MM.yyyy}")));
         body.AppendChild(new Paragraph(new Run(new Break { Type = BreakValues.Page })));
     }
 
     private static void AddExecutiveSummary(Body body, ReportTemplate template, CollectiveReportData data)
     {
-        AddSectionHeading(body, "YÖNETİCİ ÖZETİ");
+        AddSectionHeading(body, StringTable.CachedString701());
         AddFormattedParagraph(body,
             $"{data.Subscribers.Count} hat incelenmiştir. {data.PairwiseCommunications.Count} hat çifti arasında doğrudan iletişim, " +
             $"{data.CommonContacts.Count} ortak temas, {data.SharedImeis.Count} ortak IMEI ve {data.CoLocationResults.Count} ortak konum tespit edilmiştir.",
@@ -55,7 +56,7 @@ public partial class ReportTemplateService
 
     private static void AddSubscribersSection(Body body, List<SubscriberDetailReport> subscribers)
     {
-        AddSectionHeading(body, "İNCELENEN HATLAR VE ABONELER");
+        AddSectionHeading(body, StringTable.CachedString709());
         AddWordTable(body, new[] { "Numara", "Ad Soyad", "TC Kimlik No", "Operatör", "Görüşme", "SMS" },
             new[] { 1700, 2606, 1700, 1600, 1300, 1300 },
             subscribers.Select(s => new[] { s.PhoneNumber, s.FullName, s.IdentityNo, s.Operator, s.TotalCallCount.ToString(), s.TotalSmsCount.ToString() }));
@@ -63,8 +64,8 @@ public partial class ReportTemplateService
 
     private static void AddPairwiseContactsSection(Body body, List<PairwiseCommunication> pairs, List<DetailedPairwiseReport> details)
     {
-        AddSectionHeading(body, "HATLAR ARASI İLETİŞİM");
-        AddWordTable(body, new[] { "A Numara", "A Ad Soyad", "B Numara", "B Ad Soyad", "Arama", "SMS", "Süre" },
+        AddSectionHeading(body, StringTable.CachedString725());
+        AddWordTable(body, new[] { StringTable.CachedString745(), StringTable.CachedString744(), StringTable.CachedString747(), StringTable.CachedString746(), StringTable.CachedString748(), StringTable.CachedString750(), StringTable.CachedString749() },
             new[] { 1500, 2003, 1500, 2003, 1000, 1000, 1200 },
             pairs.Select(p => new[] { p.NumberA, p.NameA, p.NumberB, p.NameB, p.TotalCalls.ToString(), p.TotalSms.ToString(), p.TotalDuration }));
         foreach (var detail in details.Where(d => d.Records.Count > 0))
@@ -75,24 +76,24 @@ public partial class ReportTemplateService
 
     private static void AddCommonContactsSection(Body body, List<CommonContactReportItem> contacts)
     {
-        AddSectionHeading(body, "ORTAK TEMASLAR");
-        AddWordTable(body, new[] { "Numara", "Ad Soyad", "Eşleşen Abone", "Toplam Arama", "Detay" },
+        AddSectionHeading(body, StringTable.CachedString769());
+        AddWordTable(body, new[] { StringTable.CachedString776(), StringTable.CachedString775(), StringTable.CachedString780(), StringTable.CachedString790(), StringTable.CachedString779() },
             new[] { 1700, 2400, 1300, 1300, 3506 },
             contacts.Select(c => new[] { c.PhoneNumber, c.FullName, c.MatchingSubscriberCount.ToString(), c.TotalCalls.ToString(), c.ContactDetails }));
     }
 
     private static void AddSharedImeisSection(Body body, List<SharedImeiOverlap> imeis)
     {
-        AddSectionHeading(body, "ORTAK IMEI KULLANIMI");
-        AddWordTable(body, new[] { "IMEI", "Kullanan Numaralar", "Toplam Kullanım", "İlk Kullanım", "Son Kullanım", "Kapsam" },
+        AddSectionHeading(body, StringTable.CachedString799());
+        AddWordTable(body, new[] { StringTable.CachedString806(), StringTable.CachedString827(), StringTable.CachedString810(), "İlk Kullanım", "Son Kullanım", StringTable.CachedString984() },
             new[] { 1800, 2606, 1200, 1500, 1500, 1600 },
             imeis.Select(i => new[] { i.IMEI, string.Join(", ", i.ConsumingNumbers), i.TotalUsageCount.ToString(), i.FirstUsageDate, i.LastUsageDate, i.ScopeBadge }));
     }
 
     private static void AddCoLocationsSection(Body body, List<CoLocationResult> results)
     {
-        AddSectionHeading(body, "ORTAK KONUM (BİRLİKTELİK) TESPİTLERİ");
-        AddWordTable(body, new[] { "Zaman Aralığı", "Katılımcılar", "Konum", "Baz", "Mesafe" },
+        AddSectionHeading(body, StringTable.CachedString831());
+        AddWordTable(body, new[] { StringTable.CachedString859(), "Katılımcılar", "Konum", StringTable.CachedString862(), StringTable.CachedString861() },
             new[] { 1800, 2800, 2200, 2006, 1400 },
             results.Select(r => new[]
             {
@@ -106,14 +107,14 @@ public partial class ReportTemplateService
 
     private static void AddConclusionSection(Body body, ReportTemplate template, CollectiveReportData data)
     {
-        AddSectionHeading(body, "SONUÇ VE KANAAT");
+        AddSectionHeading(body, StringTable.CachedString942());
         if (!string.IsNullOrWhiteSpace(template.IncidentDetailsText ?? data.IncidentDetailsText))
             AddFormattedParagraph(body, (template.IncidentDetailsText ?? data.IncidentDetailsText)!, alignment: JustificationValues.Both);
-        AddFormattedParagraph(body, "Yukarıdaki tespitler, incelenen HTS kayıtlarına dayanılarak hazırlanmış olup takdiri Sayın Mahkemeye arz olunur.",
+        AddFormattedParagraph(body, StringTable.CachedString943(),
             alignment: JustificationValues.Both, spaceAfterPt: 24);
         AddFormattedParagraph(body, template.ExpertName, isBold: true, alignment: JustificationValues.Right, spaceAfterPt: 0);
         AddFormattedParagraph(body, template.ExpertTitle, alignment: JustificationValues.Right, spaceAfterPt: 0);
-        AddFormattedParagraph(body, $"Sicil No: {template.ExpertRegistrationNo}", alignment: JustificationValues.Right);
+        AddFormattedParagraph(body, StringTable.CachedString944() + template.ExpertRegistrationNo, alignment: JustificationValues.Right);
     }
 
     private static void AddSectionHeading(Body body, string text)
