@@ -260,6 +260,13 @@ public sealed class ExportTests : IDisposable
         Assert.Equal("3", words[words.IndexOf(Imei) + 1]);
         Assert.Contains("05.03.2024", words);
         Assert.Contains("14:10-14:12", words);
+
+        // With the conclusion switched off the report still gets its last page and its page footers.
+        var template = new ReportTemplate { CourtName = "Ankara 3. Ağır Ceza", CaseNo = "2025/12" };
+        template.Sections.Single(s => s.SectionType == global::App.Strings.StringTable.ConclusionSectionType()).IsEnabled = false;
+        using var noConclusion = PdfDocument.Open(await new ReportTemplateService().CreatePdfReportAsync(template, data, _dir));
+        Assert.All(noConclusion.GetPages(), p => Assert.Contains(global::App.Strings.StringTable.CachedString1005(), p.Text));
+        Assert.Contains("14:10-14:12", noConclusion.GetPages().Last().Text);
     }
 
     [Fact]

@@ -41,9 +41,9 @@ public partial class ReportTemplateService
         }
 
         /// <summary>
-        /// Called by the last section, AddConclusionSection.
+        /// Called once after the last section, whichever sections the template enables.
         /// </summary>
-        private void ApplyPageFooters()
+        public void ApplyPageFooters()
         {
             // Apply Footers (Page X/Y)
             writer.Dispose();

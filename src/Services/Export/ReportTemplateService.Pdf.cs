@@ -956,8 +956,6 @@ public partial class ReportTemplateService
                 DrawWrappedText(writer, StringTable.CachedString944() + template.ExpertRegistrationNo, infoSig, slateBrush, 2, PdfSharpCore.Drawing.XStringFormats.TopRight, 13);
                 DrawWrappedText(writer, StringTable.CachedString945(), noteSig, graySigBrush, 10, PdfSharpCore.Drawing.XStringFormats.TopRight, 12);
             }
-
-            ApplyPageFooters();
         }
     }
 }

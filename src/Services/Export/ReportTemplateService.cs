@@ -495,6 +495,7 @@ namespace GartaTro.UI.Services.Export
                         Log.Information(StringTable.CachedString965());
                         generator.AddConclusionSection();
                     }
+                    generator.ApplyPageFooters();
 
                     Log.Information(StringTable.CachedString966());
                     progress?.Report((StringTable.CachedString967(), 95));
