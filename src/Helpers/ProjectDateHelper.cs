@@ -268,9 +268,9 @@ public static class ProjectDateHelper
                         if (!string.IsNullOrWhiteSpace(metaStart) || !string.IsNullOrWhiteSpace(metaEnd))
                         {
                             // This query is tracked, unlike the read above, so that the
-                            // assignments below are saved. The blank-name rule matches the earlier
-                            // filter.
-                            var projectsToPatch = await dbContext.Projects.Where(p => string.IsNullOrWhiteSpace(projectName) || p.ProjectName == projectName).ToListAsync();
+                            // assignments below are saved. Only the project whose file was read
+                            // is patched.
+                            var projectsToPatch = await dbContext.Projects.Where(p => p.Id == firstWithFile.Id).ToListAsync();
                             var patched = false;
                             foreach(var pj in projectsToPatch)
                             {
