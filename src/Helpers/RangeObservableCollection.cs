@@ -56,16 +56,22 @@ public class RangeObservableCollection<T> : ObservableCollection<T>
         System.Action action = () =>
             {
                 _suppressNotification = true;
-                // Items are enumerated on the dispatcher thread, so a lazy sequence is evaluated
-                // there rather than on the caller's thread.
-                foreach (var item in items)
-                    base.Add(item);
-                // The flag must be cleared before NotifyReset, otherwise the Reset and the
-                // Count/Item[] events would be suppressed as well.
-                _suppressNotification = false;
+                try
+                {
+                    // Items are enumerated on the dispatcher thread, so a lazy sequence is evaluated
+                    // there rather than on the caller's thread.
+                    foreach (var item in items)
+                        base.Add(item);
+                }
+                finally
+                {
+                    // The flag must be cleared before NotifyReset, otherwise the Reset and the
+                    // Count/Item[] events would be suppressed as well.
+                    _suppressNotification = false;
 
-                // Tum degisikligi tek bir kez bildir
-                NotifyReset();
+                    // Tum degisikligi tek bir kez bildir
+                    NotifyReset();
+                }
             };
 
         InvokeOnDispatcher(action);
@@ -79,17 +85,23 @@ public class RangeObservableCollection<T> : ObservableCollection<T>
         System.Action action = () =>
             {
                 _suppressNotification = true;
-                // Items.Clear() works on the inner list directly, so no Remove events are built;
-                // the single Reset below covers both the clear and the adds.
-                Items.Clear();
-                // A null argument leaves the collection empty but still sends the Reset.
-                if (items != null)
-                    foreach (var item in items)
-                        base.Add(item);
-                _suppressNotification = false;
+                try
+                {
+                    // Items.Clear() works on the inner list directly, so no Remove events are built;
+                    // the single Reset below covers both the clear and the adds.
+                    Items.Clear();
+                    // A null argument leaves the collection empty but still sends the Reset.
+                    if (items != null)
+                        foreach (var item in items)
+                            base.Add(item);
+                }
+                finally
+                {
+                    _suppressNotification = false;
 
-                // Tek bir yenileme bildirimi
-                NotifyReset();
+                    // Tek bir yenileme bildirimi
+                    NotifyReset();
+                }
             };
 
         InvokeOnDispatcher(action);
