@@ -63,7 +63,7 @@ public class GeoBaseStationItem : ObservableObject
         {
             var trimmed = seg.Trim();
             // Remove bare "Il"/"Ilçe" text patterns
-            trimmed = System.Text.RegularExpressions.Regex.Replace(trimmed, @"\bIl\s*:*", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            trimmed = System.Text.RegularExpressions.Regex.Replace(trimmed, @"\bIl\b\s*:*", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             // Strips province and district labels together with any colons after them, whatever
             // the case. The patterns overlap in case a label survives an earlier pass.
             trimmed = System.Text.RegularExpressions.Regex.Replace(trimmed, @"Il[cç]e\s*:*", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
