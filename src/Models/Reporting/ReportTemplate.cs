@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Reflection;
 using App.Strings;
 using CommunityToolkit.Mvvm.ComponentModel;
 
@@ -356,6 +357,9 @@ public partial class ReportTemplate : ObservableObject
         // still shares this instance's Sections collection and its section objects; editing them
         // through the clone would also change this template.
         var clone = (ReportTemplate)MemberwiseClone();
+        // The clone starts with no change subscribers of its own.
+        typeof(ObservableObject).GetField(nameof(PropertyChanged), BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(clone, null);
+        typeof(ObservableObject).GetField(nameof(PropertyChanging), BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(clone, null);
         if (!keepId)
         {
             clone.Id = Guid.NewGuid().ToString();
