@@ -186,13 +186,21 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
                     existingParticipant.District ?? participant.District,
                     existingParticipant.Mahalle ?? participant.Mahalle);
 
-                // Rebuilds the date list from RawDates of all participants, which drops earlier
-                // FullDate-parsed dates for every participant.
-                AllSignalDates.Clear();
-                foreach (var p in ParticipantsByPhone.Values)
+                // Adds the incoming participant's dates to the list, keeping all dates gathered so far.
+                if (participant.RawDates != null && participant.RawDates.Count > 0)
                 {
-                    if (p.RawDates != null)
-                        AllSignalDates.AddRange(p.RawDates);
+                    AllSignalDates.AddRange(participant.RawDates);
+                }
+                else if (!string.IsNullOrWhiteSpace(participant.FullDate))
+                {
+                    foreach (var datePart in participant.FullDate.Split(new[] { ',', ';', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
+                    {
+                        if (DateTime.TryParseExact(datePart.Trim(), reservedLabels, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed)
+                            || DateTime.TryParse(datePart.Trim(), out parsed))
+                        {
+                            AllSignalDates.Add(parsed);
+                        }
+                    }
                 }
             }
         }
