@@ -789,7 +789,8 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
 
         // === MULTI-SUBSCRIBER CONSOLIDATION ===
         var finalResults = ConsolidateMultiSubscriberCoLocations(timeFiltered, timeThresholdMinutes, locationThresholdMeters, nameMap)
-            .OrderBy(r => r.TimeWindow)
+            .OrderBy(r => (r.Participants ?? new()).SelectMany(p => p.RawDates ?? new List<DateTime>()).DefaultIfEmpty(DateTime.MaxValue).Min())
+            .ThenBy(r => r.TimeWindow)
             .ThenBy(r => r.DistanceMeters ?? 0)
             .ThenBy(r => r.BaseNumber)
             .ToList();
