@@ -193,7 +193,7 @@ public class CourtRecordParserService
         try
         {
             // Read as UTF-8 first. Any exception retries the read with code page 1254.
-            return await File.ReadAllTextAsync(filePath, Encoding.UTF8);
+            return await File.ReadAllTextAsync(filePath, new UTF8Encoding(false, true));
         }
         catch
         {
@@ -257,7 +257,7 @@ public class CourtRecordParserService
         // The single capture group covers the whole alternation, so Groups[1] holds the same text
         // as the match itself.
         var courtRegex = new Regex(
-            @"((?:\d+\.?\s*)?(?:asliye\s+)?ceza\s+mahkeme\s*si|oa?ğır\s+ceza\s+mahkeme\s*si|asliye\s+ceza\s+mahkeme\s*si|ceza\s+mahkeme\s*si|sulh\s+ceza\s+hâkim\s*liği|icra\s+ceza\s+mahkeme\s*si)",
+            @"((?:\d+\.?\s*)?(?:asliye\s+)?ceza\s+mahkeme\s*si|ağır\s+ceza\s+mahkeme\s*si|asliye\s+ceza\s+mahkeme\s*si|ceza\s+mahkeme\s*si|sulh\s+ceza\s+hâkim\s*liği|icra\s+ceza\s+mahkeme\s*si)",
             RegexOptions.IgnoreCase);
 
         foreach (var line in scope)
@@ -333,9 +333,9 @@ public class CourtRecordParserService
         }
         else
         {
-            // Used when no court line is found in the first 35 lines, so CourtName is always set
-            // once the text is non-blank.
-            data.CourtName = "KOCAELİ 3. AĞIR CEZA MAHKEMESİ";
+            // Used when no court line is found in the first 35 lines, so CourtName is left empty
+            // rather than filled with a court that was not parsed.
+            data.CourtName = string.Empty;
         }
 
         // CourtCity is left unchanged when no city is found.
