@@ -328,6 +328,18 @@ public partial class SharedImeiAnalysisService : ISharedImeiAnalysisService
         var subscriberNamesByPhone = new Dictionary<string, string>();
         const int phoneChunkSize = 500;
 
+        // Stored numbers may be written in other forms, so they are read once and normalized in
+        // memory before being matched against the normalized shared numbers.
+        var allSubscriberRows = await context.Subscribers.AsNoTracking()
+            .Where(s => s.PhoneNumber != null)
+            .Select(s => new { s.PhoneNumber, s.Name, s.Surname })
+            .ToListAsync();
+        var allCounterpartNames = await context.GsmCalls.AsNoTracking()
+            .Where(c => c.OtherNumber != null && !string.IsNullOrEmpty(c.OtherFullName))
+            .GroupBy(c => c.OtherNumber)
+            .Select(g => new { PhoneNumber = g.Key, Name = g.Max(c => c.OtherFullName) })
+            .ToListAsync();
+
         for (var i = 0; i < sharedPhoneNumbers.Count; i += phoneChunkSize)
         {
             var phoneChunk = sharedPhoneNumbers.Skip(i).Take(phoneChunkSize).ToList();
@@ -340,10 +352,10 @@ public partial class SharedImeiAnalysisService : ISharedImeiAnalysisService
             progress?.Report((phoneProgressPct, StringTable.GetStringSlot3101(),
                 $"{processedPhones:N0} / {sharedPhoneNumbers.Count:N0}{StringTable.GetStringSlot3102()}"));
 
-            var subscriberRows = await context.Subscribers.AsNoTracking()
-                .Where(s => s.PhoneNumber != null && phoneChunk.Contains(s.PhoneNumber))
-                .Select(s => new { s.PhoneNumber, s.Name, s.Surname })
-                .ToListAsync();
+            var subscriberRows = allSubscriberRows
+                .Select(s => new { PhoneNumber = NormalizePhoneNumber(s.PhoneNumber!), s.Name, s.Surname })
+                .Where(s => phoneChunk.Contains(s.PhoneNumber))
+                .ToList();
             foreach (var row in subscriberRows)
             {
                 if (!string.IsNullOrEmpty(row.PhoneNumber))
@@ -358,12 +370,10 @@ public partial class SharedImeiAnalysisService : ISharedImeiAnalysisService
             var unmappedPhones = phoneChunk.Where(p => !subscriberNamesByPhone.ContainsKey(p)).ToList();
             if (unmappedPhones.Count > 0)
             {
-                var cdrNames = await context.GsmCalls.AsNoTracking()
-                    .Where(c => c.OtherNumber != null && unmappedPhones.Contains(c.OtherNumber) &&
-                                !string.IsNullOrEmpty(c.OtherFullName))
-                    .GroupBy(c => c.OtherNumber)
-                    .Select(g => new { PhoneNumber = g.Key, Name = g.Max(c => c.OtherFullName) })
-                    .ToListAsync();
+                var cdrNames = allCounterpartNames
+                    .Select(r => new { PhoneNumber = NormalizePhoneNumber(r.PhoneNumber!), r.Name })
+                    .Where(r => unmappedPhones.Contains(r.PhoneNumber))
+                    .ToList();
                 foreach (var row in cdrNames)
                 {
                     if (!string.IsNullOrEmpty(row.PhoneNumber) && !string.IsNullOrEmpty(row.Name))
