@@ -42,10 +42,9 @@ namespace GartaTro.UI.Services.Analysis
             var gprsQueryable = db.InternetGprs.AsNoTracking().AsQueryable();
             var wapQueryable = db.InternetWap.AsNoTracking().AsQueryable();
 
-            // A project name that matches no project leaves projectIds empty, and then no project
-            // filter is applied at all. The search then covers every project rather than returning
-            // nothing.
-            if (projectIds != null && projectIds.Count > 0)
+            // A project name that matches no project leaves projectIds empty, and then the
+            // filter matches no records, so the search returns nothing.
+            if (projectIds != null)
             {
                 gsmQueryable = gsmQueryable.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
                 gprsQueryable = gprsQueryable.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
