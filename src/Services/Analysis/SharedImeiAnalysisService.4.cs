@@ -38,7 +38,7 @@ namespace GartaTro.UI.Services.Analysis
             // Get projectId for filtering
             List<int>? projectIds = null;
             // A project name that matches no rows leaves projectIds empty, and the filter below
-            // then falls back to searching every project rather than returning nothing.
+            // then matches no records.
             if (!string.IsNullOrEmpty(projectName))
             {
                 projectIds = await context.Projects
@@ -75,7 +75,7 @@ namespace GartaTro.UI.Services.Analysis
                 var gprsQuery = context.InternetGprs.AsNoTracking().AsQueryable();
                 var wapQuery = context.InternetWap.AsNoTracking().AsQueryable();
 
-                if (projectIds != null && projectIds.Count > 0)
+                if (projectIds != null)
                 {
                     gsmQuery = gsmQuery.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
                     gprsQuery = gprsQuery.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
