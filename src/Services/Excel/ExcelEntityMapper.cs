@@ -90,6 +90,19 @@ public static class ExcelEntityMapper
                      normalizedDictKey.Contains("YENI"))) 
                     return false;
 
+                // KRİTİK: Soyad aramalarında birleşik "AD SOYAD" sütunlarına takılmayı engelle
+                if ((normalizedSearchKey == "SOYAD" || normalizedSearchKey == "SOYADI") &&
+                    (normalizedDictKey.Contains("AD SOYAD") || normalizedDictKey.Contains("ADI SOYAD")))
+                    return false;
+
+                // KRİTİK: İl aramalarında İLÇE sütununa takılmayı engelle
+                if (normalizedSearchKey == "IL" && normalizedDictKey.Contains("ILCE"))
+                    return false;
+
+                // KRİTİK: IP aramalarında TİP sütununa takılmayı engelle
+                if (normalizedSearchKey == "IP" && normalizedDictKey.Contains("TIP"))
+                    return false;
+
                 // The first header that passes all exclusions wins, even if its cell turns out
                 // empty. In that case the loop moves on to the next key.
                 return true;
@@ -418,7 +431,7 @@ public static class ExcelEntityMapper
             return;
         }
 
-        string? combined = GetString(row, "AD SOYAD", "AD SOYADI", "İSİM SOYİSİM", "ISIM SOYISIM");
+        string? combined = GetString(row, "AD SOYAD", "AD SOYADI", "ADI SOYAD", "İSİM SOYİSİM", "ISIM SOYISIM");
         if (!string.IsNullOrWhiteSpace(combined))
         {
             // The last word is the surname and the rest is the given name: "ALI VELI KAYA" -> "ALI
