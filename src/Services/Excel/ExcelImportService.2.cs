@@ -809,10 +809,13 @@ public partial class ExcelImportService
                 .Select(p => new { p.Id, p.FileName })
                 .ToListAsync(cancellationToken);
 
-            // With no sibling found, including when the current project itself doesn't match, BTS
-            // is returned.
+            // With no sibling found, including when the current project itself doesn't match, the
+            // title decides the type as for the first file of a group.
             if (siblingTypedFiles.Count == 0)
             {
+                if (t.Contains("BTS")) return "BTS";
+                if (t.Contains("HRS")) return "HRS";
+                if (t.Contains("APP")) return "APP";
                 return "BTS";
             }
 
