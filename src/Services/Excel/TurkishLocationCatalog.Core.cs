@@ -595,7 +595,8 @@ public static partial class TurkishLocationCatalog
             if (i + 1 < tokens.Count && IsStreetOrQuarterSuffix(tokens[i + 1])) continue;
             var t = ToAsciiKey(tokens[i]);
             if (GlobalDistrictByAscii.TryGetValue(t, out var dVal) &&
-                UniqueDistrictToProvince.TryGetValue(t, out var uProv) && !string.IsNullOrEmpty(uProv))
+                UniqueDistrictToProvince.TryGetValue(t, out var uProv) && !string.IsNullOrEmpty(uProv) &&
+                (string.IsNullOrEmpty(city) || string.Equals(uProv, city, StringComparison.OrdinalIgnoreCase)))
                 return (city ?? uProv, dVal);
         }
 
@@ -696,7 +697,7 @@ public static partial class TurkishLocationCatalog
                                 if (!GlobalDistrictMahalles.ContainsKey(dKey))
                                 {
                                     GlobalDistrictMahalles[dKey] = orderedMahalles;
-                                    GlobalDistrictMahalleLookup[dKey] = mLookup;
+                                    GlobalDistrictMahalleLookup[dKey] = new Dictionary<string, string>(mLookup, StringComparer.OrdinalIgnoreCase);
                                 }
                                 else
                                 {
