@@ -144,8 +144,8 @@ public static partial class TurkishLocationCatalog
         Dictionary<string, string>? lookup)
     {
         // Captures up to 40 characters before MAHALLESİ, MAHALLE, MAH or MH. The lazy quantifier
-        // keeps the shortest prefix that ends at the first such suffix.
-        var pattern = @"(?:^|[\s,;\(\)\[\]\/])([A-Za-zÇĞİÖŞÜçğıöşü0-9\?\s]{2,40}?)\s*(?:MAHALLES[İI]|MAHALLE|MAH\.?|MH\.?)(?:\s|$|[,\.;\-\)\/\]])";
+        // keeps the shortest prefix that ends at the first such suffix standing as a separate word.
+        var pattern = @"(?:^|[\s,;\(\)\[\]\/])([A-Za-zÇĞİÖŞÜçğıöşü0-9\?\s]{2,40}?)\s*(?<![A-Za-zÇĞİÖŞÜçğıöşü0-9])(?:MAHALLES[İI]|MAHALLE|MAH\.?|MH\.?)(?:\s|$|[,\.;\-\)\/\]])";
         var match = System.Text.RegularExpressions.Regex.Match(text, pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
         if (!match.Success) return null;
 
