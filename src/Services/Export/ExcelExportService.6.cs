@@ -41,9 +41,9 @@ public partial class ExcelExportService
             {
                 gsmQuery = gsmQuery.Where(c => c.FileName == fileName);
             }
-            // If no project has the given name, the id list is empty and this filter is skipped,
-            // so records from all projects are exported.
-            if (allowedProjectIds != null && allowedProjectIds.Any())
+            // If no project has the given name, the id list is empty and this filter matches nothing,
+            // so no records are exported.
+            if (allowedProjectIds != null)
             {
                 // Records with no ProjectId are excluded whenever a project filter applies.
                 gsmQuery = gsmQuery.Where(c => c.ProjectId != null && allowedProjectIds.Contains(c.ProjectId.Value));
@@ -58,7 +58,7 @@ public partial class ExcelExportService
             {
                 otsMsgs = otsMsgs.Where(c => c.FileName == fileName);
             }
-            if (allowedProjectIds != null && allowedProjectIds.Any())
+            if (allowedProjectIds != null)
             {
                 otsMsgs = otsMsgs.Where(c => c.ProjectId != null && allowedProjectIds.Contains(c.ProjectId.Value));
             }
@@ -70,7 +70,7 @@ public partial class ExcelExportService
             {
                 gprsQuery = gprsQuery.Where(c => c.FileName == fileName);
             }
-            if (allowedProjectIds != null && allowedProjectIds.Any())
+            if (allowedProjectIds != null)
             {
                 gprsQuery = gprsQuery.Where(c => c.ProjectId != null && allowedProjectIds.Contains(c.ProjectId.Value));
             }
@@ -82,7 +82,7 @@ public partial class ExcelExportService
             {
                 wapQuery = wapQuery.Where(c => c.FileName == fileName);
             }
-            if (allowedProjectIds != null && allowedProjectIds.Any())
+            if (allowedProjectIds != null)
             {
                 wapQuery = wapQuery.Where(c => c.ProjectId != null && allowedProjectIds.Contains(c.ProjectId.Value));
             }
