@@ -70,11 +70,11 @@ namespace GartaTro.UI.Services.Export
             }
 
             // BaseNo wins over BaseNumber. A row with an empty but non-null BaseNo passes the
-            // filter through BaseNumber, yet groups under the empty string, not under BaseNumber.
+            // filter through BaseNumber and groups under BaseNumber.
             var cdrRecords = await cdrQuery
                 .Select(c => new
                 {
-                    BaseNumber = c.BaseNo ?? c.BaseNumber ?? "Unknown",
+                    BaseNumber = !string.IsNullOrEmpty(c.BaseNo) ? c.BaseNo : (c.BaseNumber ?? "Unknown"),
                     BaseCity = c.BaseCity,
                     BaseDistrict = c.BaseDistrict,
                     BaseAddress = c.BaseAddress,
@@ -107,7 +107,7 @@ namespace GartaTro.UI.Services.Export
             var gprsRecords = await gprsQuery
                 .Select(g => new
                 {
-                    BaseNumber = g.BaseNo ?? g.BaseNumber ?? "Unknown",
+                    BaseNumber = !string.IsNullOrEmpty(g.BaseNo) ? g.BaseNo : (g.BaseNumber ?? "Unknown"),
                     BaseCity = g.BaseCity,
                     BaseDistrict = g.BaseDistrict,
                     BaseAddress = g.BaseAddress,
@@ -140,7 +140,7 @@ namespace GartaTro.UI.Services.Export
             var wapRecords = await wapQuery
                 .Select(w => new
                 {
-                    BaseNumber = w.BaseNo ?? w.BaseNumber ?? "Unknown",
+                    BaseNumber = !string.IsNullOrEmpty(w.BaseNo) ? w.BaseNo : (w.BaseNumber ?? "Unknown"),
                     BaseCity = w.BaseCity,
                     BaseDistrict = w.BaseDistrict,
                     BaseAddress = w.BaseAddress,
