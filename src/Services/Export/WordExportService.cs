@@ -99,10 +99,10 @@ public class WordExportService
             // Records with a real name sort first. Among those, records with an identity number
             // come first. When several rows tie on both, no further ordering is applied, so the
             // pick among them is not fixed.
-            var subscriber = await query
+            var subscriber = (await query.ToListAsync())
                 .OrderByDescending(s => !SubscriberLookupService.IsPlaceholderName($"{s.Name ?? ""} {s.Surname ?? ""}".Trim())) // Önce placeholder olmayan
                 .ThenByDescending(s => !string.IsNullOrWhiteSpace(s.IdentityNo)) // Sonra TC No'su olanlar
-                .FirstOrDefaultAsync();
+                .FirstOrDefault();
             subscriberInfo = subscriber;
         }
 
