@@ -105,8 +105,8 @@ namespace GartaTro.UI.Services.FileOrganization
             // and moved.
             foreach (var filePath in unprocessedFiles)
             {
-                // Cancellation is checked only between files, so a file already being moved or
-                // classified finishes first.
+                // Cancellation is checked between files, so a file already being moved finishes
+                // first; a cancel while a header is read stops before the file is moved.
                 cancellationToken.ThrowIfCancellationRequested();
                 processedCount++;
 
@@ -183,7 +183,7 @@ namespace GartaTro.UI.Services.FileOrganization
                     if (extension == ".xlsx" || extension == ".xls")
                         result.ReadyToImportFiles.Add(filePath);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is OperationCanceledException))
                 {
                     var warning = $"'{fileName}': Okuma hatası — {ex.Message}";
                     Log.Error(ex, "❌ {Warning}", warning);
@@ -294,7 +294,7 @@ namespace GartaTro.UI.Services.FileOrganization
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException))
             {
                 // Any read or parse failure is logged and the file falls through to the IMEI/other
                 // category, so it is still moved and never stops the batch.
