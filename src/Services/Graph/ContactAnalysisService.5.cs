@@ -18,8 +18,8 @@ namespace GartaTro.UI.Services.Graph
         public int TotalOutgoingCalls { get; set; }
         public int TotalSms { get; set; }
         /// <summary>
-        /// Seconds; the formatted property below uses hh, so totals of a day or more show only the
-        /// hours past whole days.
+        /// Seconds; the formatted property below shows total hours, so totals of a day or more
+        /// include the hours of whole days.
         /// </summary>
         public int TotalDurationSeconds { get; set; }
         public string? MostContactedNumber { get; set; }
@@ -35,6 +35,6 @@ namespace GartaTro.UI.Services.Graph
 
         // Formatlanmış süre
         public string TotalDurationFormatted =>
-            TimeSpan.FromSeconds(TotalDurationSeconds).ToString(@"hh\:mm\:ss");
+            $"{TotalDurationSeconds / 3600:D2}:{TotalDurationSeconds % 3600 / 60:D2}:{TotalDurationSeconds % 60:D2}";
     }
 }
