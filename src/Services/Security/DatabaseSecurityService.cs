@@ -191,7 +191,10 @@ namespace GartaTro.UI.Services.Security
                 // only the temporary file, so recovery must come from bakPath.
                 File.Move(encTempPath, dbPath);
 
-                Log.Information("Veritabanı başarıyla SQLCipher ile şifrelendi. Şifresiz yedek: {Bak}", bakPath);
+                try { File.Delete(bakPath); }
+                catch (Exception delEx) { Log.Warning(delEx, "Şifresiz yedek silinemedi: {Bak}", bakPath); }
+
+                Log.Information("Veritabanı başarıyla SQLCipher ile şifrelendi: {Path}", dbPath);
                 return true;
             }
             catch (Exception ex)
