@@ -43,6 +43,7 @@ namespace GartaTro.UI.Services.Update
 
             var sb = new StringBuilder();
             sb.AppendLine("@echo off");
+            sb.AppendLine("chcp 65001 >NUL");
             // Delayed expansion is required because WAIT_COUNT changes inside the parenthesised
             // block; !WAIT_COUNT! reads the current value where %WAIT_COUNT% would stay frozen at
             // parse time.
@@ -133,7 +134,7 @@ namespace GartaTro.UI.Services.Update
             sb.AppendLine("exit /b 0");
 
             // UTF8 without a BOM keeps cmd.exe from reading stray bytes before @echo off; the
-            // non-ASCII echo text may still display wrongly depending on the console code page.
+            // script switches to code page 65001 so non-ASCII paths and text are read as UTF-8.
             File.WriteAllText(scriptPath, sb.ToString(), new UTF8Encoding(false));
             Log.Information("Guncelleme devrederek başlatıcı CMD script'i başarıyla oluşturuldu: {ScriptPath}", scriptPath);
 
