@@ -622,8 +622,16 @@ namespace GartaTro.UI.ViewModels
             AvailableCities.Add("Tüm İller");
             foreach (var c in currentCities) AvailableCities.Add(c!);
             // Assigning this triggers OnSelectedCityFilterChanged when the value differs, which
-            // rebuilds districts and reapplies the filter.
-            SelectedCityFilter = "Tüm İller";
+            // rebuilds districts and reapplies the filter. When it already holds "all", the lower
+            // lists are rebuilt directly.
+            if (SelectedCityFilter == "Tüm İller")
+            {
+                RebuildDistrictFilterOptions();
+            }
+            else
+            {
+                SelectedCityFilter = "Tüm İller";
+            }
         }
 
         /// <summary>
@@ -648,8 +656,11 @@ namespace GartaTro.UI.ViewModels
             AvailableDistricts.Add("Tüm İlçeler");
             foreach (var d in districts) AvailableDistricts.Add(d!);
             // This reset cascades through OnSelectedDistrictFilterChanged into the neighbourhood
-            // list.
-            SelectedDistrictFilter = "Tüm İlçeler";
+            // list; when the district already holds "all", that list is rebuilt directly.
+            if (SelectedDistrictFilter == "Tüm İlçeler")
+                RebuildMahalleFilterOptions();
+            else
+                SelectedDistrictFilter = "Tüm İlçeler";
         }
 
         private void RebuildMahalleFilterOptions()
