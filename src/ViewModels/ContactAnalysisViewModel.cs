@@ -2161,7 +2161,7 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
             TotalCallCount = result.TotalCallCount;
             
             // TotalDuration: Sadece görüşme süresi (CDR Duration), TimeSpan
-            TotalDuration = $"{result.TotalDuration:hh\\:mm\\:ss}";
+            TotalDuration = $"{(int)result.TotalDuration.TotalHours:D2}:{result.TotalDuration.Minutes:D2}:{result.TotalDuration.Seconds:D2}";
             
             // Arama bazlı hesaplama: hangi abone aramayı başlattı
             int fromSub1 = 0;
