@@ -1124,7 +1124,7 @@ namespace GartaTro.UI.ViewModels
 
                 // The template's court fields overwrite the analysis data, and this object may be
                 // the shared cached instance, so edits carry over into later reports built from
-                // the cache.
+                // the cache until another template is chosen.
                 PopulateReportDataFromTemplate(data);
 
                 ReportProgressStageText = "Rapor önizleme penceresi hazırlanıyor...";
@@ -1904,6 +1904,7 @@ namespace GartaTro.UI.ViewModels
         /// </summary>
         partial void OnSelectedTemplateChanged(ReportTemplate? oldValue, ReportTemplate? newValue)
         {
+            InvalidateAnalysisCache();
             if (oldValue != null)
             {
                 oldValue.Sections.CollectionChanged -= OnSectionsCollectionChanged;
