@@ -161,11 +161,12 @@ namespace GartaTro.UI.ViewModels
                 _trajectories.Clear();
                 NoResultsFound = false;
 
-                // ToDictionary throws on phone numbers that are duplicates ignoring case. The
-                // catch below would then report the whole transfer as failed.
+                // Phone numbers that are duplicates ignoring case are grouped into one entry,
+                // taking the colour of a selected subscriber when there is one.
                 var numberToColorMap = _allSubscribers
                     .Where(s => !string.IsNullOrEmpty(s.PhoneNumber))
-                    .ToDictionary(s => s.PhoneNumber, s => s.Color, StringComparer.OrdinalIgnoreCase);
+                    .GroupBy(s => s.PhoneNumber, StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(g => g.Key, g => (g.FirstOrDefault(s => s.IsSelected) ?? g.First()).Color, StringComparer.OrdinalIgnoreCase);
 
                 var geoRes = _geoTrajectoryService.ConvertCoLocationResultsToGeoAnalysis(precomputedResults, numberToColorMap);
                 var bases = geoRes.UniqueBases;
