@@ -23,6 +23,8 @@ public partial class SharedImeiViewModel : ObservableObject
 {
     private readonly ISharedImeiAnalysisService _sharedImeiService;
 
+    private int _timelineLoadVersion;
+
     [ObservableProperty]
     private bool _isLoading;
 
@@ -207,6 +209,8 @@ public partial class SharedImeiViewModel : ObservableObject
             return;
         }
 
+        var loadVersion = ++_timelineLoadVersion;
+
         try
         {
             IsTimelineLoading = true;
@@ -227,6 +231,11 @@ public partial class SharedImeiViewModel : ObservableObject
 
             // Sorgu 100 satırla sınırlıdır, Task.Run ile arka planda yüklenir
             var entries = await Task.Run(() => _sharedImeiService.GetImeiTimelineAsync(imei, CurrentProjectName, progress, 100));
+
+            if (loadVersion != _timelineLoadVersion)
+            {
+                return;
+            }
             
             SelectedImeiTimeline.ReplaceAll(entries);
             
@@ -253,11 +262,17 @@ public partial class SharedImeiViewModel : ObservableObject
         catch (Exception ex)
         {
             Log.Error(ex, "Seçilen IMEI timeline yüklenirken hata oluştu");
-            TimelineStatusMessage = $"Hata: {ex.Message}";
+            if (loadVersion == _timelineLoadVersion)
+            {
+                TimelineStatusMessage = $"Hata: {ex.Message}";
+            }
         }
         finally
         {
-            IsTimelineLoading = false;
+            if (loadVersion == _timelineLoadVersion)
+            {
+                IsTimelineLoading = false;
+            }
         }
     }
 
