@@ -25,7 +25,15 @@ public class SubscriberDisplayItem : ObservableObject
     public string FullName
     {
         get => _fullName;
-        set => SetProperty(ref _fullName, value);
+        set
+        {
+            if (SetProperty(ref _fullName, value))
+            {
+                OnPropertyChanged(nameof(IsActualUserDifferent));
+                OnPropertyChanged(nameof(ReportStatement));
+                OnPropertyChanged(nameof(ActualUserBadgeText));
+            }
+        }
     }
 
     /// <summary>Görünen metin (ComboBox/TextBlock'ta gösterilen)</summary>
