@@ -206,6 +206,7 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
 
         IsSearching = true;
         StatusMessage = "🔍 Aranıyor...";
+        SearchResults.Clear();
 
         try
         {
@@ -623,13 +624,13 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
             ? commonAll.Where(i => SubscriberLookupService.HasCrossMatch(i.Value, rehberDict, analysisCache)).ToDictionary(kv => kv.Key, kv => kv.Value)
             : commonAll;
 
-        var results = commonWithFilter.Select(kv => new CommonContactItem
+        var results = commonWithFilter.OrderByDescending(kv => kv.Value.Count).Select(kv => new CommonContactItem
         {
             PhoneNumber = kv.Key,
             Occurrences = kv.Value, 
             ContactDetails = $"[{string.Join(", ", rehberDict.Where(x => kv.Value.Contains(x.Key)).Select(x => x.Key))}]; {kv.Value.Count} numara",
             IsCrossRecordMatch = SubscriberLookupService.HasCrossMatch(kv.Value, rehberDict, analysisCache)
-        }).OrderByDescending(r => r.Occurrences).ToList();
+        }).ToList();
 
         System.Windows.Application.Current.Dispatcher.Invoke(() =>
         {
@@ -638,11 +639,12 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
                 Header = "🔍 Ortak/Çapraz",
                 CommonContacts = new ObservableCollection<CommonContactItem>(results),
             };
-            // Only index 0 is checked. An existing contacts-analysis tab is replaced only while it
-            // is still first; otherwise a new one is inserted in front.
-            if (SubscriberTabs.Count > 0 && SubscriberTabs[0].IsCommonContactsTab)
+            // An existing contacts-analysis tab is replaced wherever it sits; otherwise a new one
+            // is inserted in front.
+            var existingIndex = SubscriberTabs.IndexOf(SubscriberTabs.FirstOrDefault(t => t.IsCommonContactsTab));
+            if (existingIndex >= 0)
             {
-                SubscriberTabs[0] = analysisTab;
+                SubscriberTabs[existingIndex] = analysisTab;
             }
             else
             {
