@@ -131,6 +131,11 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
             if (projectIds != null && projectIds.Any())
                 internetGprsQuery = internetGprsQuery.Where(g => g.ProjectId != null && projectIds.Contains(g.ProjectId.Value));
 
+            if (karsiBazProjIds.Count > 0)
+                internetGprsQuery = internetGprsQuery.Where(g =>
+                    g.ProjectId == null ||
+                    !karsiBazProjIds.Contains(g.ProjectId.Value));
+
             var internetGprsRecords = await internetGprsQuery.Select(g => new { g.PhoneNumber, g.BaseNumber, g.BaseNo, g.BaseCity, g.BaseDistrict, g.BaseAddress, AccessDate = g.AccessDate }).ToListAsync();
 
             var internetWapQuery = _dbContext.InternetWap.AsNoTracking()
@@ -140,6 +145,11 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
 
             if (projectIds != null && projectIds.Any())
                 internetWapQuery = internetWapQuery.Where(w => w.ProjectId != null && projectIds.Contains(w.ProjectId.Value));
+
+            if (karsiBazProjIds.Count > 0)
+                internetWapQuery = internetWapQuery.Where(w =>
+                    w.ProjectId == null ||
+                    !karsiBazProjIds.Contains(w.ProjectId.Value));
 
             var internetWapRecords = await internetWapQuery.Select(w => new { w.PhoneNumber, w.BaseNumber, w.BaseNo, w.BaseCity, w.BaseDistrict, w.BaseAddress, AccessDate = w.AccessDate }).ToListAsync();
 
