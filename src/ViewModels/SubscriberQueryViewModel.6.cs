@@ -62,8 +62,8 @@ namespace GartaTro.UI.ViewModels
                         var normalized = SubscriberLookupService.NormalizePhoneNumber(s.PhoneNumber);
                         // The raw number is the fallback grouping key when normalization yields
                         // nothing, so unnormalizable numbers group only with exact duplicates;
-                        // null numbers all share the "" key.
-                        return string.IsNullOrEmpty(normalized) ? s.PhoneNumber ?? "" : normalized;
+                        // a null or empty number gets a key of its own and is never grouped.
+                        return string.IsNullOrEmpty(normalized) ? (string.IsNullOrEmpty(s.PhoneNumber) ? Guid.NewGuid().ToString() : s.PhoneNumber) : normalized;
                     })
                     .Select(g =>
                     {
