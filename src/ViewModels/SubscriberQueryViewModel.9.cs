@@ -110,9 +110,9 @@ namespace GartaTro.UI.ViewModels
                         bool isAfterStart = true;
                         if (StartDate.HasValue)
                         {
-                            // StartDate and EndDate are compared with the full record timestamp.
-                            // If EndDate holds midnight, records later on that same day fail this
-                            // test before the time check runs.
+                            // StartDate is compared with the full record timestamp. EndDate is
+                            // compared by calendar date, so the whole end day passes that test
+                            // before the time check runs.
                             isAfterStart = recordDate >= StartDate.Value;
                             // The time window is checked against the time of day on every date,
                             // not only on the first and last day. With start 08:00 and end 17:00,
@@ -127,7 +127,7 @@ namespace GartaTro.UI.ViewModels
                         bool isBeforeEnd = true;
                         if (EndDate.HasValue)
                         {
-                            isBeforeEnd = recordDate <= EndDate.Value;
+                            isBeforeEnd = recordDate.Date <= EndDate.Value.Date;
                             if (isBeforeEnd && endTime != TimeSpan.Zero)
                             {
                                 isBeforeEnd = recordDate.TimeOfDay <= endTime;
