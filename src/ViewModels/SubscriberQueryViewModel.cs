@@ -393,7 +393,7 @@ namespace GartaTro.UI.ViewModels
             try
             {
                 // Zaten açık mı kontrol et
-                var existingTab = OpenTabs.FirstOrDefault(t => t.PhoneNumber == phoneNumber);
+                var existingTab = OpenTabs.FirstOrDefault(t => t.PhoneNumber == phoneNumber && !t.IsTimelineTab);
                 if (existingTab != null)
                 {
                     SelectedTab = existingTab;
