@@ -46,6 +46,7 @@ namespace GartaTro.UI.ViewModels
         private bool _isLoading = false;
 
         private bool _isInitializing = false;
+        private bool _reloadPending = false;
         private readonly System.Threading.SemaphoreSlim _loadLock = new System.Threading.SemaphoreSlim(1, 1);
 
         public SubscriberQuickToolViewModel() : this(null)
@@ -92,8 +93,7 @@ namespace GartaTro.UI.ViewModels
         /// <summary>
         /// Loads projects and subscribers, merges records that share a phone number, then
         /// re-applies the search filter. Only one load runs at a time; a call made while another is
-        /// in progress returns at once and is not queued, so a project change during a load may not
-        /// be reflected until the next load.
+        /// in progress returns at once and one further load runs after the current one finishes.
         /// </summary>
         public async Task LoadSubscribersAsync()
         {
@@ -101,6 +101,7 @@ namespace GartaTro.UI.ViewModels
             // finally block on every path that gets past here.
             if (!await _loadLock.WaitAsync(0))
             {
+                _reloadPending = true;
                 return; // Already loading
             }
 
@@ -257,6 +258,11 @@ namespace GartaTro.UI.ViewModels
             {
                 IsLoading = false;
                 _loadLock.Release();
+                if (_reloadPending)
+                {
+                    _reloadPending = false;
+                    _ = LoadSubscribersAsync();
+                }
             }
         }
 
