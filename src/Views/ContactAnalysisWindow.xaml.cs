@@ -26,6 +26,7 @@ namespace GartaTro.UI.Views
         private bool _isGraphReady = false;
         private string? _pendingGraphJson;
         private bool _isWebView2Initialized = false;
+        private Task? _initializationTask;
 
         public ContactAnalysisWindow(ContactAnalysisViewModel viewModel)
         {
@@ -48,7 +49,8 @@ namespace GartaTro.UI.Views
             // WebView2 setup fails. An exception here escapes the async void lambda uncaught.
             Loaded += async (s, e) =>
             {
-                await _viewModel.InitializeAsync();
+                _initializationTask = _viewModel.InitializeAsync();
+                await _initializationTask;
                 await InitializeNetworkGraphWebViewAsync();
             };
 
@@ -69,10 +71,14 @@ namespace GartaTro.UI.Views
             _viewModel.PhoneNumber1 = phoneNumber1;
             _viewModel.PhoneNumber2 = phoneNumber2;
             
-            // Auto-analysis is deferred to Loaded, so it runs after the view model is initialized.
+            // Auto-analysis is deferred to Loaded and awaits the initialization task, so it runs after the view model is initialized.
             // This holds only if this method is called before the window loads; a call afterwards
             // registers a handler that never fires.
-            this.Loaded += (s, e) => {
+            this.Loaded += async (s, e) => {
+                if (_initializationTask != null)
+                {
+                    await _initializationTask;
+                }
                 // CanExecute gates the run, so empty or invalid numbers cause no analysis.
                 if (_viewModel.AnalyzeCommand.CanExecute(null))
                 {
