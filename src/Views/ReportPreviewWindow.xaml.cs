@@ -752,7 +752,7 @@ namespace GartaTro.UI.Views
                                     // subscriber and every subscriber present in the bucket shares
                                     // one base. A single subscriber alone always reads as a single
                                     // movement.
-                                    var compareEval = uniqueInGroup.Count == 1 && uniqueInGroup[0] != "-" && subs.Count > 1
+                                    var compareEval = uniqueInGroup.Count == 1 && uniqueInGroup[0] != "-" && new[] { baseA, baseB, baseC }.Count(b => b != "-") > 1
                                         ? "🔴 Aynı Bazda Buluşma"
                                         : uniqueInGroup.Count > 1 ? "Farklı Konumlarda" : "Tekil Hareket";
 
