@@ -356,7 +356,7 @@ public class WordExportService
                 CreateCell(contact.TargetFullName ?? "N/A"),
                 CreateCell(contact.TotalCallCount.ToString()),
                 CreateCell(contact.SmsCount.ToString()),
-                CreateCell(TimeSpan.FromSeconds(contact.TotalDurationSeconds).ToString(@"hh\:mm\:ss"))
+                CreateCell($"{contact.TotalDurationSeconds / 3600:D2}:{contact.TotalDurationSeconds % 3600 / 60:D2}:{contact.TotalDurationSeconds % 60:D2}")
             );
             table.AppendChild(row);
         }
