@@ -312,5 +312,8 @@ public sealed class ExportTests : IDisposable
         Assert.Contains("Ali Veli", text);
         Assert.Contains("5449876543 (Ayşe Kaya)", text);
         Assert.Contains("B-17", text);
+
+        // A number with no subscriber row is looked up by its variations and still gets its report.
+        Assert.True(File.Exists(await word.CreateComprehensiveReportAsync("5329999999", null!, stats, contacts, bases, _dir, null)));
     }
 }

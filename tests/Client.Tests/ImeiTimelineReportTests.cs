@@ -45,13 +45,13 @@ public class ImeiTimelineReportTests
 
         ctx.Subscribers.Add(Stored(ExcelEntityMapper.MapToSubscriber(Row(("NUMARA", "0532 111 22 33"), ("AD", "Ali"), ("SOYAD", "Kaya")), "A.xlsx", pa.Id)!));
         ctx.Subscribers.Add(Stored(ExcelEntityMapper.MapToSubscriber(Row(("NUMARA", "0544 222 33 44"), ("AD", "Veli"), ("SOYAD", "Demir")), "B.xlsx", pb.Id)!));
-        CdrRecord Call(Project p, string from, string type, string to, string date, string imei) =>
-            Stored(ExcelEntityMapper.MapToCdrRecord(Row(("NUMARA", from), ("TİP", type), ("DİĞER NUMARA", to), ("TARİH", date), ("SÜRE", "60"), ("IMEI", imei)), p.FileName!, p.Id)!);
+        CdrRecord Call(Project p, string from, string type, string to, string date, string imei, string duration = "60") =>
+            Stored(ExcelEntityMapper.MapToCdrRecord(Row(("NUMARA", from), ("TİP", type), ("DİĞER NUMARA", to), ("TARİH", date), ("SÜRE", duration), ("IMEI", imei)), p.FileName!, p.Id)!);
         ctx.GsmCalls.AddRange(
             Call(pa, "0532 111 22 33", "GİDEN", "0505 333 44 55", "12.12.2023 10:00:00", SharedImei),
-            Call(pa, "0532 111 22 33", "GİDEN", "0544 222 33 44", "03.03.2024 09:00:00", OwnImei),
+            Call(pa, "0532 111 22 33", "GİDEN", "0544 222 33 44", "03.03.2024 09:00:00", OwnImei, "90000"),
             Call(pb, "0544 222 33 44", "GİDEN", "0505 333 44 55", "02.02.2024 12:00:00", SharedImei),
-            Call(pb, "0544 222 33 44", "GELEN", "0532 111 22 33", "03.03.2024 09:00:00", SharedImei));
+            Call(pb, "0544 222 33 44", "GELEN", "0532 111 22 33", "03.03.2024 09:00:00", SharedImei, "90000"));
         ctx.Messages.Add(Stored(ExcelEntityMapper.MapToMessageRecord(Row(("NUMARA", A), ("TİP", "GİDEN"), ("DİĞER NUMARA", B), ("TARİH", "03.03.2024 09:05:00")), "A.xlsx", pa.Id)!));
         ctx.InternetGprs.Add(Stored(ExcelEntityMapper.MapToInternetGprsRecord(Row(("NUMARA", A), ("TARİH", "01.01.2024 08:00:00"), ("IMEI", SharedImei), ("KAYNAK IP", "10.0.0.1"), ("BAZ", Baz)), "A.xlsx", pa.Id)!));
         await ctx.SaveChangesAsync();
@@ -66,6 +66,8 @@ public class ImeiTimelineReportTests
         var progress = new Progress<(int Percentage, string StageText, string DetailText)>(_ => { });
 
         var results = await service.AnalyzeSharedImeisAsync(Project, progress);
+        // A project name that matches no project finds nothing.
+        Assert.Empty(await service.AnalyzeSharedImeisAsync("YOK", progress));
 
         var shared = Assert.Single(results);
         Assert.Equal(SharedImei, shared.IMEI);
@@ -96,6 +98,7 @@ public class ImeiTimelineReportTests
 
         var firstPerNumber = await service.GetImeiTimelineAsync(SharedImei, Project, progress, 1);
         Assert.Equal(new[] { "12.12.2023 10:00:00", "02.02.2024 12:00:00" }, firstPerNumber.Select(e => e.UsageDate));
+        Assert.Empty(await service.GetImeiTimelineAsync(SharedImei, "YOK", progress, 100));
     }
 
     [Fact]
@@ -148,6 +151,8 @@ public class ImeiTimelineReportTests
         // The call seen in both files counts once in the totals and the directions.
         Assert.Equal((A, B, 1, 1), (pair.NumberA, pair.NumberB, pair.TotalCalls, pair.TotalSms));
         Assert.Equal((1, 0, 1), (pair.CallsAtoB, pair.CallsBtoA, pair.SmsAtoB));
+        // A call of a day or more keeps its whole hours.
+        Assert.Equal("25:00:00", pair.TotalDuration);
         Assert.Equal(A, Assert.Single(data.DetailedPairwiseReports).NumberA);
 
         var common = Assert.Single(data.CommonContacts);
@@ -191,6 +196,17 @@ public class ImeiTimelineReportTests
             var fromUdf = await new CourtRecordParserService().ParseFileAsync(udf);
             Assert.Equal("2024 Esas No 512", fromUdf.CaseNo);
             Assert.Equal("AYŞE YILMAZ", fromUdf.Complainant);
+
+            // A text file saved in code page 1254 keeps its Turkish letters.
+            var ansi = Path.Combine(dir.FullName, "zapt-1254.txt");
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            await File.WriteAllBytesAsync(ansi, System.Text.Encoding.GetEncoding(1254).GetBytes(text));
+            Assert.Equal("AYŞE YILMAZ", (await new CourtRecordParserService().ParseFileAsync(ansi)).Complainant);
+
+            // A heavy criminal court keeps its type; a record with no court line names no court.
+            var heavy = new CourtRecordParserService().ParseCourtRecord("Kocaeli 3. Ağır Ceza Mahkemesi\n2024/512 Esas\n");
+            Assert.Equal(("AĞIR CEZA MAHKEMESİ HAKİMLİĞİ", "KOCAELİ"), (heavy.CourtName, heavy.CourtCity));
+            Assert.Equal("", new CourtRecordParserService().ParseCourtRecord("2024/512 Esas\n").CourtName);
         }
         finally
         {

@@ -162,6 +162,21 @@ public sealed class ImportTests : IDisposable
     }
 
     [Fact]
+    public void Mapper_TakesEachValueFromItsOwnColumnAndSection()
+    {
+        // A fixed-telephone-service (STH) title is not taken for a landline section.
+        Assert.Equal("STH", ExcelStructureAnalyzer.DetectSectionTitle("SABİT TELEFON HİZMETİ GÖRÜŞME SORGU SONUÇLARI"));
+        // A blank city is not taken from the district column, nor a source IP from the type column.
+        var subscriber = ExcelEntityMapper.MapToSubscriber(new Dictionary<string, object> { ["NUMARA"] = "5321112233", ["İLÇE"] = "KADIKÖY", ["İL"] = "" }, "a.xlsx", 1)!;
+        Assert.Null(subscriber.City);
+        var gprs = ExcelEntityMapper.MapToInternetGprsRecord(new Dictionary<string, object> { ["NUMARA"] = "5321112233", ["TİP"] = "GPRS", ["TARİH"] = "08.01.2024 12:00:00", ["IP ADRESİ"] = "10.0.0.1" }, "a.xlsx", 1)!;
+        Assert.Equal("10.0.0.1", gprs.SourceIP);
+        // A combined name column is split: the last word is the surname.
+        ExcelEntityMapper.GetNameAndSurname(new Dictionary<string, object> { ["ADI SOYADI"] = "ALI VELI KAYA" }, out var name, out var surname);
+        Assert.Equal(("ALI VELI", "KAYA"), (name, surname));
+    }
+
+    [Fact]
     public async Task QueueStep_SortsFolderAndReadsHeader()
     {
         WriteFullHts("HTS_5321112233.xlsx");

@@ -74,6 +74,8 @@ public sealed class LocationAnalysisTests : IDisposable
     {
         var results = await CoLocate(15, 500);
         Assert.Equal(2, results.Count);
+        // Results come in time order: the 05.03 meeting before the 07.03 one.
+        Assert.True(results[0].IsExactMatch);
         var near = Assert.Single(results, r => !r.IsExactMatch);
         Assert.InRange(near.DistanceMeters!.Value, 200, 250);
         Assert.Equal(new[] { A, B }, near.Participants.Select(p => p.Number).OrderBy(n => n));
