@@ -37,6 +37,12 @@ public partial class SharedImeiAnalysisService : ISharedImeiAnalysisService
                 .ToListAsync();
         }
 
+        // A project name that matches no project leaves nothing to search.
+        if (selectedProjectIds != null && selectedProjectIds.Count == 0)
+        {
+            return new List<SharedImeiResult>();
+        }
+
         // relatedPhoneNumbers keeps numbers exactly as stored, while subscriberPhoneSet keeps
         // their normalized forms. The normalized set is passed to BuildResult.
         var relatedPhoneNumbers = new HashSet<string>();
@@ -116,8 +122,8 @@ public partial class SharedImeiAnalysisService : ISharedImeiAnalysisService
         var imeiPhoneCounts = new List<(string? IMEI, string? PhoneNumber, int UsageCount)>();
 
         // A project filter applies only when at least one project matched the name. An unknown
-        // project name leaves the list empty, and the search then falls through to the unfiltered
-        // two-pass branch.
+        // project name has already returned no results above, so only a missing name reaches the
+        // unfiltered two-pass branch.
         if (selectedProjectIds != null && selectedProjectIds.Count > 0)
         {
             progress?.Report((30, StringTable.GetStringSlot3099(), StringTable.GetStringSlot3100()));
