@@ -70,8 +70,8 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
         List<int>? projectIds = null;
         if (!string.IsNullOrEmpty(projectName))
         {
-            // An unknown project name yields an empty id list, and the checks below then apply no
-            // project filter at all.
+            // An unknown project name yields an empty id list, and the filters below then match
+            // no records.
             projectIds = await context.Projects
                 .Where(p => p.ProjectName == projectName)
                 .Select(p => p.Id)
@@ -100,7 +100,7 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
         }
 
         var cdrQuery = context.GsmCalls.AsNoTracking();
-        if (projectIds != null && projectIds.Count > 0)
+        if (projectIds != null)
         {
             cdrQuery = cdrQuery.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
         }
@@ -119,7 +119,7 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
         progress?.Report((35, "İnternet Log Kayıtları Taranıyor", $"{cdrRecords.Count} GSM kaydı bulundu. Internet GPRS loglarına geçiliyor..."));
 
         var internetGprsQuery = context.InternetGprs.AsNoTracking();
-        if (projectIds != null && projectIds.Count > 0)
+        if (projectIds != null)
         {
             internetGprsQuery = internetGprsQuery.Where(i => i.ProjectId != null && projectIds.Contains(i.ProjectId.Value));
         }
@@ -128,7 +128,7 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
             .ToListAsync();
 
         var internetWapQuery = context.InternetWap.AsNoTracking();
-        if (projectIds != null && projectIds.Count > 0)
+        if (projectIds != null)
         {
             internetWapQuery = internetWapQuery.Where(i => i.ProjectId != null && projectIds.Contains(i.ProjectId.Value));
         }
