@@ -259,7 +259,7 @@ public class GeoTrajectoryService : IGeoTrajectoryService
         if (includeVoice)
         {
             var gsmQuery = ctx.GsmCalls.AsNoTracking();
-            if (validProjectIds != null && validProjectIds.Count > 0)
+            if (validProjectIds != null)
             {
                 gsmQuery = from r in gsmQuery
                            where r.ProjectId != null && validProjectIds.Contains(r.ProjectId.Value)
@@ -317,7 +317,7 @@ public class GeoTrajectoryService : IGeoTrajectoryService
         if (includeData)
         {
             var gprsQuery = ctx.InternetGprs.AsNoTracking();
-            if (validProjectIds != null && validProjectIds.Count > 0)
+            if (validProjectIds != null)
             {
                 gprsQuery = from r in gprsQuery
                             where r.ProjectId != null && validProjectIds.Contains(r.ProjectId.Value)
@@ -354,7 +354,7 @@ public class GeoTrajectoryService : IGeoTrajectoryService
                 });
             }
             var wapQuery = ctx.InternetWap.AsNoTracking();
-            if (validProjectIds != null && validProjectIds.Count > 0)
+            if (validProjectIds != null)
             {
                 wapQuery = from r in wapQuery
                            where r.ProjectId != null && validProjectIds.Contains(r.ProjectId.Value)
