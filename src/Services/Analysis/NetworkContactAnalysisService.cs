@@ -93,9 +93,9 @@ namespace GartaTro.UI.Services.Analysis
                 .Where(c => c.PhoneNumber != null && candidateList.Contains(c.PhoneNumber) &&
                            c.OtherNumber != null && candidateList.Contains(c.OtherNumber));
 
-            // When the named project does not exist, the id list is empty and no project filter is
-            // applied at all.
-            if (projectIds != null && projectIds.Any())
+            // When the named project does not exist, the id list is empty and the filter matches
+            // no records.
+            if (projectIds != null)
                 gsmQuery = gsmQuery.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
 
             var gsmList = await gsmQuery.Select(c => new RawRecord
@@ -117,7 +117,7 @@ namespace GartaTro.UI.Services.Analysis
                 .Where(m => m.PhoneNumber != null && candidateList.Contains(m.PhoneNumber) &&
                            m.OtherNumber != null && candidateList.Contains(m.OtherNumber));
 
-            if (projectIds != null && projectIds.Any())
+            if (projectIds != null)
                 smsQuery = smsQuery.Where(m => m.ProjectId != null && projectIds.Contains(m.ProjectId.Value));
 
             var smsList = await smsQuery.Select(m => new RawRecord
@@ -147,7 +147,7 @@ namespace GartaTro.UI.Services.Analysis
                 .Where(c => c.PhoneNumber != null && candidateList.Contains(c.PhoneNumber) &&
                            c.OtherNumber != null && candidateList.Contains(c.OtherNumber));
 
-            if (projectIds != null && projectIds.Any())
+            if (projectIds != null)
             {
                 landlineQuery = landlineQuery.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
                 intlQuery = intlQuery.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
@@ -213,7 +213,7 @@ namespace GartaTro.UI.Services.Analysis
             var subscriberQuery = ctx.Subscribers.AsNoTracking()
                 .Where(s => candidateList.Contains(s.PhoneNumber!));
 
-            if (projectIds != null && projectIds.Any())
+            if (projectIds != null)
                 subscriberQuery = subscriberQuery.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
 
             var subscriberMap = await subscriberQuery
