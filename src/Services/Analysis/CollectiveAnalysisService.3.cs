@@ -26,8 +26,9 @@ namespace GartaTro.UI.Services.Analysis
             var qCdr = dbContext.GsmCalls.AsQueryable();
             var qSms = dbContext.Messages.AsQueryable();
 
-            // A null or empty project list means no project filter, so every project is searched.
-            if (projectIds != null && projectIds.Any())
+            // A null project list means no project filter, so every project is searched; an empty
+            // one matches no records.
+            if (projectIds != null)
             {
                 // Records with no project are dropped whenever a filter is given.
                 qCdr = qCdr.Where(x => x.ProjectId != null && projectIds.Contains(x.ProjectId.Value));
