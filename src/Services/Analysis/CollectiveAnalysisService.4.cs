@@ -27,7 +27,7 @@ namespace GartaTro.UI.Services.Analysis
             try
             {
                 var projectQuery = dbContext.Projects.AsNoTracking().Where(p => !string.IsNullOrEmpty(p.FileName));
-                if (filter.ProjectIds != null && filter.ProjectIds.Any())
+                if (filter.ProjectIds != null)
                     projectQuery = projectQuery.Where(p => filter.ProjectIds.Contains(p.Id));
                 var allProjects = await projectQuery.Select(p => new { p.FileName, p.FilePath, p.QueryStartDate }).ToListAsync();
 
@@ -50,7 +50,7 @@ namespace GartaTro.UI.Services.Analysis
                 if (gsmProjectFiles.Count == 0)
                 {
                     var fileQuery = dbContext.GsmCalls.AsNoTracking().Where(c => !string.IsNullOrEmpty(c.FileName));
-                    if (filter.ProjectIds != null && filter.ProjectIds.Any())
+                    if (filter.ProjectIds != null)
                         fileQuery = fileQuery.Where(c => c.ProjectId != null && filter.ProjectIds.Contains(c.ProjectId.Value));
                     var files = await fileQuery.Select(c => c.FileName).Distinct().ToListAsync();
                     foreach (var path in files)
