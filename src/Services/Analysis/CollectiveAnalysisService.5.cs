@@ -27,8 +27,9 @@ namespace GartaTro.UI.Services.Analysis
             // written form still matches.
             List<string> list = GetNumberVariations(searchNumber);
             IQueryable<CdrRecord> queryable = dbContext.GsmCalls.AsQueryable();
-            // A null or empty project list means no project filter: every project is searched.
-            if (projectIds != null && projectIds.Any())
+            // A null project list means no project filter: every project is searched. An empty one
+            // matches no records.
+            if (projectIds != null)
             {
                 queryable = from c in queryable
                             where c.ProjectId != null && projectIds.Contains(c.ProjectId.Value)
@@ -81,7 +82,7 @@ namespace GartaTro.UI.Services.Analysis
                 return matches;
             }
             IQueryable<CdrRecord> queryable = dbContext.GsmCalls.AsQueryable();
-            if (projectIds != null && projectIds.Any())
+            if (projectIds != null)
             {
                 queryable = queryable.Where((CdrRecord c) => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
             }
