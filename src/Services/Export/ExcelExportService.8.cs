@@ -62,10 +62,10 @@ namespace GartaTro.UI.Services.Export
             }
             
             // Proje filtresi uygula
-            if (projectsWithSameName != null && projectsWithSameName.Any())
+            if (projectsWithSameName != null)
             {
-                // When the name matched no project, the list is empty and this filter is skipped,
-                // so every project is searched rather than none.
+                // When the name matched no project, the list is empty and this filter matches
+                // nothing, so no project is searched.
                 cdrQuery = cdrQuery.Where(c => c.ProjectId != null && projectsWithSameName.Contains(c.ProjectId.Value));
             }
 
@@ -99,7 +99,7 @@ namespace GartaTro.UI.Services.Export
             }
             
             // Proje filtresi uygula
-            if (projectsWithSameName != null && projectsWithSameName.Any())
+            if (projectsWithSameName != null)
             {
                 gprsQuery = gprsQuery.Where(g => g.ProjectId != null && projectsWithSameName.Contains(g.ProjectId.Value));
             }
@@ -132,7 +132,7 @@ namespace GartaTro.UI.Services.Export
             }
             
             // Proje filtresi uygula
-            if (projectsWithSameName != null && projectsWithSameName.Any())
+            if (projectsWithSameName != null)
             {
                 wapQuery = wapQuery.Where(w => w.ProjectId != null && projectsWithSameName.Contains(w.ProjectId.Value));
             }
