@@ -55,9 +55,10 @@ namespace GartaTro.UI.Services
             progress?.Report((15, "¡Iniciando simulación...", $"{phoneNumber1} | {phoneNumber2} comparando"));
 
             // Get project IDs if project name is provided
-            List<int> projectIds = new List<int>();
-            // A null or empty project name leaves the ID list empty, which the calls below treat
-            // as no project filter.
+            List<int>? projectIds = null;
+            // A null or empty project name leaves the ID list null, which the calls below treat
+            // as no project filter. A name that matches no project leaves it empty, so the record
+            // queries match nothing.
             if (!string.IsNullOrEmpty(projectName))
             {
                 // Several projects can share a name, so every matching ID is kept rather than the
@@ -70,10 +71,10 @@ namespace GartaTro.UI.Services
             }
 
             // Get subscriber information
-            result.Subscriber1 = await _lookupService.GetSubscriberInfoAsync(phoneNumber1, projectIds.Any() ? projectIds : null);
+            result.Subscriber1 = await _lookupService.GetSubscriberInfoAsync(phoneNumber1, projectIds?.Any() == true ? projectIds : null);
             // An empty project list is passed as null here, while the call-record fallback and the
             // record queries receive the list itself.
-            result.Subscriber2 = await _lookupService.GetSubscriberInfoAsync(phoneNumber2, projectIds.Any() ? projectIds : null);
+            result.Subscriber2 = await _lookupService.GetSubscriberInfoAsync(phoneNumber2, projectIds?.Any() == true ? projectIds : null);
             
             // If no information is found, try to extract it from the call records
             if (result.Subscriber2 == null)
