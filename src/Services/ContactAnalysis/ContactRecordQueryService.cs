@@ -46,9 +46,9 @@ namespace GartaTro.UI.Services.ContactAnalysis
             var gsmQuery = _context.GsmCalls.AsNoTracking()
                 .Where(c => c.PhoneNumber != null && fromNumbers.Contains(c.PhoneNumber) && 
                            c.OtherNumber != null && toNumbers.Contains(c.OtherNumber));
-            // A null or empty project list means no project filter; records with a null ProjectId
-            // are excluded only when a filter is given.
-            if (projectIds != null && projectIds.Any()) gsmQuery = gsmQuery.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
+            // A null project list means no project filter, and an empty one matches no records;
+            // records with a null ProjectId are excluded only when a filter is given.
+            if (projectIds != null) gsmQuery = gsmQuery.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
             
             var gsmRecords = await gsmQuery.OrderBy(c => c.CallDate)
                 .Select(c => new MutualContactRecord
@@ -106,7 +106,7 @@ namespace GartaTro.UI.Services.ContactAnalysis
             var msgQuery = _context.Messages.AsNoTracking()
                 .Where(m => m.PhoneNumber != null && fromNumbers.Contains(m.PhoneNumber) && 
                            m.OtherNumber != null && toNumbers.Contains(m.OtherNumber));
-            if (projectIds != null && projectIds.Any()) msgQuery = msgQuery.Where(m => m.ProjectId != null && projectIds.Contains(m.ProjectId.Value));
+            if (projectIds != null) msgQuery = msgQuery.Where(m => m.ProjectId != null && projectIds.Contains(m.ProjectId.Value));
             
             var msgRecords = await msgQuery.OrderBy(m => m.MessageDate)
                 .Select(m => new MutualContactRecord
@@ -162,7 +162,7 @@ namespace GartaTro.UI.Services.ContactAnalysis
                 .Where(c => c.PhoneNumber != null && fromNumbers.Contains(c.PhoneNumber) && 
                            c.OtherNumber != null && toNumbers.Contains(c.OtherNumber));
 
-            if (projectIds != null && projectIds.Any()) 
+            if (projectIds != null) 
             {
                 landlineQuery = landlineQuery.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
                 intlQuery = intlQuery.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
