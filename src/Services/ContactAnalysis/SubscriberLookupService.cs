@@ -494,7 +494,7 @@ namespace GartaTro.UI.Services.ContactAnalysis
             var projectMap = await GetAllProjectMapAsync();
 
             IQueryable<CdrRecord> queryCdr = gpg.GsmCalls.AsNoTracking();
-            if (projectIds != null && projectIds.Any())
+            if (projectIds != null)
             {
                 queryCdr = queryCdr.Where(x => x.ProjectId != null && projectIds.Contains(x.ProjectId.Value));
             }
@@ -505,7 +505,7 @@ namespace GartaTro.UI.Services.ContactAnalysis
                 .ToListAsync();
 
             IQueryable<MessageRecord> queryMr = gpg.Messages.AsNoTracking();
-            if (projectIds != null && projectIds.Any())
+            if (projectIds != null)
             {
                 queryMr = queryMr.Where(x => x.ProjectId != null && projectIds.Contains(x.ProjectId.Value));
             }
