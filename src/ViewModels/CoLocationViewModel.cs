@@ -199,9 +199,8 @@ namespace GartaTro.UI.ViewModels
 
                 // ✅ Projeleri ada göre bul, abonelerini filtrele
                 List<int>? projectIds = null;
-                // When the name matches no project, projectIds is empty and the query is left
-                // unfiltered, so every subscriber in the database is listed. ProjectFileCount then
-                // reads 0.
+                // When the name matches no project, projectIds is empty and no subscriber is
+                // listed. ProjectFileCount then reads 0.
                 if (!string.IsNullOrEmpty(CurrentProjectName))
                 {
                     projectIds = await _dbContext.Projects
@@ -209,10 +208,7 @@ namespace GartaTro.UI.ViewModels
                         .Select(p => p.Id)
                         .ToListAsync();
 
-                    if (projectIds.Any())
-                    {
-                        query = query.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
-                    }
+                    query = query.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
                 }
 
                 // This counts project rows that share the current name, shown to the user as the
