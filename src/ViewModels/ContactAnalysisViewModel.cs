@@ -1650,12 +1650,9 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
                     .Select(p => p.Id)
                     .ToListAsync();
 
-                if (projectIds.Any())
-                {
-                    // A project name that matches no project row leaves the query unfiltered. In
-                    // that case subscribers from all projects are listed.
-                    subscribersQuery = subscribersQuery.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
-                }
+                // A project name that matches no project row leaves projectIds empty, and then no
+                // subscriber is listed.
+                subscribersQuery = subscribersQuery.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
             }
             
             var subscribers = await subscribersQuery
