@@ -47,13 +47,9 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
                     .Where(p => p.ProjectName == CurrentProjectName)
                     .Select(p => p.Id)
                     .ToListAsync();
-                if (projectIds.Any())
-                {
-                    // Subscribers with no project are dropped once a project filter applies; if
-                    // the project name matches no row, the filter is skipped and every project is
-                    // searched.
-                    query = query.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
-                }
+                // Subscribers with no project are dropped once a project filter applies; if the
+                // project name matches no row, no subscriber is found.
+                query = query.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
             }
 
             var sameNameSubs = await query.ToListAsync();
