@@ -75,8 +75,8 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
             var allVariations = selectedPhones.SelectMany(Helpers.PhoneNumberHelper.GetPhoneNumberVariations).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
             List<int>? projectIds = null;
-            // With no current project name, or a name that matches no project, records from every
-            // project are read.
+            // With no current project name, records from every project are read; a name that
+            // matches no project reads none.
             if (!string.IsNullOrEmpty(CurrentProjectName))
             {
                 projectIds = await _dbContext.Projects.AsNoTracking()
@@ -110,7 +110,7 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
 
             // This project filter is repeated below for the GPRS and WAP queries; a change here
             // has to be made in all three.
-            if (projectIds != null && projectIds.Any())
+            if (projectIds != null)
                 gsmQuery = gsmQuery.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
 
             // KarşıBaz projelerine ait kayıtları ANALİZ DIŞI bırak — aksi halde
@@ -128,7 +128,7 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
                     && allVariations.Contains(g.PhoneNumber)
                     && !string.IsNullOrEmpty(g.BaseNumber));
 
-            if (projectIds != null && projectIds.Any())
+            if (projectIds != null)
                 internetGprsQuery = internetGprsQuery.Where(g => g.ProjectId != null && projectIds.Contains(g.ProjectId.Value));
 
             if (karsiBazProjIds.Count > 0)
@@ -143,7 +143,7 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
                     && allVariations.Contains(w.PhoneNumber)
                     && !string.IsNullOrEmpty(w.BaseNumber));
 
-            if (projectIds != null && projectIds.Any())
+            if (projectIds != null)
                 internetWapQuery = internetWapQuery.Where(w => w.ProjectId != null && projectIds.Contains(w.ProjectId.Value));
 
             if (karsiBazProjIds.Count > 0)
