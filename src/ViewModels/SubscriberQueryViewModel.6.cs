@@ -46,12 +46,9 @@ namespace GartaTro.UI.ViewModels
                         .Select(p => p.Id)
                         .ToListAsync();
 
-                    if (projectIds.Any())
-                    {
-                        // If no project carries CurrentProjectName, this filter is skipped and
-                        // subscribers from every project are loaded.
-                        query = query.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
-                    }
+                    // If no project carries CurrentProjectName, this filter matches nothing and no
+                    // subscriber is loaded.
+                    query = query.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
                 }
 
                 var subscribers = await query.OrderBy(s => s.Name).ThenBy(s => s.Surname).ToListAsync();
