@@ -40,12 +40,8 @@ namespace GartaTro.UI.ViewModels
                     .Select(p => p.Id)
                     .ToListAsync();
 
-                // If the project name matches no rows, the filter is skipped and subscribers from
-                // every project are searched instead of none.
-                if (projectIds.Any())
-                {
-                    subscriberQuery = subscriberQuery.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
-                }
+                // If the project name matches no rows, no subscriber is found.
+                subscriberQuery = subscriberQuery.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
             }
 
             var allSubscribers = await subscriberQuery.ToListAsync();
@@ -103,9 +99,8 @@ namespace GartaTro.UI.ViewModels
             IQueryable<CdrRecord> gsmQuery = _dbContext.GsmCalls
                 .Where(c => c.OtherNumber == phoneNumber);
 
-            // Uses the same project scope as the subscriber search, including the fall-through to
-            // all projects when none matched.
-            if (projectIds != null && projectIds.Any())
+            // Uses the same project scope as the subscriber search.
+            if (projectIds != null)
             {
                 gsmQuery = gsmQuery.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
             }
