@@ -33,9 +33,9 @@ namespace GartaTro.UI.ViewModels
             {
                 // Telefon numarası varyasyonlarını al
                 var phoneVariations = Services.ContactAnalysis.SubscriberLookupService.GetPhoneNumberVariations(tabItem.PhoneNumber);
-                // A null or empty list means no project restriction, so every project's records
-                // are included. If a name is set but matches no project, the list is empty and the
-                // filter is skipped rather than returning nothing.
+                // A null list means no project restriction, so every project's records are
+                // included. If a name is set but matches no project, the list is empty and no
+                // records are returned.
                 List<int>? projectIds = null;
 
                 if (!string.IsNullOrEmpty(CurrentProjectName))
@@ -51,7 +51,7 @@ namespace GartaTro.UI.ViewModels
                     .Where(c => phoneVariations.Contains(c.PhoneNumber)
                                 && (!string.IsNullOrEmpty(c.BaseNumber)
                                     || !string.IsNullOrEmpty(c.BaseNo)))
-                    .Where(c => projectIds == null || projectIds.Count == 0 || (c.ProjectId != null && projectIds.Contains(c.ProjectId.Value)))
+                    .Where(c => projectIds == null || (c.ProjectId != null && projectIds.Contains(c.ProjectId.Value)))
                     .Where(c => !_dbContext.Projects.Any(p => p.Id == c.ProjectId &&
                         p.BaseFileType != null &&
                         (p.BaseFileType == "Karşı Baz" || p.BaseFileType == "Karsi Baz")));
@@ -67,7 +67,7 @@ namespace GartaTro.UI.ViewModels
                     .Where(c => phoneVariations.Contains(c.PhoneNumber)
                                 && (!string.IsNullOrEmpty(c.BaseNumber)
                                     || !string.IsNullOrEmpty(c.BaseNo)))
-                    .Where(c => projectIds == null || projectIds.Count == 0 || (c.ProjectId != null && projectIds.Contains(c.ProjectId.Value)))
+                    .Where(c => projectIds == null || (c.ProjectId != null && projectIds.Contains(c.ProjectId.Value)))
                     .Where(c => !_dbContext.Projects.Any(p => p.Id == c.ProjectId &&
                         p.BaseFileType != null &&
                         (p.BaseFileType == "Karşı Baz" || p.BaseFileType == "Karsi Baz")))
@@ -79,7 +79,7 @@ namespace GartaTro.UI.ViewModels
                     .Where(c => phoneVariations.Contains(c.PhoneNumber)
                                 && (!string.IsNullOrEmpty(c.BaseNumber)
                                     || !string.IsNullOrEmpty(c.BaseNo)))
-                    .Where(c => projectIds == null || projectIds.Count == 0 || (c.ProjectId != null && projectIds.Contains(c.ProjectId.Value)))
+                    .Where(c => projectIds == null || (c.ProjectId != null && projectIds.Contains(c.ProjectId.Value)))
                     .Where(c => !_dbContext.Projects.Any(p => p.Id == c.ProjectId &&
                         p.BaseFileType != null &&
                         (p.BaseFileType == "Karşı Baz" || p.BaseFileType == "Karsi Baz")))
