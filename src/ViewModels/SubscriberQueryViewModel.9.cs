@@ -39,8 +39,7 @@ namespace GartaTro.UI.ViewModels
                 var phoneVariations = SubscriberLookupService.GetPhoneNumberVariations(tabItem.PhoneNumber);
                 List<int>? projectIds = null;
                 // With no current project name the query spans all projects. A name that matches
-                // no project also gives an empty list, which the checks below treat as no project
-                // filter.
+                // no project gives an empty list, so the filters below match no records.
                 if (!string.IsNullOrEmpty(CurrentProjectName))
                 {
                     projectIds = await _dbContext.Projects.Where(p => p.ProjectName == CurrentProjectName).Select(p => p.Id).ToListAsync();
@@ -54,7 +53,7 @@ namespace GartaTro.UI.ViewModels
                                 c.IMEI.Length >= 12 && c.IMEI.Length <= 18 &&
                                 !c.IMEI.StartsWith("000000"));
                 // Rows without a ProjectId are excluded only when a project filter applies.
-                if (projectIds != null && projectIds.Count > 0)
+                if (projectIds != null)
                     cdrAll = cdrAll.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
                 
                 // Each source is materialized separately because the three tables have different
@@ -68,7 +67,7 @@ namespace GartaTro.UI.ViewModels
                                 c.IMEI != "0" &&
                                 c.IMEI.Length >= 12 && c.IMEI.Length <= 18 &&
                                 !c.IMEI.StartsWith("000000"));
-                if (projectIds != null && projectIds.Count > 0)
+                if (projectIds != null)
                     gprsAll = gprsAll.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
                 
                 var gprsData = await gprsAll.Select(c => new { c.IMEI, Date = c.AccessDate }).ToListAsync();
@@ -80,7 +79,7 @@ namespace GartaTro.UI.ViewModels
                                 c.IMEI != "0" &&
                                 c.IMEI.Length >= 12 && c.IMEI.Length <= 18 &&
                                 !c.IMEI.StartsWith("000000"));
-                if (projectIds != null && projectIds.Count > 0)
+                if (projectIds != null)
                     wapAll = wapAll.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
 
                 var wapData = await wapAll.Select(c => new { c.IMEI, Date = c.AccessDate }).ToListAsync();
