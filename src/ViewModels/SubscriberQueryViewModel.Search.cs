@@ -87,9 +87,9 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
             var gsmQuery = _dbContext.GsmCalls
                 .Where(c => !string.IsNullOrEmpty(c.OtherFullName) && !string.IsNullOrEmpty(c.OtherNumber));
 
-            // A project name matching no rows leaves the list empty, and the search then also
-            // spans all projects instead of returning nothing.
-            if (projectIds != null && projectIds.Count > 0)
+            // A project name matching no rows leaves the list empty, and the search then finds
+            // no call records.
+            if (projectIds != null)
             {
                 // Calls with a null ProjectId are excluded only while a project filter is in
                 // force.
