@@ -199,9 +199,8 @@ namespace GartaTro.UI.ViewModels
 
                 // ✅ Projeleri ada göre bul, abonelerini filtrele
                 List<int>? projectIds = null;
-                // When the name matches no project, projectIds is empty and the query is left
-                // unfiltered, so every subscriber in the database is listed. ProjectFileCount then
-                // reads 0.
+                // When the name matches no project, projectIds is empty and no subscriber is
+                // listed. ProjectFileCount then reads 0.
                 if (!string.IsNullOrEmpty(CurrentProjectName))
                 {
                     projectIds = await _dbContext.Projects
@@ -209,10 +208,7 @@ namespace GartaTro.UI.ViewModels
                         .Select(p => p.Id)
                         .ToListAsync();
 
-                    if (projectIds.Any())
-                    {
-                        query = query.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
-                    }
+                    query = query.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
                 }
 
                 // This counts project rows that share the current name, shown to the user as the
@@ -622,8 +618,16 @@ namespace GartaTro.UI.ViewModels
             AvailableCities.Add("Tüm İller");
             foreach (var c in currentCities) AvailableCities.Add(c!);
             // Assigning this triggers OnSelectedCityFilterChanged when the value differs, which
-            // rebuilds districts and reapplies the filter.
-            SelectedCityFilter = "Tüm İller";
+            // rebuilds districts and reapplies the filter. When it already holds "all", the lower
+            // lists are rebuilt directly.
+            if (SelectedCityFilter == "Tüm İller")
+            {
+                RebuildDistrictFilterOptions();
+            }
+            else
+            {
+                SelectedCityFilter = "Tüm İller";
+            }
         }
 
         /// <summary>
@@ -648,8 +652,11 @@ namespace GartaTro.UI.ViewModels
             AvailableDistricts.Add("Tüm İlçeler");
             foreach (var d in districts) AvailableDistricts.Add(d!);
             // This reset cascades through OnSelectedDistrictFilterChanged into the neighbourhood
-            // list.
-            SelectedDistrictFilter = "Tüm İlçeler";
+            // list; when the district already holds "all", that list is rebuilt directly.
+            if (SelectedDistrictFilter == "Tüm İlçeler")
+                RebuildMahalleFilterOptions();
+            else
+                SelectedDistrictFilter = "Tüm İlçeler";
         }
 
         private void RebuildMahalleFilterOptions()

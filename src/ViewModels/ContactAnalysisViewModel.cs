@@ -1650,12 +1650,9 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
                     .Select(p => p.Id)
                     .ToListAsync();
 
-                if (projectIds.Any())
-                {
-                    // A project name that matches no project row leaves the query unfiltered. In
-                    // that case subscribers from all projects are listed.
-                    subscribersQuery = subscribersQuery.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
-                }
+                // A project name that matches no project row leaves projectIds empty, and then no
+                // subscriber is listed.
+                subscribersQuery = subscribersQuery.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
             }
             
             var subscribers = await subscribersQuery
@@ -2161,7 +2158,7 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
             TotalCallCount = result.TotalCallCount;
             
             // TotalDuration: Sadece görüşme süresi (CDR Duration), TimeSpan
-            TotalDuration = $"{result.TotalDuration:hh\\:mm\\:ss}";
+            TotalDuration = $"{(int)result.TotalDuration.TotalHours:D2}:{result.TotalDuration.Minutes:D2}:{result.TotalDuration.Seconds:D2}";
             
             // Arama bazlı hesaplama: hangi abone aramayı başlattı
             int fromSub1 = 0;

@@ -46,12 +46,9 @@ namespace GartaTro.UI.ViewModels
                         .Select(p => p.Id)
                         .ToListAsync();
 
-                    if (projectIds.Any())
-                    {
-                        // If no project carries CurrentProjectName, this filter is skipped and
-                        // subscribers from every project are loaded.
-                        query = query.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
-                    }
+                    // If no project carries CurrentProjectName, this filter matches nothing and no
+                    // subscriber is loaded.
+                    query = query.Where(s => s.ProjectId != null && projectIds.Contains(s.ProjectId.Value));
                 }
 
                 var subscribers = await query.OrderBy(s => s.Name).ThenBy(s => s.Surname).ToListAsync();
@@ -62,8 +59,8 @@ namespace GartaTro.UI.ViewModels
                         var normalized = SubscriberLookupService.NormalizePhoneNumber(s.PhoneNumber);
                         // The raw number is the fallback grouping key when normalization yields
                         // nothing, so unnormalizable numbers group only with exact duplicates;
-                        // null numbers all share the "" key.
-                        return string.IsNullOrEmpty(normalized) ? s.PhoneNumber ?? "" : normalized;
+                        // a null or empty number gets a key of its own and is never grouped.
+                        return string.IsNullOrEmpty(normalized) ? (string.IsNullOrEmpty(s.PhoneNumber) ? Guid.NewGuid().ToString() : s.PhoneNumber) : normalized;
                     })
                     .Select(g =>
                     {

@@ -37,6 +37,12 @@ public partial class SharedImeiAnalysisService : ISharedImeiAnalysisService
                 .ToListAsync();
         }
 
+        // A project name that matches no project leaves nothing to search.
+        if (selectedProjectIds != null && selectedProjectIds.Count == 0)
+        {
+            return new List<SharedImeiResult>();
+        }
+
         // relatedPhoneNumbers keeps numbers exactly as stored, while subscriberPhoneSet keeps
         // their normalized forms. The normalized set is passed to BuildResult.
         var relatedPhoneNumbers = new HashSet<string>();
@@ -116,8 +122,8 @@ public partial class SharedImeiAnalysisService : ISharedImeiAnalysisService
         var imeiPhoneCounts = new List<(string? IMEI, string? PhoneNumber, int UsageCount)>();
 
         // A project filter applies only when at least one project matched the name. An unknown
-        // project name leaves the list empty, and the search then falls through to the unfiltered
-        // two-pass branch.
+        // project name has already returned no results above, so only a missing name reaches the
+        // unfiltered two-pass branch.
         if (selectedProjectIds != null && selectedProjectIds.Count > 0)
         {
             progress?.Report((30, StringTable.GetStringSlot3099(), StringTable.GetStringSlot3100()));
@@ -328,6 +334,18 @@ public partial class SharedImeiAnalysisService : ISharedImeiAnalysisService
         var subscriberNamesByPhone = new Dictionary<string, string>();
         const int phoneChunkSize = 500;
 
+        // Stored numbers may be written in other forms, so they are read once and normalized in
+        // memory before being matched against the normalized shared numbers.
+        var allSubscriberRows = await context.Subscribers.AsNoTracking()
+            .Where(s => s.PhoneNumber != null)
+            .Select(s => new { s.PhoneNumber, s.Name, s.Surname })
+            .ToListAsync();
+        var allCounterpartNames = await context.GsmCalls.AsNoTracking()
+            .Where(c => c.OtherNumber != null && !string.IsNullOrEmpty(c.OtherFullName))
+            .GroupBy(c => c.OtherNumber)
+            .Select(g => new { PhoneNumber = g.Key, Name = g.Max(c => c.OtherFullName) })
+            .ToListAsync();
+
         for (var i = 0; i < sharedPhoneNumbers.Count; i += phoneChunkSize)
         {
             var phoneChunk = sharedPhoneNumbers.Skip(i).Take(phoneChunkSize).ToList();
@@ -340,10 +358,10 @@ public partial class SharedImeiAnalysisService : ISharedImeiAnalysisService
             progress?.Report((phoneProgressPct, StringTable.GetStringSlot3101(),
                 $"{processedPhones:N0} / {sharedPhoneNumbers.Count:N0}{StringTable.GetStringSlot3102()}"));
 
-            var subscriberRows = await context.Subscribers.AsNoTracking()
-                .Where(s => s.PhoneNumber != null && phoneChunk.Contains(s.PhoneNumber))
-                .Select(s => new { s.PhoneNumber, s.Name, s.Surname })
-                .ToListAsync();
+            var subscriberRows = allSubscriberRows
+                .Select(s => new { PhoneNumber = NormalizePhoneNumber(s.PhoneNumber!), s.Name, s.Surname })
+                .Where(s => phoneChunk.Contains(s.PhoneNumber))
+                .ToList();
             foreach (var row in subscriberRows)
             {
                 if (!string.IsNullOrEmpty(row.PhoneNumber))
@@ -358,12 +376,10 @@ public partial class SharedImeiAnalysisService : ISharedImeiAnalysisService
             var unmappedPhones = phoneChunk.Where(p => !subscriberNamesByPhone.ContainsKey(p)).ToList();
             if (unmappedPhones.Count > 0)
             {
-                var cdrNames = await context.GsmCalls.AsNoTracking()
-                    .Where(c => c.OtherNumber != null && unmappedPhones.Contains(c.OtherNumber) &&
-                                !string.IsNullOrEmpty(c.OtherFullName))
-                    .GroupBy(c => c.OtherNumber)
-                    .Select(g => new { PhoneNumber = g.Key, Name = g.Max(c => c.OtherFullName) })
-                    .ToListAsync();
+                var cdrNames = allCounterpartNames
+                    .Select(r => new { PhoneNumber = NormalizePhoneNumber(r.PhoneNumber!), r.Name })
+                    .Where(r => unmappedPhones.Contains(r.PhoneNumber))
+                    .ToList();
                 foreach (var row in cdrNames)
                 {
                     if (!string.IsNullOrEmpty(row.PhoneNumber) && !string.IsNullOrEmpty(row.Name))

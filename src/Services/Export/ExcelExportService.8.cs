@@ -62,19 +62,19 @@ namespace GartaTro.UI.Services.Export
             }
             
             // Proje filtresi uygula
-            if (projectsWithSameName != null && projectsWithSameName.Any())
+            if (projectsWithSameName != null)
             {
-                // When the name matched no project, the list is empty and this filter is skipped,
-                // so every project is searched rather than none.
+                // When the name matched no project, the list is empty and this filter matches
+                // nothing, so no project is searched.
                 cdrQuery = cdrQuery.Where(c => c.ProjectId != null && projectsWithSameName.Contains(c.ProjectId.Value));
             }
 
             // BaseNo wins over BaseNumber. A row with an empty but non-null BaseNo passes the
-            // filter through BaseNumber, yet groups under the empty string, not under BaseNumber.
+            // filter through BaseNumber and groups under BaseNumber.
             var cdrRecords = await cdrQuery
                 .Select(c => new
                 {
-                    BaseNumber = c.BaseNo ?? c.BaseNumber ?? "Unknown",
+                    BaseNumber = !string.IsNullOrEmpty(c.BaseNo) ? c.BaseNo : (c.BaseNumber ?? "Unknown"),
                     BaseCity = c.BaseCity,
                     BaseDistrict = c.BaseDistrict,
                     BaseAddress = c.BaseAddress,
@@ -99,7 +99,7 @@ namespace GartaTro.UI.Services.Export
             }
             
             // Proje filtresi uygula
-            if (projectsWithSameName != null && projectsWithSameName.Any())
+            if (projectsWithSameName != null)
             {
                 gprsQuery = gprsQuery.Where(g => g.ProjectId != null && projectsWithSameName.Contains(g.ProjectId.Value));
             }
@@ -107,7 +107,7 @@ namespace GartaTro.UI.Services.Export
             var gprsRecords = await gprsQuery
                 .Select(g => new
                 {
-                    BaseNumber = g.BaseNo ?? g.BaseNumber ?? "Unknown",
+                    BaseNumber = !string.IsNullOrEmpty(g.BaseNo) ? g.BaseNo : (g.BaseNumber ?? "Unknown"),
                     BaseCity = g.BaseCity,
                     BaseDistrict = g.BaseDistrict,
                     BaseAddress = g.BaseAddress,
@@ -132,7 +132,7 @@ namespace GartaTro.UI.Services.Export
             }
             
             // Proje filtresi uygula
-            if (projectsWithSameName != null && projectsWithSameName.Any())
+            if (projectsWithSameName != null)
             {
                 wapQuery = wapQuery.Where(w => w.ProjectId != null && projectsWithSameName.Contains(w.ProjectId.Value));
             }
@@ -140,7 +140,7 @@ namespace GartaTro.UI.Services.Export
             var wapRecords = await wapQuery
                 .Select(w => new
                 {
-                    BaseNumber = w.BaseNo ?? w.BaseNumber ?? "Unknown",
+                    BaseNumber = !string.IsNullOrEmpty(w.BaseNo) ? w.BaseNo : (w.BaseNumber ?? "Unknown"),
                     BaseCity = w.BaseCity,
                     BaseDistrict = w.BaseDistrict,
                     BaseAddress = w.BaseAddress,
