@@ -1,7 +1,7 @@
 namespace GartaTro.UI.Constants;
 
 /// <summary>
-/// Sheet names, headers, formats, colours and log templates of the modern Excel reports (ExcelExportService.5.cs).
+/// Sheet names, headers, formats, colours and log templates of the modern Excel reports (ExcelExportService.CommonContactsAndCoLocation.cs).
 /// </summary>
 public static class ExportConstants
 {

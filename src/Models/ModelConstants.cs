@@ -1,7 +1,7 @@
 namespace GartaTro.UI.Models;
 
 /// <summary>
-/// Words of the co-location match-type labels (CoLocationAnalysisService.3.cs).
+/// Words of the co-location match-type labels (CoLocationAnalysisService.AccumulatorResult.cs).
 /// </summary>
 public static class ModelConstants
 {

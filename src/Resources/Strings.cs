@@ -48,7 +48,7 @@ public static class Strings
     public const string SharedImeiAnalysis_ScopeSubscriberSet = "Abonenin Kendi Hatları";
     public const string SharedImeiAnalysis_TransitionShared = "Ortak Kullanım";
 
-    // Timeline (TimelineAnalysisService.5.cs)
+    // Timeline (TimelineAnalysisService.Records.cs)
     public const string Subscriber_Unavailable = "Abone bilgisi yok";
     public const string Common_0_Seconds = "0 sn";
     public const string Timeline_Text_Message = "SMS";

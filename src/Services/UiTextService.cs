@@ -1,7 +1,7 @@
 namespace GartaTro.UI.Services;
 
 /// <summary>
-/// Placeholder texts that the report tables filter out of name and location lists (ReportTemplateService.6.cs).
+/// Placeholder texts that the report tables filter out of name and location lists (ReportTemplateService.PdfDrawing.cs).
 /// </summary>
 public static class UiTextService
 {

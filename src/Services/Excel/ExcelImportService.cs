@@ -36,8 +36,8 @@ namespace GartaTro.UI.Services.Excel
         {
         }
 
-        // The static repair entry point (.4) builds an instance only to reach its instance method,
-        // which uses neither the factory nor the reader.
+        // The static repair entry point (ExcelImportService.SubscriberRepair.cs) builds an instance
+        // only to reach its instance method, which uses neither the factory nor the reader.
         private ExcelImportService() : this(null!)
         {
         }

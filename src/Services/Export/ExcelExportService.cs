@@ -212,7 +212,7 @@ namespace GartaTro.UI.Services.Export
         /// </summary>
         public async Task<List<BaseStationUsageInfo>> GetBaseStationsForNumberAsync(string phoneNumber, string? fileName = null, string? projectName = null)
         {
-            // The number's GSM, GPRS and WAP records, grouped by base number (ExcelExportService.8.cs).
+            // The number's GSM, GPRS and WAP records, grouped by base number (ExcelExportService.BaseStationUsage.cs).
             return await GetAllBaseStationsWithUsageCountAsync(projectName, fileName, phoneNumber);
         }
 
@@ -266,7 +266,7 @@ namespace GartaTro.UI.Services.Export
             string outputPath,
             List<string>? columnHeaders = null)
         {
-            // outputPath is a folder: the writer (ExcelExportService.4.cs) names the file after both
+            // outputPath is a folder: the writer (ExcelExportService.ReportWriters.cs) names the file after both
             // numbers and keeps the grid's visible columns in their order.
             var writer = new ContactAnalysisExportWriter
             {
@@ -635,7 +635,7 @@ namespace GartaTro.UI.Services.Export
             IEnumerable<SameNameSubscriber> sameNameSubscribers,
             string filePath)
         {
-            // The subscriber may be null (a batch row without details); ExcelExportService.2.cs
+            // The subscriber may be null (a batch row without details); ExcelExportService.TimelineAndRoute.cs
             // writes its five sheets from the members the subscriber tabs fill.
             return await ExportReportAsync(subscriber, contacts, baseStations, imeis, sameNameSubscribers, filePath);
         }
@@ -707,7 +707,7 @@ namespace GartaTro.UI.Services.Export
         /// </summary>
         public static async Task<string> ExportSubscriberRouteAnalysisAsync(SubscriberRouteAnalysis analysis, string outputPath)
         {
-            // outputPath is the folder; the route workbook (ExcelExportService.3.cs) picks its
+            // outputPath is the folder; the route workbook (ExcelExportService.RouteAndContactWorkbooks.cs) picks its
             // own file name there and its full path is returned.
             return await Task.Run(() => ExportRouteAnalysisInternal(analysis, outputPath));
         }

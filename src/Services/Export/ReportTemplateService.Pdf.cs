@@ -16,7 +16,7 @@ public partial class ReportTemplateService
     /// Draws the PDF report section by section on one running page cursor; each Add… call
     /// continues where the previous one stopped, and CreatePdfReportAsync picks the sections.
     /// Each section is RenderReport's own block; the cursor, the shared fonts and the footer pass
-    /// are in ReportTemplateService.5.cs.
+    /// are in ReportTemplateService.PdfLayout.cs.
     /// </summary>
     private sealed partial class PdfReportGenerator
     {

@@ -1,7 +1,7 @@
 namespace IletisimDogrula.Analysis;
 
 /// <summary>
-/// Sheet names, headers, colours and log templates of the timeline and analysis Excel exports (ExcelExportService.2.cs).
+/// Sheet names, headers, colours and log templates of the timeline and analysis Excel exports (ExcelExportService.TimelineAndRoute.cs).
 /// </summary>
 public static class DosyaDisaAktarma
 {

@@ -1,6 +1,0 @@
-namespace GartaTro.UI.Services.Analysis
-{
-    public partial class SharedImeiAnalysisService : ISharedImeiAnalysisService
-    {
-    }
-}
