@@ -217,12 +217,12 @@ public static class ShortcutHelper
             {
                 // The first attempt uses the shell-link COM object; any exception falls through to
                 // the WScript.Shell path below.
-                var link = (IComStringAccessor)new ShellLink();
-                link.SetTarget(targetPath);
-                link.SetDescription(workingDirectory);
-                link.SetText(description);
+                var link = (IShellLinkW)new ShellLink();
+                link.SetPath(targetPath);
+                link.SetWorkingDirectory(workingDirectory);
+                link.SetDescription(description);
                 link.SetIconLocation(iconLocation, 0);
-                ((IComFileStore)link).SaveFile(shortcutPath, false);
+                ((IPersistFile)link).Save(shortcutPath, false);
                 return true;
             }
             catch (Exception ex)
