@@ -9,7 +9,7 @@ using Xunit;
 namespace GartaTro.UI.Tests;
 
 /// <summary>
-/// Subscriber query contacts (Q2) and mutual contact (C1) on rows stored the way the importer stores them
+/// Subscriber query contacts and mutual contact on rows stored the way the importer stores them
 /// (ExcelEntityMapper rows, a dosya_bilgileri row per file with its normalised queried number).
 /// Service calls follow SubscriberQueryViewModel and ContactAnalysisViewModel.
 /// </summary>
@@ -56,7 +56,7 @@ public class ContactAnalysisTests
     }
 
     [Fact]
-    public async Task Q2_PhoneSearch_GivesTheContactsRankedByCount()
+    public async Task PhoneSearch_GivesTheContactsRankedByCount()
     {
         using var t = new TestDb();
         using var db = t.Create();
@@ -70,7 +70,7 @@ public class ContactAnalysisTests
     }
 
     [Fact]
-    public async Task C1_MutualContact_MatchesTheCallsOnBothSides()
+    public async Task MutualContact_MatchesTheCallsOnBothSides()
     {
         using var t = new TestDb();
         using var db = t.Create();

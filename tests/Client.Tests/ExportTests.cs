@@ -39,7 +39,7 @@ public sealed class ExportTests : IDisposable
     };
 
     [Fact]
-    public async Task CommonContacts_Q9_WritesOneRowPerSharedNumber()
+    public async Task CommonContacts_WritesOneRowPerSharedNumber()
     {
         var file = Path.Combine(_dir, "Ortak_Rehber_Analizi.xlsx");
         var items = new List<CommonContactDisplayItem>
@@ -60,7 +60,7 @@ public sealed class ExportTests : IDisposable
     }
 
     [Fact]
-    public async Task MutualContacts_C2_WritesIntoTheFolder_WithTheGridColumnsInOrder()
+    public async Task MutualContacts_WritesIntoTheFolder_WithTheGridColumnsInOrder()
     {
         var records = new List<MatchedContactRecord>
         {
@@ -88,7 +88,7 @@ public sealed class ExportTests : IDisposable
     }
 
     [Fact]
-    public async Task Timeline_C7_WritesTheRecordsAndASummary()
+    public async Task Timeline_WritesTheRecordsAndASummary()
     {
         var file = Path.Combine(_dir, "Zaman_Tuneli.xlsx");
         var records = new List<TimelineRecord>
@@ -111,7 +111,7 @@ public sealed class ExportTests : IDisposable
     }
 
     [Fact]
-    public async Task CoLocation_L3_NamesItsFileInTheFolder_AndSplitsMultiSubscriberResults()
+    public async Task CoLocation_NamesItsFileInTheFolder_AndSplitsMultiSubscriberResults()
     {
         var pair = new CoLocationResult { TimeWindow = "05.03.2024 14:00 - 14:30", City = "ANKARA", District = "ÇANKAYA", Participants = { new("Ali", "5321234567"), new("Veli", "5449876543") } };
         var three = new CoLocationResult { TimeWindow = "06.03.2024 10:00 - 10:30", Participants = { new("A", "5320000001"), new("B", "5320000002"), new("C", "5320000003") } };
@@ -127,7 +127,7 @@ public sealed class ExportTests : IDisposable
     }
 
     [Fact]
-    public async Task Route_G5_WritesTheStepsIntoTheFolder_AndReturnsTheFile()
+    public async Task Route_WritesTheStepsIntoTheFolder_AndReturnsTheFile()
     {
         var analysis = new SubscriberRouteAnalysis
         {
@@ -151,7 +151,7 @@ public sealed class ExportTests : IDisposable
     }
 
     [Fact]
-    public async Task Templates_E4_SaveLoadDelete_KeepSectionOrderAndVariant()
+    public async Task Templates_SaveLoadDelete_KeepSectionOrderAndVariant()
     {
         // The template store lives under the local app-data folder: a temporary one here.
         var oldDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
@@ -190,7 +190,7 @@ public sealed class ExportTests : IDisposable
     };
 
     [Fact]
-    public async Task WordReport_E7_IsNamedAfterCourtAndCase_InTheChosenFolder()
+    public async Task WordReport_IsNamedAfterCourtAndCase_InTheChosenFolder()
     {
         var template = new ReportTemplate { CourtName = "", CaseNo = "", ExpertName = "Bilirkişi Bir" };
 
@@ -209,7 +209,7 @@ public sealed class ExportTests : IDisposable
     }
 
     [Fact]
-    public async Task PdfReport_E8_DrawsTheSectionsTheTemplateEnables()
+    public async Task PdfReport_DrawsTheSectionsTheTemplateEnables()
     {
         // Two imported HTS files: A calls B twice, both on one device and at one base within minutes.
         const string A = "5321112233", B = "5442223344", Imei = "490154203237518", Project = "DOSYA-PDF";
@@ -270,7 +270,7 @@ public sealed class ExportTests : IDisposable
     }
 
     [Fact]
-    public async Task SingleNumberExports_E11_WriteTheNumbersRecordsIntoTheFolder()
+    public async Task SingleNumberExports_WriteTheNumbersRecordsIntoTheFolder()
     {
         using var testDb = new TestDb();
         using var db = testDb.Create();

@@ -8,7 +8,7 @@ using Xunit;
 namespace GartaTro.UI.Tests;
 
 /// <summary>
-/// Issue 3: queue HTS Excel files (I1) and import them into a project (I2), through the service calls
+/// Queue HTS Excel files and import them into a project, through the service calls
 /// ImportViewModel makes.
 /// </summary>
 public sealed class ImportTests : IDisposable

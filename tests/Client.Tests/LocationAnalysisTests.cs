@@ -8,7 +8,7 @@ using Xunit;
 namespace GartaTro.UI.Tests;
 
 /// <summary>
-/// Co-location (L1), one subscriber's route (G1, G4) and network contact (N1), called the way
+/// Co-location, one subscriber's route and network contact, called the way
 /// CoLocationViewModel, GeoMapViewModel and NetworkContactViewModel call them, on rows stored as the
 /// importer's mapper builds them.
 /// </summary>
