@@ -11,7 +11,7 @@ namespace App.Records
     /// A call seen from the target's side: the counterpart (normalized and as written), its saved
     /// name, the duration, the direction and the date.
     /// </summary>
-    internal sealed record CallRecord2<TCounterpartNorm, TCounterpartRaw, TCounterpartFullName, TDuration, TIsIncoming, TCallDate>(
+    internal sealed record TargetCallRecord<TCounterpartNorm, TCounterpartRaw, TCounterpartFullName, TDuration, TIsIncoming, TCallDate>(
         TCounterpartNorm CounterpartNorm, TCounterpartRaw CounterpartRaw, TCounterpartFullName CounterpartFullName, TDuration Duration, TIsIncoming IsIncoming, TCallDate CallDate);
 
     /// <summary>
@@ -24,6 +24,6 @@ namespace App.Records
     /// A message seen from the target's side: the counterpart (normalized and as written), its saved
     /// name, the direction and the date.
     /// </summary>
-    internal sealed record IncomingMessage<TCounterpartNorm, TCounterpartRaw, TCounterpartFullName, TIsIncoming, TMessageDate>(
+    internal sealed record TargetMessageRecord<TCounterpartNorm, TCounterpartRaw, TCounterpartFullName, TIsIncoming, TMessageDate>(
         TCounterpartNorm CounterpartNorm, TCounterpartRaw CounterpartRaw, TCounterpartFullName CounterpartFullName, TIsIncoming IsIncoming, TMessageDate MessageDate);
 }

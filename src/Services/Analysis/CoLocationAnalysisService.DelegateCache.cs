@@ -224,7 +224,7 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
         }
     }
 
-    private sealed class DateRangeFilter2
+    private sealed class RecordDateRangeFilter
     {
         public DateTime Start;
         public DateTime End;

@@ -376,10 +376,10 @@ namespace GartaTro.UI.Services.Analysis
             };
 
             public string GetCallDate(CallRecord<string, string, string, string, string, string> r) => r.CallDate;
-            public string GetCounterpartNorm(CallRecord2<string, string, string, string, bool, string> r) => r.CounterpartNorm;
-            public string GetSlimCounterpartNorm(IncomingMessage<string, string, string, bool, string> r) => r.CounterpartNorm;
-            public string GetCounterpartFullName(CallRecord2<string, string, string, string, bool, string> r) => r.CounterpartFullName;
-            public string GetSlimCounterpartFullName(IncomingMessage<string, string, string, bool, string> r) => r.CounterpartFullName;
+            public string GetCounterpartNorm(TargetCallRecord<string, string, string, string, bool, string> r) => r.CounterpartNorm;
+            public string GetSlimCounterpartNorm(TargetMessageRecord<string, string, string, bool, string> r) => r.CounterpartNorm;
+            public string GetCounterpartFullName(TargetCallRecord<string, string, string, string, bool, string> r) => r.CounterpartFullName;
+            public string GetSlimCounterpartFullName(TargetMessageRecord<string, string, string, bool, string> r) => r.CounterpartFullName;
             public bool IsNonBlankName(string name) => !string.IsNullOrWhiteSpace(name);
             public bool IsNonBlankText2(string text) => !string.IsNullOrWhiteSpace(text);
 

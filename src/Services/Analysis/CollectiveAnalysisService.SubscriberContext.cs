@@ -27,7 +27,7 @@ public partial class CollectiveAnalysisService
                 || row.OtherNumber != null && TargetNumbers.Contains(row.OtherNumber);
         }
 
-        internal CallRecord2<string, string, string, string, bool, string> NormalizeCallRecord(CallRecord<string, string, string, string, string, string> row)
+        internal TargetCallRecord<string, string, string, string, bool, string> NormalizeCallRecord(CallRecord<string, string, string, string, string, string> row)
         {
             bool isTargetSide = row.PhoneNumber != null && TargetNumbers.Contains(row.PhoneNumber);
             // If neither number is a target, the caller is expected to have filtered with
@@ -40,7 +40,7 @@ public partial class CollectiveAnalysisService
             bool isIncoming = isTargetSide
                 ? ContactRecordMatcherService.IsIncomingCallType(row.Type)
                 : !ContactRecordMatcherService.IsIncomingCallType(row.Type);
-            return new CallRecord2<string, string, string, string, bool, string>(
+            return new TargetCallRecord<string, string, string, string, bool, string>(
                 counterpartNorm,
                 counterpart ?? string.Empty,
                 isTargetSide ? row.OtherFullName : null,
@@ -49,7 +49,7 @@ public partial class CollectiveAnalysisService
                 row.CallDate);
         }
 
-        internal bool IsExternalCounterpart(CallRecord2<string, string, string, string, bool, string> row)
+        internal bool IsExternalCounterpart(TargetCallRecord<string, string, string, string, bool, string> row)
         {
             // Records whose counterpart normalizes to empty, or to the owner's own number, are
             // dropped. With a null OwnerNumber only empty counterparts are dropped.
@@ -62,7 +62,7 @@ public partial class CollectiveAnalysisService
                 || row.OtherNumber != null && TargetNumbers.Contains(row.OtherNumber);
         }
 
-        internal IncomingMessage<string, string, string, bool, string> NormalizeSmsRecord(PhoneMessage<string, string, string, string, string> row)
+        internal TargetMessageRecord<string, string, string, bool, string> NormalizeSmsRecord(PhoneMessage<string, string, string, string, string> row)
         {
             bool isTargetSide = row.PhoneNumber != null && TargetNumbers.Contains(row.PhoneNumber);
             string? counterpart = isTargetSide ? row.OtherNumber : row.PhoneNumber;
@@ -70,7 +70,7 @@ public partial class CollectiveAnalysisService
             bool isIncoming = isTargetSide
                 ? ContactRecordMatcherService.IsIncomingSmsType(row.Type)
                 : !ContactRecordMatcherService.IsIncomingSmsType(row.Type);
-            return new IncomingMessage<string, string, string, bool, string>(
+            return new TargetMessageRecord<string, string, string, bool, string>(
                 counterpartNorm,
                 counterpart ?? string.Empty,
                 isTargetSide ? row.OtherFullName : null,
@@ -78,7 +78,7 @@ public partial class CollectiveAnalysisService
                 row.MessageDate);
         }
 
-        internal bool IsExternalSmsCounterpart(IncomingMessage<string, string, string, bool, string> row)
+        internal bool IsExternalSmsCounterpart(TargetMessageRecord<string, string, string, bool, string> row)
         {
             return !string.IsNullOrEmpty(row.CounterpartNorm) && row.CounterpartNorm != OwnerNumber;
         }
