@@ -71,7 +71,8 @@ namespace GartaTro.UI.Views
             _viewModel.PhoneNumber1 = phoneNumber1;
             _viewModel.PhoneNumber2 = phoneNumber2;
             
-            // Auto-analysis is deferred to Loaded and awaits the initialization task, so it runs after the view model is initialized.
+            // Auto-analysis is deferred to Loaded and awaits the initialization task, so it runs
+            // after the view model is initialized.
             // This holds only if this method is called before the window loads; a call afterwards
             // registers a handler that never fires.
             this.Loaded += async (s, e) => {
