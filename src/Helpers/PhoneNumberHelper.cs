@@ -59,21 +59,21 @@ namespace GartaTro.UI.Helpers
         public static List<string> GetPhoneNumberVariations(string phoneNumber)
         {
             if (string.IsNullOrWhiteSpace(phoneNumber)) return new List<string>();
-            var forward = phoneNumber.Trim();
+            var trimmed = phoneNumber.Trim();
             // A copy is returned so a caller that edits the list cannot alter the cached one.
-            if (_variationsCache.TryGetValue(forward, out var cached)) return new List<string>(cached);
+            if (_variationsCache.TryGetValue(trimmed, out var cached)) return new List<string>(cached);
 
             // Case-insensitive set drops duplicate spellings produced by the steps below.
             var variations = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
-                forward
+                trimmed
             };
-            variations.Add(forward.Replace(StringTable.Separator(), StringTable.CachedString628()));
+            variations.Add(trimmed.Replace(StringTable.Separator(), StringTable.CachedString628()));
 
-            var digits = new string(forward.Where(char.IsDigit).ToArray());
+            var digits = new string(trimmed.Where(char.IsDigit).ToArray());
             if (!string.IsNullOrEmpty(digits)) variations.Add(digits);
 
-            var normal = NormalizePhoneNumber(forward);
+            var normal = NormalizePhoneNumber(trimmed);
             if (!string.IsNullOrEmpty(normal))
             {
                 variations.Add(normal);
@@ -101,7 +101,7 @@ namespace GartaTro.UI.Helpers
 
             var list = variations.ToList();
             if (_variationsCache.Count > MaxCacheSize) _variationsCache.Clear();
-            _variationsCache[forward] = list;
+            _variationsCache[trimmed] = list;
             return new List<string>(list);
         }
 

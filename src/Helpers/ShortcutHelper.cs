@@ -145,10 +145,10 @@ public static class ShortcutHelper
 
             // Masaustundeki hedef kisayol yolu
             var preferredFileName = appName + ".lnk";
-            string preferredFullSrc = Path.Combine(targetDesktopPath, preferredFileName);
+            string desktopShortcutPath = Path.Combine(targetDesktopPath, preferredFileName);
             // Once one file has been moved, or if the desktop shortcut already exists, every
             // remaining match is deleted instead of moved.
-            bool destExistsAlready = File.Exists(preferredFullSrc);
+            bool destExistsAlready = File.Exists(desktopShortcutPath);
 
             // The two patterns can match the same file, so duplicates are removed
             // case-insensitively to avoid acting on one file twice.
@@ -160,9 +160,9 @@ public static class ShortcutHelper
                     {
                         // The overwrite flag is set, but the move only happens when the target did
                         // not already exist.
-                        File.Move(file, preferredFullSrc, true);
+                        File.Move(file, desktopShortcutPath, true);
                         destExistsAlready = true;
-                        Log.Information("Downloads'taki kisayol masaustune tasindi: {From} -> {To}", file, preferredFullSrc);
+                        Log.Information("Downloads'taki kisayol masaustune tasindi: {From} -> {To}", file, desktopShortcutPath);
                     }
                     else
                     {

@@ -662,7 +662,7 @@ namespace GartaTro.UI.ViewModels
         private void RebuildMahalleFilterOptions()
         {
             var city = SelectedCityFilter == "Tüm İller" ? null : SelectedCityFilter;
-            var dist = SelectedDistrictFilter == "Tüm İlçeler" ? null : SelectedDistrictFilter;
+            var district = SelectedDistrictFilter == "Tüm İlçeler" ? null : SelectedDistrictFilter;
 
             // A result counts for the neighbourhood list when it passes both the city and the
             // district conditions, each satisfied by the result itself or by any participant. A
@@ -670,8 +670,8 @@ namespace GartaTro.UI.ViewModels
             var mahalles = _allResults.Where(r =>
                     (string.IsNullOrEmpty(city) || string.Equals(r.City, city, StringComparison.OrdinalIgnoreCase)
                         || (r.Participants != null && r.Participants.Any(p => string.Equals(p.City, city, StringComparison.OrdinalIgnoreCase))))
-                    && (string.IsNullOrEmpty(dist) || string.Equals(r.District, dist, StringComparison.OrdinalIgnoreCase)
-                        || (r.Participants != null && r.Participants.Any(p => string.Equals(p.District, dist, StringComparison.OrdinalIgnoreCase)))))
+                    && (string.IsNullOrEmpty(district) || string.Equals(r.District, district, StringComparison.OrdinalIgnoreCase)
+                        || (r.Participants != null && r.Participants.Any(p => string.Equals(p.District, district, StringComparison.OrdinalIgnoreCase)))))
                 .SelectMany(r => new[] { r.Mahalle }.Concat(r.Participants?.Select(p => p.Mahalle) ?? Array.Empty<string?>()))
                 .Where(m => !string.IsNullOrWhiteSpace(m))
                 .Distinct(StringComparer.Create(TurkishLocationCatalog.TrCulture, ignoreCase: false))

@@ -1674,15 +1674,15 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
 
                 if (!string.IsNullOrEmpty(CurrentProjectName))
                 {
-                    var projectIds2 = await _context.Projects
+                    var projectIds = await _context.Projects
                         .Where(p => p.ProjectName == CurrentProjectName)
                         .Select(p => p.Id)
                         .ToListAsync();
 
-                    if (projectIds2.Any())
+                    if (projectIds.Any())
                     {
-                        outboundCalls = outboundCalls.Where(c => c.ProjectId != null && projectIds2.Contains(c.ProjectId.Value));
-                        outboundMessages = outboundMessages.Where(m => m.ProjectId != null && projectIds2.Contains(m.ProjectId.Value));
+                        outboundCalls = outboundCalls.Where(c => c.ProjectId != null && projectIds.Contains(c.ProjectId.Value));
+                        outboundMessages = outboundMessages.Where(m => m.ProjectId != null && projectIds.Contains(m.ProjectId.Value));
                     }
                 }
 
@@ -2214,9 +2214,9 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
             {
                 NoResultsFound = false;
                 // Matches with records on both sides are counted as two-way. The rest are one-way.
-                var bothDirQuery = AllMatchedRecords.Count(m => m.HasBothDirections);
-                var oneDirQuery = AllMatchedRecords.Count - bothDirQuery;
-                StatusMessage = $"Analiz tamamlandı - {TotalCallCount} eşleşmiş kayıt ({bothDirQuery} çift yönlü, {oneDirQuery} tek yönlü) - Toplam Süre: {TotalDuration}";
+                var bothDirectionCount = AllMatchedRecords.Count(m => m.HasBothDirections);
+                var oneDirectionCount = AllMatchedRecords.Count - bothDirectionCount;
+                StatusMessage = $"Analiz tamamlandı - {TotalCallCount} eşleşmiş kayıt ({bothDirectionCount} çift yönlü, {oneDirectionCount} tek yönlü) - Toplam Süre: {TotalDuration}";
             }
         }
         catch (Exception ex)

@@ -121,10 +121,10 @@ namespace GartaTro.UI.ViewModels
             // Fixed at 8: title in row 1, a blank row 2, four parameter rows at 3–6, and a blank
             // row 7. Adding a row to paramData would overwrite this header unless this value moves
             // with it.
-            int headerRow1 = 8;
+            int listHeaderRow = 8;
             for (int c = 0; c < listHeaders.Length; c++)
             {
-                var cell = worksheet.Cell(headerRow1, c + 1);
+                var cell = worksheet.Cell(listHeaderRow, c + 1);
                 cell.Value = listHeaders[c];
                 cell.Style.Font.Bold = true;
                 cell.Style.Fill.BackgroundColor = XLColor.FromHtml("#0284C7");
@@ -134,17 +134,17 @@ namespace GartaTro.UI.ViewModels
                 cell.Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
                 cell.Style.Border.OutsideBorderColor = XLColor.FromHtml("#000000");
             }
-            worksheet.Row(headerRow1).Height = 28;
+            worksheet.Row(listHeaderRow).Height = 28;
 
             // Liste Tablo Satırları
-            int row1 = headerRow1 + 1;
-            int rowIndex1 = 1;
+            int listRow = listHeaderRow + 1;
+            int resultNo = 1;
             foreach (var item in Results)
             {
                 // Stripes alternate by result number, not by sheet row, so every row of one
                 // location shares a colour. Critical locations then override the stripe, and
                 // same-base locations override it only when they are not critical.
-                var fillColor = rowIndex1 % 2 == 1 ? XLColor.FromHtml("#F8FAFC") : XLColor.White;
+                var fillColor = resultNo % 2 == 1 ? XLColor.FromHtml("#F8FAFC") : XLColor.White;
                 if (item.DistinctSubscribersCount >= 3)
                 {
                     fillColor = XLColor.FromHtml("#FEF3C7"); // Kritik Sarı Arka Plan
@@ -217,17 +217,17 @@ namespace GartaTro.UI.ViewModels
                     });
                 }
 
-                // The group's rows run from groupStartRow to row1 - 1 and are filled one per
-                // subscriber; row1 advances once per subscriber row.
-                int groupStartRow = row1;
+                // The group's rows run from groupStartRow to listRow - 1 and are filled one per
+                // subscriber; listRow advances once per subscriber row.
+                int groupStartRow = listRow;
                 for (int g = 0; g < groupedSubs.Count; g++)
                 {
                     var sub = groupedSubs[g];
-                    int currentDataRow = row1;
+                    int currentDataRow = listRow;
 
                     // Every subscriber row writes the same shared values. After the merge, the
                     // top-left cell's value is the one shown.
-                    worksheet.Cell(currentDataRow, 1).Value = rowIndex1;
+                    worksheet.Cell(currentDataRow, 1).Value = resultNo;
                     worksheet.Cell(currentDataRow, 1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
                     worksheet.Cell(currentDataRow, 1).Style.Font.Bold = true;
 
@@ -266,10 +266,10 @@ namespace GartaTro.UI.ViewModels
                     rowBorder.Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
                     rowBorder.Style.Border.OutsideBorderColor = XLColor.FromHtml("#CBD5E1");
 
-                    row1++;
+                    listRow++;
                 }
 
-                int groupEndRow = row1 - 1;
+                int groupEndRow = listRow - 1;
                 // Only when a location spans two or more rows are the shared columns merged:
                 // number, type, time range, place and time difference (1–4 and 9). Columns 5–8
                 // stay per subscriber. With a single row, there is nothing to merge.
@@ -282,7 +282,7 @@ namespace GartaTro.UI.ViewModels
                     worksheet.Range(groupStartRow, 9, groupEndRow, 9).Merge();
                 }
 
-                rowIndex1++;
+                resultNo++;
             }
 
             worksheet.Column(1).Width = 8;
@@ -319,7 +319,7 @@ namespace GartaTro.UI.ViewModels
             }
             detailSheet.Row(1).Height = 26;
 
-            int row2 = 2;
+            int detailRow = 2;
             int groupIndex = 1;
 
             // Intersection numbers follow the same Results order as the first sheet, so "Kesişim
@@ -339,45 +339,45 @@ namespace GartaTro.UI.ViewModels
                 {
                     // Here the stripe follows the sheet row itself, so it alternates across
                     // intersection boundaries, unlike the first sheet.
-                    var rowFill = row2 % 2 == 1 ? XLColor.FromHtml("#F8FAFC") : XLColor.White;
+                    var rowFill = detailRow % 2 == 1 ? XLColor.FromHtml("#F8FAFC") : XLColor.White;
 
-                    detailSheet.Cell(row2, 1).Value = currentKesisimNo;
-                    detailSheet.Cell(row2, 1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+                    detailSheet.Cell(detailRow, 1).Value = currentKesisimNo;
+                    detailSheet.Cell(detailRow, 1).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 
-                    detailSheet.Cell(row2, 2).Value = act.ActivityDateStr;
-                    detailSheet.Cell(row2, 2).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+                    detailSheet.Cell(detailRow, 2).Value = act.ActivityDateStr;
+                    detailSheet.Cell(detailRow, 2).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 
-                    detailSheet.Cell(row2, 3).SetSafeValue(act.SubscriberName);
-                    detailSheet.Cell(row2, 3).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
+                    detailSheet.Cell(detailRow, 3).SetSafeValue(act.SubscriberName);
+                    detailSheet.Cell(detailRow, 3).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
 
-                    detailSheet.Cell(row2, 4).Value = act.PhoneNumber;
-                    detailSheet.Cell(row2, 4).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+                    detailSheet.Cell(detailRow, 4).Value = act.PhoneNumber;
+                    detailSheet.Cell(detailRow, 4).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 
-                    detailSheet.Cell(row2, 5).Value = act.CommunicationType;
-                    detailSheet.Cell(row2, 5).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+                    detailSheet.Cell(detailRow, 5).Value = act.CommunicationType;
+                    detailSheet.Cell(detailRow, 5).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 
-                    detailSheet.Cell(row2, 6).Value = act.DurationDisplay;
-                    detailSheet.Cell(row2, 6).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+                    detailSheet.Cell(detailRow, 6).Value = act.DurationDisplay;
+                    detailSheet.Cell(detailRow, 6).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 
-                    detailSheet.Cell(row2, 7).Value = string.IsNullOrWhiteSpace(act.TargetNumber) ? "-" : act.TargetNumber;
-                    detailSheet.Cell(row2, 7).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+                    detailSheet.Cell(detailRow, 7).Value = string.IsNullOrWhiteSpace(act.TargetNumber) ? "-" : act.TargetNumber;
+                    detailSheet.Cell(detailRow, 7).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 
                     // Location, base and coordinates fall back to the location's own values when
                     // the activity lacks them. For coordinates, "lacking" means the display text
                     // is exactly "-".
                     var locSum = !string.IsNullOrWhiteSpace(act.LocationSummary) ? act.LocationSummary : item.LocationSummary;
-                    detailSheet.Cell(row2, 8).SetSafeValue(locSum);
-                    detailSheet.Cell(row2, 8).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
+                    detailSheet.Cell(detailRow, 8).SetSafeValue(locSum);
+                    detailSheet.Cell(detailRow, 8).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
 
                     var cleanBase = GeoBaseStationItem.CleanSingleBaseStationName(!string.IsNullOrWhiteSpace(act.BaseName) ? act.BaseName : item.DisplayBaseName);
-                    detailSheet.Cell(row2, 9).SetSafeValue(cleanBase);
-                    detailSheet.Cell(row2, 9).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
+                    detailSheet.Cell(detailRow, 9).SetSafeValue(cleanBase);
+                    detailSheet.Cell(detailRow, 9).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Left;
 
                     var coords = act.CoordinatesDisplay != "-" ? act.CoordinatesDisplay : item.CoordinatesDisplay;
-                    detailSheet.Cell(row2, 10).SetSafeValue(coords);
-                    detailSheet.Cell(row2, 10).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+                    detailSheet.Cell(detailRow, 10).SetSafeValue(coords);
+                    detailSheet.Cell(detailRow, 10).Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
 
-                    var rowBorder = detailSheet.Range(row2, 1, row2, 10);
+                    var rowBorder = detailSheet.Range(detailRow, 1, detailRow, 10);
                     rowBorder.Style.Fill.BackgroundColor = rowFill;
                     rowBorder.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
                     rowBorder.Style.Border.InsideBorder = XLBorderStyleValues.Thin;
@@ -385,7 +385,7 @@ namespace GartaTro.UI.ViewModels
                     rowBorder.Style.Border.OutsideBorder = XLBorderStyleValues.Thin;
                     rowBorder.Style.Border.OutsideBorderColor = XLColor.FromHtml("#CBD5E1");
 
-                    row2++;
+                    detailRow++;
                 }
             }
 

@@ -899,11 +899,11 @@ public partial class ImportViewModel : ObservableObject
 
         if (duplicates.Count > 0)
         {
-            var overlapMsg = $"Seçilen {FileItems.Count} dosyadan {duplicates.Count} tanesi '{trimmedProject}' projesine daha önce aktarılmıştır.\n\n" +
+            var duplicateConfirmMessage = $"Seçilen {FileItems.Count} dosyadan {duplicates.Count} tanesi '{trimmedProject}' projesine daha önce aktarılmıştır.\n\n" +
                              $"Mükerrer kayıt oluşmaması için bu {duplicates.Count} dosya atlanacak ve yalnızca {newItems.Count} YENİ dosya aktarılacaktır.\n\n" +
                              "Devam etmek istiyor musunuz?";
             var dupResult = MessageBox.Show(
-                overlapMsg,
+                duplicateConfirmMessage,
                 "Mükerrer Dosya Tespiti",
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Question);

@@ -129,7 +129,7 @@ namespace GartaTro.UI.ViewModels
                     .ToListAsync();
 
                 // Eksik olmayan irtibatı bulunan numaraları bir HashSet'e topla
-                var allDateFilteredContactNumbers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var numbersWithCompleteContacts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var c in cdrContacts.Concat(smsContacts))
                 {
                     // Only complete contacts count. A subscriber whose contacts are all incomplete
@@ -139,7 +139,7 @@ namespace GartaTro.UI.ViewModels
                         var normalized = SubscriberLookupService.NormalizePhoneNumber(c.PhoneNumber);
                         // This key must be built the same way as the grouping key above,
                         // normalized or else raw, or the lookup below will miss.
-                        allDateFilteredContactNumbers.Add(string.IsNullOrEmpty(normalized) ? c.PhoneNumber ?? "" : normalized);
+                        numbersWithCompleteContacts.Add(string.IsNullOrEmpty(normalized) ? c.PhoneNumber ?? "" : normalized);
                     }
                 }
 
@@ -147,7 +147,7 @@ namespace GartaTro.UI.ViewModels
                 foreach (var sub in groupedSubscribers)
                 {
                     var normalized = SubscriberLookupService.NormalizePhoneNumber(sub.PhoneNumber);
-                    bool hasContactsInFilteredRange = allDateFilteredContactNumbers.Contains(string.IsNullOrEmpty(normalized) ? (sub.PhoneNumber ?? "") : normalized);
+                    bool hasCompleteContacts = numbersWithCompleteContacts.Contains(string.IsNullOrEmpty(normalized) ? (sub.PhoneNumber ?? "") : normalized);
 
                     AllSubscribers.Add(new SubscriberListItem
                     {
@@ -156,7 +156,7 @@ namespace GartaTro.UI.ViewModels
                         IdentityNo = sub.IdentityNo,
                         City = sub.City,
                         Operator = sub.Operator,
-                        HasContacts = hasContactsInFilteredRange
+                        HasContacts = hasCompleteContacts
                     });
                 }
 

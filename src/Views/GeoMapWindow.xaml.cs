@@ -205,9 +205,9 @@ namespace GartaTro.UI.Views
                             // request that arrives during the await then either goes straight to
                             // the map or becomes the new pending value, and it is not wiped
                             // afterwards.
-                            string pj = _pendingMapJson;
+                            string pendingJson = _pendingMapJson;
                             _pendingMapJson = null;
-                            await MapWebView.CoreWebView2.ExecuteScriptAsync($"renderMapData({pj});");
+                            await MapWebView.CoreWebView2.ExecuteScriptAsync($"renderMapData({pendingJson});");
 
                             // Panel toggle states are pushed again here because any earlier pushes
                             // were made while the page might not yet have defined these functions.

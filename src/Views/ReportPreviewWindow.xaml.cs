@@ -225,16 +225,16 @@ namespace GartaTro.UI.Views
 
                 // Only subscribers whose actual user differs from the registered owner are listed.
                 // When there are none, the summary paragraph ends without the extra sentence.
-                var twoImeiSubs = _reportData.Subscribers.Where(s => s.IsActualUserDifferent).ToList();
-                string twoImeiText = "";
-                if (twoImeiSubs.Any())
+                var differentUserSubs = _reportData.Subscribers.Where(s => s.IsActualUserDifferent).ToList();
+                string actualUserNoteText = "";
+                if (differentUserSubs.Any())
                 {
-                    var twoImeiList = string.Join("; ", twoImeiSubs.Select(s => $"{s.ActualUser} ({s.PhoneNumber} - Kayıtlı: {s.FullName})"));
-                    twoImeiText = $"\n\nAdli dosya kapsamındaki veriler ile operatör kayıtları karşılaştırıldığında; incelenen hatlardan bir kısmının dosyada bahsi geçen fiili kullanıcıları ile resmi kayıtlı hat sahipleri arasında farklılıklar tespit edilmiştir ({twoImeiList}).";
+                    var actualUserList = string.Join("; ", differentUserSubs.Select(s => $"{s.ActualUser} ({s.PhoneNumber} - Kayıtlı: {s.FullName})"));
+                    actualUserNoteText = $"\n\nAdli dosya kapsamındaki veriler ile operatör kayıtları karşılaştırıldığında; incelenen hatlardan bir kısmının dosyada bahsi geçen fiili kullanıcıları ile resmi kayıtlı hat sahipleri arasında farklılıklar tespit edilmiştir ({actualUserList}).";
                 }
 
                 TxtExecutiveSummary.Text = $"Sayın Mahkemenizin yukarıda dosya numarası yazılı davası kapsamında görevlendirilen bilirkişimizce; dosyada mevcut telekomünikasyon (HTS - CDR) arama, aranma, mesajlaşma ve sinyal kayıtları adli bilişim teknikleriyle incelenmiştir. " +
-                                           $"İncelemeye konu projede {_reportData.Subscribers.Count} adet abone yönünden HTS kayıtları üzerinde çapraz ilişki, irtibat yoğunluğu, ortak cihaz kullanımı ve baz istasyonu konumlandırma analizleri gerçekleştirilmiştir." + twoImeiText;
+                                           $"İncelemeye konu projede {_reportData.Subscribers.Count} adet abone yönünden HTS kayıtları üzerinde çapraz ilişki, irtibat yoğunluğu, ortak cihaz kullanımı ve baz istasyonu konumlandırma analizleri gerçekleştirilmiştir." + actualUserNoteText;
 
                 var previews = new List<SubscriberPreviewItem>();
                 foreach (var sub in _reportData.Subscribers)
@@ -242,9 +242,9 @@ namespace GartaTro.UI.Views
                     // When the identity number is blank, the "numbered" phrase is left out
                     // entirely. This keeps the sentence from starting with a dangling " T.C.
                     // Kimlik numaralı".
-                    var emptyCheck = string.IsNullOrWhiteSpace(sub.IdentityNo) ? "" : sub.IdentityNo + " T.C. Kimlik numaralı ";
+                    var identityPhrase = string.IsNullOrWhiteSpace(sub.IdentityNo) ? "" : sub.IdentityNo + " T.C. Kimlik numaralı ";
                     var addrPart = string.IsNullOrWhiteSpace(sub.Address) ? "" : " | Adres: " + sub.Address.Trim();
-                    var detailIdentity = $"Resmi Hat Sahibi: {emptyCheck}{sub.FullName} | TCKN: {sub.IdentityNo ?? "-"} | Doğum Tarihi: {sub.BirthDate ?? "-"} | Doğum Yeri: {sub.BirthPlace ?? "-"}{addrPart}";
+                    var detailIdentity = $"Resmi Hat Sahibi: {identityPhrase}{sub.FullName} | TCKN: {sub.IdentityNo ?? "-"} | Doğum Tarihi: {sub.BirthDate ?? "-"} | Doğum Yeri: {sub.BirthPlace ?? "-"}{addrPart}";
                     // When the line is used by someone other than the registered owner, the header
                     // names the actual user, and the identity line still names the registered
                     // owner.

@@ -80,8 +80,8 @@ public partial class SubscriberQueryWindow : Window
             {
                 // The first filtered subscriber is used because a guide step points inside a
                 // subscriber tab, which does not exist until one is opened.
-                var activeOrFirstSub = _viewModel.FilteredSubscribers[0];
-                await _viewModel.OpenSubscriberTabAsync(activeOrFirstSub.PhoneNumber);
+                var firstSubscriber = _viewModel.FilteredSubscribers[0];
+                await _viewModel.OpenSubscriberTabAsync(firstSubscriber.PhoneNumber);
                 // Forces a layout pass so the new tab's visual children exist before the guide
                 // searches for them by name.
                 UpdateLayout();
