@@ -312,7 +312,7 @@ namespace GartaTro.UI.ViewModels
         {
             var search = SearchText?.Trim();
             var filtered = string.IsNullOrWhiteSpace(search)
-                ? (System.Collections.Generic.IEnumerable<SubscriberSelectableItem>)_allSubscribers
+                ? _allSubscribers
                 : _allSubscribers.Where(s => s.PhoneNumber.Contains(search, StringComparison.OrdinalIgnoreCase) ||
                                             s.FullName.Contains(search, StringComparison.OrdinalIgnoreCase) ||
                                             (s.BirthPlace != null && s.BirthPlace.Contains(search, StringComparison.OrdinalIgnoreCase)) ||

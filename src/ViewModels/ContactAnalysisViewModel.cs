@@ -2075,8 +2075,8 @@ public class ContactAnalysisViewModel : INotifyPropertyChanged, IRecipient<DateF
                 phone1, 
                 phone2,
                 CurrentProjectName,
-                IsDateFilterEnabled ? (DateTime?)StartDate : null,
-                IsDateFilterEnabled ? (DateTime?)EndDate : null,
+                IsDateFilterEnabled ? StartDate : null,
+                IsDateFilterEnabled ? EndDate : null,
                 IsDateFilterEnabled ? StartTimeText : null,
                 IsDateFilterEnabled ? EndTimeText : null,
                 progress);

@@ -482,17 +482,17 @@ namespace GartaTro.UI.ViewModels
                 var dateRange = await ProjectDateHelper.GetProjectDateRangeAsync(_dbContext, CurrentProjectName);
                 // Both ends must be known; otherwise dates, tolerances and the range text keep
                 // their earlier values.
-                if (dateRange.Item1.HasValue && dateRange.Item2.HasValue)
+                if (dateRange.CdrStart.HasValue && dateRange.CdrEnd.HasValue)
                 {
-                    ProjectMinDate = dateRange.Item1.Value;
-                    ProjectMaxDate = dateRange.Item2.Value;
+                    ProjectMinDate = dateRange.CdrStart.Value;
+                    ProjectMaxDate = dateRange.CdrEnd.Value;
 
-                    EventDateStart = dateRange.Item1.Value;
-                    EventDateEnd = dateRange.Item2.Value;
-                    EventDate = dateRange.Item1.Value;
+                    EventDateStart = dateRange.CdrStart.Value;
+                    EventDateEnd = dateRange.CdrEnd.Value;
+                    EventDate = dateRange.CdrStart.Value;
 
-                    CoLocationStartDate = dateRange.Item1.Value;
-                    CoLocationEndDate = dateRange.Item2.Value;
+                    CoLocationStartDate = dateRange.CdrStart.Value;
+                    CoLocationEndDate = dateRange.CdrEnd.Value;
 
                     CoLocationStartTime = "00:00";
                     CoLocationEndTime = "23:59";

@@ -177,7 +177,7 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
 
                 // Each subscriber's contacts are keyed by normalized number, so the same
                 // counterpart stored in different formats merges into one entry.
-                var contactMap = new Dictionary<string, (string, string, int)>(StringComparer.OrdinalIgnoreCase);
+                var contactMap = new Dictionary<string, (string TargetPhone, string TargetName, int Count)>(StringComparer.OrdinalIgnoreCase);
 
                 foreach (var c in contacts)
                 {
@@ -203,8 +203,8 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
                         var existing = contactMap[normalized];
                         // On a merge the first real name is kept and counts add up; the
                         // placeholder name is replaced only if a later record has a name.
-                        var bestName = existing.Item2 != "Kayıt Bulunamadı" ? existing.Item2 : targetName;
-                        contactMap[normalized] = (existing.Item1, bestName, existing.Item3 + totalCount);
+                        var bestName = existing.TargetName != "Kayıt Bulunamadı" ? existing.TargetName : targetName;
+                        contactMap[normalized] = (existing.TargetPhone, bestName, existing.Count + totalCount);
                     }
                 }
 
