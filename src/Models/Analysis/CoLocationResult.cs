@@ -8,7 +8,7 @@ using GartaTro.UI.Services.Excel;
 namespace GartaTro.UI.Models.Analysis;
 
 /// <summary>
-/// Bilgi Notu (BN) Katman 13: Gelişmiş Multi-Subscriber Conjunction sonucu.
+/// Gelişmiş Multi-Subscriber Conjunction sonucu.
 /// Birbirinden FARKLI 3+ abonenin aynı minute-bucket'ta aynı hücre/adresten iletişim yapması.
 /// </summary>
 public class CoLocationResult
@@ -130,7 +130,7 @@ public class CoLocationResult
         MatchType.StartsWith(StringTable.CL_ExactCellMatch(), StringComparison.OrdinalIgnoreCase) ||
         (DistanceMeters.HasValue && DistanceMeters.Value <= 0);
 
-    // ── ETAP 5.5: Çok Abonesi İşaretleyici (Multi-Subscriber) ────────────
+    // ── Çok Abonesi İşaretleyici (Multi-Subscriber) ────────────
 
     /// <summary>Katılımcı sayısı (Abone/Hat sayısı).</summary>
     public int ParticipantCount => Participants?.Count ?? 0;

@@ -3,7 +3,7 @@ using App.Strings;
 namespace GartaTro.UI.Models.Analysis;
 
 /// <summary>
-/// Etapt: Adli makamlardan (Acil Ceza Hakimliği, Savcılık vb.) gelen HTS izni / EYS görevlendirmesi verilerini tutar.
+/// Adli makamlardan (Acil Ceza Hakimliği, Savcılık vb.) gelen HTS izni / EYS görevlendirmesi verilerini tutar.
 /// </summary>
 public class CourtRecordData
 {
