@@ -84,7 +84,6 @@ public static class AppResources
     public const string Ui_SubscribeDate = "Abonelik Tarihi";
     public const string UI_ColHeader_UnsubscribeDate = "Abonelik İptal Tarihi";
     public const string Ui_PrepaidPostpaid = "Ön Ödemeli / Faturalı";
-    public const string Ui_Text_2412 = "Operatör";
     public const string Ui_ResellerInfo = "Bayi Bilgisi";
     public const string Ui_FullDetail_SectionInfo = "ABONE BİLGİLERİ";
     public const string UI_SubscriberExport_NotesSection = "NOTLAR VE İŞARETLER";

@@ -5,11 +5,11 @@ namespace GartaTro.UI;
 /// </summary>
 public static class AppStrings
 {
-    public const string HO_Wrd = "Hedef";
-    public const string JC_Wrd = "Paylaşılan Cihaz";
-    public const string HP_Wrd = "Kullanan Ana Hatlar";
-    public const string L9_Wrd = ", ";
-    public const string AM_Wrd = "Bilinmiyor";
-    public const string AL_Wrd = "Akıllı Telefon";
-    public const string W_Wrd = " ({0})";
+    public const string ScopeTarget = "Hedef";
+    public const string ScopeSharedDevice = "Paylaşılan Cihaz";
+    public const string ScopeOwnMainLines = "Kullanan Ana Hatlar";
+    public const string NumberSeparator = ", ";
+    public const string UnknownDevice = "Bilinmiyor";
+    public const string SmartphoneCategory = "Akıllı Telefon";
+    public const string CategorySuffixFormat = " ({0})";
 }

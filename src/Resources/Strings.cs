@@ -35,12 +35,12 @@ public static class Strings
     public const string Queries_Query_SimUsage_Misscall = "SIM Bazlı Cevapsız Arama";
 
     // Co-location / movement segments (LocationAtTime.cs)
-    public const string LocationAtTimeGrupla_Owns = "Arama";
+    public const string LocationAtTime_DefaultSignalType = "Arama";
     public const string LocationAtTimeGrupla_Dash = " - ";
     public const string MovementSegmentItem_TekOlay = "Tek olay";
 
     // Pairwise communication (PairwiseCommunication.cs)
-    public const string Phonebook_IlkVeri = "00:00:00";
+    public const string PairwiseCommunication_ZeroDuration = "00:00:00";
 
     // Shared IMEI overlap (SharedImeiOverlap.cs)
     public const string SharedImeiAnalysis_ScopeIntraSubscriber = "Abone İçi";

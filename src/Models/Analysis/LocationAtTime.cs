@@ -56,7 +56,7 @@ public class LocationAtTime
     /// <summary>
     /// Sinyal/İletişim tipi (Call, SMS)
     /// </summary>
-    public string SignalType { get; set; } = Strings.LocationAtTimeGrupla_Owns;
+    public string SignalType { get; set; } = Strings.LocationAtTime_DefaultSignalType;
 
     /// <summary>
     /// Kısaltılmış baz istasyonu kodu (eski format)

@@ -42,7 +42,7 @@ public class PairwiseCommunication
     /// <summary>
     /// Toplam konuşma süresi
     /// </summary>
-    public string TotalDuration { get; set; } = Strings.Phonebook_IlkVeri;
+    public string TotalDuration { get; set; } = Strings.PairwiseCommunication_ZeroDuration;
 
     // A'dan B'ye
     public int CallsAtoB { get; set; }

@@ -28,11 +28,11 @@ namespace GartaTro.UI.Models.Analysis
         // DEEP DIVE & TARGET SCOPE METRICS
         public int TargetSubscriberCount { get; set; } = 0; 
 
-        public string Scope { get; set; } = GartaTro.UI.AppStrings.HO_Wrd; // HO_Wrd = "Hedef"
+        public string Scope { get; set; } = GartaTro.UI.AppStrings.ScopeTarget; // ScopeTarget = "Hedef"
 
-        public string ScopeBadge => IsInterSubscriber ? GartaTro.UI.AppStrings.JC_Wrd : GartaTro.UI.AppStrings.HP_Wrd; // JC_Wrd = "Paylaşılan Cihaz", HP_Wrd = "Kullanan Ana Hatlar"
+        public string ScopeBadge => IsInterSubscriber ? GartaTro.UI.AppStrings.ScopeSharedDevice : GartaTro.UI.AppStrings.ScopeOwnMainLines; // ScopeSharedDevice = "Paylaşılan Cihaz", ScopeOwnMainLines = "Kullanan Ana Hatlar"
 
-        public string AssociatedNumbersString => string.Join(GartaTro.UI.AppStrings.L9_Wrd, AssociatedNumbers); // L9_Wrd = ", "
+        public string AssociatedNumbersString => string.Join(GartaTro.UI.AppStrings.NumberSeparator, AssociatedNumbers); // NumberSeparator = ", "
 
         /// <summary>
         /// Same text as AssociatedNumbersString; both join AssociatedNumbers in list order, and an
@@ -46,8 +46,8 @@ namespace GartaTro.UI.Models.Analysis
         
         public string Manufacturer { get; set; } = string.Empty;
         public string ModelName { get; set; } = string.Empty;
-        public string DeviceDescription { get; set; } = GartaTro.UI.AppStrings.AM_Wrd; // AM_Wrd = "Bilinmiyor"
-        public string DeviceCategoryDisplay { get; set; } = GartaTro.UI.AppStrings.AL_Wrd; // AL_Wrd = "Akıllı Telefon"
+        public string DeviceDescription { get; set; } = GartaTro.UI.AppStrings.UnknownDevice; // UnknownDevice = "Bilinmiyor"
+        public string DeviceCategoryDisplay { get; set; } = GartaTro.UI.AppStrings.SmartphoneCategory; // SmartphoneCategory = "Akıllı Telefon"
 
         public bool IsFeaturePhone { get; set; }
         
@@ -57,8 +57,8 @@ namespace GartaTro.UI.Models.Analysis
         /// The category alone is shown when the description is empty or still the unknown default,
         /// so no badge starts with an empty or placeholder name.
         /// </summary>
-        public string DeviceBadge => string.IsNullOrEmpty(DeviceDescription) || DeviceDescription == GartaTro.UI.AppStrings.AM_Wrd 
-                                  ? DeviceCategoryDisplay // AM_Wrd = "Bilinmiyor"
-                                  : DeviceDescription + GartaTro.UI.AppStrings.W_Wrd.Replace("{0}", DeviceCategoryDisplay); // W_Wrd = " ({0})"
+        public string DeviceBadge => string.IsNullOrEmpty(DeviceDescription) || DeviceDescription == GartaTro.UI.AppStrings.UnknownDevice 
+                                  ? DeviceCategoryDisplay // UnknownDevice = "Bilinmiyor"
+                                  : DeviceDescription + GartaTro.UI.AppStrings.CategorySuffixFormat.Replace("{0}", DeviceCategoryDisplay); // CategorySuffixFormat = " ({0})"
     }
 }
