@@ -293,6 +293,12 @@ public sealed class ExportTests : IDisposable
 
         var bases = await excel.GetBaseStationsForNumberAsync("5321234567", null, null);
         Assert.Equal(2, Assert.Single(bases).UsageCount);
+        // Records stored with an empty base number are told apart by their base text.
+        var noBaseNo = new[] { Call("5320000000", "5551112233", "04.03.2024 12:00:00", "B-1"), Call("5320000000", "5551112233", "04.03.2024 13:00:00", "B-2") };
+        foreach (var call in noBaseNo) call.BaseNo = "";
+        db.GsmCalls.AddRange(noBaseNo);
+        await db.SaveChangesAsync();
+        Assert.Equal(2, (await excel.GetBaseStationsForNumberAsync("5320000000", null, null)).Count);
         var basesFile = await ExcelExportService.ExportBaseStationsAsync(bases, _dir);
         Assert.Contains("B-17", SheetTexts(basesFile));
         // The date column holds the first record's date.
