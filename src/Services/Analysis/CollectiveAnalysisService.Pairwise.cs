@@ -8,7 +8,7 @@ namespace GartaTro.UI.Services.Analysis
 {
     public partial class CollectiveAnalysisService
     {
-        #region Objective 4 - A ve B arasinda direkt iletisim
+        #region A ve B arasinda direkt iletisim
 
         /// <summary>
         /// Counts direct contact between A and B in either direction, so a record where B is the

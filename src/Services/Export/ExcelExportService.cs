@@ -156,7 +156,7 @@ namespace GartaTro.UI.Services.Export
             // formatted with F1 in the current culture, so 3.456 gives "3.5" or "3,5".
             return await Task.Run(() =>
             {
-                // CSV-12: Iletisim listesi
+                // Iletisim listesi
                 var records = contacts.Select((c, i) => new
                 {
                     No = i + 1,
@@ -169,7 +169,7 @@ namespace GartaTro.UI.Services.Export
                     LastContact = c.LastContactDate?.ToString("dd.MM.yyyy HH:mm") ?? ""
                 }).ToList();
 
-                // CSV-12.2: Istatistikler. Value is typed object so the numbers and the formatted
+                // Istatistikler. Value is typed object so the numbers and the formatted
                 // average share one anonymous type.
                 var stats = new[]
                 {
@@ -182,14 +182,14 @@ namespace GartaTro.UI.Services.Export
 
                 using (var workbook = new XLWorkbook())
                 {
-                    // CSV-12.3: Iletisim sheet
+                    // Iletisim sheet
                     var worksheet = workbook.Worksheets.Add("Iletisim Analizi");
                     var jsonToken = JToken.Parse(JsonConvert.SerializeObject(records));
                     ConvertJsonToExcel(jsonToken, worksheet);
                     worksheet.Columns().AdjustToContents();
                     worksheet.SheetView.FreezeRows(1);
 
-                    // CSV-12.4: Istatistik sheet
+                    // Istatistik sheet
                     var statsSheet = workbook.Worksheets.Add("Istatistikler");
                     var statsJsonToken = JToken.Parse(JsonConvert.SerializeObject(stats));
                     ConvertJsonToExcel(statsJsonToken, statsSheet);
@@ -217,7 +217,7 @@ namespace GartaTro.UI.Services.Export
         }
 
         /// <summary>
-        /// CSV-13: Base stations list Excel export.
+        /// Base stations list Excel export.
         /// </summary>
         public static async Task<string> ExportBaseStationsAsync(
             List<BaseStationUsageInfo> stations,
@@ -257,7 +257,7 @@ namespace GartaTro.UI.Services.Export
         }
 
         /// <summary>
-        /// CSV-7: Mutual Contact Analysis -- Excel export.
+        /// Mutual Contact Analysis -- Excel export.
         /// </summary>
         public static async Task<string> ExportMutualContactAnalysisAsync(
             List<MatchedContactRecord> records,
