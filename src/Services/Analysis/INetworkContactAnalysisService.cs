@@ -45,7 +45,7 @@ namespace GartaTro.UI.Services.Analysis
         System.Threading.Tasks.Task<System.Collections.Generic.List<NetworkContactResult>> AnalyzeNetworkContactsAsync(System.Collections.Generic.IEnumerable<string> targetNumbers, System.IProgress<(int Progress, string Message, string DetailedDescription)>? progress, string? projectName, System.DateTime? startDate = null, System.DateTime? endDate = null, string? startTime = null, string? endTime = null);
 
         /// <summary>
-        /// Network contact sonuçlarından VisceGraph için veri seti oluşturur
+        /// Network contact sonuçlarından vis.js için veri seti oluşturur
         /// </summary>
         /// <param name="contacts">Network contact sonuçları</param>
         /// <returns>Graf payload</returns>
