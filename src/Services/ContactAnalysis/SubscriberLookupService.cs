@@ -13,11 +13,11 @@ namespace GartaTro.UI.Services.ContactAnalysis
     /// </summary>
     public class SubscriberLookupService
     {
-        private readonly HtsDbContext gpg;
+        private readonly HtsDbContext _context;
 
         public SubscriberLookupService(HtsDbContext context)
         {
-            gpg = context;
+            _context = context;
         }
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace GartaTro.UI.Services.ContactAnalysis
         /// </summary>
         private async System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<int, (string QueriedNumber, string BaseFileType)>> GetAllProjectMapAsync()
         {
-            var projects = await gpg.Projects
+            var projects = await _context.Projects
                 .AsNoTracking()
                 .Select(p => new { p.Id, p.QueriedNumber, p.BaseFileType })
                 .ToListAsync();
@@ -138,7 +138,7 @@ namespace GartaTro.UI.Services.ContactAnalysis
             var variations = GetPhoneNumberVariations(phoneNumber);
 
             // 1. Subscriber tablosunda ara (önce verilen projelerde)
-            IQueryable<Subscriber> subQuery = gpg.Subscribers.AsNoTracking();
+            IQueryable<Subscriber> subQuery = _context.Subscribers.AsNoTracking();
 
             Subscriber? scopedSubParticipant = null;
             if (projectIds != null && projectIds.Any())
@@ -282,9 +282,9 @@ namespace GartaTro.UI.Services.ContactAnalysis
             // variations, map and target number.
             async System.Threading.Tasks.Task<(string PhoneNumber, string? FullName, string? IdentityNo, string? City, string? District)?> FindCallerInfoAsync(System.Collections.Generic.List<int>? scopeProjectIds)
             {
-                IQueryable<CdrRecord> queryCdr = gpg.GsmCalls.AsNoTracking()
+                IQueryable<CdrRecord> queryCdr = _context.GsmCalls.AsNoTracking()
                     .Where(x => (variations.Contains(x.OtherNumber) || variations.Contains(x.PhoneNumber)) && !string.IsNullOrEmpty(x.OtherFullName));
-                IQueryable<MessageRecord> queryMr = gpg.Messages.AsNoTracking()
+                IQueryable<MessageRecord> queryMr = _context.Messages.AsNoTracking()
                     .Where(x => (variations.Contains(x.OtherNumber) || variations.Contains(x.PhoneNumber)) && !string.IsNullOrEmpty(x.OtherFullName));
 
                 if (scopeProjectIds != null && scopeProjectIds.Any())
@@ -327,7 +327,7 @@ namespace GartaTro.UI.Services.ContactAnalysis
         /// </summary>
         public async System.Threading.Tasks.Task<System.Collections.Generic.List<PhoneNumberItem>> GetAllSubscribersAsync(int? projectId = null)
         {
-            IQueryable<Subscriber> query = gpg.Subscribers.AsNoTracking();
+            IQueryable<Subscriber> query = _context.Subscribers.AsNoTracking();
             if (projectId.HasValue)
             {
                 query = query.Where(x => x.ProjectId == projectId.Value);
@@ -383,7 +383,7 @@ namespace GartaTro.UI.Services.ContactAnalysis
             var rawEntryList = new System.Collections.Generic.List<string>();
 
             // 1. CDR (GSM Calls) Üzerindeki Tüm Kayıt ve Numaralar
-            IQueryable<CdrRecord> queryCdr = gpg.GsmCalls.AsNoTracking();
+            IQueryable<CdrRecord> queryCdr = _context.GsmCalls.AsNoTracking();
             if (projectId.HasValue)
             {
                 queryCdr = queryCdr.Where(x => x.ProjectId == projectId.Value);
@@ -405,7 +405,7 @@ namespace GartaTro.UI.Services.ContactAnalysis
             }
 
             // 2. MessageRecord Üzerindeki Tüm Kayıt ve Numaralar
-            IQueryable<MessageRecord> queryMr = gpg.Messages.AsNoTracking();
+            IQueryable<MessageRecord> queryMr = _context.Messages.AsNoTracking();
             if (projectId.HasValue)
             {
                 queryMr = queryMr.Where(x => x.ProjectId == projectId.Value);
@@ -467,7 +467,7 @@ namespace GartaTro.UI.Services.ContactAnalysis
             System.Collections.Generic.List<int>? projectIds = null;
             if (!string.IsNullOrEmpty(projectName))
             {
-                projectIds = await gpg.Projects
+                projectIds = await _context.Projects
                     .AsNoTracking()
                     .Where(p => p.ProjectName == projectName)
                     .Select(p => p.Id)
@@ -475,7 +475,7 @@ namespace GartaTro.UI.Services.ContactAnalysis
             }
 
             // Abonenin kendi adı: karşı numaralara yanlışlıkla atanmasın diye
-            IQueryable<Subscriber> subQuery = gpg.Subscribers.AsNoTracking();
+            IQueryable<Subscriber> subQuery = _context.Subscribers.AsNoTracking();
             if (projectIds != null && projectIds.Any())
             {
                 subQuery = subQuery.Where(x => x.ProjectId != null && projectIds.Contains(x.ProjectId.Value));
@@ -493,7 +493,7 @@ namespace GartaTro.UI.Services.ContactAnalysis
 
             var projectMap = await GetAllProjectMapAsync();
 
-            IQueryable<CdrRecord> queryCdr = gpg.GsmCalls.AsNoTracking();
+            IQueryable<CdrRecord> queryCdr = _context.GsmCalls.AsNoTracking();
             if (projectIds != null)
             {
                 queryCdr = queryCdr.Where(x => x.ProjectId != null && projectIds.Contains(x.ProjectId.Value));
@@ -504,7 +504,7 @@ namespace GartaTro.UI.Services.ContactAnalysis
                 .Select(x => new { x.ProjectId, x.PhoneNumber, x.OtherNumber, x.OtherFullName })
                 .ToListAsync();
 
-            IQueryable<MessageRecord> queryMr = gpg.Messages.AsNoTracking();
+            IQueryable<MessageRecord> queryMr = _context.Messages.AsNoTracking();
             if (projectIds != null)
             {
                 queryMr = queryMr.Where(x => x.ProjectId != null && projectIds.Contains(x.ProjectId.Value));
@@ -646,7 +646,7 @@ namespace GartaTro.UI.Services.ContactAnalysis
             var allVariations = validPhones.SelectMany(GetPhoneNumberVariations).Distinct().ToList();
 
             // 1. Subscriber tablolarını tara (verilen projelerde)
-            IQueryable<Subscriber> subQuery = gpg.Subscribers.AsNoTracking();
+            IQueryable<Subscriber> subQuery = _context.Subscribers.AsNoTracking();
             if (projectIds != null && projectIds.Any())
             {
                 subQuery = subQuery.Where(x => x.ProjectId != null && projectIds.Contains(x.ProjectId.Value));
@@ -691,7 +691,7 @@ namespace GartaTro.UI.Services.ContactAnalysis
                 for (int offset = 0; offset < unresolvedVariations.Count; offset += 500)
                 {
                     var chunk = unresolvedVariations.Skip(offset).Take(500).ToList();
-                    var subscribers = await gpg.Subscribers
+                    var subscribers = await _context.Subscribers
                         .AsNoTracking()
                         .Where(x => x.PhoneNumber != null && chunk.Contains(x.PhoneNumber))
                         .Select(x => new { x.PhoneNumber, x.Name, x.Surname })
@@ -745,11 +745,11 @@ namespace GartaTro.UI.Services.ContactAnalysis
                 {
                     var chunk = candidateVariations.Skip(offset).Take(500).ToList();
 
-                    IQueryable<CdrRecord> gsmCallsQuery = gpg.GsmCalls
+                    IQueryable<CdrRecord> gsmCallsQuery = _context.GsmCalls
                         .AsNoTracking()
                         .Where(x => (chunk.Contains(x.PhoneNumber) || chunk.Contains(x.OtherNumber)) && !string.IsNullOrEmpty(x.OtherFullName));
 
-                    IQueryable<MessageRecord> messagesQuery = gpg.Messages
+                    IQueryable<MessageRecord> messagesQuery = _context.Messages
                         .AsNoTracking()
                         .Where(x => (chunk.Contains(x.PhoneNumber) || chunk.Contains(x.OtherNumber)) && !string.IsNullOrEmpty(x.OtherFullName));
 
