@@ -28,34 +28,31 @@ namespace GartaTro.UI.Services.Graph
             TimeSpan? startTime = null,
             TimeSpan? endTime = null)
         {
-            // The request's fields do not match the parameter names: GroupKey holds the source
-            // file name, OwnerNumber holds the project name, and SourceName holds the analysed
-            // number. Every filter below reads them by these field names.
             var request = new AnalysisRequest
             {
-                GroupKey = dataSource,
-                OwnerNumber = projectName,
+                FileName = dataSource,
+                ProjectName = projectName,
                 Service = this,
                 MinDate = startDate,
                 MaxDate = endDate,
                 MinTime = startTime,
                 MaxTime = endTime,
-                SourceName = msisdn
+                Msisdn = msisdn
             };
 
             string dateFilterInfo = request.MinDate.HasValue || request.MaxDate.HasValue || request.MinTime.HasValue || request.MaxTime.HasValue
                 ? " (tarih/saat filtresi uygulanıyor)"
                 : "";
             Log.Information("[MSISDN-ANALIZ] '{Msisdn}' analizi başlatılıyor... Kaynak={Source}, Proje={Project}{DateFilter}",
-                request.SourceName, request.GroupKey ?? "ALL", request.OwnerNumber ?? "ALL", dateFilterInfo);
+                request.Msisdn, request.FileName ?? "ALL", request.ProjectName ?? "ALL", dateFilterInfo);
 
             try
             {
                 var batch = new ContactQueryBatch();
-                batch.DateFilter = request;
+                batch.Request = request;
                 // Every table is matched against all variants of the number. If no variants come
                 // back, the method returns an empty list before any query runs.
-                batch.PhoneNumbers = GetNumberVariants(batch.DateFilter.SourceName);
+                batch.PhoneNumbers = GetNumberVariants(batch.Request.Msisdn);
                 if (batch.PhoneNumbers.Count == 0)
                 {
                     return new List<ContactRelation>();
@@ -85,23 +82,23 @@ namespace GartaTro.UI.Services.Graph
                                (s.OtherNumber != null && batch.PhoneNumbers.Contains(s.OtherNumber)));
 
                 // Kaynak dosya filtresi
-                if (!string.IsNullOrEmpty(batch.DateFilter.GroupKey))
+                if (!string.IsNullOrEmpty(batch.Request.FileName))
                 {
-                    cdrsQuery = cdrsQuery.Where(c => c.FileName == batch.DateFilter.GroupKey);
-                    messagesQuery = messagesQuery.Where(m => m.FileName == batch.DateFilter.GroupKey);
-                    landlineQuery = landlineQuery.Where(l => l.FileName == batch.DateFilter.GroupKey);
-                    internationalQuery = internationalQuery.Where(i => i.FileName == batch.DateFilter.GroupKey);
-                    sthQuery = sthQuery.Where(s => s.FileName == batch.DateFilter.GroupKey);
+                    cdrsQuery = cdrsQuery.Where(c => c.FileName == batch.Request.FileName);
+                    messagesQuery = messagesQuery.Where(m => m.FileName == batch.Request.FileName);
+                    landlineQuery = landlineQuery.Where(l => l.FileName == batch.Request.FileName);
+                    internationalQuery = internationalQuery.Where(i => i.FileName == batch.Request.FileName);
+                    sthQuery = sthQuery.Where(s => s.FileName == batch.Request.FileName);
                 }
 
                 // Proje filtresi
                 batch.ProjectIds = null;
                 // If no project has this name, ProjectIds stays an empty list. Then neither the
                 // record queries nor the subscriber lookup are narrowed by project.
-                if (!string.IsNullOrEmpty(batch.DateFilter.OwnerNumber))
+                if (!string.IsNullOrEmpty(batch.Request.ProjectName))
                 {
                     batch.ProjectIds = await dbContext.Projects.AsNoTracking()
-                        .Where(p => p.ProjectName == batch.DateFilter.OwnerNumber)
+                        .Where(p => p.ProjectName == batch.Request.ProjectName)
                         .Select(p => p.Id)
                         .ToListAsync();
                     if (batch.ProjectIds.Any())
@@ -121,8 +118,8 @@ namespace GartaTro.UI.Services.Graph
                     .ToDictionaryAsync(x => x.Id, x => (x.QueriedNumber, x.BaseFileType));
 
                 // The normalised owner number is kept apart from the raw input. Both later serve
-                // as lookup keys, and FileType is tried with the normalised one first.
-                batch.OwnerNumber = NormalizeNumber(batch.DateFilter.SourceName);
+                // as lookup keys, and OwnerName is tried with the normalised one first.
+                batch.OwnerNumber = NormalizeNumber(batch.Request.Msisdn);
 
                 // The queries run one after another because a single DbContext does not allow
                 // concurrent async operations.
@@ -145,9 +142,9 @@ namespace GartaTro.UI.Services.Graph
 
                 // The date and time window is applied in memory, after every matching row has been
                 // loaded and turned into a record. It runs only when at least one bound is set.
-                if (batch.DateFilter.MinDate.HasValue || batch.DateFilter.MaxDate.HasValue || batch.DateFilter.MinTime.HasValue || batch.DateFilter.MaxTime.HasValue)
+                if (batch.Request.MinDate.HasValue || batch.Request.MaxDate.HasValue || batch.Request.MinTime.HasValue || batch.Request.MaxTime.HasValue)
                 {
-                    allContactRecords = allContactRecords.Where(batch.DateFilter.MatchesTimeFilter).ToList();
+                    allContactRecords = allContactRecords.Where(batch.Request.MatchesTimeFilter).ToList();
                 }
 
                 // An empty result here may come from the number, file or project filters or from
@@ -155,7 +152,7 @@ namespace GartaTro.UI.Services.Graph
                 // list.
                 if (!allContactRecords.Any())
                 {
-                    Log.Warning("[MSISDN-ANALIZ] '{Msisdn}' için CDR/SMS kaydı bulunamadı", batch.DateFilter.SourceName);
+                    Log.Warning("[MSISDN-ANALIZ] '{Msisdn}' için CDR/SMS kaydı bulunamadı", batch.Request.Msisdn);
                     return new List<ContactRelation>();
                 }
 
@@ -176,7 +173,7 @@ namespace GartaTro.UI.Services.Graph
                 // name is looked up as well. Empty keys and duplicates are removed before variants
                 // are expanded.
                 var lookupKeys = relationsGrouped.Select(g => g.Key)
-                    .Concat(new[] { batch.OwnerNumber, batch.DateFilter.SourceName })
+                    .Concat(new[] { batch.OwnerNumber, batch.Request.Msisdn })
                     .Where(n => !string.IsNullOrEmpty(n))
                     .Distinct()
                     .ToList();
@@ -205,7 +202,7 @@ namespace GartaTro.UI.Services.Graph
 
                 // Keys compare without regard to case. Each name is stored under both the
                 // normalised and the raw number, so a lookup by either form finds it.
-                batch.AliasMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                batch.NamesByNumber = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var pair in contactPairs)
                 {
                     // Placeholder names never enter the map, so they cannot replace or shadow a
@@ -217,28 +214,28 @@ namespace GartaTro.UI.Services.Graph
                         {
                             // When several subscribers share a number, the longest name wins. On
                             // equal length the first one seen stays.
-                            if (!batch.AliasMap.TryGetValue(normalized, out var existing) || pair.FullName.Length > existing.Length)
+                            if (!batch.NamesByNumber.TryGetValue(normalized, out var existing) || pair.FullName.Length > existing.Length)
                             {
-                                batch.AliasMap[normalized] = pair.FullName;
+                                batch.NamesByNumber[normalized] = pair.FullName;
                             }
                         }
                         if (!string.IsNullOrEmpty(pair.PhoneNumber))
                         {
-                            if (!batch.AliasMap.TryGetValue(pair.PhoneNumber, out var existingRaw) || pair.FullName.Length > existingRaw.Length)
+                            if (!batch.NamesByNumber.TryGetValue(pair.PhoneNumber, out var existingRaw) || pair.FullName.Length > existingRaw.Length)
                             {
-                                batch.AliasMap[pair.PhoneNumber] = pair.FullName;
+                                batch.NamesByNumber[pair.PhoneNumber] = pair.FullName;
                             }
                         }
                     }
                 }
 
-                // FileType takes the owner's subscriber name from AliasMap, first by the
+                // OwnerName takes the owner's subscriber name from NamesByNumber, first by the
                 // normalised number and then by the raw input. It stays empty or null when neither
                 // key is present.
-                batch.AliasMap.TryGetValue(batch.OwnerNumber, out batch.FileType);
-                if (string.IsNullOrEmpty(batch.FileType))
+                batch.NamesByNumber.TryGetValue(batch.OwnerNumber, out batch.OwnerName);
+                if (string.IsNullOrEmpty(batch.OwnerName))
                 {
-                    batch.AliasMap.TryGetValue(batch.DateFilter.SourceName, out batch.FileType);
+                    batch.NamesByNumber.TryGetValue(batch.Request.Msisdn, out batch.OwnerName);
                 }
 
                 // Relations are ranked by Intensity, highest first. OrderByDescending is stable,
@@ -259,12 +256,12 @@ namespace GartaTro.UI.Services.Graph
             }
         }
 
-        /// <summary>Parameters of one AnalyzeMsisdnAsync call, under the field names set at its start.</summary>
+        /// <summary>Parameters of one AnalyzeMsisdnAsync call.</summary>
         private sealed class AnalysisRequest
         {
             public ContactAnalysisService Service = null!;
-            public string SourceName = string.Empty;
-            public string? OwnerNumber, GroupKey;
+            public string Msisdn = string.Empty;
+            public string? ProjectName, FileName;
             public DateTime? MinDate, MaxDate;
             public TimeSpan? MinTime, MaxTime;
 
@@ -284,12 +281,12 @@ namespace GartaTro.UI.Services.Graph
         /// <summary>What the steps of one AnalyzeMsisdnAsync call share.</summary>
         private sealed class ContactQueryBatch
         {
-            public AnalysisRequest DateFilter = null!;
+            public AnalysisRequest Request = null!;
             public List<string> PhoneNumbers = new();
             public List<int>? ProjectIds;
-            public Dictionary<string, string> AliasMap = new();
+            public Dictionary<string, string> NamesByNumber = new();
             public string OwnerNumber = string.Empty;
-            public string? FileType;
+            public string? OwnerName;
             public Dictionary<int, (string? QueriedNumber, string? BaseFileType)> ProjectOwners = new();
 
             public CallLogRecord BuildCallRecord(ContactRow<int?, string, string, string, string, string, string, string, string> r) => ToRecord(r, false);
@@ -314,7 +311,7 @@ namespace GartaTro.UI.Services.Graph
             public bool HasCounterpart(CallLogRecord r) => ResolveCounterpart(r) is { Length: > 0 } k && k != OwnerNumber;
 
             public ContactRelation BuildRelation(IGrouping<string, CallLogRecord> g) =>
-                DateFilter.Service.BuildContactRelation(OwnerNumber, g.Key, g.ToList(), DateFilter.GroupKey, AliasMap, FileType);
+                Request.Service.BuildContactRelation(OwnerNumber, g.Key, g.ToList(), Request.FileName, NamesByNumber, OwnerName);
         }
     }
 
