@@ -142,7 +142,7 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
                     // that still fail are dropped.
                     foreach (var datePart in participant.FullDate.Split(new[] { ',', ';', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        if (DateTime.TryParseExact(datePart.Trim(), reservedLabels, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed)
+                        if (DateTime.TryParseExact(datePart.Trim(), dateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed)
                             || DateTime.TryParse(datePart.Trim(), out parsed))
                         {
                             AllSignalDates.Add(parsed);
@@ -195,7 +195,7 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
                 {
                     foreach (var datePart in participant.FullDate.Split(new[] { ',', ';', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        if (DateTime.TryParseExact(datePart.Trim(), reservedLabels, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed)
+                        if (DateTime.TryParseExact(datePart.Trim(), dateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed)
                             || DateTime.TryParse(datePart.Trim(), out parsed))
                         {
                             AllSignalDates.Add(parsed);

@@ -12,7 +12,7 @@ namespace GartaTro.UI.Services.Analysis {
     public partial class CoLocationAnalysisService : ICoLocationAnalysisService {
         private IDbContextFactory<HtsDbContext> contextFactory;
 
-        private static readonly string[] reservedLabels = new string[] {
+        private static readonly string[] dateFormats = new string[] {
             StringTable.CachedString621(), StringTable.CachedString622(), StringTable.CachedString496(),
             StringTable.CachedString623(), StringTable.CachedString624(), StringTable.CachedString625(),
             StringTable.njm(), StringTable.njn(), StringTable.njo(),
