@@ -361,7 +361,7 @@ namespace GartaTro.UI.Services.Analysis
                     gprsQuery = gprsQuery.Where(g => g.ProjectId == null || targetProjectIds.Contains(g.ProjectId.Value));
                 }
 
-                var gprsRecords = new List<DataRow2>();
+                var gprsRecords = new List<GprsRow>();
                 if (normalizedTargets.Any())
                 {
                     var chunks = normalizedTargets.Chunk(50).ToList();
@@ -370,7 +370,7 @@ namespace GartaTro.UI.Services.Analysis
                         var c = chunk.ToList();
                         var chunkResult = await gprsQuery
                             .Where(g => c.Contains(g.PhoneNumber))
-                            .Select(g => new DataRow2
+                            .Select(g => new GprsRow
                             {
                                 Id = g.Id,
                                 PhoneNumber = g.PhoneNumber,
@@ -396,7 +396,7 @@ namespace GartaTro.UI.Services.Analysis
                             var c = chunk.ToList();
                             var chunkResult = await context.InternetGprs
                                 .Where(g => c.Contains(g.PhoneNumber))
-                                .Select(g => new DataRow2
+                                .Select(g => new GprsRow
                                 {
                                     Id = g.Id,
                                     PhoneNumber = g.PhoneNumber,
@@ -420,7 +420,7 @@ namespace GartaTro.UI.Services.Analysis
                 else
                 {
                     gprsRecords = await gprsQuery
-                        .Select(g => new DataRow2
+                        .Select(g => new GprsRow
                         {
                             Id = g.Id,
                             PhoneNumber = g.PhoneNumber,

@@ -101,9 +101,9 @@ namespace GartaTro.UI.Services.Analysis
             return null;
         }
 
-        static string FormatLocation(string caller, string receiver, string? receiverExisting = null)
+        static string FormatLocation(string city, string district, string? mahalle = null)
         {
-            return GartaTro.UI.Services.Excel.BaseStationParser.FormatCityDistrictMahalle(caller, receiver, receiverExisting);
+            return GartaTro.UI.Services.Excel.BaseStationParser.FormatCityDistrictMahalle(city, district, mahalle);
         }
 
         static string FormatFileSize(long bytes)
@@ -151,7 +151,7 @@ namespace GartaTro.UI.Services.Analysis
             public string? Type { get; set; }
         }
 
-        private sealed class DataRow2
+        private sealed class GprsRow
         {
             public long Id { get; set; }
             public string PhoneNumber { get; set; } = string.Empty;
