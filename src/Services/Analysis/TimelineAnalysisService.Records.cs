@@ -223,7 +223,7 @@ namespace GartaTro.UI.Services.Analysis
 
                     if (string.IsNullOrWhiteSpace(rec.PhoneNumber) && string.IsNullOrWhiteSpace(rec.BaseNumber)) continue;
 
-                    string targetNum = ResolveContactName(rec.PhoneNumber, rec.OtherFullName, subscriberNameDict);
+                    string subscriberName = ResolveContactName(rec.PhoneNumber, rec.OtherFullName, subscriberNameDict);
                     
                     var (city, district, mahalle) = GartaTro.UI.Services.Excel.BaseStationParser.ExtractLocationHierarchy(rec.BaseCity, rec.BaseDistrict, rec.BaseAddress, rec.BaseNumber);
 
@@ -232,7 +232,7 @@ namespace GartaTro.UI.Services.Analysis
                         DateObj = dt,
                         DateString = rec.CallDate ?? dt.Value.ToString(StringTable.CachedString621()),
                         PhoneNumber = rec.PhoneNumber ?? StringTable.CachedString674(),
-                        SubscriberName = targetNum,
+                        SubscriberName = subscriberName,
                         RecordType = string.IsNullOrEmpty(rec.Type) ? StringTable.GetStringSlot3163() : rec.Type,
                         Description = $"{StringTable.GetStringSlot3164()}{rec.OtherNumber}{(!string.IsNullOrEmpty(rec.OtherFullName) ? $"{StringTable.CachedString682()}{rec.OtherFullName}{StringTable.CachedString683()}" : StringTable.CachedString628())}",
                         DurationOrSize = rec.Duration ?? Strings.Common_0_Seconds,
@@ -329,14 +329,14 @@ namespace GartaTro.UI.Services.Analysis
 
                     if (string.IsNullOrWhiteSpace(rec.PhoneNumber) && string.IsNullOrWhiteSpace(rec.OtherNumber)) continue;
 
-                    string targetNum = ResolveContactName(rec.PhoneNumber, rec.OtherFullName, subscriberNameDict);
+                    string subscriberName = ResolveContactName(rec.PhoneNumber, rec.OtherFullName, subscriberNameDict);
 
                     resultRecords.Add(new TimelineRecord
                     {
                         DateObj = dt,
                         DateString = rec.MessageDate ?? dt.Value.ToString(StringTable.CachedString621()),
                         PhoneNumber = rec.PhoneNumber ?? StringTable.CachedString674(),
-                        SubscriberName = targetNum,
+                        SubscriberName = subscriberName,
                         RecordType = string.IsNullOrEmpty(rec.Type) ? StringTable.GetStringSlot3167() : rec.Type,
                         Description = $"{StringTable.GetStringSlot3164()}{rec.OtherNumber}{(!string.IsNullOrEmpty(rec.OtherFullName) ? $"{StringTable.CachedString682()}{rec.OtherFullName}{StringTable.CachedString683()}" : StringTable.CachedString628())}",
                         DurationOrSize = Strings.Timeline_Text_Message,
@@ -445,8 +445,8 @@ namespace GartaTro.UI.Services.Analysis
 
                     if (string.IsNullOrWhiteSpace(rec.PhoneNumber) && string.IsNullOrWhiteSpace(rec.BaseNumber)) continue;
 
-                    string targetNum = ResolveContactName(rec.PhoneNumber, null, subscriberNameDict);
-                    long lbytes = (rec.UploadSize ?? 0) + (rec.DownloadSize ?? 0);
+                    string subscriberName = ResolveContactName(rec.PhoneNumber, null, subscriberNameDict);
+                    long totalBytes = (rec.UploadSize ?? 0) + (rec.DownloadSize ?? 0);
 
                     var (city, district, mahalle) = GartaTro.UI.Services.Excel.BaseStationParser.ExtractLocationHierarchy(rec.BaseCity, rec.BaseDistrict, rec.BaseAddress, rec.BaseNumber);
 
@@ -455,10 +455,10 @@ namespace GartaTro.UI.Services.Analysis
                         DateObj = dt,
                         DateString = rec.AccessDate ?? dt.Value.ToString(StringTable.CachedString621()),
                         PhoneNumber = rec.PhoneNumber ?? StringTable.CachedString674(),
-                        SubscriberName = targetNum,
+                        SubscriberName = subscriberName,
                         RecordType = StringTable.GetStringSlot3120(),
                         Description = $"{StringTable.GetStringSlot3170()}{rec.SourceIP ?? StringTable.CachedString674()}",
-                        DurationOrSize = FormatFileSize(lbytes),
+                        DurationOrSize = FormatFileSize(totalBytes),
                         BaseStation = rec.BaseNumber ?? StringTable.CachedString628(),
                         City = city,
                         District = district,
@@ -503,8 +503,8 @@ namespace GartaTro.UI.Services.Analysis
                     var dt = ParseDateValue(rec.AccessDate);
                     if (dt == null || dt.Value < pStart || dt.Value > pEnd) continue;
 
-                    string targetNum = ResolveContactName(rec.PhoneNumber, null, subscriberNameDict);
-                    long lbytes = (rec.UploadSize ?? 0) + (rec.DownloadSize ?? 0);
+                    string subscriberName = ResolveContactName(rec.PhoneNumber, null, subscriberNameDict);
+                    long totalBytes = (rec.UploadSize ?? 0) + (rec.DownloadSize ?? 0);
 
                     var (city, district, mahalle) = GartaTro.UI.Services.Excel.BaseStationParser.ExtractLocationHierarchy(rec.BaseCity, rec.BaseDistrict, rec.BaseAddress, rec.BaseNumber);
 
@@ -513,10 +513,10 @@ namespace GartaTro.UI.Services.Analysis
                         DateObj = dt,
                         DateString = rec.AccessDate ?? dt.Value.ToString(StringTable.CachedString621()),
                         PhoneNumber = rec.PhoneNumber ?? StringTable.CachedString674(),
-                        SubscriberName = targetNum,
+                        SubscriberName = subscriberName,
                         RecordType = StringTable.GetStringSlot3121(),
                         Description = $"{StringTable.GetStringSlot3170()}{rec.SourceIP ?? StringTable.CachedString674()}",
-                        DurationOrSize = FormatFileSize(lbytes),
+                        DurationOrSize = FormatFileSize(totalBytes),
                         BaseStation = rec.BaseNumber ?? StringTable.CachedString628(),
                         City = city,
                         District = district,
@@ -571,14 +571,14 @@ namespace GartaTro.UI.Services.Analysis
                     var dt = ParseDateValue(rec.CallDate);
                     if (dt == null || dt.Value < pStart || dt.Value > pEnd) continue;
 
-                    string targetNum = ResolveContactName(rec.PhoneNumber, rec.OtherFullName, subscriberNameDict);
+                    string subscriberName = ResolveContactName(rec.PhoneNumber, rec.OtherFullName, subscriberNameDict);
 
                     resultRecords.Add(new TimelineRecord
                     {
                         DateObj = dt,
                         DateString = rec.CallDate ?? dt.Value.ToString(StringTable.CachedString621()),
                         PhoneNumber = rec.PhoneNumber ?? StringTable.CachedString674(),
-                        SubscriberName = targetNum,
+                        SubscriberName = subscriberName,
                         RecordType = string.IsNullOrEmpty(rec.Type) ? rec.Kind : $"{rec.Kind}{StringTable.CachedString682()}{rec.Type}{StringTable.CachedString683()}",
                         Description = $"{StringTable.GetStringSlot3164()}{rec.OtherNumber}{(!string.IsNullOrEmpty(rec.OtherFullName) ? $"{StringTable.CachedString682()}{rec.OtherFullName}{StringTable.CachedString683()}" : StringTable.CachedString628())}",
                         DurationOrSize = rec.Duration ?? Strings.Common_0_Seconds,
