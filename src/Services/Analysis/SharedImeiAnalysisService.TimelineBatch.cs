@@ -13,7 +13,7 @@ namespace GartaTro.UI.Services.Analysis
         {
             // Results are keyed by the trimmed input identifier and compared case-insensitively,
             // so callers see every non-blank input as a key, even one with no matching records.
-            var allSharedImeis = new Dictionary<string, List<ImeiTimelineEntry>>(StringComparer.OrdinalIgnoreCase);
+            var timelinesByImei = new Dictionary<string, List<ImeiTimelineEntry>>(StringComparer.OrdinalIgnoreCase);
 
             // Blank entries are dropped and the rest trimmed before the duplicate check, so " 123"
             // and "123" yield a single key. If nothing is left, an empty dictionary is returned
@@ -22,14 +22,14 @@ namespace GartaTro.UI.Services.Analysis
 
             if (imeiList.Count == 0)
             {
-                return allSharedImeis;
+                return timelinesByImei;
             }
 
             foreach (var imei in imeiList)
             {
                 // Every key starts with an empty list, so an identifier with no records still
                 // appears in the result with no entries.
-                allSharedImeis[imei] = new List<ImeiTimelineEntry>();
+                timelinesByImei[imei] = new List<ImeiTimelineEntry>();
             }
 
             // DbContext'i bir kere oluştur ve tüm sorgular için kullan (N+1 problem çözümü)
@@ -59,7 +59,7 @@ namespace GartaTro.UI.Services.Analysis
             }
 
             var allRawResults = new List<(string IMEI, string? PhoneNumber, string? CallDate, string? Type, string? OtherNumber, string? OtherFullName)>();
-            var allRawResultsJson = new List<(string IMEI, string? PhoneNumber, string? AccessDate, string? Type, string? SourceIP)>();
+            var allRawResultsGprs = new List<(string IMEI, string? PhoneNumber, string? AccessDate, string? Type, string? SourceIP)>();
             var allRawResultsWap = new List<(string IMEI, string? PhoneNumber, string? AccessDate, string? Type, string? SourceIP, string? TargetIP)>();
 
             // The identifiers go in batches of 500 so that each list passed to Contains and the
@@ -106,7 +106,7 @@ namespace GartaTro.UI.Services.Analysis
                 }
 
                 // INTERNET QUERY
-                var internetJsonResults = await gprsQuery
+                var gprsResults = await gprsQuery
                     .Where(c => c.IMEI != null &&
                                (chunk.Contains(c.IMEI) || chunkIMEI14.Any(prefix => c.IMEI.StartsWith(prefix))))
                     .Select(c => new
@@ -120,10 +120,10 @@ namespace GartaTro.UI.Services.Analysis
                     .ToListAsync();
 
                 // Add Internet GPRS results
-                foreach (var r in internetJsonResults)
+                foreach (var r in gprsResults)
                 {
                     if (r.IMEI != null)
-                        allRawResultsJson.Add((r.IMEI, r.PhoneNumber, r.AccessDate, r.Type, r.SourceIP));
+                        allRawResultsGprs.Add((r.IMEI, r.PhoneNumber, r.AccessDate, r.Type, r.SourceIP));
                 }
 
                 // WAP QUERY
@@ -153,7 +153,7 @@ namespace GartaTro.UI.Services.Analysis
             // order does not change the result.
             var relatedPhonesStr = allRawResults
                 .Select(r => r.PhoneNumber)
-                .Concat(allRawResultsJson.Select(r => r.PhoneNumber))
+                .Concat(allRawResultsGprs.Select(r => r.PhoneNumber))
                 .Concat(allRawResultsWap.Select(r => r.PhoneNumber))
                 .Distinct()
                 .Where(p => !string.IsNullOrEmpty(p))
@@ -223,12 +223,12 @@ namespace GartaTro.UI.Services.Analysis
                 // Each input re-filters the full result lists by its own prefix, so a record whose
                 // prefix matches two inputs appears under both.
                 var imeiGsm = allRawResults.Where(r => r.IMEI == imei || r.IMEI.StartsWith(prefix)).ToList();
-                var imeiJson = allRawResultsJson.Where(r => r.IMEI == imei || r.IMEI.StartsWith(prefix)).ToList();
+                var imeiGprs = allRawResultsGprs.Where(r => r.IMEI == imei || r.IMEI.StartsWith(prefix)).ToList();
                 var imeiWap = allRawResultsWap.Where(r => r.IMEI == imei || r.IMEI.StartsWith(prefix)).ToList();
 
                 // Unique tüm telefon numaraları, normalize edilmiş numaraya göre gruplanır
                 var phoneGroups = imeiGsm.Select(r => r.PhoneNumber)
-                    .Concat(imeiJson.Select(r => r.PhoneNumber))
+                    .Concat(imeiGprs.Select(r => r.PhoneNumber))
                     .Concat(imeiWap.Select(r => r.PhoneNumber))
                     .Where(p => !string.IsNullOrEmpty(p))
                     .Distinct()
@@ -266,7 +266,7 @@ namespace GartaTro.UI.Services.Analysis
                         });
                     }
 
-                    foreach (var kvp in imeiJson.Where(r => groupPhones.Contains(r.PhoneNumber)))
+                    foreach (var kvp in imeiGprs.Where(r => groupPhones.Contains(r.PhoneNumber)))
                     {
                         var owner = kvp.PhoneNumber ?? "-";
                         var userName = phoneToUserName.TryGetValue(owner, out var name) ? name : "Bilinmeyen";
@@ -322,13 +322,13 @@ namespace GartaTro.UI.Services.Analysis
 
                 // Groups were added one after another, so the merged list is sorted again to
                 // produce one chronological timeline across all numbers.
-                allSharedImeis[imei] = timelineEntries
+                timelinesByImei[imei] = timelineEntries
                     .OrderBy(t => t.UsageDateDateTime)
                     .ThenBy(t => t.Time)
                     .ToList();
             }
 
-            return allSharedImeis;
+            return timelinesByImei;
         }
     }
 }
