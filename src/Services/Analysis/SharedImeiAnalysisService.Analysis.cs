@@ -14,11 +14,11 @@ public partial class SharedImeiAnalysisService : ISharedImeiAnalysisService
     /// <summary>
     /// Proje numarasına göre aynı IMEI numarasını kullanan abonelerin kesin analizi
     /// </summary>
-    /// <param name="projectNumber">Proje numarası</param>
+    /// <param name="projectName">Proje adı</param>
     /// <param name="progress">İlerleme raporlama</param>
     /// <returns>Aynı IMEI'yi kullanan abonelerin listesi</returns>
     public async Task<List<SharedImeiResult>> AnalyzeSharedImei(
-        string? projectNumber,
+        string? projectName,
         IProgress<(int Percentage, string Message, string Details)>? progress = null)
     {
         progress?.Report((5, "Veriler yükleniyor...", "CDR kayıtları ve aboneler veritabanından okunuyor"));
@@ -28,11 +28,11 @@ public partial class SharedImeiAnalysisService : ISharedImeiAnalysisService
 
         // Proje ID'sini bul
         List<int>? selectedProjectIds = null;
-        if (!string.IsNullOrEmpty(projectNumber))
+        if (!string.IsNullOrEmpty(projectName))
         {
             selectedProjectIds = await context.Projects
                 .AsNoTracking()
-                .Where(p => p.ProjectName == projectNumber)
+                .Where(p => p.ProjectName == projectName)
                 .Select(p => p.Id)
                 .ToListAsync();
         }
