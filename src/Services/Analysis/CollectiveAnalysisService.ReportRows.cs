@@ -99,14 +99,14 @@ namespace GartaTro.UI.Services.Analysis
                     }
                 }
 
-                var outgoingRecords = outgoingRows.Where(DelegateCache2.Instance.IsCommPairValid).Select(DelegateCache2.Instance.ToCommRecord).ToList();
-                var incomingRecords = incomingRows.Where(DelegateCache2.Instance.IsCommPairComplete).Select(DelegateCache2.Instance.ToCommRecordForExport).ToList();
-                var mutualRecords = mutualRows.Where(DelegateCache2.Instance.IsCommPairPresent).Select(DelegateCache2.Instance.ToCommRecordForBatch).ToList();
-                var allRecords = targetCommRows.Where(DelegateCache2.Instance.IsCommPairFilled).Select(DelegateCache2.Instance.ToCommRecordForSummary).ToList();
+                var outgoingRecords = outgoingRows.Where(ReportRowSelectors.Instance.IsCommPairValid).Select(ReportRowSelectors.Instance.ToCommRecord).ToList();
+                var incomingRecords = incomingRows.Where(ReportRowSelectors.Instance.IsCommPairComplete).Select(ReportRowSelectors.Instance.ToCommRecordForExport).ToList();
+                var mutualRecords = mutualRows.Where(ReportRowSelectors.Instance.IsCommPairPresent).Select(ReportRowSelectors.Instance.ToCommRecordForBatch).ToList();
+                var allRecords = targetCommRows.Where(ReportRowSelectors.Instance.IsCommPairFilled).Select(ReportRowSelectors.Instance.ToCommRecordForSummary).ToList();
                 // Calls from all four row sets are merged without removing duplicates. Repeats are
                 // dropped later per counterpart by timestamp.
                 var callRecords = outgoingRecords.Concat(incomingRecords).Concat(mutualRecords).Concat(allRecords).ToList();
-                var smsRecords = targetSmsRows.Where(DelegateCache2.Instance.IsSmsPairValid).Select(DelegateCache2.Instance.ToSmsRecord).ToList();
+                var smsRecords = targetSmsRows.Where(ReportRowSelectors.Instance.IsSmsPairValid).Select(ReportRowSelectors.Instance.ToSmsRecord).ToList();
 
                 var baseRows = new List<BaseNumberRecord>();
                 // Cell site rows are built only when date prefixes were given; otherwise baseRows
@@ -114,8 +114,8 @@ namespace GartaTro.UI.Services.Analysis
                 if (filter.DatePrefixes.Length > 0)
                 {
                     var lookups = new CommPrefixFilter { DateFilter = filter };
-                    var signalLocations = signalRows.Where(lookups.DateFilter.IsSignalAccessPrefixMatch).Select(DelegateCache2.Instance.ToSignalLocationRow).ToList();
-                    var extendedLocations = extendedSignalRows.Where(lookups.DateFilter.IsSignalAccessPrefixMatchAlt).Select(DelegateCache2.Instance.ToSignalLocation).ToList();
+                    var signalLocations = signalRows.Where(lookups.DateFilter.IsSignalAccessPrefixMatch).Select(ReportRowSelectors.Instance.ToSignalLocationRow).ToList();
+                    var extendedLocations = extendedSignalRows.Where(lookups.DateFilter.IsSignalAccessPrefixMatchAlt).Select(ReportRowSelectors.Instance.ToSignalLocation).ToList();
 
                     // Outgoing communication rows count as locations only for projects whose base
                     // file type is XLS or XLSX.
@@ -126,7 +126,7 @@ namespace GartaTro.UI.Services.Analysis
 
                     lookups.ProjectIds = relevantProjIds;
                     lookups.SubscriberPhones = phoneNumbers.ToHashSet(StringComparer.OrdinalIgnoreCase);
-                    var commLocations = outgoingRows.Where(lookups.IsCommInPrefixSet).Where(lookups.IsProjectIncludedCheck).Select(DelegateCache2.Instance.ToCommLocationRow).ToList();
+                    var commLocations = outgoingRows.Where(lookups.IsCommInPrefixSet).Where(lookups.IsProjectIncludedCheck).Select(ReportRowSelectors.Instance.ToCommLocationRow).ToList();
 
                     baseRows.AddRange(signalLocations);
                     baseRows.AddRange(extendedLocations);
@@ -144,7 +144,7 @@ namespace GartaTro.UI.Services.Analysis
                     // calls when it is blank.
                     if (string.IsNullOrWhiteSpace(targetSub.DateRangeText))
                     {
-                        var targetDates = callRecords.Where(subscriberContext.MatchesTargetCall).Select(DelegateCache2.Instance.GetCallDate).ToList();
+                        var targetDates = callRecords.Where(subscriberContext.MatchesTargetCall).Select(ReportRowSelectors.Instance.GetCallDate).ToList();
                         if (targetDates.Count > 0)
                         {
                             // Uses chronological rather than text order, so "02.01.2024" sorts
@@ -172,8 +172,8 @@ namespace GartaTro.UI.Services.Analysis
                     // Groups by normalized counterpart number so different spellings of one number
                     // merge. Both dictionaries use the same case-insensitive comparer as the union
                     // below.
-                    var callsByNumber = rawRows.GroupBy(DelegateCache2.Instance.GetCounterpartNorm, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
-                    var smsByNumber = smsRows.GroupBy(DelegateCache2.Instance.GetSlimCounterpartNorm, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
+                    var callsByNumber = rawRows.GroupBy(ReportRowSelectors.Instance.GetCounterpartNorm, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
+                    var smsByNumber = smsRows.GroupBy(ReportRowSelectors.Instance.GetSlimCounterpartNorm, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.ToList(), StringComparer.OrdinalIgnoreCase);
 
                     foreach (var key in callsByNumber.Keys.Union(smsByNumber.Keys, StringComparer.OrdinalIgnoreCase).ToList())
                     {
@@ -182,8 +182,8 @@ namespace GartaTro.UI.Services.Analysis
                         // Shows the first raw number seen, preferring calls over SMS, and falls
                         // back to the normalized key.
                         var counterpartNumber = cRecs?.FirstOrDefault()?.CounterpartRaw ?? sRecs?.FirstOrDefault()?.CounterpartRaw ?? key;
-                        var fName = cRecs?.Select(DelegateCache2.Instance.GetCounterpartFullName).FirstOrDefault(DelegateCache2.Instance.IsNonBlankName)
-                                    ?? sRecs?.Select(DelegateCache2.Instance.GetSlimCounterpartFullName).FirstOrDefault(DelegateCache2.Instance.IsNonBlankText2);
+                        var fName = cRecs?.Select(ReportRowSelectors.Instance.GetCounterpartFullName).FirstOrDefault(ReportRowSelectors.Instance.IsNonBlankName)
+                                    ?? sRecs?.Select(ReportRowSelectors.Instance.GetSlimCounterpartFullName).FirstOrDefault(ReportRowSelectors.Instance.IsNonBlankText);
                         // Counterparts with no usable name in either source are labeled
                         // "Bilinmiyor".
                         if (string.IsNullOrWhiteSpace(fName)) fName = "Bilinmiyor";
@@ -240,7 +240,7 @@ namespace GartaTro.UI.Services.Analysis
                     {
                         // Groups by trimmed base number. Details for each station come from the
                         // first row in its group, and UsageCount is the number of rows.
-                        var rowsByBase = baseRows.Where(subscriberContext.MatchesBaseNumber).GroupBy(DelegateCache2.Instance.GetTrimmedBaseNumber).ToList();
+                        var rowsByBase = baseRows.Where(subscriberContext.MatchesBaseNumber).GroupBy(ReportRowSelectors.Instance.GetTrimmedBaseNumber).ToList();
                         var districtSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                         var neighborhoodSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                         foreach (var baseGroup in rowsByBase)
@@ -254,7 +254,7 @@ namespace GartaTro.UI.Services.Analysis
                             var baseAddress = first.BaseAddress ?? string.Empty;
                             // Takes at most two address tokens per station that pass the code
                             // check; the summary later keeps only the first 12 overall.
-                            var words = baseAddress.Split(new[] { ' ', ',', '/', '-' }, StringSplitOptions.RemoveEmptyEntries).Where(DelegateCache2.Instance.IsPlausibleCode).Take(2);
+                            var words = baseAddress.Split(new[] { ' ', ',', '/', '-' }, StringSplitOptions.RemoveEmptyEntries).Where(ReportRowSelectors.Instance.IsPlausiblePlaceName).Take(2);
                             foreach (var w in words) neighborhoodSet.Add(w);
 
                             string formattedText;
@@ -332,9 +332,9 @@ namespace GartaTro.UI.Services.Analysis
         /// <summary>
         /// The selectors and predicates the report rows are filtered and projected with.
         /// </summary>
-        private sealed class DelegateCache2
+        private sealed class ReportRowSelectors
         {
-            public static readonly DelegateCache2 Instance = new();
+            public static readonly ReportRowSelectors Instance = new();
 
             // A call row takes part only when both of its numbers are present.
             public bool IsCommPairValid(TargetCommRow r) => !string.IsNullOrWhiteSpace(r.PhoneNumber) && !string.IsNullOrWhiteSpace(r.OtherNumber);
@@ -381,11 +381,11 @@ namespace GartaTro.UI.Services.Analysis
             public string GetCounterpartFullName(TargetCallRecord<string, string, string, string, bool, string> r) => r.CounterpartFullName;
             public string GetSlimCounterpartFullName(TargetMessageRecord<string, string, string, bool, string> r) => r.CounterpartFullName;
             public bool IsNonBlankName(string name) => !string.IsNullOrWhiteSpace(name);
-            public bool IsNonBlankText2(string text) => !string.IsNullOrWhiteSpace(text);
+            public bool IsNonBlankText(string text) => !string.IsNullOrWhiteSpace(text);
 
             // An address token counts as a place name when it has at least three characters and
             // is made of letters only.
-            public bool IsPlausibleCode(string word) => word.Length >= 3 && word.All(char.IsLetter);
+            public bool IsPlausiblePlaceName(string word) => word.Length >= 3 && word.All(char.IsLetter);
 
             public string GetTrimmedBaseNumber(BaseNumberRecord r) => r.BaseNumber?.Trim() ?? string.Empty;
         }
