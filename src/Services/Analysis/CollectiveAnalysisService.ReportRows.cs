@@ -20,7 +20,7 @@ namespace GartaTro.UI.Services.Analysis
         /// per-counterpart call and SMS totals, and, when date prefixes are given, cell site lists.
         /// Any exception is logged and swallowed, so the report may come back partly filled.
         /// </summary>
-        private async Task FillReportRowsAsync(CollectiveReportData report, List<TargetCommRow> outgoingRows, List<TargetCommRow> incomingRows, List<TargetCommRow> mutualRows, DateTime? caseQueryStartDate, string[] gprsDatePrefixes, List<int> selectedProjects, List<TargetCommRow> targetCommRows, List<TargetSmsRow> targetSmsRows, List<TargetSignalRow> signalRows, List<TargetSignalRow> extendedSignalRows, List<string> phoneNumbers, List<TargetCommRow> additionalRows)
+        private async Task FillReportRowsAsync(CollectiveReportData report, List<TargetCommRow> outgoingRows, List<TargetCommRow> incomingRows, List<TargetCommRow> mutualRows, DateTime? caseQueryStartDate, string[] gprsDatePrefixes, List<int> selectedProjects, List<TargetCommRow> targetCommRows, List<TargetSmsRow> targetSmsRows, List<TargetSignalRow> signalRows, List<TargetSignalRow> wapSignalRows, List<string> phoneNumbers, List<TargetCommRow> additionalRows)
         {
             var filter = new AnalysisFilter { ProjectIds = selectedProjects, DatePrefixes = gprsDatePrefixes };
 
@@ -115,7 +115,7 @@ namespace GartaTro.UI.Services.Analysis
                 {
                     var lookups = new CommPrefixFilter { DateFilter = filter };
                     var signalLocations = signalRows.Where(lookups.DateFilter.IsSignalAccessPrefixMatch).Select(ReportRowSelectors.Instance.ToSignalLocationRow).ToList();
-                    var extendedLocations = extendedSignalRows.Where(lookups.DateFilter.IsSignalAccessPrefixMatchAlt).Select(ReportRowSelectors.Instance.ToSignalLocation).ToList();
+                    var wapLocations = wapSignalRows.Where(lookups.DateFilter.IsSignalAccessPrefixMatchAlt).Select(ReportRowSelectors.Instance.ToSignalLocation).ToList();
 
                     // Outgoing communication rows count as locations only for projects whose base
                     // file type is XLS or XLSX.
@@ -129,7 +129,7 @@ namespace GartaTro.UI.Services.Analysis
                     var commLocations = outgoingRows.Where(lookups.IsCommInPrefixSet).Where(lookups.IsProjectIncludedCheck).Select(ReportRowSelectors.Instance.ToCommLocationRow).ToList();
 
                     baseRows.AddRange(signalLocations);
-                    baseRows.AddRange(extendedLocations);
+                    baseRows.AddRange(wapLocations);
                     baseRows.AddRange(commLocations);
                 }
 
