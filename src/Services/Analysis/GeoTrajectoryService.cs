@@ -604,19 +604,19 @@ public class GeoTrajectoryService : IGeoTrajectoryService
                     lon = null;
                 }
             }
-            // BaseNo always ends up non-null, falling back to the raw tower text and then
+            // baseNo always ends up non-null, falling back to the raw tower text and then
             // "Unknown". It is the key for the location cache and later for grouping.
-            string BaseNo = actualBaseNo ?? actualBaseNumber ?? "Unknown";
-            string BaseNo2 = actualBaseNo;
+            string baseNo = actualBaseNo ?? actualBaseNumber ?? "Unknown";
+            string baseName = actualBaseNo;
             if (!string.IsNullOrEmpty(actualBaseNumber))
             {
                 var parsedInfo = BaseStationParser.ParseBaseStationInfo(actualBaseNumber);
                 // For the display name, a name parsed from the raw text wins over the tower
                 // number.
-                BaseNo2 = parsedInfo.Item1 ?? parsedInfo.Item4 ?? actualBaseNo ?? actualBaseNumber;
+                baseName = parsedInfo.Item1 ?? parsedInfo.Item4 ?? actualBaseNo ?? actualBaseNumber;
             }
             var (cityV, distV, mahalleV) = BaseStationParser.ExtractLocationHierarchy(actualBaseCity, actualBaseDistrict, null, actualBaseNumber);
-            if (!string.IsNullOrEmpty(BaseNo) && rawBaseLocations.TryGetValue(BaseNo, out var otherRaw))
+            if (!string.IsNullOrEmpty(baseNo) && rawBaseLocations.TryGetValue(baseNo, out var otherRaw))
             {
                 if (cityV == null)
                 {
@@ -630,48 +630,48 @@ public class GeoTrajectoryService : IGeoTrajectoryService
                 {
                     mahalleV = otherRaw.Mahalle;
                 }
-                if (string.IsNullOrEmpty(BaseNo2))
+                if (string.IsNullOrEmpty(baseName))
                 {
-                    BaseNo2 = otherRaw.BaseName;
+                    baseName = otherRaw.BaseName;
                 }
             }
             if (string.IsNullOrEmpty(cityV) || string.IsNullOrEmpty(distV))
             {
-                if (lat.HasValue && lon.HasValue && TurkishBoundaryService.TryResolveCityAndDistrictFromCoordinate(lat.Value, lon.Value, out var oc, out var od))
+                if (lat.HasValue && lon.HasValue && TurkishBoundaryService.TryResolveCityAndDistrictFromCoordinate(lat.Value, lon.Value, out var boundaryCity, out var boundaryDistrict))
                 {
                     if (cityV == null)
                     {
-                        cityV = oc;
+                        cityV = boundaryCity;
                     }
                     if (distV == null)
                     {
-                        distV = od;
+                        distV = boundaryDistrict;
                     }
                 }
             }
             // The subscriber name is looked up by the entered number first, then by the number as
             // stored. If neither is found, the entered number is used.
-            string mb = ((numberToNameMap != null && numberToNameMap.TryGetValue(phoneNumber, out var mb2)) ? mb2 : ((numberToNameMap != null && numberToNameMap.TryGetValue(log.PhoneNumber, out var mb2B)) ? mb2B : phoneNumber));
+            string subscriberName = ((numberToNameMap != null && numberToNameMap.TryGetValue(phoneNumber, out var mappedName)) ? mappedName : ((numberToNameMap != null && numberToNameMap.TryGetValue(log.PhoneNumber, out var storedName)) ? storedName : phoneNumber));
             // A number with no assigned colour gets the first palette colour.
-            string col = (subscriberColors.TryGetValue(phoneNumber, out var col2) ? col2 : SubscriberPalette[0]);
+            string color = (subscriberColors.TryGetValue(phoneNumber, out var assignedColor) ? assignedColor : SubscriberPalette[0]);
             rawPoints.Add(new GeoTrajectoryPoint
             {
                 Id = idCounter++,
                 PhoneNumber = phoneNumber,
-                SubscriberName = mb,
+                SubscriberName = subscriberName,
                 ActivityDate = parsedDate,
                 CommunicationType = log.CommType,
                 TargetNumber = log.TargetNumber,
                 DurationSeconds = log.Duration,
-                BaseNo = BaseNo,
-                BaseNumber = (actualBaseNumber ?? BaseNo),
-                BaseName = BaseNo2 ?? BaseNo,
+                BaseNo = baseNo,
+                BaseNumber = (actualBaseNumber ?? baseNo),
+                BaseName = baseName ?? baseNo,
                 City = cityV,
                 District = distV,
                 Mahalle = mahalleV,
                 Latitude = (lat ?? 0.0),
                 Longitude = (lon ?? 0.0),
-                Color = col,
+                Color = color,
                 IsSelectedForMap = true
             });
         }
@@ -679,12 +679,12 @@ public class GeoTrajectoryService : IGeoTrajectoryService
         foreach (IGrouping<string, GeoTrajectoryPoint> groupByNum in from p in rawPoints
                                                                      group p by p.PhoneNumber)
         {
-            int num3 = 1;
+            int sequenceNumber = 1;
             foreach (GeoTrajectoryPoint point in from p in groupByNum
                                                  orderby p.ActivityDate
                                                  select p)
             {
-                point.SequenceNumber = num3++;
+                point.SequenceNumber = sequenceNumber++;
             }
         }
         return rawPoints;
