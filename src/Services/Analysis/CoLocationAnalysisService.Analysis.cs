@@ -643,12 +643,12 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
 
             foreach (var (left, right, distMeters) in baseGridPairs)
             {
-                var rAll1 = left.Records.OrderBy(r => r.ParsedDate).ToList();
-                var rAll2 = right.Records.OrderBy(r => r.ParsedDate).ToList();
+                var leftSorted = left.Records.OrderBy(r => r.ParsedDate).ToList();
+                var rightSorted = right.Records.OrderBy(r => r.ParsedDate).ToList();
 
                 // Only records that have a partner on the other base within the threshold are
                 // kept; if either side keeps none, this base pair gives no result.
-                var (leftKeep, rightKeep) = FindCrossMatchedRecords(rAll1, rAll2, threshold);
+                var (leftKeep, rightKeep) = FindCrossMatchedRecords(leftSorted, rightSorted, threshold);
                 if (leftKeep.Count == 0 || rightKeep.Count == 0) continue;
 
                 var sortedAll = leftKeep.Concat(rightKeep).OrderBy(r => r.ParsedDate).ToList();
