@@ -41,14 +41,14 @@ public partial class CoLocationAnalysisService : ICoLocationAnalysisService
                     var participant = participants[index];
                     // A mapped name only replaces a placeholder name: one equal to the number,
                     // starting with "+", or blank; real names already present are kept.
-                    if (nameMap.TryGetValue(participant.Number, out var hierarchyName) && !string.IsNullOrWhiteSpace(hierarchyName))
+                    if (nameMap.TryGetValue(participant.Number, out var mappedName) && !string.IsNullOrWhiteSpace(mappedName))
                     {
                         if (participant.Name == participant.Number || participant.Name.StartsWith("+") || string.IsNullOrWhiteSpace(participant.Name))
                         {
                             // Participants are replaced with a new instance rather than mutated,
                             // carrying every other field across unchanged.
                             participants[index] = new CoLocationParticipant(
-                                hierarchyName,
+                                mappedName,
                                 participant.Number,
                                 participant.FullDate,
                                 participant.RawDates,
