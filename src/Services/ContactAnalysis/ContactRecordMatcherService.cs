@@ -58,7 +58,7 @@ public class ContactRecordMatcherService
         List<MutualContactRecord> records2)
     {
         var matchedRecords = new List<MatchedContactRecord>();
-        var matched2Indices = new HashSet<MutualContactRecord>();
+        var pairedSecondRecords = new HashSet<MutualContactRecord>();
 
         Serilog.Log.Debug($"{StringTable.lot()}{records1.Count}{StringTable.lou()}{records2.Count}{StringTable.lov()}");
 
@@ -105,7 +105,7 @@ public class ContactRecordMatcherService
                 // The first search skips second-phone records already paired, so two first-phone
                 // records do not claim the same partner while a free one fits.
                 r2Item = set2
-                    .Where(x => !matched2Indices.Contains(x.Record))
+                    .Where(x => !pairedSecondRecords.Contains(x.Record))
                     .Where(x => x.IsIncoming != r1.IsIncoming)
                     .Where(x => x.DateTime != DateTime.MinValue
                         && Math.Abs((x.DateTime - r1.DateTime).TotalSeconds) <= TimeToleranceSeconds)
@@ -131,7 +131,7 @@ public class ContactRecordMatcherService
             else if (!string.IsNullOrEmpty(r1.Record.Date))
             {
                 r2Item = set2
-                    .Where(x => !matched2Indices.Contains(x.Record))
+                    .Where(x => !pairedSecondRecords.Contains(x.Record))
                     .Where(x => x.IsIncoming != r1.IsIncoming)
                     .Where(x => x.Record.Date == r1.Record.Date)
                     .FirstOrDefault();
@@ -148,14 +148,14 @@ public class ContactRecordMatcherService
             if (r2Item != null)
             {
                 matched.Record2 = r2Item.Record;
-                matched2Indices.Add(r2Item.Record);
+                pairedSecondRecords.Add(r2Item.Record);
                 totalMatched++;
             }
 
             matchedRecords.Add(matched);
         }
 
-        foreach (var r2 in set2.Where(x => !matched2Indices.Contains(x.Record)))
+        foreach (var r2 in set2.Where(x => !pairedSecondRecords.Contains(x.Record)))
         {
             matchedRecords.Add(new MatchedContactRecord
             {
