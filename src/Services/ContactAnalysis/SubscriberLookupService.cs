@@ -313,11 +313,11 @@ namespace GartaTro.UI.Services.ContactAnalysis
                     return null;
 
                 // Kayıtta gerçek TC varsa koru
-                string? occurredTC = !IsPlaceholderName(combinedResult.OtherIdentityNo) ? combinedResult.OtherIdentityNo?.Trim() : null;
+                string? identityNo = !IsPlaceholderName(combinedResult.OtherIdentityNo) ? combinedResult.OtherIdentityNo?.Trim() : null;
 
                 // The number passed in is returned rather than the record's own form, so the
                 // caller's formatting is kept.
-                return (phoneNumber, combinedResult.OtherFullName?.Trim(), occurredTC, combinedResult.BaseCity, combinedResult.BaseDistrict);
+                return (phoneNumber, combinedResult.OtherFullName?.Trim(), identityNo, combinedResult.BaseCity, combinedResult.BaseDistrict);
             }
         }
 
