@@ -331,7 +331,7 @@ public class ExcelReaderService
         var rows = workbook.PrimarySheet?.Rows ?? new List<object?[]>();
 
         // 1) Klasik anahtar-değer çiftlerini ExcelStructureAnalyzer üzerinden bul
-        var rowsAsStrings = new List<object?[]>();
+        var rowsAboveSubscriberTable = new List<object?[]>();
         // Only the first 120 rows are scanned for the subscriber title. Rows above it, and only
         // those, feed the key-value extraction.
         int aboneRowIndex = -1;
@@ -345,10 +345,10 @@ public class ExcelReaderService
                 aboneRowIndex = i;
                 break;
             }
-            rowsAsStrings.Add(row);
+            rowsAboveSubscriberTable.Add(row);
         }
 
-        var metadata = ExcelStructureAnalyzer.ExtractFileMetadata(rowsAsStrings);
+        var metadata = ExcelStructureAnalyzer.ExtractFileMetadata(rowsAboveSubscriberTable);
 
         // 2) Eğer Abone Bilgileri tablosu varsa, AD/SOYAD değerlerini Lightweight şekilde direkt bellekten oku
         if (aboneRowIndex >= 0 && rows.Count > aboneRowIndex + 2)
