@@ -719,9 +719,9 @@ namespace GartaTro.UI.Services.Excel
 
             // Only a district the catalog resolves is returned, so any name it does not know comes
             // back as null.
-            var dict = TurkishLocationCatalog.ResolveCanonicalCityAndDistrict(city, clean, null);
-            if (!string.IsNullOrWhiteSpace(dict.District))
-                return dict.District;
+            var resolved = TurkishLocationCatalog.ResolveCanonicalCityAndDistrict(city, clean, null);
+            if (!string.IsNullOrWhiteSpace(resolved.District))
+                return resolved.District;
 
             return null;
         }
@@ -1251,8 +1251,8 @@ namespace GartaTro.UI.Services.Excel
                     else if (uniqueNeighborhoods.Count > 1)
                     {
                         // Çoklu mahalle -> virgül ve "ve" bağlacı ile
-                        var neighActionRecs = uniqueNeighborhoods.Select(n => $"{n}").ToList();
-                        clause = $"{city} ili {districtName} ilçesi {FormatListWithConjunction(neighActionRecs)} mahallelerinde";
+                        var neighborhoodNames = uniqueNeighborhoods.Select(n => $"{n}").ToList();
+                        clause = $"{city} ili {districtName} ilçesi {FormatListWithConjunction(neighborhoodNames)} mahallelerinde";
                     }
                     else
                     {
