@@ -444,14 +444,14 @@ public partial class ExcelImportService
             .Where(s => s.PhoneNumber != null && s.PhoneNumber != "" && s.ProjectId.HasValue)
             .ToListAsync(cancellationToken);
 
-        var distinctDbPersons = dbPersons
+        var distinctDbNumbers = dbPersons
             .GroupBy(s => NormalizePhoneNumber(s.PhoneNumber))
             .Where(g => !string.IsNullOrEmpty(g.Key))
             .Select(g => g.Key!)
             .ToList();
 
         var existingGlobal = await dbContext.GlobalRegistries
-            .Where(g => distinctDbPersons.Contains(g.PhoneNumber))
+            .Where(g => distinctDbNumbers.Contains(g.PhoneNumber))
             .Select(g => g.PhoneNumber)
             .ToListAsync(cancellationToken);
 
@@ -674,12 +674,12 @@ public partial class ExcelImportService
 
             // Only the most recently created project of a name, compared case-insensitively,
             // propagates date ranges. An older project with the same name returns here.
-            var newestScope = await dbContext.Projects
+            var hasNewerProject = await dbContext.Projects
                 .Where(p => p.ProjectName != null && p.ProjectName != "" && p.ProjectName.ToLower() == (projectEntity.ProjectName ?? "").ToLower())
                 .Where(p => p.CreatedAt > projectEntity.CreatedAt)
                 .AnyAsync(cancellationToken);
 
-            if (newestScope)
+            if (hasNewerProject)
                 return;
 
             var projectName = projectEntity.ProjectName ?? "";
