@@ -328,11 +328,11 @@ namespace GartaTro.UI.Services.Activation
             {
                 using (var searcher = new ManagementObjectSearcher("select Name, NumberOfCores, MaxClockSpeed from Win32_Processor"))
                 {
-                    foreach (ManagementObject share in searcher.Get())
+                    foreach (ManagementObject processor in searcher.Get())
                     {
-                        var name = share["Name"]?.ToString()?.Trim();
-                        var cores = share["NumberOfCores"]?.ToString();
-                        var speed = share["MaxClockSpeed"]?.ToString();
+                        var name = processor["Name"]?.ToString()?.Trim();
+                        var cores = processor["NumberOfCores"]?.ToString();
+                        var speed = processor["MaxClockSpeed"]?.ToString();
                         
                         if (!string.IsNullOrEmpty(name))
                         {
