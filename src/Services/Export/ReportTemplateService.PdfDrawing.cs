@@ -238,53 +238,53 @@ namespace GartaTro.UI.Services.Export
 
         /// <summary>
         /// Splits text on the three line-break separators and then greedily packs space-separated
-        /// words into lines that measure no wider than wp. A single word wider than wp is not
+        /// words into lines that measure no wider than maxWidth. A single word wider than maxWidth is not
         /// broken; it goes on its own line and overflows. Null or blank input returns an empty
         /// list, and a blank paragraph inside the text adds an empty string so the vertical gap is
         /// kept.
         /// </summary>
-        private static List<string> WrapTextLines(XGraphics g, string t, XFont f, double wp)
+        private static List<string> WrapTextLines(XGraphics gfx, string text, XFont font, double maxWidth)
         {
-            var ls = new List<string>();
-            if (string.IsNullOrWhiteSpace(t))
+            var lines = new List<string>();
+            if (string.IsNullOrWhiteSpace(text))
             {
-                return ls;
+                return lines;
             }
 
-            string[] ps = t.Split(new[]{StringTable.CachedString954(), StringTable.CachedString955(), StringTable.CachedString840()}, StringSplitOptions.None);
-            foreach (string pa in ps)
+            string[] paragraphs = text.Split(new[]{StringTable.CachedString954(), StringTable.CachedString955(), StringTable.CachedString840()}, StringSplitOptions.None);
+            foreach (string paragraph in paragraphs)
             {
-                if (string.IsNullOrWhiteSpace(pa))
+                if (string.IsNullOrWhiteSpace(paragraph))
                 {
-                    ls.Add(string.Empty);
+                    lines.Add(string.Empty);
                     continue;
                 }
 
-                string[] ma = pa.Split(' ');
-                string c = StringTable.CachedString628();
-                foreach (string m in ma)
+                string[] words = paragraph.Split(' ');
+                string currentLine = StringTable.CachedString628();
+                foreach (string word in words)
                 {
-                    string te = string.IsNullOrEmpty(c) ? m : c + StringTable.CachedString1006() + m;
-                    if (g.MeasureString(te, f).Width <= wp)
+                    string candidate = string.IsNullOrEmpty(currentLine) ? word : currentLine + StringTable.CachedString1006() + word;
+                    if (gfx.MeasureString(candidate, font).Width <= maxWidth)
                     {
-                        c = te;
+                        currentLine = candidate;
                     }
                     else
                     {
                         // When a word does not fit, the pending line is flushed only if it is
                         // non-empty. This stops the first oversized word from producing a blank
                         // line.
-                        if (!string.IsNullOrEmpty(c))
-                            ls.Add(c);
-                        c = m;
+                        if (!string.IsNullOrEmpty(currentLine))
+                            lines.Add(currentLine);
+                        currentLine = word;
                     }
                 }
 
-                if (!string.IsNullOrEmpty(c))
-                    ls.Add(c);
+                if (!string.IsNullOrEmpty(currentLine))
+                    lines.Add(currentLine);
             }
 
-            return ls;
+            return lines;
         }
 
         /// <summary>
