@@ -10,43 +10,43 @@ namespace GartaTro.UI.Services.Export
 {
     public partial class ReportTemplateService
     {
-        private static void DrawHeading(PageCursor a, string t)
+        private static void DrawHeading(PageCursor cursor, string t)
         {
             // Reserves the 8pt lead and the 22pt advance together, so a heading never sits alone
             // at the foot of a page.
-            a.EnsureSpace(32);
-            a.Y += 8;
+            cursor.EnsureSpace(32);
+            cursor.Y += 8;
             XFont f = new XFont(StringTable.CachedString677(), 13, XFontStyle.Bold);
             XSolidBrush b = new XSolidBrush(XColor.FromArgb(15, 23, 42)); // #0F172A
-            a.CurrentGfx.DrawString(t, f, b, new XRect(a.MarginLeft, a.Y, a.ContentWidth, 18), XStringFormats.TopLeft);
-            a.Y += 22;
+            cursor.CurrentGfx.DrawString(t, f, b, new XRect(cursor.MarginLeft, cursor.Y, cursor.ContentWidth, 18), XStringFormats.TopLeft);
+            cursor.Y += 22;
         }
 
-        private static void DrawWrappedText(PageCursor a, string t, XFont f, XBrush b, double s = 6, XStringFormat? format = null, double l = 14)
+        private static void DrawWrappedText(PageCursor cursor, string t, XFont f, XBrush b, double s = 6, XStringFormat? format = null, double l = 14)
         {
             // Blank text draws nothing but still advances by the trailing gap s, so the spacing
             // between blocks stays the same.
             if (string.IsNullOrWhiteSpace(t))
             {
-                a.Y += s;
+                cursor.Y += s;
                 return;
             }
 
-            var lines = WrapTextLines(a.CurrentGfx, t, f, a.ContentWidth);
+            var lines = WrapTextLines(cursor.CurrentGfx, t, f, cursor.ContentWidth);
             foreach (string line in lines)
             {
                 // Space is ensured line by line, so a long paragraph flows onto the next page
                 // instead of being pushed whole.
-                a.EnsureSpace(l);
-                var r = new XRect(a.MarginLeft, a.Y, a.ContentWidth, l);
-                a.CurrentGfx.DrawString(line, f, b, r, format ?? XStringFormats.TopLeft);
-                a.Y += l;
+                cursor.EnsureSpace(l);
+                var r = new XRect(cursor.MarginLeft, cursor.Y, cursor.ContentWidth, l);
+                cursor.CurrentGfx.DrawString(line, f, b, r, format ?? XStringFormats.TopLeft);
+                cursor.Y += l;
             }
 
-            a.Y += s;
+            cursor.Y += s;
         }
 
-        private static void DrawLabeledValueBox(PageCursor a, string k, string v)
+        private static void DrawLabeledValueBox(PageCursor cursor, string k, string v)
         {
             var labelFont = new XFont(StringTable.CachedString677(), 10, XFontStyle.Bold);
             var valueFont = new XFont(StringTable.CachedString677(), 10, XFontStyle.Regular);
@@ -56,10 +56,10 @@ namespace GartaTro.UI.Services.Export
             var cardPen = new XPen(XColor.FromArgb(203, 213, 225), 0.75);
 
             const double labelWidth = 150;
-            double valueWidth = a.ContentWidth - labelWidth;
+            double valueWidth = cursor.ContentWidth - labelWidth;
             // A null value is replaced by the placeholder before wrapping. The 16pt subtracted is
             // the 8pt inner padding on each side.
-            var valueLines = WrapTextLines(a.CurrentGfx, v ?? StringTable.CachedString674(), valueFont, valueWidth - 16);
+            var valueLines = WrapTextLines(cursor.CurrentGfx, v ?? StringTable.CachedString674(), valueFont, valueWidth - 16);
             int lineCount = Math.Max(1, valueLines.Count);
             // The box grows 13pt per value line plus 6pt, with a 20pt floor. For example, 2 lines
             // give 32pt. The label stays a single 12pt line centred vertically in whatever height
@@ -67,22 +67,22 @@ namespace GartaTro.UI.Services.Export
             double rowHeight = Math.Max(20, lineCount * 13 + 6);
 
             // The row is drawn as one block, so a multi-line value is never split across pages.
-            a.EnsureSpace(rowHeight);
-            a.CurrentGfx.DrawRectangle(cardPen, cardBrush, a.MarginLeft, a.Y, labelWidth, rowHeight);
-            a.CurrentGfx.DrawString(k, labelFont, labelBrush, new XRect(a.MarginLeft + 8, a.Y + (rowHeight - 12) / 2, labelWidth - 16, 12), XStringFormats.TopLeft);
+            cursor.EnsureSpace(rowHeight);
+            cursor.CurrentGfx.DrawRectangle(cardPen, cardBrush, cursor.MarginLeft, cursor.Y, labelWidth, rowHeight);
+            cursor.CurrentGfx.DrawString(k, labelFont, labelBrush, new XRect(cursor.MarginLeft + 8, cursor.Y + (rowHeight - 12) / 2, labelWidth - 16, 12), XStringFormats.TopLeft);
 
-            a.CurrentGfx.DrawRectangle(cardPen, XBrushes.White, a.MarginLeft + labelWidth, a.Y, valueWidth, rowHeight);
-            double lineY = a.Y + 4;
+            cursor.CurrentGfx.DrawRectangle(cardPen, XBrushes.White, cursor.MarginLeft + labelWidth, cursor.Y, valueWidth, rowHeight);
+            double lineY = cursor.Y + 4;
             foreach (string line in valueLines)
             {
-                a.CurrentGfx.DrawString(line, valueFont, valueBrush, new XRect(a.MarginLeft + labelWidth + 8, lineY, valueWidth - 16, 13), XStringFormats.TopLeft);
+                cursor.CurrentGfx.DrawString(line, valueFont, valueBrush, new XRect(cursor.MarginLeft + labelWidth + 8, lineY, valueWidth - 16, 13), XStringFormats.TopLeft);
                 lineY += 13;
             }
 
-            a.Y += rowHeight;
+            cursor.Y += rowHeight;
         }
 
-        private static void DrawSubscriberDetails(PageCursor a, SubscriberDetailReport rep, string? footerIpText)
+        private static void DrawSubscriberDetails(PageCursor cursor, SubscriberDetailReport rep, string? footerIpText)
         {
             string firstLine = string.IsNullOrWhiteSpace(rep.IdentityNo)
                 ? StringTable.CachedString628()
@@ -107,36 +107,36 @@ namespace GartaTro.UI.Services.Export
 
             // Reserves room for the start of the block only. The wrapped lines below check space
             // for themselves and can still move to the next page.
-            a.EnsureSpace(60);
+            cursor.EnsureSpace(60);
 
             var headerFont = new XFont(StringTable.CachedString677(), 11, XFontStyle.Bold);
             var headerBrush = new XSolidBrush(XColor.FromArgb(15, 23, 42));
-            DrawWrappedText(a, npPart, headerFont, headerBrush, s: 2);
+            DrawWrappedText(cursor, npPart, headerFont, headerBrush, s: 2);
 
             var infoFont = new XFont(StringTable.CachedString677(), 10, XFontStyle.Regular);
             var infoBrush = new XSolidBrush(XColor.FromArgb(51, 65, 85));
-            DrawWrappedText(a, secondLine, infoFont, infoBrush, s: 2, l: 13);
+            DrawWrappedText(cursor, secondLine, infoFont, infoBrush, s: 2, l: 13);
 
             // Italic marks a subscriber with no traffic records.
             var trafficFont = new XFont(StringTable.CachedString677(), 10, rep.IsEmptyOrNoRecords ? XFontStyle.Italic : XFontStyle.Regular);
             var trafficBrush = new XSolidBrush(XColor.FromArgb(71, 85, 105));
-            DrawWrappedText(a, thirdLine, trafficFont, trafficBrush, s: 2, l: 13);
+            DrawWrappedText(cursor, thirdLine, trafficFont, trafficBrush, s: 2, l: 13);
 
             if (rep.UsedImeis.Any())
             {
                 var imeiFont = new XFont(StringTable.CachedString677(), 10, XFontStyle.Regular);
                 var imeiBrush = new XSolidBrush(XColor.FromArgb(30, 58, 138));
-                DrawWrappedText(a, StringTable.CachedString722() + string.Join(StringTable.CachedString723(), rep.UsedImeis), imeiFont, imeiBrush, s: 2, l: 13);
+                DrawWrappedText(cursor, StringTable.CachedString722() + string.Join(StringTable.CachedString723(), rep.UsedImeis), imeiFont, imeiBrush, s: 2, l: 13);
             }
 
             var divPen = new XPen(XColor.FromArgb(226, 232, 240), 0.75);
             // The divider is drawn at the current Y with no space check of its own, so it can fall
             // right at the page bottom.
-            a.CurrentGfx.DrawLine(divPen, a.MarginLeft, a.Y, a.MarginLeft + a.ContentWidth, a.Y);
-            a.Y += 8;
+            cursor.CurrentGfx.DrawLine(divPen, cursor.MarginLeft, cursor.Y, cursor.MarginLeft + cursor.ContentWidth, cursor.Y);
+            cursor.Y += 8;
         }
 
-        private static void DrawTable(PageCursor a, string[] h, List<string[]> r, double[] rel, XStringFormat[]? columnAlignments = null)
+        private static void DrawTable(PageCursor cursor, string[] h, List<string[]> r, double[] rel, XStringFormat[]? columnAlignments = null)
         {
             var borderPen = new XPen(XColor.FromArgb(203, 213, 225), 0.75);
             var rowLinePen = new XPen(XColor.FromArgb(226, 232, 240), 0.5);
@@ -151,12 +151,12 @@ namespace GartaTro.UI.Services.Export
             double totalRel = rel.Sum();
             double[] widthFor = new double[rel.Length];
             for (int i = 0; i < rel.Length; i++)
-                widthFor[i] = rel[i] / totalRel * a.ContentWidth;
+                widthFor[i] = rel[i] / totalRel * cursor.ContentWidth;
 
             double headerHeight = 22;
             var header = new PdfHeaderStyle
             {
-                layout = a,
+                layout = cursor,
                 headers = h,
                 borderPen = borderPen,
                 fillBrush = headerBrush,
@@ -167,7 +167,7 @@ namespace GartaTro.UI.Services.Export
             };
             // Reserve room for the header plus about one minimum row, so the header is not left
             // alone at the bottom of a page.
-            a.EnsureSpace(headerHeight + 20);
+            cursor.EnsureSpace(headerHeight + 20);
             DrawHeader(ref header);
 
             for (int ri = 0; ri < r.Count; ri++)
@@ -178,7 +178,7 @@ namespace GartaTro.UI.Services.Export
                 for (int ci = 0; ci < rel.Length; ci++)
                 {
                     string txt = ci < row.Length ? (row[ci] ?? StringTable.CachedString628()) : StringTable.CachedString628();
-                    var lines = WrapTextLines(a.CurrentGfx, txt, cellFont, widthFor[ci] - 6);
+                    var lines = WrapTextLines(cursor.CurrentGfx, txt, cellFont, widthFor[ci] - 6);
                     cellLines[ci] = lines;
                     if (lines.Count > maxLines) maxLines = lines.Count;
                 }
@@ -189,21 +189,21 @@ namespace GartaTro.UI.Services.Export
                 // Check pagination before drawing any cell of the row, so a row is never split
                 // across pages. After NewPage the header is drawn again, so every page of the
                 // table starts with the column titles.
-                if (a.Y + rowH > a.MaxY)
+                if (cursor.Y + rowH > cursor.MaxY)
                 {
-                    a.NewPage();
+                    cursor.NewPage();
                     DrawHeader(ref header);
                 }
 
                 // Stripes alternate by row index, so the first row is white.
                 var rowBrush = (ri % 2 == 1) ? zebraBrush : whiteBrush;
-                double x = a.MarginLeft;
+                double x = cursor.MarginLeft;
                 for (int ci = 0; ci < rel.Length; ci++)
                 {
                     double cw = widthFor[ci];
 
                     // Hücre arka planı
-                    a.CurrentGfx.DrawRectangle(rowLinePen, rowBrush, x, a.Y, cw, rowH);
+                    cursor.CurrentGfx.DrawRectangle(rowLinePen, rowBrush, x, cursor.Y, cw, rowH);
 
                     var align = columnAlignments != null && ci < columnAlignments.Length
                         ? columnAlignments[ci]
@@ -214,26 +214,26 @@ namespace GartaTro.UI.Services.Export
                         // An empty wrap result, from a blank cell, still draws an empty string in
                         // the cell rectangle.
                         string t = lines.Count == 1 ? lines[0] : StringTable.CachedString628();
-                        var rect = new XRect(x + 3, a.Y, cw - 6, rowH);
-                        a.CurrentGfx.DrawString(t, cellFont, darkBrush, rect, align);
+                        var rect = new XRect(x + 3, cursor.Y, cw - 6, rowH);
+                        cursor.CurrentGfx.DrawString(t, cellFont, darkBrush, rect, align);
                     }
                     else
                     {
-                        double y = a.Y + 3;
+                        double y = cursor.Y + 3;
                         foreach (string line in lines)
                         {
                             var rect = new XRect(x + 3, y, cw - 6, 11);
-                            a.CurrentGfx.DrawString(line, cellFont, darkBrush, rect, align);
+                            cursor.CurrentGfx.DrawString(line, cellFont, darkBrush, rect, align);
                             y += 11.5;
                         }
                     }
                     x += cw;
                 }
 
-                a.Y += rowH;
+                cursor.Y += rowH;
             }
 
-            a.Y += 8;
+            cursor.Y += 8;
         }
 
         /// <summary>
@@ -321,7 +321,7 @@ namespace GartaTro.UI.Services.Export
             return digits.Substring(digits.Length - 10);
         }
 
-        private static void DrawCoLocationTable(PageCursor a, List<CoLocationResult> data)
+        private static void DrawCoLocationTable(PageCursor cursor, List<CoLocationResult> data)
         {
             var borderPen = new XPen(XColor.FromArgb(100, 116, 139), 0.85);
             var rowLinePen = new XPen(XColor.FromArgb(203, 213, 225), 0.5);
@@ -347,12 +347,12 @@ namespace GartaTro.UI.Services.Export
             double totalRel = rel.Sum();
             double[] wf = new double[rel.Length];
             for (int i = 0; i < rel.Length; i++)
-                wf[i] = rel[i] / totalRel * a.ContentWidth;
+                wf[i] = rel[i] / totalRel * cursor.ContentWidth;
 
             double headerHeight = 22;
             var header = new PdfHeaderStyle
             {
-                layout = a,
+                layout = cursor,
                 headers = h,
                 borderPen = borderPen,
                 fillBrush = headerBrush,
@@ -362,14 +362,14 @@ namespace GartaTro.UI.Services.Export
                 rowHeight = headerHeight
             };
             // Same reservation as the generic table: the header plus about one minimum row.
-            a.EnsureSpace(headerHeight + 20);
+            cursor.EnsureSpace(headerHeight + 20);
             DrawHeader(ref header);
 
             // Left edge of each column is the running sum of the widths before it. Cells are
             // placed by column rather than by advancing x, because merged and per-participant
             // cells are drawn in a different order.
             double[] colX = new double[wf.Length];
-            colX[0] = a.MarginLeft;
+            colX[0] = cursor.MarginLeft;
             for (int i = 1; i < wf.Length; i++)
                 colX[i] = colX[i - 1] + wf[i - 1];
 
@@ -429,28 +429,28 @@ namespace GartaTro.UI.Services.Export
                     for (int i = 0; i < 7; i++)
                     {
                         var txt = singleCells[i];
-                        var ll = WrapTextLines(a.CurrentGfx, txt, cellFont, wf[i] - 6);
+                        var ll = WrapTextLines(cursor.CurrentGfx, txt, cellFont, wf[i] - 6);
                         lines[i] = ll;
                         if (ll.Count > maxLines) maxLines = ll.Count;
                     }
 
                     double rowH = Math.Max(18, maxLines * 11.5 + 5);
-                    if (a.Y + rowH > a.MaxY)
+                    if (cursor.Y + rowH > cursor.MaxY)
                     {
-                        a.NewPage();
+                        cursor.NewPage();
                         DrawHeader(ref header);
                     }
 
                     var rowBrush = (zebra % 2 == 1) ? zebraBrush : whiteBrush;
                     for (int i = 0; i < 7; i++)
                     {
-                        a.CurrentGfx.DrawRectangle(rowLinePen, rowBrush, colX[i], a.Y, wf[i], rowH);
+                        cursor.CurrentGfx.DrawRectangle(rowLinePen, rowBrush, colX[i], cursor.Y, wf[i], rowH);
                         // Match and base text are left-aligned; the other columns are centred.
                         var ali = (i == 1 || i == 6) ? XStringFormats.CenterLeft : XStringFormats.Center;
-                        DrawCellText(a.CurrentGfx, lines[i], cellFont, darkBrush, colX[i] + 3, a.Y, wf[i] - 6, rowH, ali);
+                        DrawCellText(cursor.CurrentGfx, lines[i], cellFont, darkBrush, colX[i] + 3, cursor.Y, wf[i] - 6, rowH, ali);
                     }
 
-                    a.Y += rowH;
+                    cursor.Y += rowH;
                     zebra++;
                 }
                 else
@@ -470,9 +470,9 @@ namespace GartaTro.UI.Services.Export
                     for (int pi = 0; pi < partCount; pi++)
                     {
                         var participant = rs.Participants[pi];
-                        nameCells[pi] = WrapTextLines(a.CurrentGfx, participant.Name, boldFont, wf[1] - 6);
-                        numberCells[pi] = WrapTextLines(a.CurrentGfx, participant.Number, cellFont, wf[2] - 6);
-                        signalCells[pi] = WrapTextLines(a.CurrentGfx, participant.GetReportSignalTimes(rs.TimeWindow), cellFont, wf[3] - 6);
+                        nameCells[pi] = WrapTextLines(cursor.CurrentGfx, participant.Name, boldFont, wf[1] - 6);
+                        numberCells[pi] = WrapTextLines(cursor.CurrentGfx, participant.Number, cellFont, wf[2] - 6);
+                        signalCells[pi] = WrapTextLines(cursor.CurrentGfx, participant.GetReportSignalTimes(rs.TimeWindow), cellFont, wf[3] - 6);
 
                         int rowLines = Math.Max(nameCells[pi].Count, Math.Max(numberCells[pi].Count, signalCells[pi].Count));
                         if (!mergeLocation)
@@ -482,7 +482,7 @@ namespace GartaTro.UI.Services.Export
                                 participant.City ?? rs.City,
                                 participant.District ?? rs.District,
                                 participant.Mahalle ?? rs.Mahalle);
-                            locationCells[pi] = WrapTextLines(a.CurrentGfx, participantLocationText, cellFont, wf[5] - 6);
+                            locationCells[pi] = WrapTextLines(cursor.CurrentGfx, participantLocationText, cellFont, wf[5] - 6);
                             rowLines = Math.Max(rowLines, locationCells[pi].Count);
                         }
                         if (!mergeBase)
@@ -492,7 +492,7 @@ namespace GartaTro.UI.Services.Export
                             string participantBaseText = !string.IsNullOrWhiteSpace(participant.BaseNumber)
                                 ? participant.DisplayBaseNumber
                                 : rs.DisplayBaseNumber;
-                            baseCells[pi] = WrapTextLines(a.CurrentGfx, participantBaseText, cellFont, wf[6] - 6);
+                            baseCells[pi] = WrapTextLines(cursor.CurrentGfx, participantBaseText, cellFont, wf[6] - 6);
                             rowLines = Math.Max(rowLines, baseCells[pi].Count);
                         }
 
@@ -504,25 +504,25 @@ namespace GartaTro.UI.Services.Export
 
                     double totalRowH = rowHeights.Sum();
 
-                    List<string> timeCells = WrapTextLines(a.CurrentGfx, timeText, boldFont, wf[0] - 6);
-                    List<string> distanceCells = WrapTextLines(a.CurrentGfx, distanceText, boldFont, wf[4] - 6);
+                    List<string> timeCells = WrapTextLines(cursor.CurrentGfx, timeText, boldFont, wf[0] - 6);
+                    List<string> distanceCells = WrapTextLines(cursor.CurrentGfx, distanceText, boldFont, wf[4] - 6);
                     List<string>? locationCellsFull = null;
                     List<string>? baseCellsFull = null;
 
                     int rightLinesMax = Math.Max(timeCells.Count, distanceCells.Count);
                     if (mergeLocation)
                     {
-                        locationCellsFull = WrapTextLines(a.CurrentGfx, locationText, cellFont, wf[5] - 6);
+                        locationCellsFull = WrapTextLines(cursor.CurrentGfx, locationText, cellFont, wf[5] - 6);
                         rightLinesMax = Math.Max(rightLinesMax, locationCellsFull.Count);
                     }
                     if (mergeBase)
                     {
                         // When the base column is merged and exactly one usable name exists, the
                         // merged cell shows that name instead of the base number.
-                        string mergedBaseText2 = nameParts.Count == 1
+                        string mergedBaseText = nameParts.Count == 1
                             ? nameParts[0]
                             : rs.DisplayBaseNumber;
-                        baseCellsFull = WrapTextLines(a.CurrentGfx, mergedBaseText2, cellFont, wf[6] - 6);
+                        baseCellsFull = WrapTextLines(cursor.CurrentGfx, mergedBaseText, cellFont, wf[6] - 6);
                         rightLinesMax = Math.Max(rightLinesMax, baseCellsFull.Count);
                     }
 
@@ -542,53 +542,53 @@ namespace GartaTro.UI.Services.Export
                     // The whole participant group is measured before paging, so a group stays on
                     // one page. A group taller than a page is still drawn from the top of a fresh
                     // page.
-                    if (a.Y + totalRowH > a.MaxY)
+                    if (cursor.Y + totalRowH > cursor.MaxY)
                     {
-                        a.NewPage();
+                        cursor.NewPage();
                         DrawHeader(ref header);
                     }
 
                     var zebBrush = (zebra % 2 == 1) ? zebraBrush : whiteBrush;
 
-                    a.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[0], a.Y, wf[0], totalRowH);
-                    DrawCellText(a.CurrentGfx, timeCells, boldFont, darkBrush, colX[0] + 3, a.Y, wf[0] - 6, totalRowH, XStringFormats.Center);
+                    cursor.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[0], cursor.Y, wf[0], totalRowH);
+                    DrawCellText(cursor.CurrentGfx, timeCells, boldFont, darkBrush, colX[0] + 3, cursor.Y, wf[0] - 6, totalRowH, XStringFormats.Center);
 
-                    a.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[4], a.Y, wf[4], totalRowH);
-                    DrawCellText(a.CurrentGfx, distanceCells, boldFont, darkBrush, colX[4] + 3, a.Y, wf[4] - 6, totalRowH, XStringFormats.Center);
+                    cursor.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[4], cursor.Y, wf[4], totalRowH);
+                    DrawCellText(cursor.CurrentGfx, distanceCells, boldFont, darkBrush, colX[4] + 3, cursor.Y, wf[4] - 6, totalRowH, XStringFormats.Center);
 
                     if (mergeLocation)
                     {
-                        a.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[5], a.Y, wf[5], totalRowH);
-                        DrawCellText(a.CurrentGfx, locationCellsFull!, cellFont, darkBrush, colX[5] + 3, a.Y, wf[5] - 6, totalRowH, XStringFormats.Center);
+                        cursor.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[5], cursor.Y, wf[5], totalRowH);
+                        DrawCellText(cursor.CurrentGfx, locationCellsFull!, cellFont, darkBrush, colX[5] + 3, cursor.Y, wf[5] - 6, totalRowH, XStringFormats.Center);
                     }
                     if (mergeBase)
                     {
-                        a.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[6], a.Y, wf[6], totalRowH);
-                        DrawCellText(a.CurrentGfx, baseCellsFull!, cellFont, darkBrush, colX[6] + 3, a.Y, wf[6] - 6, totalRowH, XStringFormats.CenterLeft);
+                        cursor.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[6], cursor.Y, wf[6], totalRowH);
+                        DrawCellText(cursor.CurrentGfx, baseCellsFull!, cellFont, darkBrush, colX[6] + 3, cursor.Y, wf[6] - 6, totalRowH, XStringFormats.CenterLeft);
                     }
 
                     // Participant rows stack downward from the group top, each using its own,
                     // possibly padded, height.
-                    double rowY = a.Y;
+                    double rowY = cursor.Y;
                     for (int pi = 0; pi < partCount; pi++)
                     {
                         double ph = rowHeights[pi];
-                        a.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[1], rowY, wf[1], ph);
-                        DrawCellText(a.CurrentGfx, nameCells[pi], boldFont, darkBrush, colX[1] + 3, rowY, wf[1] - 6, ph, XStringFormats.CenterLeft);
-                        a.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[2], rowY, wf[2], ph);
-                        DrawCellText(a.CurrentGfx, numberCells[pi], cellFont, darkBrush, colX[2] + 3, rowY, wf[2] - 6, ph, XStringFormats.Center);
-                        a.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[3], rowY, wf[3], ph);
-                        DrawCellText(a.CurrentGfx, signalCells[pi], cellFont, darkBrush, colX[3] + 3, rowY, wf[3] - 6, ph, XStringFormats.Center);
+                        cursor.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[1], rowY, wf[1], ph);
+                        DrawCellText(cursor.CurrentGfx, nameCells[pi], boldFont, darkBrush, colX[1] + 3, rowY, wf[1] - 6, ph, XStringFormats.CenterLeft);
+                        cursor.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[2], rowY, wf[2], ph);
+                        DrawCellText(cursor.CurrentGfx, numberCells[pi], cellFont, darkBrush, colX[2] + 3, rowY, wf[2] - 6, ph, XStringFormats.Center);
+                        cursor.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[3], rowY, wf[3], ph);
+                        DrawCellText(cursor.CurrentGfx, signalCells[pi], cellFont, darkBrush, colX[3] + 3, rowY, wf[3] - 6, ph, XStringFormats.Center);
 
                         if (!mergeLocation)
                         {
-                            a.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[5], rowY, wf[5], ph);
-                            DrawCellText(a.CurrentGfx, locationCells[pi], cellFont, darkBrush, colX[5] + 3, rowY, wf[5] - 6, ph, XStringFormats.Center);
+                            cursor.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[5], rowY, wf[5], ph);
+                            DrawCellText(cursor.CurrentGfx, locationCells[pi], cellFont, darkBrush, colX[5] + 3, rowY, wf[5] - 6, ph, XStringFormats.Center);
                         }
                         if (!mergeBase)
                         {
-                            a.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[6], rowY, wf[6], ph);
-                            DrawCellText(a.CurrentGfx, baseCells[pi], cellFont, darkBrush, colX[6] + 3, rowY, wf[6] - 6, ph, XStringFormats.CenterLeft);
+                            cursor.CurrentGfx.DrawRectangle(rowLinePen, zebBrush, colX[6], rowY, wf[6], ph);
+                            DrawCellText(cursor.CurrentGfx, baseCells[pi], cellFont, darkBrush, colX[6] + 3, rowY, wf[6] - 6, ph, XStringFormats.CenterLeft);
                         }
 
                         rowY += ph;
@@ -596,8 +596,8 @@ namespace GartaTro.UI.Services.Export
 
                     // A heavier outline around the whole group sets it apart from the thin inner
                     // cell lines.
-                    a.CurrentGfx.DrawRectangle(borderPen, a.MarginLeft, a.Y, a.ContentWidth, totalRowH);
-                    a.Y += totalRowH;
+                    cursor.CurrentGfx.DrawRectangle(borderPen, cursor.MarginLeft, cursor.Y, cursor.ContentWidth, totalRowH);
+                    cursor.Y += totalRowH;
                     zebra++;
                 }
             }
