@@ -19,11 +19,11 @@ namespace GartaTro.UI.Services.Export
         public async Task<List<BaseStationUsageInfo>> GetAllBaseStationsWithUsageCountAsync(
             string? projectName = null,
             string? fileName = null,
-            string? commonNumber = null)
+            string? phoneNumber = null)
         {
             // The subscriber can be stored in more than one number format, so each query matches
             // against every variation returned here.
-            var phoneVariations = GartaTro.UI.Services.ContactAnalysis.SubscriberLookupService.GetPhoneNumberVariations(commonNumber);
+            var phoneVariations = GartaTro.UI.Services.ContactAnalysis.SubscriberLookupService.GetPhoneNumberVariations(phoneNumber);
 
             // Several projects can share one name, so the filter works on a list of ids rather
             // than a single project.
