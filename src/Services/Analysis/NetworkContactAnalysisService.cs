@@ -50,7 +50,7 @@ namespace GartaTro.UI.Services.Analysis
             if (targets.Count < 2)
                 return new List<NetworkContactResult>();
 
-            var normalizedSet = new Dictionary<string, string>();
+            var displayByNormalized = new Dictionary<string, string>();
             var searchPatterns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var raw in targets)
             {
@@ -58,8 +58,8 @@ namespace GartaTro.UI.Services.Analysis
                 if (string.IsNullOrEmpty(normalized)) continue;
                 // The first raw spelling seen for a number becomes the display form shown in the
                 // results.
-                if (!normalizedSet.ContainsKey(normalized))
-                    normalizedSet[normalized] = raw.Trim();
+                if (!displayByNormalized.ContainsKey(normalized))
+                    displayByNormalized[normalized] = raw.Trim();
 
                 // Stored numbers may be in any variant format, so every variation of every target
                 // is searched for. Matching back to targets happens only after each record side is
@@ -68,7 +68,7 @@ namespace GartaTro.UI.Services.Analysis
                     searchPatterns.Add(pattern);
             }
 
-            var normalizedKeys = normalizedSet.Keys.ToHashSet();
+            var normalizedKeys = displayByNormalized.Keys.ToHashSet();
             if (normalizedKeys.Count < 2)
                 return new List<NetworkContactResult>();
 
@@ -309,8 +309,8 @@ namespace GartaTro.UI.Services.Analysis
                     pairGroups[pairKey] = pairList;
                 }
 
-                var callerDisplay = normalizedSet.TryGetValue(caller, out var sCaller) ? sCaller : caller;
-                var receiverDisplay = normalizedSet.TryGetValue(receiver, out var sReceiver) ? sReceiver : receiver;
+                var callerDisplay = displayByNormalized.TryGetValue(caller, out var sCaller) ? sCaller : caller;
+                var receiverDisplay = displayByNormalized.TryGetValue(receiver, out var sReceiver) ? sReceiver : receiver;
 
                 pairList.Add(new ParsedRecord
                 {
