@@ -238,8 +238,8 @@ namespace GartaTro.UI.Services.Export
 
         /// <summary>
         /// Splits text on the three line-break separators and then greedily packs space-separated
-        /// words into lines that measure no wider than maxWidth. A single word wider than maxWidth is not
-        /// broken; it goes on its own line and overflows. Null or blank input returns an empty
+        /// words into lines that measure no wider than maxWidth. A single word wider than maxWidth is
+        /// not broken; it goes on its own line and overflows. Null or blank input returns an empty
         /// list, and a blank paragraph inside the text adds an empty string so the vertical gap is
         /// kept.
         /// </summary>
