@@ -119,6 +119,25 @@ public class ContactAnalysisTests
     }
 
     [Fact]
+    public async Task ContactAnalysis_GivesTheSeedsCounterparts_WithCommaDurations_InAWindowPastMidnight()
+    {
+        using var t = new TestDb();
+        using var db = t.Create();
+        Seed(db);
+        db.GsmCalls.Single(c => c.FileName == "ayse.xlsx" && c.OtherNumber.EndsWith(Veli)).Duration = "45,5";
+        db.SaveChanges();
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+
+        // Veli has no file of his own: he is the other side of every row.
+        var result = await new ContactAnalysisService(db).PerformContactAnalysisAsync(Proje, null, null, null,
+            new TimeSpan(22, 0, 0), new TimeSpan(10, 30, 0), new[] { Veli });
+
+        var contacts = result[Veli];
+        Assert.Equal(new[] { Ali, Ayse }, contacts.Select(c => c.TargetPhoneNumber).Order());
+        Assert.Equal(45, contacts.Single(c => c.TargetPhoneNumber == Ayse).TotalDurationSeconds);
+    }
+
+    [Fact]
     public async Task MutualContact_LeavesCallsApartInTimeOrDurationUnpaired()
     {
         using var t = new TestDb();

@@ -210,7 +210,10 @@ namespace GartaTro.UI.Services.Graph
 
                     // A row belongs to this seed when either side matches the raw or normalized
                     // seed form. That covers records the seed made and records the seed received.
+                    // A row with the seed on its other side is turned round, so its owner becomes
+                    // the counterpart; the row's other name belongs to the seed and is dropped.
                     var onlyCdrs = pendingRows.Where(c => (c.PhoneNumber != null && ExcludedNumbers.Contains(c.PhoneNumber)) || (c.OtherNumber != null && ExcludedNumbers.Contains(c.OtherNumber)))
+                        .Select(c => c.PhoneNumber != null && ExcludedNumbers.Contains(c.PhoneNumber) ? c : c with { PhoneNumber = c.OtherNumber, OtherNumber = c.PhoneNumber, OtherFullName = null!, OtherIdentityNo = null! })
                         .Select(c => new ContactRelation
                         {
                             SourcePhoneNumber = c.PhoneNumber,
@@ -230,6 +233,7 @@ namespace GartaTro.UI.Services.Graph
                         .ToList();
 
                     var onlySms = rows.Where(c => (c.PhoneNumber != null && ExcludedNumbers.Contains(c.PhoneNumber)) || (c.OtherNumber != null && ExcludedNumbers.Contains(c.OtherNumber)))
+                        .Select(c => c.PhoneNumber != null && ExcludedNumbers.Contains(c.PhoneNumber) ? c : c with { PhoneNumber = c.OtherNumber, OtherNumber = c.PhoneNumber, OtherFullName = null!, OtherIdentityNo = null! })
                         .Select(c => new ContactRelation
                         {
                             SourcePhoneNumber = c.PhoneNumber,
@@ -297,8 +301,8 @@ namespace GartaTro.UI.Services.Graph
             // The date filter reads FirstContactDate only, and each row has it equal to
             // LastContactDate at this point. An unparseable date excludes the row whenever any bound
             // is set. Date bounds compare calendar days inclusively, and time bounds compare time
-            // of day on every day. For example, StartTime 22:00 with EndTime 06:00 rejects every
-            // row.
+            // of day on every day. A start later than the end spans midnight: StartTime 22:00 with
+            // EndTime 06:00 keeps 23:30 and 05:00.
             bool MatchesDateFilter(ContactRelation relation)
             {
                 // ParseCallDate falls back to the current culture, so how stored date strings
@@ -309,11 +313,7 @@ namespace GartaTro.UI.Services.Graph
                     return false;
                 if (EndDate.HasValue && date.Date > EndDate.Value.Date)
                     return false;
-                if (StartTime.HasValue && date.TimeOfDay < StartTime.Value)
-                    return false;
-                if (EndTime.HasValue && date.TimeOfDay > EndTime.Value)
-                    return false;
-                return true;
+                return GartaTro.UI.Helpers.DateHelper.IsTimeInRange(date.TimeOfDay, StartTime, EndTime);
             }
         }
 
@@ -324,9 +324,9 @@ namespace GartaTro.UI.Services.Graph
         private double ParseDuration(string duration)
         {
             if (string.IsNullOrEmpty(duration)) return 0;
-            // NumberStyles.Any with the invariant culture accepts thousands separators. For
-            // example, "1,500" parses as 1500.
-            if (double.TryParse(duration, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double seconds))
+            // Thousands separators are not accepted, so a decimal comma such as "12,5" fails here
+            // and is read as 12.5 by the second attempt.
+            if (double.TryParse(duration, System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out double seconds))
                 return seconds;
             if (double.TryParse(duration.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double parsed))
                 return parsed;
