@@ -102,13 +102,8 @@ public static class ProjectDateHelper
             return false;
         // Time bounds are checked against the time of day on every date, not only at the range
         // edges. With 08:00–18:00 over three days, evenings on the middle day are excluded too. If
-        // startTime is later than endTime, nothing ever matches.
-        if (startTime.HasValue && dt.TimeOfDay < startTime.Value)
-            return false;
-        if (endTime.HasValue && dt.TimeOfDay > endTime.Value)
-            return false;
-
-        return true;
+        // startTime is later than endTime, the window spans midnight.
+        return DateHelper.IsTimeInRange(dt.TimeOfDay, startTime, endTime);
     }
     
     /// <summary>

@@ -557,12 +557,9 @@ public partial class SubscriberQueryViewModel : ObservableObject, IRecipient<Dat
 
         if (startDate.HasValue && date.Value.Date < startDate.Value.Date) return false;
         if (endDate.HasValue && date.Value.Date > endDate.Value.Date) return false;
-        // Time bounds apply to the time of day on every date, not only to the first and last days,
-        // so 22:00–06:00 matches nothing.
-        if (startTime.HasValue && date.Value.TimeOfDay < startTime.Value) return false;
-        if (endTime.HasValue && date.Value.TimeOfDay > endTime.Value) return false;
-
-        return true;
+        // Time bounds apply to the time of day on every date, not only to the first and last days;
+        // 22:00–06:00 spans midnight.
+        return DateHelper.IsTimeInRange(date.Value.TimeOfDay, startTime, endTime);
     }
 
     private TimeSpan? ParseTimeText(string? timeText)

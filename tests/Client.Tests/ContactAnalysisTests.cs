@@ -116,6 +116,9 @@ public class ContactAnalysisTests
         System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
         var day2 = await service.GetContactsForNumberAsync(Ali, null, Proje, T0.Date.AddDays(1), T0.Date.AddDays(2), null, null);
         Assert.Equal(new[] { (Veli, 2) }, day2.Select(c => (c.TargetPhoneNumber, c.TotalInteractions)));
+        // Hours from 22:00 to 10:30 span midnight: the 10:00 calls stay, Ayşe's 11:00 and 12:00 go.
+        var night = await service.GetContactsForNumberAsync(Ali, null, Proje, null, null, new TimeSpan(22, 0, 0), new TimeSpan(10, 30, 0));
+        Assert.Equal(new[] { Veli, Deniz }, night.Select(c => c.TargetPhoneNumber));
     }
 
     [Fact]
@@ -155,5 +158,7 @@ public class ContactAnalysisTests
 
         Assert.Equal(4, result.MatchedRecords.Count);
         Assert.All(result.MatchedRecords, m => Assert.True(m.IsOneWay));
+        // Hours past midnight up to 10:00:05 keep the three 10:00:00 calls and leave out 10:00:10.
+        Assert.Equal(3, (await service.GetMutualContactsAsync(Ali, Ayse, Proje, null, null, "22:00", "10:00:05")).MatchedRecords.Count);
     }
 }

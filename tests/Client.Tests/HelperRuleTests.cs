@@ -44,6 +44,7 @@ public class HelperRuleTests
         Assert.True(ProjectDateHelper.IsWithinDateRange("05.03.2024 23:59:00", day, null));
         Assert.False(ProjectDateHelper.IsWithinDateRange("06.03.2024 00:00:01", day, null));
         Assert.False(ProjectDateHelper.IsWithinDateRange("05.03.2024 07:00:00", day, day, TimeSpan.FromHours(8), TimeSpan.FromHours(18)));
+        Assert.True(ProjectDateHelper.IsWithinDateRange("05.03.2024 07:00:00", day, day, TimeSpan.FromHours(22), TimeSpan.FromHours(8)));
         Assert.False(ProjectDateHelper.IsWithinDateRange("tarih yok", day, null));
 
         var (min, max) = ProjectDateHelper.GetChronologicalMinMax(new[] { "10.03.2024 10:00:00", "2024-03-01 09:00:00", "xx", null });

@@ -147,5 +147,9 @@ public sealed class LocationAnalysisTests : IDisposable
         var late = Assert.Single(await service.AnalyzeNetworkContactsAsync(new List<string> { A, B, C }, null, Project,
             new DateTime(2024, 3, 5), new DateTime(2024, 3, 5), "16:30", "23:59"));
         Assert.Equal((A, 1, "05.03.2024 17:00:00"), (late.CallerNumber, late.CallCount, late.LastContactDate));
+        // Hours from 17:30 to 16:30 span midnight and leave out only the 17:00 call.
+        var wrapped = await service.AnalyzeNetworkContactsAsync(new List<string> { A, B, C }, null, Project,
+            new DateTime(2024, 3, 5), new DateTime(2024, 3, 5), "17:30", "16:30");
+        Assert.Equal("05.03.2024 16:00:00", Assert.Single(wrapped, r => r.CallerNumber == A).LastContactDate);
     }
 }

@@ -268,17 +268,9 @@ namespace GartaTro.UI.Services.Analysis
                         if (parsedDate.Date > endDate.Value.Date) continue;
                     }
 
-                    // Start and end hours are checked separately on the time of day, so a window
-                    // that wraps past midnight, such as 22:00–02:00, matches nothing.
-                    if (parsedStartTime.HasValue)
-                    {
-                        if (parsedDate.TimeOfDay < parsedStartTime.Value) continue;
-                    }
-
-                    if (parsedEndTime.HasValue)
-                    {
-                        if (parsedDate.TimeOfDay > parsedEndTime.Value) continue;
-                    }
+                    // Start and end hours form one window on the time of day, which wraps past
+                    // midnight when the start is later, such as 22:00–02:00.
+                    if (!GartaTro.UI.Helpers.DateHelper.IsTimeInRange(parsedDate.TimeOfDay, parsedStartTime, parsedEndTime)) continue;
                 }
 
                 bool isIncoming = IsIncomingCallType(rec.Type);

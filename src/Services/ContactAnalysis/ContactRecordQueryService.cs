@@ -84,19 +84,11 @@ namespace GartaTro.UI.Services.ContactAnalysis
                     
                     // A time string that fails TimeSpan.TryParse is ignored rather than rejecting
                     // records, so "25:00" leaves that bound open.
-                    if (!string.IsNullOrEmpty(startTime) && TimeSpan.TryParse(startTime, out var parsedStartTime))
-                    {
-                        // Time-of-day bounds are checked independently, not as a window across
-                        // midnight: startTime 22:00 with endTime 02:00 matches nothing.
-                        if (date.TimeOfDay < parsedStartTime) return false;
-                    }
-
-                    if (!string.IsNullOrEmpty(endTime) && TimeSpan.TryParse(endTime, out var parsedEndTime))
-                    {
-                        if (date.TimeOfDay > parsedEndTime) return false;
-                    }
-
-                    return true;
+                    // Time-of-day bounds form one window, which spans midnight when the start is later:
+                    // startTime 22:00 with endTime 02:00 keeps 23:30 and 01:00.
+                    return DateHelper.IsTimeInRange(date.TimeOfDay,
+                        !string.IsNullOrEmpty(startTime) && TimeSpan.TryParse(startTime, out var parsedStartTime) ? parsedStartTime : null,
+                        !string.IsNullOrEmpty(endTime) && TimeSpan.TryParse(endTime, out var parsedEndTime) ? parsedEndTime : null);
                 }).ToList();
             }
 
@@ -135,17 +127,9 @@ namespace GartaTro.UI.Services.ContactAnalysis
                     if (startDate.HasValue && date.Date < startDate.Value.Date) return false;
                     if (endDate.HasValue && date.Date > endDate.Value.Date) return false;
                     
-                    if (!string.IsNullOrEmpty(startTime) && TimeSpan.TryParse(startTime, out var parsedStartTime))
-                    {
-                        if (date.TimeOfDay < parsedStartTime) return false;
-                    }
-
-                    if (!string.IsNullOrEmpty(endTime) && TimeSpan.TryParse(endTime, out var parsedEndTime))
-                    {
-                        if (date.TimeOfDay > parsedEndTime) return false;
-                    }
-
-                    return true;
+                    return DateHelper.IsTimeInRange(date.TimeOfDay,
+                        !string.IsNullOrEmpty(startTime) && TimeSpan.TryParse(startTime, out var parsedStartTime) ? parsedStartTime : null,
+                        !string.IsNullOrEmpty(endTime) && TimeSpan.TryParse(endTime, out var parsedEndTime) ? parsedEndTime : null);
                 }).ToList();
             }
 
@@ -224,17 +208,9 @@ namespace GartaTro.UI.Services.ContactAnalysis
                     if (startDate.HasValue && date.Date < startDate.Value.Date) return false;
                     if (endDate.HasValue && date.Date > endDate.Value.Date) return false;
                     
-                    if (!string.IsNullOrEmpty(startTime) && TimeSpan.TryParse(startTime, out var parsedStartTime))
-                    {
-                        if (date.TimeOfDay < parsedStartTime) return false;
-                    }
-
-                    if (!string.IsNullOrEmpty(endTime) && TimeSpan.TryParse(endTime, out var parsedEndTime))
-                    {
-                        if (date.TimeOfDay > parsedEndTime) return false;
-                    }
-
-                    return true;
+                    return DateHelper.IsTimeInRange(date.TimeOfDay,
+                        !string.IsNullOrEmpty(startTime) && TimeSpan.TryParse(startTime, out var parsedStartTime) ? parsedStartTime : null,
+                        !string.IsNullOrEmpty(endTime) && TimeSpan.TryParse(endTime, out var parsedEndTime) ? parsedEndTime : null);
                 }).ToList();
             }
 

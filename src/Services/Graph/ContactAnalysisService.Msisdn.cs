@@ -266,15 +266,15 @@ namespace GartaTro.UI.Services.Graph
             public TimeSpan? MinTime, MaxTime;
 
             // Same window as GetContactsForNumbersBatchAsync: inclusive whole days and inclusive
-            // times of day; a record whose date cannot be parsed is dropped.
+            // times of day, spanning midnight when MinTime is later than MaxTime; a record whose
+            // date cannot be parsed is dropped.
             public bool MatchesTimeFilter(CallLogRecord r)
             {
                 var d = Service.ParseCallDate(r.CallDate);
                 return d.HasValue
                     && (!MinDate.HasValue || d.Value.Date >= MinDate.Value.Date)
                     && (!MaxDate.HasValue || d.Value.Date <= MaxDate.Value.Date)
-                    && (!MinTime.HasValue || d.Value.TimeOfDay >= MinTime.Value)
-                    && (!MaxTime.HasValue || d.Value.TimeOfDay <= MaxTime.Value);
+                    && GartaTro.UI.Helpers.DateHelper.IsTimeInRange(d.Value.TimeOfDay, MinTime, MaxTime);
             }
         }
 

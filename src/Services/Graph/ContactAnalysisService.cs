@@ -192,7 +192,7 @@ public partial class ContactAnalysisService
             }
 
             // Date and time filters apply separately: the date bounds are inclusive whole days and
-            // the time bounds are inclusive times of day, so a 22:00–02:00 window matches nothing.
+            // the time bounds are inclusive times of day; a 22:00–02:00 window spans midnight.
             // Records whose date cannot be parsed are dropped whenever any filter is set.
             if (startDate.HasValue || endDate.HasValue || startTime.HasValue || endTime.HasValue)
             {
@@ -202,9 +202,7 @@ public partial class ContactAnalysisService
                     if (!d.HasValue) return false;
                     if (startDate.HasValue && d.Value.Date < startDate.Value.Date) return false;
                     if (endDate.HasValue && d.Value.Date > endDate.Value.Date) return false;
-                    if (startTime.HasValue && d.Value.TimeOfDay < startTime.Value) return false;
-                    if (endTime.HasValue && d.Value.TimeOfDay > endTime.Value) return false;
-                    return true;
+                    return DateHelper.IsTimeInRange(d.Value.TimeOfDay, startTime, endTime);
                 }).ToList();
             }
 
