@@ -86,6 +86,9 @@ public class HelperRuleTests
         Assert.Equal("KASTAMONU MERKEZ", text);
         Assert.Equal(41.2711064, lat!.Value, 6);
         Assert.Equal(33.7692487, lon!.Value, 6);
+        // Longitude first, as in the parser's own example: stored the right way round.
+        (_, lat, lon) = BaseStationParser.ExtractCoordinates("KADIKÖY 29,0836452884 40,9793652 2416");
+        Assert.Equal((40.9793652, 29.0836452884), (lat, lon));
 
         Assert.True(BaseStationParser.IsCoordinateLike("41.27110"));
         Assert.False(BaseStationParser.IsCoordinateLike("KADIKÖY"));

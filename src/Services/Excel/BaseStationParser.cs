@@ -772,8 +772,10 @@ namespace GartaTro.UI.Services.Excel
             {
                 if (p1 >= -90 && p1 <= 90 && p2 >= -180 && p2 <= 180)
                 {
-                    lat = p1;
-                    lon = p2;
+                    // Boylam önce yazılmışsa (örn: "29,0836452884 40,9793652") pattern 3'teki gibi yer değiştirilir
+                    bool swapped = p1 < 30.0 && p2 >= 35.0;
+                    lat = swapped ? p2 : p1;
+                    lon = swapped ? p1 : p2;
                     return true;
                 }
             }
