@@ -121,6 +121,17 @@ public sealed class ImportTests : IDisposable
             ("GSM GÖRÜŞME SORGU SONUÇLARI", new[] { "SIRA NO", "NUMARA", "TİP", "DİĞER NUMARA", "TARİH", "SÜRE", "BAZ" },
                 new[] { new[] { "1", "3122223344", "ARAMA", "5334445566", "05.01.2024 10:15:00", "65", Base } }));
         var service = new ExcelImportService(db.Factory, new ExcelReaderService());
+        // Another project's landline subscriber, and its unnamed subscriber whose number the registry knows.
+        await using (var other = db.Create())
+        {
+            var project = new GartaTro.UI.Models.Project { ProjectName = "BAŞKA", FileName = "x.xlsx", QueriedNumber = "5320000000", BaseFileType = "GSM" };
+            other.Projects.Add(project);
+            other.SaveChanges();
+            other.Subscribers.AddRange(new GartaTro.UI.Models.Subscriber { ProjectId = project.Id, PhoneNumber = "3124445566", Name = "ALİ" },
+                new GartaTro.UI.Models.Subscriber { ProjectId = project.Id, PhoneNumber = "5334445566", Name = "", Surname = "" });
+            other.GlobalRegistries.Add(new GartaTro.UI.Models.GlobalRegistry { PhoneNumber = "5334445566", Name = "MEHMET" });
+            other.SaveChanges();
+        }
 
         var result = await service.ImportFileAsync(path, "DOSYA-2", null, CancellationToken.None, isProjectPreCleaned: false);
         await using (var enrichDb = await db.Factory.CreateDbContextAsync())
@@ -128,8 +139,11 @@ public sealed class ImportTests : IDisposable
 
         Assert.Equal(1, result.TableStatistics["GSM_GORUSME"]);
         await using var read = db.Create();
-        var subscriber = await read.Subscribers.SingleAsync();
+        var subscriber = await read.Subscribers.SingleAsync(s => s.IdentityNo == "10987654321");
         Assert.Equal(("AYŞE", null), (subscriber.Name, subscriber.PhoneNumber));
+        // The other project's subscribers are left as they were.
+        Assert.Equal(new[] { ("3124445566", "ALİ"), ("5334445566", "") },
+            await read.Subscribers.Where(s => s.IdentityNo == null).OrderBy(s => s.PhoneNumber).Select(s => ValueTuple.Create(s.PhoneNumber!, s.Name!)).ToArrayAsync());
         Assert.Equal(1, await read.GsmCalls.CountAsync());
     }
 

@@ -405,6 +405,9 @@ public partial class ExcelImportService
 
         Log.Information("[IMPORT] Enrichment işlemi başlatılıyor: {ProjectName}", projectName);
 
+        // Only this project's subscribers are cleaned and enriched; the registry is shared.
+        var projectIds = dbContext.Projects.Where(p => p.ProjectName == projectName).Select(p => (int?)p.Id);
+
         // 1. Handle empty/placeholder phone numbers: convert them to null to respect the Unique Filtered Index.
         string[] markers = new[] 
         { 
@@ -418,7 +421,7 @@ public partial class ExcelImportService
         // shorter than 10 characters, starts with neither 0 nor 5, has no digit, or equals a
         // marker after trimming.
         var invalidPhoneSubscribers = (await dbContext.Subscribers
-                .Where(s => s.PhoneNumber != null && s.PhoneNumber != "")
+                .Where(s => projectIds.Contains(s.ProjectId) && s.PhoneNumber != null && s.PhoneNumber != "")
                 .ToListAsync(cancellationToken))
             .Where(s =>
                 s.PhoneNumber!.Length < 10 || 
@@ -489,7 +492,7 @@ public partial class ExcelImportService
         // Registry rows added in step 2 are already saved, so this query finds them and they are
         // reused instead of added again.
         var poolPersons = await dbContext.Subscribers
-            .Where(s => s.ProjectId.HasValue && s.PhoneNumber != null && s.PhoneNumber != "")
+            .Where(s => projectIds.Contains(s.ProjectId) && s.PhoneNumber != null && s.PhoneNumber != "")
             .ToListAsync(cancellationToken);
 
         var distinctPoolNums = poolPersons
@@ -574,7 +577,7 @@ public partial class ExcelImportService
                     // against the normalized form, so rows stored in another format are not
                     // touched by it.
                     await dbContext.Subscribers
-                        .Where(s => s.ProjectId.HasValue && s.PhoneNumber == normNum && s.Id != toUpdate[0].Id)
+                        .Where(s => projectIds.Contains(s.ProjectId) && s.PhoneNumber == normNum && s.Id != toUpdate[0].Id)
                         .ExecuteUpdateAsync(s => s
                             .SetProperty(x => x.Name, toUpdate[0].Name)
                             .SetProperty(x => x.Surname, toUpdate[0].Surname)
@@ -593,7 +596,7 @@ public partial class ExcelImportService
         }
 
         var projectSubscribers = await dbContext.Subscribers
-            .Where(s => s.ProjectId.HasValue && s.PhoneNumber != null && s.PhoneNumber != "")
+            .Where(s => projectIds.Contains(s.ProjectId) && s.PhoneNumber != null && s.PhoneNumber != "")
             .ToListAsync(cancellationToken);
 
         var remainingUnregistered = projectSubscribers
