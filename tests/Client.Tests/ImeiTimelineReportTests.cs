@@ -123,6 +123,10 @@ public class ImeiTimelineReportTests
         var session = Assert.Single(result.Records, r => r.DateObj == new DateTime(2024, 1, 1, 8, 0, 0));
         Assert.Equal(Baz, session.BaseStation);
         Assert.Contains("KADIKOY", TurkishLocationCatalog.ToAsciiKey(session.Location));
+
+        // With A alone as the group, A's call to B still shows B's name.
+        var analysis = await service.AnalyzeAsync(null, Project, null, default, default, new List<string> { A }, activateChannel1: true, maxSeconds: 100000);
+        Assert.Equal("Veli Demir", Assert.Single(analysis.Records, r => r.SourceNumber == A && r.DestinationNumber == B).DestinationName);
     }
 
     [Fact]

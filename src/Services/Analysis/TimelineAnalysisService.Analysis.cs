@@ -76,9 +76,8 @@ public partial class TimelineAnalysisService : ITimelineAnalysisService
             if (intValues.Any())
                 subQuery = subQuery.Where(s => s.ProjectId == null || intValues.Contains(s.ProjectId.Value));
 
-            // An empty group list means no number filter, not "match nothing".
-            if (stringValues.Any())
-                 subQuery = subQuery.Where(s => stringValues.Contains(s.PhoneNumber));
+            // The group numbers do not narrow the directory: the records' other sides, outside
+            // the group too, are named from it.
 
             var subs = await subQuery.ToListAsync();
             foreach (var s in subs)
