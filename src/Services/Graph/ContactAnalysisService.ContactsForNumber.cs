@@ -21,8 +21,8 @@ public partial class ContactAnalysisService
     /// Aggregates calls and messages in memory by grouping unique contacts
     ///
     /// Process:
-    /// 1. Query CDR records (optionally filtered by file name and project)
-    /// 2. Query Message records (optionally filtered by file name and project)
+    /// 1. Query the number's CDR records (optionally filtered by file name and project)
+    /// 2. Query the number's Message records (optionally filtered by file name and project)
     /// 3. Create event objects with contact info, timestamp, type
     /// 4. Group events by contact
     /// 5. Aggregate each group into a ContactRelation
@@ -53,6 +53,10 @@ public partial class ContactAnalysisService
 
             // Filter Messages at database level
             IQueryable<MessageRecord> messagesQuery = dbContext.Messages.AsNoTracking().AsQueryable();
+
+            // Only the target number's own records are read
+            cdrQuery = cdrQuery.Where(c => c.PhoneNumber == phoneNumber);
+            messagesQuery = messagesQuery.Where(m => m.PhoneNumber == phoneNumber);
 
             // Apply file name filter at database level
             if (!string.IsNullOrEmpty(fileName))
