@@ -1,5 +1,6 @@
 using ClosedXML.Excel;
 using GartaTro.UI.Helpers;
+using GartaTro.UI.Models;
 using GartaTro.UI.Services.Excel;
 using GartaTro.UI.Services.FileOrganization;
 using Microsoft.EntityFrameworkCore;
@@ -124,12 +125,12 @@ public sealed class ImportTests : IDisposable
         // Another project's landline subscriber, and its unnamed subscriber whose number the registry knows.
         await using (var other = db.Create())
         {
-            var project = new GartaTro.UI.Models.Project { ProjectName = "BAŞKA", FileName = "x.xlsx", QueriedNumber = "5320000000", BaseFileType = "GSM" };
+            var project = new Project { ProjectName = "BAŞKA", FileName = "x.xlsx", QueriedNumber = "5320000000", BaseFileType = "GSM" };
             other.Projects.Add(project);
             other.SaveChanges();
-            other.Subscribers.AddRange(new GartaTro.UI.Models.Subscriber { ProjectId = project.Id, PhoneNumber = "3124445566", Name = "ALİ" },
-                new GartaTro.UI.Models.Subscriber { ProjectId = project.Id, PhoneNumber = "5334445566", Name = "", Surname = "" });
-            other.GlobalRegistries.Add(new GartaTro.UI.Models.GlobalRegistry { PhoneNumber = "5334445566", Name = "MEHMET" });
+            other.Subscribers.AddRange(new Subscriber { ProjectId = project.Id, PhoneNumber = "3124445566", Name = "ALİ" },
+                new Subscriber { ProjectId = project.Id, PhoneNumber = "5334445566", Name = "", Surname = "" });
+            other.GlobalRegistries.Add(new GlobalRegistry { PhoneNumber = "5334445566", Name = "MEHMET" });
             other.SaveChanges();
         }
 

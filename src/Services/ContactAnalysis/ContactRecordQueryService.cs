@@ -87,8 +87,8 @@ namespace GartaTro.UI.Services.ContactAnalysis
                     // Time-of-day bounds form one window, which spans midnight when the start is later:
                     // startTime 22:00 with endTime 02:00 keeps 23:30 and 01:00.
                     return DateHelper.IsTimeInRange(date.TimeOfDay,
-                        !string.IsNullOrEmpty(startTime) && TimeSpan.TryParse(startTime, out var parsedStartTime) ? parsedStartTime : null,
-                        !string.IsNullOrEmpty(endTime) && TimeSpan.TryParse(endTime, out var parsedEndTime) ? parsedEndTime : null);
+                        TimeSpan.TryParse(startTime, out var parsedStartTime) ? parsedStartTime : null,
+                        TimeSpan.TryParse(endTime, out var parsedEndTime) ? parsedEndTime : null);
                 }).ToList();
             }
 
@@ -128,8 +128,8 @@ namespace GartaTro.UI.Services.ContactAnalysis
                     if (endDate.HasValue && date.Date > endDate.Value.Date) return false;
                     
                     return DateHelper.IsTimeInRange(date.TimeOfDay,
-                        !string.IsNullOrEmpty(startTime) && TimeSpan.TryParse(startTime, out var parsedStartTime) ? parsedStartTime : null,
-                        !string.IsNullOrEmpty(endTime) && TimeSpan.TryParse(endTime, out var parsedEndTime) ? parsedEndTime : null);
+                        TimeSpan.TryParse(startTime, out var parsedStartTime) ? parsedStartTime : null,
+                        TimeSpan.TryParse(endTime, out var parsedEndTime) ? parsedEndTime : null);
                 }).ToList();
             }
 
@@ -209,8 +209,8 @@ namespace GartaTro.UI.Services.ContactAnalysis
                     if (endDate.HasValue && date.Date > endDate.Value.Date) return false;
                     
                     return DateHelper.IsTimeInRange(date.TimeOfDay,
-                        !string.IsNullOrEmpty(startTime) && TimeSpan.TryParse(startTime, out var parsedStartTime) ? parsedStartTime : null,
-                        !string.IsNullOrEmpty(endTime) && TimeSpan.TryParse(endTime, out var parsedEndTime) ? parsedEndTime : null);
+                        TimeSpan.TryParse(startTime, out var parsedStartTime) ? parsedStartTime : null,
+                        TimeSpan.TryParse(endTime, out var parsedEndTime) ? parsedEndTime : null);
                 }).ToList();
             }
 
